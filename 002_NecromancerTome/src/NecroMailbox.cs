@@ -25,6 +25,33 @@ namespace NecromancerTome
             // Must be called once; each further call registers the handler again.
             ModEvents.UnityUpdate.RegisterHandler(OnUnityUpdate);
         }
+
+        // Раз в секунду реального времени: строки cmd.txt выполняются как команды консоли,
+        // файл удаляется до выполнения, чтобы команда не повторилась.
+        private static void OnUnityUpdate(ref ModEvents.SUnityUpdateData _data)
+        {
+            if (Time.realtimeSinceStartup < _next || !File.Exists(CmdFile))
+                return;
+            _next = Time.realtimeSinceStartup + 1f;
+            string[] lines;
+            try
+            {
+                lines = File.ReadAllLines(CmdFile);
+                File.Delete(CmdFile);
+            }
+            catch (IOException e)
+            {
+                Debug.LogWarning("[NecromancerTome] mailbox: " + e.Message);
+                return;
+            }
+            foreach (string line in lines)
+            {
+                if (line.Trim().Length == 0)
+                    continue;
+                Debug.Log("[NecromancerTome] mailbox: " + line.Trim());
+                SdtdConsole.Instance.ExecuteSync(line.Trim(), null);
+            }
+        }
     }
 
     // Снимок экрана или серия снимков

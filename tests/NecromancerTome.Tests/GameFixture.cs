@@ -1,0 +1,39 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace NecromancerTome.Tests
+{
+    /// <summary>One process-wide load of the mod, the way the host loads it, with a world and a local player.</summary>
+    public class GameFixture
+    {
+        public static readonly string UserData = Path.Combine(Path.GetTempPath(), "necro-tests-" + Environment.ProcessId);
+        public static readonly string ModsDir = typeof(GameFixture).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "ModsDir").Value;
+        public GameManager Game { get; }
+
+        public GameFixture()
+        {
+            // The mod assembly referenced by the tests is the one the loader hands to the game.
+            _ = typeof(ModEntry).Assembly;
+            if (Directory.Exists(UserData)) Directory.Delete(UserData, true);
+            Game = GameManager.StartGame(UserData, ModsDir);
+        }
+
+        public EntityPlayerLocal Player { get { return Game.World?.GetPrimaryPlayer() ?? Game.StartWorld(); } }
+
+        /// <summary>Runs a console line as the game does and returns what it printed.</summary>
+        public List<string> Run(string _line) { return SdtdConsole.Instance.ExecuteSync(_line); }
+
+        public string RunText(string _line) { return string.Join("\n", Run(_line)); }
+
+        public void Frames(float _seconds) { Game.RunFor(_seconds); }
+    }
+
+    [CollectionDefinition("Game")]
+    public class GameCollection : ICollectionFixture<GameFixture> { }
+}

@@ -1,0 +1,75 @@
+using System.IO;
+using System.Linq;
+using HarmonyLib;
+using Xunit;
+
+namespace NecromancerTome.Tests
+{
+    [Collection("Game")]
+    public class StartTests
+    {
+        private readonly GameFixture g;
+        public StartTests(GameFixture _g) { g = _g; }
+
+        [Fact]
+        public void LoadAppliesEveryPatchClassOfTheMod()
+        {
+            Assert.Equal(Path.Combine(GameFixture.ModsDir, "NecromancerTome"), ModEntry.Instance.Path);
+            Assert.Equal("1.0.0", ModEntry.Instance.VersionString);
+            var patchClasses = typeof(ModEntry).Assembly.GetTypes()
+                .Where(t => t.GetCustomAttributes(typeof(HarmonyPatch), false).Length > 0 && t.DeclaringType == null).ToHashSet();
+            var applied = Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo)
+                .SelectMany(i => i.Prefixes.Concat(i.Postfixes).Concat(i.Transpilers).Concat(i.Finalizers))
+                .Where(p => p.owner == ModEntry.HarmonyId).Select(p => p.PatchMethod.DeclaringType).ToHashSet();
+            Assert.Subset(applied, patchClasses);
+        }
+
+        [Fact]
+        public void HelpListsTheModCommandsAndTheirHelp()
+        {
+            g.Frames(0.1f);
+            string all = g.RunText("help");
+            Assert.Contains(" necroexit => NecromancerTome: выйти из мира", all);
+            Assert.Contains(" necrospawn => ", all);
+            Assert.Contains("[quit - и закрыть игру]", g.RunText("help necroexit"));
+        }
+
+        [Fact]
+        public void ShotSeriesWritesOneImagePerFrame()
+        {
+            _ = g.Player;
+            Assert.Equal("серия: 2 кадров через 0.5 с", g.RunText("necroshot a 2 0.5"));
+            g.Frames(1.2f);
+            string dir = Path.Combine(GameFixture.UserData, "NecroMailbox", "shots");
+            Assert.True(File.Exists(Path.Combine(dir, "a1.png")) && File.Exists(Path.Combine(dir, "a2.png")));
+        }
+
+        [Fact]
+        public void MailboxRunsTheLinesOfCmdFileAndRemovesIt()
+        {
+            _ = g.Player;
+            string cmd = Path.Combine(NecroMailbox.Dir, "cmd.txt");
+            Directory.CreateDirectory(NecroMailbox.Dir);
+            File.WriteAllText(cmd, "necrospawn\n");
+            int before = SdtdConsole.Instance.Lines.Count;
+            g.Frames(1.2f);
+            Assert.False(File.Exists(cmd));
+            Assert.Contains("necrospawn: окно появления не открыто", SdtdConsole.Instance.Lines.Skip(before));
+        }
+
+        [Fact]
+        public void ExitReturnsToMenuWhereWorldCommandsAreRefusedAndQuitEndsTheGame()
+        {
+            _ = g.Player;
+            g.Run("necroexit");
+            g.Frames(0.2f);
+            Assert.Null(g.Game.World);
+            Assert.Contains("can only be executed when a game is started", g.RunText("necrospawn"));
+            g.Run("necroexit quit");
+            g.Frames(2.5f);
+            Assert.True(UnityEngine.Application.isQuitting);
+            UnityEngine.Application.isQuitting = false;
+            g.Game.StartWorld();
+        }
+    }
+}
