@@ -1,5 +1,6 @@
 using HarmonyLib;
 using System.Collections.Generic;
+using UnityEngine;
 
 namespace NecromancerTome
 {

@@ -81,7 +81,7 @@ namespace NecromancerTome
             {
                 // Only the first button is set up, and it quits the application. The window gives
                 // no way to continue.
-                _box.buttons[0].DefaultConfirm("necroVersionGuardQuit", delegate
+                _box.Buttons[0].DefaultConfirm("necroVersionGuardQuit", delegate
                 {
                     Debug.Log("[NecromancerTome] GameVersionGuard: player pressed Quit");
                     Application.Quit();

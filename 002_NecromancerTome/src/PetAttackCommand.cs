@@ -80,10 +80,10 @@ namespace NecromancerTome
                 || __instance.IsDead() || __instance.emodel.IsRagdollActive
                 || __instance.AttachedToEntity != null
                 || !GamePrefs.GetBool(EnumGamePrefs.ShowCrosshair)
-                || bModalWindowOpen || _guiInGame.CrosshairSquare == null)
+                || bModalWindowOpen || _guiInGame.CrosshairTexture == null)
                 return false;
-            float alpha = GamePrefs.GetFloat(EnumGamePrefs.OptionsCrosshairAlpha);
-            int colorIndex = GamePrefs.GetInt(EnumGamePrefs.OptionsCrosshairColor);
+            float alpha = GamePrefs.GetFloat(EnumGamePrefs.CrosshairScale);
+            int colorIndex = GamePrefs.GetInt(EnumGamePrefs.CrosshairColor);
             // An out-of-range colour preference falls back to the first colour instead of
             // throwing.
             if (colorIndex < 0 || colorIndex >= EntityPlayerLocal.crosshairColors.Count)
@@ -100,10 +100,10 @@ namespace NecromancerTome
             c.y = Screen.height - c.y;
             // The size scales with screen height. At 1080 px and scale 1, num ≈ 63.7, the inner
             // size ≈ 14.0 and the third ≈ 21.2.
-            float num = Screen.height * 0.059f * GamePrefs.GetFloat(EnumGamePrefs.OptionsCrosshairScale);
+            float num = Screen.height * 0.059f * GamePrefs.GetFloat(EnumGamePrefs.CrosshairSize);
             EntityPlayerLocal.DrawDynamicCrosshair(
                 c.x, c.y, num * 0.22f, num * 0.22f, num / 3f,
-                GamePrefs.GetFloat(EnumGamePrefs.OptionsCrosshairOuterAlpha), tint.a, tint);
+                GamePrefs.GetFloat(EnumGamePrefs.CrosshairScale), tint.a, tint);
             return false;
         }
         /// <summary>

@@ -154,7 +154,7 @@ namespace NecromancerTome
             int petId = owned[0].Id;
             if (___buffName == PetSignals.RecallSignal && Ready(player, PetSignals.RecallSignal))
             {
-                bool recalled = Patch_ItemActionSpawnEntity_Spawn_PetLimit.RecallPet(player, petId);
+                bool recalled = Patch_ItemActionSpawnEntity_Spawn_PetLimit.RecallPet(player, petId, null, null);
                 GameManager.ShowTooltipMP(player, recalled ? info.RecalledKey : info.NothingToRecallKey, "");
             }
             else if (___buffName == PetSignals.Order && info.CommandsAttack && player.IsAttackValid())
@@ -202,6 +202,38 @@ namespace NecromancerTome
                 }
             }
             return PetAttackCommand.TargetFromHit(owner, Voxel.voxelRayHitInfo);
+        }
+
+        /// <summary>
+        /// True when the player may send or have handled this signal now; a summon or recall from
+        /// the same player within 2 seconds of the last one is ignored. Orders are not throttled.
+        /// </summary>
+        private static bool Ready(EntityPlayer player, string signal)
+        {
+            if (player == null)
+            {
+                return false;
+            }
+            if (signal != Summon && signal != RecallSignal)
+            {
+                return true;
+            }
+            Cooldowns cd = cooldowns.GetValue(player, _ => new Cooldowns());
+            float now = Time.unscaledTime;
+            float next = signal == Summon ? cd.NextSummon : cd.NextRecall;
+            if (now < next)
+            {
+                return false;
+            }
+            if (signal == Summon)
+            {
+                cd.NextSummon = now + 2f;
+            }
+            else
+            {
+                cd.NextRecall = now + 2f;
+            }
+            return true;
         }
     }
 }

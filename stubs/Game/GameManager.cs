@@ -1,6 +1,7 @@
 // Part of the stand-in for the host game: the game manager, its frame loop, folders and coroutine threads.
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 
@@ -22,6 +23,8 @@ public class GameManager : MonoBehaviour
         Directory.CreateDirectory(_userDataDir);
         instance = new GameObject("GameManager").AddComponent<GameManager>();
         ModManager.LoadMods(_modsDir);
+        GameData.LoadAll();
+        MeshDescription.ReloadTextureArrays(false);
         SdtdConsole.Instance.RegisterCommands();
         instance.OpenMainMenu();
         return instance;
@@ -30,17 +33,24 @@ public class GameManager : MonoBehaviour
     public void OpenMainMenu()
     {
         if (MenuUI == null) MenuUI = LocalPlayerUI.Create(null);
+        MenuUI.windowManager.Close(XUiC_MainMenu.ID);
+        MenuUI.windowManager.Open(XUiC_MainMenu.ID, true);
     }
 
     /// <summary>Starts a single-player world with the local player at _pos.</summary>
     public EntityPlayerLocal StartWorld(string _worldName = "Navezgane", string _saveName = "NecroSave")
     {
+        return StartWorld(new Vector3(0.5f, World.GroundY + 1, 0.5f), _worldName, _saveName);
+    }
+    public EntityPlayerLocal StartWorld(Vector3 _playerPos, string _worldName = "Navezgane", string _saveName = "NecroSave")
+    {
         if (World != null) Disconnect();
         GameIO.WorldName = _worldName;
         GameIO.SaveName = _saveName;
         Directory.CreateDirectory(GameIO.GetSaveGameDir());
+        MenuUI?.windowManager.Close(XUiC_MainMenu.ID);
         World = new World();
-        EntityPlayerLocal player = World.CreateLocalPlayer();
+        EntityPlayerLocal player = World.CreateLocalPlayer(_playerPos);
         Debug.Log("[STAND-IN] world " + _worldName + "/" + _saveName + " started, player " + player.entityId);
         return player;
     }
@@ -51,6 +61,7 @@ public class GameManager : MonoBehaviour
         if (World == null) return;
         ModEvents.SWorldShuttingDownData data = default;
         ModEvents.WorldShuttingDown.Invoke(ref data);
+        World.Save();
         World.Unload();
         World = null;
         IsPaused = false;
@@ -59,6 +70,37 @@ public class GameManager : MonoBehaviour
     }
 
     public void Pause(bool _pause) { IsPaused = _pause; }
+
+    // --- tooltips: each one shown is kept (and logged) so a user and a test can read it
+    public static readonly List<string> Tooltips = new List<string>();
+    public static void ShowTooltip(EntityPlayerLocal _player, string _text, bool _playSound = false, bool _pinTooltip = false, float _timeout = 0f)
+    {
+        ShowTooltip(_player, _text, string.Empty, _playSound ? "ui_tip" : null);
+    }
+    public static void ShowTooltip(EntityPlayerLocal _player, string _text, string _alt, string _sound = null, ToolTipEvent _handler = null, bool _pinTooltip = false, bool _bIgnoreDuplicate = false, float _timeout = 0f)
+    {
+        string text = Localization.Get(_text);
+        Tooltips.Add(text);
+        Debug.Log("[TOOLTIP] " + text);
+    }
+    public static void ShowTooltipMP(EntityPlayer _player, string _text, string _alt = "", string _sound = null)
+    {
+        if (_player is EntityPlayerLocal local) ShowTooltip(local, _text, _alt, _sound);
+    }
+
+    /// <summary>Drops an item stack into the world as an item entity.</summary>
+    public void ItemDropServer(ItemStack _itemStack, Vector3 _dropPos, Vector3 _randomPosAdd, int _entityId = -1, float _lifetime = 60f, bool _bDropPosIsRelativeToHead = false)
+    {
+        if (World == null || _itemStack == null || _itemStack.IsEmpty()) return;
+        EntityItem e = EntityItem.Create(_itemStack.Clone(), _dropPos + new Vector3(UnityEngine.Random.Range(-1f, 1f) * _randomPosAdd.x, _randomPosAdd.y, UnityEngine.Random.Range(-1f, 1f) * _randomPosAdd.z), _lifetime);
+        World.SpawnEntityInWorld(e);
+    }
+    public readonly LootManager lootManager = new LootManager();
+    public static bool IsDedicatedServer;
+    public readonly ChunkManager chunkManager = new ChunkManager();
+    public ChunkManager.ChunkObserver AddChunkObserver(Vector3 _initialPosition, bool _bBuildVisualMeshAround, int _viewDim, int _entityIdToSendChunksTo) { return chunkManager.AddChunkObserver(_initialPosition, _bBuildVisualMeshAround, _viewDim, _entityIdToSendChunksTo); }
+    public void RemoveChunkObserver(ChunkManager.ChunkObserver _observer) { chunkManager.RemoveChunkObserver(_observer); }
+    public readonly PersistentPlayerList persistentPlayers = new PersistentPlayerList();
     public bool IsEditMode() { return false; }
 
     /// <summary>One frame of the game loop: clocks, mod update event, behaviours, coroutines, world tick.</summary>
@@ -69,7 +111,7 @@ public class GameManager : MonoBehaviour
         ModEvents.UnityUpdate.Invoke(ref data);
         foreach (Behaviour b in Behaviour.Live.ToArray()) if (b is MonoBehaviour m) Guard(() => m.Tick("Update"));
         Coroutine.StepAll();
-        if (World != null && !IsPaused) Guard(() => World.Tick(_dt));
+        if (World != null && !IsPaused) Guard(() => { World.Tick(_dt); chunkManager.DetermineChunksToLoad(); });
         foreach (Behaviour b in Behaviour.Live.ToArray()) if (b is MonoBehaviour m) Guard(() => m.Tick("LateUpdate"));
         foreach (Behaviour b in Behaviour.Live.ToArray()) if (b is MonoBehaviour m) Guard(() => m.Tick("OnGUI"));
     }

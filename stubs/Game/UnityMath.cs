@@ -263,6 +263,7 @@ namespace UnityEngine
         public bool Equals(Color o) { return r == o.r && g == o.g && b == o.b && a == o.a; }
         public override bool Equals(object o) { return o is Color c && Equals(c); }
         public override int GetHashCode() { return HashCode.Combine(r, g, b, a); }
+        public string ToString(string _f) { return "RGBA(" + r.ToString(_f) + ", " + g.ToString(_f) + ", " + b.ToString(_f) + ", " + a.ToString(_f) + ")"; }
         public override string ToString() { return "RGBA(" + r.ToString("F3") + ", " + g.ToString("F3") + ", " + b.ToString("F3") + ", " + a.ToString("F3") + ")"; }
     }
 
@@ -303,6 +304,7 @@ namespace UnityEngine
         public static int Max(int a, int b) { return a > b ? a : b; }
         public static float Min(params float[] v) { float m = v[0]; foreach (float f in v) m = Min(m, f); return m; }
         public static float Max(params float[] v) { float m = v[0]; foreach (float f in v) m = Max(m, f); return m; }
+        public static int Min(params int[] v) { int m = v[0]; foreach (int f in v) m = Min(m, f); return m; }
         public static int Max(params int[] v) { int m = v[0]; foreach (int f in v) m = Max(m, f); return m; }
         public static float Floor(float v) { return MathF.Floor(v); }
         public static float Ceil(float v) { return MathF.Ceiling(v); }
@@ -350,6 +352,7 @@ namespace UnityEngine
         public float x, y, width, height;
         public Rect(float _x, float _y, float _w, float _h) { x = _x; y = _y; width = _w; height = _h; }
         public Rect(Vector2 _p, Vector2 _s) { x = _p.x; y = _p.y; width = _s.x; height = _s.y; }
+        public static Rect MinMaxRect(float _xmin, float _ymin, float _xmax, float _ymax) { return new Rect(_xmin, _ymin, _xmax - _xmin, _ymax - _ymin); }
         public float xMin { get { return x; } set { width += x - value; x = value; } }
         public float yMin { get { return y; } set { height += y - value; y = value; } }
         public float xMax { get { return x + width; } set { width = value - x; } }

@@ -12,9 +12,14 @@ namespace UnityEngine.Scripting
 
 namespace UnityEngine
 {
+    /// <summary>Components added with the one that carries this attribute.</summary>
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public class RequireComponent : Attribute { public readonly Type Type; public RequireComponent(Type _t) { Type = _t; } }
+
     public class Object
     {
-        public string name = "";
+        private string objName = "";
+        public virtual string name { get { return objName; } set { objName = value; } }
         internal bool destroyed;
 
         public static implicit operator bool(Object _o) { return !ReferenceEquals(_o, null) && !_o.destroyed; }
@@ -40,13 +45,20 @@ namespace UnityEngine
         public static void DontDestroyOnLoad(Object _o) { }
         internal virtual void OnDestroyObject() { destroyed = true; }
 
-        public static T Instantiate<T>(T _original) where T : Object { return (T)_original.Clone(); }
+        /// <summary>A copy; a component is copied with its whole game object.</summary>
+        public static T Instantiate<T>(T _original) where T : Object
+        {
+            if (!(_original is Component c)) return (T)_original.Clone();
+            GameObject go = (GameObject)c.gameObject.Clone();
+            return c is Transform ? (T)(Object)go.transform : (T)(Object)go.GetComponent(c.GetType());
+        }
         public static T Instantiate<T>(T _original, Transform _parent) where T : Object
         {
             T c = Instantiate(_original);
-            (c as GameObject)?.transform.SetParent(_parent, false);
+            ((c as GameObject)?.transform ?? (c as Component)?.transform)?.SetParent(_parent, false);
             return c;
         }
+        public static T Instantiate<T>(T _original, Transform _parent, bool _worldPositionStays) where T : Object { return Instantiate(_original, _parent); }
         public static T Instantiate<T>(T _original, Vector3 _pos, Quaternion _rot) where T : Object
         {
             T c = Instantiate(_original);
@@ -60,6 +72,7 @@ namespace UnityEngine
             foreach (Behaviour b in Behaviour.Live) if (b is T t) return t;
             return null;
         }
+        public static T[] FindObjectsOfType<T>(bool _includeInactive) where T : Object { return FindObjectsOfType<T>(); }
         public static T[] FindObjectsOfType<T>() where T : Object
         {
             List<T> l = new List<T>();
@@ -72,6 +85,7 @@ namespace UnityEngine
     public class Component : Object
     {
         public GameObject gameObject;
+        public override string name { get { return gameObject?.name ?? base.name; } set { if (gameObject != null) gameObject.name = value; else base.name = value; } }
         public Transform transform { get { return gameObject?.transform; } }
         public string tag { get { return gameObject?.tag; } set { if (gameObject != null) gameObject.tag = value; } }
         public T GetComponent<T>() where T : class { return gameObject?.GetComponent<T>(); }
@@ -149,19 +163,6 @@ namespace UnityEngine
         }
     }
 
-    public class SingletonMonoBehaviour<T> : MonoBehaviour where T : SingletonMonoBehaviour<T>, new()
-    {
-        private static T instance;
-        public static T Instance
-        {
-            get
-            {
-                if (ReferenceEquals(instance, null)) instance = new GameObject(typeof(T).Name).AddComponent<T>();
-                return instance;
-            }
-        }
-    }
-
     public class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
@@ -187,9 +188,9 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component, new() { return (T)AddComponent(typeof(T)); }
         public Component AddComponent(Type _t)
         {
+            foreach (RequireComponent r in _t.GetCustomAttributes(typeof(RequireComponent), true)) if (GetComponent(r.Type) == null) AddComponent(r.Type);
             Component c = (Component)Activator.CreateInstance(_t, true);
             c.gameObject = this;
-            c.name = name;
             components.Add(c);
             if (c is MonoBehaviour m)
             {
@@ -315,6 +316,8 @@ namespace UnityEngine
             foreach (Transform c in children) { if (c.gameObject.name == _name) return c; Transform r = c.FindInChildren(_name); if (r != null) return r; }
             return null;
         }
+        public Transform FindInChilds(string _name, bool _onlyActive = false) { return FindInChildren(_name); }
+        public void SetLocalPositionAndRotation(Vector3 _p, Quaternion _r) { localPosition = _p; localRotation = _r; }
         public bool IsChildOf(Transform _p) { for (Transform t = this; t != null; t = t.parentT) if (t == _p) return true; return false; }
 
         public Vector3 position
@@ -500,5 +503,18 @@ namespace UnityEngine
         private static readonly byte[] BlankPng = Convert.FromBase64String(
             "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR4nGNgYGD4DwABBAEAwS2OUAAAAABJRU5ErkJggg==");
         public static void CaptureScreenshot(string _path, int _superSize = 1) { System.IO.File.WriteAllBytes(_path, BlankPng); }
+    }
+}
+
+public class SingletonMonoBehaviour<T> : UnityEngine.MonoBehaviour where T : SingletonMonoBehaviour<T>, new()
+{
+    private static T instance;
+    public static T Instance
+    {
+        get
+        {
+            if (ReferenceEquals(instance, null)) instance = new UnityEngine.GameObject(typeof(T).Name).AddComponent<T>();
+            return instance;
+        }
     }
 }
