@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -32,6 +33,19 @@ namespace NecromancerTome.Tests
         public string RunText(string _line) { return string.Join("\n", Run(_line)); }
 
         public void Frames(float _seconds) { Game.RunFor(_seconds); }
+
+        /// <summary>Spawns an entity of the class at the offset from the player (the player looks along +z).</summary>
+        public T Spawn<T>(string _class, Vector3 _offset) where T : Entity
+        {
+            Entity e = EntityFactory.CreateEntity(EntityClass.GetId(_class), Player.position + _offset);
+            Game.World.SpawnEntityInWorld(e);
+            return (T)e;
+        }
+
+        /// <summary>A block position on the ground at the offset from the player's feet.</summary>
+        public Vector3i Cell(int _dx, int _dz) { return World.worldToBlockPos(Player.position) + new Vector3i(_dx, 0, _dz); }
+
+        public void Place(string _block, Vector3i _pos) { Game.World.SetBlockRPC(_pos, Block.GetBlockValue(_block), Player.entityId); }
     }
 
     [CollectionDefinition("Game")]

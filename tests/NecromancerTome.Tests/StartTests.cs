@@ -17,11 +17,11 @@ namespace NecromancerTome.Tests
             Assert.Equal(Path.Combine(GameFixture.ModsDir, "NecromancerTome"), ModEntry.Instance.Path);
             Assert.Equal("1.0.0", ModEntry.Instance.VersionString);
             var patchClasses = typeof(ModEntry).Assembly.GetTypes()
-                .Where(t => t.GetCustomAttributes(typeof(HarmonyPatch), false).Length > 0 && t.DeclaringType == null).ToHashSet();
+                .Where(t => t.GetCustomAttributes(typeof(HarmonyPatch), false).Length > 0).ToHashSet();
             var applied = Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo)
                 .SelectMany(i => i.Prefixes.Concat(i.Postfixes).Concat(i.Transpilers).Concat(i.Finalizers))
                 .Where(p => p.owner == ModEntry.HarmonyId).Select(p => p.PatchMethod.DeclaringType).ToHashSet();
-            Assert.Subset(applied, patchClasses);
+            Assert.Equal(patchClasses.OrderBy(t => t.FullName), applied.OrderBy(t => t.FullName));
         }
 
         [Fact]
