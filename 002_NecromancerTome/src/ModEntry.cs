@@ -25,6 +25,10 @@ namespace NecromancerTome
             new Harmony(HarmonyId).PatchAll(Assembly.GetExecutingAssembly());
             // Части, которые больше никто не запускает
             NecroMailbox.Init();
+            PetFollowPatch.Init();
+            HerbalistSpirit.Init();
+            SnakeMode.Init();
+            HandPose.Init();
             Debug.Log("[NecromancerTome] ModEntry: версия " + VersionString + " загружена");
         }
     }

@@ -26,7 +26,7 @@ namespace NecromancerTome
             // With the storm mod the threshold is 40, otherwise 20.
             int cost = HasStorm(_data.itemValue) ? StormCost : Cost;
             // #123: в Кровавом Приливе порог вдвое ниже
-            if (BloodTide.Active) cost /= 2;
+            if (SnakeMode.IsBloodTide()) cost /= 2;
             // Health must be strictly above the threshold; exactly 20 with threshold 20 still
             // falls back.
             if (player.Health > cost) return;

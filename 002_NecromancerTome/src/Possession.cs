@@ -593,4 +593,636 @@ namespace NecromancerTome
             return false;
         }
     }
+
+    // Одержимость: управление местного игрока переходит в гуманоидного зомби или своего питомца.
+    // ИИ тела стоит, камера у тела, тело игрока остаётся на месте и видно от третьего лица.
+    public static class Possession
+    {
+        /// <summary>
+        /// One cooldown bar of the HUD: Left/Total seconds, Active while the ability runs, Rmb when
+        /// its key is the right mouse button (else E).
+        /// </summary>
+        public struct Cooldown
+        {
+            public float Left, Total;
+            public bool Active, Rmb;
+        }
+
+        public const float ThirdPersonDistance = 3f;
+        public const float ZoomFovValue = 25f;
+        public const float CarryReach = 3f;
+        public const float CarryTime = 12f;
+        public const float CarryCooldown = 4f;
+        public const float DangerRange = 12f;
+        public const float HurtSeconds = 5f;
+
+        public static bool Active { get; private set; }
+        public static EntityAlive Zombie { get; private set; }
+        public static EntityPlayerLocal Player { get; private set; }
+        public static bool Striking { get; private set; }
+        public static bool Crouching { get; private set; }
+        public static bool BodyDanger { get; private set; }
+        public static bool FirstPerson { get; private set; }
+        public static float ZoomFov { get; private set; }
+        /// <summary>0 none, 2 climbing a ladder, 1 or -1 lift up or down in an elevator.</summary>
+        public static int Ladder { get; private set; }
+        public static Vector3 MoveDir { get; private set; }
+        /// <summary>Set by the strike, cleared by FpArms.OnZombieHit or when the swing ends.</summary>
+        public static bool ForceImpact;
+        /// <summary>Gap under a flyer to its load (minus: higher), necrocarry gap.</summary>
+        public static float CarryGap;
+        /// <summary>No running while carrying a load, necrocarry run.</summary>
+        public static bool CarryNoRun = true;
+
+        // карта центрируется на теле, пока оно живо
+        public static bool Scouts
+        {
+            get { return Active && Zombie != null && !Zombie.IsDead(); }
+        }
+
+        private static bool _pet;
+        private static float _yaw, _pitch, _bodyYaw;
+        private static int _beltSlot;
+        private static PossessionHud _hud;
+        private static bool _wasFirstPerson;
+        private static Vector3 _camPos;
+        private static Quaternion _camRot;
+        private static float _fov;
+        private static float _strikeEnd, _hitAt, _jumpEnd;
+        private static bool _hitPending;
+        private static float _leapReady, _rearReady, _roarReady;
+        private static bool _flying, _flyUp, _flyDown, _run;
+        private static EntityAlive _carried;
+        private static float _carryUntil, _carryReady;
+        private static float _nextCheck, _hurtUntil;
+        private static int _playerHealth;
+        // зомби, которым разрешено нападать на тело (рёв медведя)
+        private static readonly System.Collections.Generic.HashSet<int> _allowed = new System.Collections.Generic.HashSet<int>();
+
+        public static int BeltSlot
+        {
+            get { return _beltSlot; }
+            set
+            {
+                int _slot = Mathf.Clamp(value, 0, ZombieBag.DefaultSlots - 1);
+                if (_slot == _beltSlot)
+                    return;
+                _beltSlot = _slot;
+                // предмет, которым тело не владеет, - подсказка
+                ItemStack _s = ZombieBag.Belt(_slot);
+                if (Active && _s != null)
+                    ZombieWeapons.Hint(Player, Zombie, _s.itemValue);
+            }
+        }
+
+        /// <summary>necropossess fp: first-person view (with arms when the body has a rig).</summary>
+        public static bool DevView
+        {
+            set { if (Active) SetView(value); }
+        }
+
+        /// <summary>necropossess hit: one strike now.</summary>
+        public static bool DevAttack
+        {
+            set { if (value && Active && !Striking) StartStrike(Player, Zombie); }
+        }
+
+        public static bool IsPossessed(EntityAlive _e)
+        {
+            return Active && _e != null && _e == Zombie;
+        }
+
+        public static bool IsCarried(EntityAlive _e)
+        {
+            return _e != null && _e == _carried;
+        }
+
+        // гуманоид - живой зомби-человек (не собака, не птица, не зверь) и не питомец
+        public static bool CanPossess(EntityAlive _e)
+        {
+            return _e is EntityZombie && !_e.IsDead() && !SnakeControl.IsNecroEntity(_e);
+        }
+
+        public static bool Enter(EntityPlayerLocal _player, EntityAlive _zombie)
+        {
+            if (!CanPossess(_zombie) || !CanStart(_player))
+                return false;
+            Begin(_player, _zombie, false);
+            return true;
+        }
+
+        // свой живой питомец из книги призыва
+        public static bool EnterPet(EntityPlayerLocal _player, EntityAlive _pet)
+        {
+            if (_pet == null || _pet.IsDead() || _player == null || !_player.HasOwnedEntity(_pet.entityId) || !CanStart(_player))
+                return false;
+            Begin(_player, _pet, true);
+            return true;
+        }
+
+        // нельзя: уже одержимость, змея, чертоги, транспорт, мёртвый игрок, клиент сетевой игры
+        private static bool CanStart(EntityPlayerLocal _player)
+        {
+            if (Active || SnakeMode.Active || MindPalace.Active || _player == null || _player.IsDead()
+                || _player.AttachedToEntity != null || _player.world == null)
+                return false;
+            if (_player.world.IsRemote())
+            {
+                GameManager.ShowTooltip(_player, Localization.Get("necroMpUnavailable"), false);
+                return false;
+            }
+            return true;
+        }
+
+        private static void Begin(EntityPlayerLocal _player, EntityAlive _body, bool _isPet)
+        {
+            Player = _player;
+            Zombie = _body;
+            _pet = _isPet;
+            Active = true;
+            // ИИ тела стоит: цель и путь сброшены, задачи пропускает патч updateTasks
+            _body.SetAttackTarget(null, 0);
+            _body.moveHelper?.Stop();
+            _body.navigator?.clearPath();
+            _body.ConditionalTriggerSleeperWakeUp();
+            _yaw = _bodyYaw = _body.rotation.y;
+            _pitch = 0f;
+            _beltSlot = 0;
+            Striking = ForceImpact = _hitPending = Crouching = BodyDanger = false;
+            _flying = _body is EntityVulture && !_body.onGround;
+            _carried = null;
+            _allowed.Clear();
+            _jumpEnd = _nextCheck = _hurtUntil = 0f;
+            _playerHealth = _player.Health;
+            // камера свободна: игрок виден от третьего лица, камеру ставит тик
+            _wasFirstPerson = _player.bFirstPersonView;
+            _player.SetFirstPersonView(false, false);
+            if (_player.cameraTransform != null)
+            {
+                _camPos = _player.cameraTransform.localPosition;
+                _camRot = _player.cameraTransform.localRotation;
+            }
+            _fov = _player.playerCamera != null ? _player.playerCamera.fieldOfView : 0f;
+            _player.PlayerUI?.windowManager.Close("toolbelt");
+            if (ZombieBag.Has(_body, _isPet))
+                ZombieBag.Begin(_player, _body);
+            SetView(!_isPet && FpArms.Allows(_body));
+            _hud = _player.gameObject.AddComponent<PossessionHud>();
+            ModEvents.UnityUpdate.RegisterHandler(OnUnityUpdate);
+            NecroChallenges.Award(_isPet ? NecroChallenges.PossessPet : NecroChallenges.PossessZombie);
+            Debug.Log("[NecromancerTome] Possession: вселение в " + _body.EntityName + " (" + _body.entityId + ")"
+                + (_isPet ? ", питомец" : "") + ", от первого лица " + FirstPerson + ", сумка " + ZombieBag.Active);
+        }
+
+        // Выход: всё возвращается игроку; вызывать до удаления тела.
+        public static void Exit(string _reason)
+        {
+            if (!Active)
+                return;
+            EntityAlive _body = Zombie;
+            EntityPlayerLocal _p = Player;
+            ModEvents.UnityUpdate.UnregisterHandler(OnUnityUpdate);
+            DropCarried("выход");
+            if (WolfControl.Is(_body))
+                WolfControl.Clear();
+            VultureNeck.Reset();
+            // при закрытом мире сумка остаётся в файле до следующего вселения
+            if (GameManager.Instance?.World != null)
+                ZombieBag.End(_body);
+            else
+            {
+                ZombieBag.SaveNow();
+                ZombieBag.Forget();
+            }
+            FpArms.Hide(_p);
+            if (_body != null)
+            {
+                _body.motion = Vector3.zero;
+                if (Crouching && _body.walkType == 8)
+                    _body.SetWalkType(_body.walkTypeBeforeCrouch);
+            }
+            if (_p != null)
+            {
+                _p.cameraTransform?.SetLocalPositionAndRotation(_camPos, _camRot);
+                if (_p.playerCamera != null && _fov > 0f)
+                    _p.playerCamera.fieldOfView = _fov;
+                _p.SetFirstPersonView(_wasFirstPerson, false);
+                _p.PlayerUI?.windowManager.Open("toolbelt", false);
+            }
+            if (_hud != null)
+                UnityEngine.Object.Destroy(_hud);
+            _hud = null;
+            PossessionHud.Forget();
+            Active = Striking = ForceImpact = _hitPending = Crouching = BodyDanger = FirstPerson = false;
+            Zombie = null;
+            Player = null;
+            ZoomFov = 0f;
+            Ladder = 0;
+            MoveDir = Vector3.zero;
+            _allowed.Clear();
+            Debug.Log("[NecromancerTome] Possession: выход (" + _reason + ")"
+                + (_body != null ? " из " + _body.EntityName + " (" + _body.entityId + ")" : ""));
+        }
+
+        private static void SetView(bool _fp)
+        {
+            FirstPerson = _fp;
+            // руки от первого лица - только у тел, для которых есть риг
+            if (_fp && FpArms.Allows(Zombie))
+            {
+                FpArms.Show(Player, Zombie);
+                FpArms.SetWeapon(ZombieWeapons.Current(Zombie));
+            }
+            else
+                FpArms.Hide(Player);
+        }
+
+        private static void OnUnityUpdate(ref ModEvents.SUnityUpdateData _data)
+        {
+            World _world = GameManager.Instance?.World;
+            EntityPlayerLocal _p = Player;
+            EntityAlive _z = Zombie;
+            if (_world == null || _p == null || _z == null)
+            {
+                Exit("мир закрыт");
+                return;
+            }
+            if (_p.IsDead() || _world.GetEntity(_p.entityId) != _p)
+            {
+                Exit("тело игрока погибло");
+                return;
+            }
+            if (_z.IsDead() || _world.GetEntity(_z.entityId) != _z)
+            {
+                Exit(_z.IsDead() ? "тело убито" : "тело пропало");
+                return;
+            }
+            float _now = Time.time;
+            PlayerActionsLocal _pa = _p.playerInput;
+            // при открытом окне (сумка) тело стоит
+            bool _input = _pa != null && !(_p.PlayerUI != null && _p.PlayerUI.windowManager.IsModalWindowOpen());
+            if (_input && (_pa.Reload.WasPressed || _pa.PermanentActions.Reload.WasPressed))
+            {
+                bool _wasPet = _pet;
+                Exit("клавиша перезарядки");
+                // питомец вдали от хозяина отзывается сразу
+                if (_wasPet)
+                    PetFarRecall.TryRecall(_p, _z);
+                return;
+            }
+            Vector2 _move = Vector2.zero;
+            if (_input)
+            {
+                PlayerMoveController _pmc = PlayerMoveController.Instance;
+                Vector2 _sens = _pmc != null ? _pmc.mouseLookSensitivity : Vector2.one * 5f;
+                int _inv = _pmc != null && _pmc.invertMouse != 0 ? _pmc.invertMouse : 1;
+                // в приближении взгляд поворачивается медленнее
+                float _slow = ZoomFov > 0f && _fov > 0f ? ZoomFov / _fov : 1f;
+                _yaw += _pa.Look.X * _sens.x * _slow;
+                _pitch = Mathf.Clamp(_pitch + _pa.Look.Y * _sens.y * _inv * _slow, -85f, 85f);
+                _move = _pa.Move.Vector;
+            }
+            _run = _input && _pa.Run.IsPressed && !(CarryNoRun && _carried != null);
+            _flyUp = _input && _pa.Jump.IsPressed;
+            _flyDown = _input && _pa.Crouch.IsPressed;
+            Vector3 _dir = Quaternion.Euler(0f, _yaw, 0f) * new Vector3(_move.x, 0f, _move.y);
+            if (_dir.sqrMagnitude > 1f)
+                _dir.Normalize();
+            MoveDir = _dir;
+            bool _vulture = _z is EntityVulture;
+            // полёт ведёт FlyTick из задач стервятника
+            if (!_vulture)
+                Walk(_world, _z, _dir, _input && _pa.Jump.WasPressed, _now);
+            if (FirstPerson || Striking)
+                _bodyYaw = _yaw;
+            else if (_dir.sqrMagnitude > 0.01f)
+                _bodyYaw = Mathf.Atan2(_dir.x, _dir.z) * Mathf.Rad2Deg;
+
+            bool _rmb = _input && _pa.Secondary.WasPressed;
+            bool _key = _input && (_pa.Activate.WasPressed || _pa.PermanentActions.Activate.WasPressed);
+            if (WolfControl.Is(_z))
+            {
+                bool _wasJumping = _z.Jumping;
+                WolfControl.Tick(_world, _p, _z, _rmb, ref _bodyYaw);
+                // бросок начался: откат для полосы и конец прыжка
+                if (_rmb && !_wasJumping && _z.Jumping)
+                {
+                    _leapReady = _now + WolfControl.LeapCooldown;
+                    _jumpEnd = _now + 0.6f;
+                }
+            }
+            else if (BearControl.Is(_z))
+            {
+                // правая кнопка - на дыбы, E - рёв; откат считает и BearControl
+                if (_rmb)
+                {
+                    if (_now >= _rearReady)
+                        _rearReady = _now + BearControl.RearCooldown;
+                    BearControl.RearUp(_world, _z);
+                }
+                if (_key)
+                {
+                    if (_now >= _roarReady)
+                        _roarReady = _now + BearControl.RoarCooldown;
+                    BearControl.Roar(_world, _z);
+                }
+            }
+            else if (_vulture)
+            {
+                if (_rmb)
+                    ToggleCarry(_world, _z);
+            }
+            else
+            {
+                // гуманоид и прочие: правая кнопка - приближение, колесо - ячейка пояса, инвентарь - сумка
+                ZoomFov = _input && _pa.Secondary.IsPressed ? ZoomFovValue : 0f;
+                if (_input && Input.GetAxis("Mouse ScrollWheel") != 0f)
+                    BeltSlot = 1 - BeltSlot;
+                if (_input && _pa.Inventory.WasPressed && ZombieBag.Active)
+                    ZombieBag.OpenWindow(_p, _z);
+            }
+            _z.SetRotation(new Vector3(0f, _bodyYaw, 0f));
+
+            // удар: момент попадания - по рукам (FpImpact) или запасной по времени
+            if (_input && _pa.Primary.WasPressed && !Striking)
+                StartStrike(_p, _z);
+            if (_hitPending && _now >= _hitAt)
+                Hit();
+            if (Striking && _now >= _strikeEnd)
+                Striking = ForceImpact = false;
+            if (FirstPerson)
+            {
+                FpArms.SetWeapon(ZombieWeapons.Current(_z));
+                FpArms.Tick(_p.playerCamera);
+            }
+            PlaceCamera(_p, _z);
+            if (_now >= _nextCheck)
+            {
+                _nextCheck = _now + 0.5f;
+                Watch(_world, _p, _z, _now);
+            }
+        }
+
+        // шаг, присед, лестница и прыжок тела на земле
+        private static void Walk(World _world, EntityAlive _z, Vector3 _dir, bool _jump, float _now)
+        {
+            bool _crouch = _flyDown;
+            if (Crouching && !_crouch && _z.walkType == 8)
+                _z.SetWalkType(_z.walkTypeBeforeCrouch);
+            Crouching = _crouch;
+            Ladder = _dir.sqrMagnitude > 0.01f && OnLadder(_world, _z) ? 2 : _flyUp ? 1 : _crouch ? -1 : 0;
+            float _speed = (_run ? _z.GetMoveSpeedAggro() : _z.speedForward) * (_crouch ? 0.5f : 1f);
+            // тела с корневым движением ведёт по MoveDir патч MoveEntityHeaded
+            if (!_z.RootMotion)
+            {
+                _z.motion.x = _dir.x * _speed;
+                _z.motion.z = _dir.z * _speed;
+            }
+            if (_jump && _z.onGround && !_z.Jumping && Ladder != 2)
+            {
+                _z.Jumping = true;
+                _z.SetJumpDistance(_dir.magnitude * 1.5f, 1f);
+                _jumpEnd = _now + 0.6f;
+            }
+            if (_jumpEnd > 0f && _now >= _jumpEnd && _z.onGround)
+            {
+                _z.Jumping = false;
+                _jumpEnd = 0f;
+            }
+        }
+
+        private static bool OnLadder(World _world, EntityAlive _z)
+        {
+            Vector3 _at = _z.position + Vector3.up * 0.5f;
+            return IsLadder(_world, _at) || IsLadder(_world, _at + _z.GetForwardVector() * 0.6f);
+        }
+
+        private static bool IsLadder(World _world, Vector3 _pos)
+        {
+            string _name = _world.GetBlock(World.worldToBlockPos(_pos)).Block?.GetBlockName();
+            return _name != null && _name.IndexOf("ladder", StringComparison.OrdinalIgnoreCase) >= 0;
+        }
+
+        private static void StartStrike(EntityPlayerLocal _p, EntityAlive _z)
+        {
+            // IsAttackValid с патчем: удар проходит, если тело не сбито с ног
+            Striking = true;
+            if (!_z.IsAttackValid())
+            {
+                Striking = false;
+                return;
+            }
+            ItemValue _weapon = ZombieWeapons.Current(_z);
+            ItemStack _held = ZombieBag.Belt(BeltSlot);
+            if (_weapon == null && _held != null)
+                ZombieWeapons.Hint(_p, _z, _held.itemValue);
+            float _swing = _weapon != null ? ZombieWeapons.SwingTime(_weapon) : FpArms.SwingTime;
+            float _now = Time.time;
+            _strikeEnd = _now + _swing;
+            // с руками попадание обычно раньше - по анимации; запасной момент позже
+            _hitAt = _now + _swing * (FpArms.Active ? 0.9f : 0.5f);
+            _hitPending = true;
+            _z.emodel?.avatarController?.StartAnimationAttack();
+            FpArms.Punch();
+        }
+
+        /// <summary>Called by FpArms.Tick at the predicted first-person hit.</summary>
+        public static void FpImpact()
+        {
+            if (_hitPending)
+                Hit();
+        }
+
+        private static void Hit()
+        {
+            _hitPending = false;
+            EntityAlive _z = Zombie;
+            World _world = _z?.world;
+            if (!Active || _world == null || _z.IsDead())
+                return;
+            // оружие из пояса бьёт лучом из глаз тела по взгляду
+            if (ZombieWeapons.Current(_z) != null)
+            {
+                ZombieWeapons.Strike(_world, _z, new Ray(_z.getHeadPosition(), Quaternion.Euler(-_pitch, _yaw, 0f) * Vector3.forward));
+                return;
+            }
+            // своя атака тела; момент удара засчитывается через IsAttackImpact
+            ForceImpact = true;
+            _z.inventory?.Execute(0, false);
+            _z.inventory?.Execute(0, true);
+            if (BearControl.Is(_z))
+                BearControl.Smash(_world, Player, _z);
+        }
+
+        private static void PlaceCamera(EntityPlayerLocal _p, EntityAlive _z)
+        {
+            Transform _cam = _p.cameraTransform;
+            if (_cam == null)
+                return;
+            Quaternion _rot = Quaternion.Euler(-_pitch, _yaw, 0f);
+            Vector3 _eye = _z.getHeadPosition();
+            // от третьего лица - за спиной тела (крупное тело - дальше) и чуть выше
+            if (!FirstPerson)
+                _eye += Vector3.up * 0.4f - _rot * Vector3.forward * (ThirdPersonDistance * Mathf.Max(1f, _z.height / 1.8f));
+            _cam.SetPositionAndRotation(_eye - Origin.position, _rot);
+            if (ZoomFov <= 0f && _p.playerCamera != null && _fov > 0f)
+                _p.playerCamera.fieldOfView = _fov;
+        }
+
+        // Раз в полсекунды: опасность для тела игрока; зомби не трогают тело без повода.
+        private static void Watch(World _world, EntityPlayerLocal _p, EntityAlive _z, float _now)
+        {
+            if (_p.Health < _playerHealth)
+                _hurtUntil = _now + HurtSeconds;
+            _playerHealth = _p.Health;
+            bool _threat = false;
+            for (int i = 0; i < _world.EntityAlives.Count; i++)
+            {
+                EntityAlive _e = _world.EntityAlives[i];
+                if (_e == null || _e == _z || _e.IsDead())
+                    continue;
+                EntityAlive _t = _e.GetAttackTarget();
+                if (_t == _p && _e.GetDistanceSq(_p) < DangerRange * DangerRange)
+                    _threat = true;
+                else if (_t == _z && _e is EntityZombie && !_allowed.Contains(_e.entityId) && _e.GetRevengeTarget() != _z)
+                    _e.SetAttackTarget(null, 0);
+            }
+            bool _danger = _threat || _now < _hurtUntil;
+            if (_danger && !BodyDanger)
+                Debug.Log("[NecromancerTome] Possession: тело игрока в опасности");
+            BodyDanger = _danger;
+        }
+
+        /// <summary>Lets the zombie target the possessed body (the bear's roar).</summary>
+        public static void AllowZombieTarget(EntityAlive _z, EntityAlive _body)
+        {
+            if (_z != null && IsPossessed(_body))
+                _allowed.Add(_z.entityId);
+        }
+
+        /// <summary>Flight of a possessed vulture, from its skipped AI tick.</summary>
+        public static void FlyTick(EntityVulture _v)
+        {
+            if (!IsPossessed(_v))
+                return;
+            bool _ground = _v.world != null && !_v.world.GetBlock(World.worldToBlockPos(_v.position + Vector3.down * 0.5f)).isair;
+            // взлёт прыжком, посадка приседом у земли
+            if (!_flying && _flyUp)
+                _flying = true;
+            else if (_flying && _flyDown && _ground)
+                _flying = false;
+            _v.IsFlyMode.Value = _flying;
+            if (_flying)
+            {
+                // вперёд по взгляду: подъём носом вверх, прыжок - выше, присед - ниже
+                Vector3 _fly = MoveDir;
+                _fly.y = Mathf.Sin(_pitch * Mathf.Deg2Rad) * MoveDir.magnitude + (_flyUp ? 1f : 0f) - (_flyDown ? 1f : 0f);
+                _v.motion = _fly * _v.speedForward * (_run ? 3f : 2f);
+            }
+            else
+                _v.motion = MoveDir * _v.speedForward;
+            _v.SetRotation(new Vector3(0f, _bodyYaw, 0f));
+            VultureNeck.Apply(_v, !_flying, true);
+            Carry(_v);
+        }
+
+        // ноша стервятника: ближайший живой под ним, не игрок и не свой
+        private static void ToggleCarry(World _world, EntityAlive _v)
+        {
+            if (_carried != null)
+            {
+                DropCarried("отпустил");
+                return;
+            }
+            if (Time.time < _carryReady)
+                return;
+            EntityAlive _best = null;
+            float _bd = CarryReach * CarryReach;
+            for (int i = 0; i < _world.EntityAlives.Count; i++)
+            {
+                EntityAlive _e = _world.EntityAlives[i];
+                if (_e == null || _e == _v || _e.IsDead() || _e is EntityPlayer || _e is EntityVulture
+                    || _e.position.y > _v.position.y + 0.5f || SnakeControl.IsNecroEntity(_e))
+                    continue;
+                float _d = (_e.getHeadPosition() - _v.position).sqrMagnitude;
+                if (_d < _bd)
+                {
+                    _bd = _d;
+                    _best = _e;
+                }
+            }
+            if (_best == null)
+                return;
+            _carried = _best;
+            _carryUntil = Time.time + CarryTime;
+            _best.SetAttackTarget(null, 0);
+            _best.moveHelper?.Stop();
+            Debug.Log("[NecromancerTome] Possession: стервятник несёт " + _best.EntityName + " (" + _best.entityId + ")");
+        }
+
+        private static void Carry(EntityAlive _v)
+        {
+            EntityAlive _e = _carried;
+            if (_e == null)
+                return;
+            if (_e.IsDead() || _e.world?.GetEntity(_e.entityId) != _e || Time.time > _carryUntil)
+            {
+                DropCarried(_e.IsDead() ? "ноша мертва" : "время вышло");
+                return;
+            }
+            // ноша висит под птицей с зазором CarryGap
+            _e.SetPosition(_v.position + Vector3.down * (_e.height + CarryGap));
+            _e.motion = Vector3.zero;
+        }
+
+        private static void DropCarried(string _why)
+        {
+            EntityAlive _e = _carried;
+            if (_e == null)
+                return;
+            _carried = null;
+            _carryReady = Time.time + CarryCooldown;
+            _e.motion = Vector3.zero;
+            Debug.Log("[NecromancerTome] Possession: ноша " + _e.EntityName + " брошена - " + _why);
+        }
+
+        /// <summary>Fills the HUD cooldown bars of the body's special moves; returns how many.</summary>
+        public static int Cooldowns(Cooldown[] _buf)
+        {
+            EntityAlive _z = Active ? Zombie : null;
+            if (_z == null || _buf == null)
+                return 0;
+            float _now = Time.time;
+            if (WolfControl.Is(_z))
+                return Put(_buf, 0, _leapReady - _now, WolfControl.LeapCooldown, false, true);
+            if (BearControl.Is(_z))
+                return Put(_buf, Put(_buf, 0, _rearReady - _now, BearControl.RearCooldown, false, true),
+                    _roarReady - _now, BearControl.RoarCooldown, false, false);
+            if (_z is EntityVulture)
+                return _carried != null
+                    ? Put(_buf, 0, _carryUntil - _now, CarryTime, true, true)
+                    : Put(_buf, 0, _carryReady - _now, CarryCooldown, false, true);
+            return 0;
+        }
+
+        private static int Put(Cooldown[] _buf, int _n, float _left, float _total, bool _active, bool _rmb)
+        {
+            if (_n >= _buf.Length)
+                return _n;
+            _buf[_n] = new Cooldown { Left = Mathf.Max(0f, _left), Total = _total, Active = _active, Rmb = _rmb };
+            return _n + 1;
+        }
+
+        /// <summary>necropossess look: turns the body's view to the point.</summary>
+        public static void DevLookAt(Vector3 _pos)
+        {
+            if (!Active)
+                return;
+            Vector3 _d = _pos - Zombie.getHeadPosition();
+            _yaw = _bodyYaw = Mathf.Atan2(_d.x, _d.z) * Mathf.Rad2Deg;
+            _pitch = Mathf.Clamp(Mathf.Atan2(_d.y, new Vector2(_d.x, _d.z).magnitude) * Mathf.Rad2Deg, -85f, 85f);
+            Zombie.SetRotation(new Vector3(0f, _bodyYaw, 0f));
+            Debug.Log("[NecromancerTome] Possession: взгляд на " + _pos + ", поворот " + _yaw.ToString("F0") + ", наклон " + _pitch.ToString("F0"));
+        }
+    }
 }

@@ -97,7 +97,7 @@ public class BlockEntityData
 
 public class Block
 {
-    public static Block[] list = new Block[1] { new Block { blockName = "air", blockID = 0 } };
+    public static Block[] list = new Block[1] { new Block { blockName = "air", blockID = 0, IsCollideMovement = false } };
     private static readonly Dictionary<string, Block> byName = new Dictionary<string, Block>(StringComparer.OrdinalIgnoreCase);
 
     public struct SItemDropProb
@@ -165,11 +165,10 @@ public class Block
     public virtual bool IsPlant() { return blockMaterial.IsPlant; }
     public override string ToString() { return blockName; }
 
-    public virtual bool CanPlaceBlockAt(WorldBase _world, int _clrIdx, Vector3i _blockPos, BlockValue _blockValue, bool _bOmitCollideCheck = false)
+    public virtual bool CanPlaceBlockAt(WorldBase _world, Vector3i _blockPos, BlockValue _blockValue, bool _bOmitCollideCheck = false)
     {
         return _world.GetBlock(_blockPos).isair && _blockPos.y > 0;
     }
-    public bool CanPlaceBlockAt(WorldBase _world, Vector3i _blockPos, BlockValue _blockValue, bool _bOmitCollideCheck) { return CanPlaceBlockAt(_world, 0, _blockPos, _blockValue, _bOmitCollideCheck); }
     public virtual bool CanPlantStay(WorldBase _world, Vector3i _blockPos, BlockValue _blockValue)
     {
         return _world.GetBlock(_blockPos - Vector3i.up).Block.blockMaterial.FertileLevel > 0;
@@ -241,8 +240,8 @@ public class BlockPlantGrowing : BlockPlant
         n.rotation = _blockValue.rotation;
         return n;
     }
-    public override bool CanPlaceBlockAt(WorldBase _world, int _clrIdx, Vector3i _blockPos, BlockValue _blockValue, bool _bOmitCollideCheck = false)
+    public override bool CanPlaceBlockAt(WorldBase _world, Vector3i _blockPos, BlockValue _blockValue, bool _bOmitCollideCheck = false)
     {
-        return base.CanPlaceBlockAt(_world, _clrIdx, _blockPos, _blockValue, _bOmitCollideCheck) && CanPlantStay(_world, _blockPos, _blockValue);
+        return base.CanPlaceBlockAt(_world, _blockPos, _blockValue, _bOmitCollideCheck) && CanPlantStay(_world, _blockPos, _blockValue);
     }
 }

@@ -110,7 +110,10 @@ public class ItemActionMelee : ItemActionAttack
 }
 
 public class ItemActionDynamic : ItemActionAttack { }
-public class ItemActionDynamicMelee : ItemActionDynamic { }
+public class ItemActionDynamicMelee : ItemActionDynamic
+{
+    public override void ExecuteAction(ItemActionData _actionData, bool _bReleased) { base.ExecuteAction(_actionData, _bReleased); }
+}
 public class ItemActionRanged : ItemActionAttack { }
 
 public delegate void ToolTipEvent();

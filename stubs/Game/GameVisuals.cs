@@ -506,7 +506,7 @@ namespace GUI_2
         public static string GetButtonIconForAction(InControl.PlayerAction _action) { return _action != null ? "[action:" + _action.Name + "]" : ""; }
     }
 }
-namespace XMLData.Item { }
+namespace XMLData.Item { public class ItemData { } }
 namespace UnityEngine
 {
     public static class Resources

@@ -71,7 +71,7 @@ public class ItemActionPlaceAsBlock : ItemAction
         if (!hit.bHitValid || blockToPlace.isair) return;
         Vector3i pos = hit.lastBlockPos;
         World world = pl.world;
-        if (!blockToPlace.Block.CanPlaceBlockAt(world, 0, pos, blockToPlace))
+        if (!blockToPlace.Block.CanPlaceBlockAt(world, pos, blockToPlace))
         {
             GameManager.ShowTooltip(pl, "blockCantPlaced");
             return;

@@ -69,7 +69,7 @@ public partial class EntityPlayerLocal : EntityPlayer
         base.OnUpdateEntity();
         UpdateHitInfo();
     }
-    protected void guiDrawCrosshair(NGuiWdwInGameHUD _guiInGame, bool bCrosshairEnable) { }
+    protected void guiDrawCrosshair(NGuiWdwInGameHUD _guiInGame, bool bModalWindowOpen) { }
     protected void LateUpdate() { }
 }
 
@@ -88,7 +88,7 @@ public class PlayerMoveController : MonoBehaviour
     public PlayerActionsLocal playerInput { get { return entityPlayerLocal?.playerInput; } }
     public LocalPlayerUI playerUI { get { return entityPlayerLocal?.PlayerUI; } }
     private void Awake() { Instance = this; }
-    public void stopMoving() { if (entityPlayerLocal != null) { entityPlayerLocal.motion = Vector3.zero; entityPlayerLocal.playerInput.Move.X = 0f; entityPlayerLocal.playerInput.Move.Y = 0f; } }
+    public void stopMoving() { if (entityPlayerLocal != null) entityPlayerLocal.motion = Vector3.zero; }
 
     protected void Update()
     {

@@ -35,6 +35,21 @@ namespace NecromancerTome.Tests
         }
 
         [Fact]
+        public void EveryModCommandIsListedAndRunsItsBareFormWithoutError()
+        {
+            _ = g.Player;
+            var mod = SdtdConsole.Instance.GetCommands().Where(c => c.GetType().Assembly == typeof(ModEntry).Assembly).ToList();
+            Assert.Equal(45, mod.Count);
+            string help = g.RunText("help");
+            foreach (var c in mod)
+            {
+                Assert.Contains(" " + string.Join(" ", c.getCommands()) + " => ", help);
+                if (c.getCommands()[0] == "necroexit") continue;
+                Assert.DoesNotContain("*** ERROR", g.RunText(c.getCommands()[0]));
+            }
+        }
+
+        [Fact]
         public void ShotSeriesWritesOneImagePerFrame()
         {
             _ = g.Player;
