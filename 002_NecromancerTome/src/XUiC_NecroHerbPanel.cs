@@ -47,6 +47,7 @@ namespace NecromancerTome
         public override void OnOpen()
         {
             base.OnOpen();
+            HerbalistWindow.VaultOpen = true;
             Refresh();
             ApplyVaultScrollLimit();
         }
@@ -54,6 +55,7 @@ namespace NecromancerTome
         public override void OnClose()
         {
             RestoreVaultScrollLimit();
+            HerbalistWindow.VaultOpen = false;
             base.OnClose();
         }
 

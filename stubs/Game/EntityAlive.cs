@@ -97,17 +97,6 @@ public partial class EntityAlive : Entity
     {
         if (!string.IsNullOrEmpty(lootList) && lootDropProb > 0f) DropBagServer();
     }
-    public override void DropBagServer()
-    {
-        int cls = EntityClass.FromString("DroppedLootContainer");
-        if (!EntityClass.list.ContainsKey(cls) || world == null) return;
-        EntityLootContainer bagEntity = EntityFactory.CreateEntity(cls, position + Vector3.up * 0.9f) as EntityLootContainer;
-        if (bagEntity == null) return;
-        LootContainer lc = LootContainer.GetLootContainer(lootList);
-        bagEntity.bag.Resize(lc != null ? lc.size : new Vector2i(6, 3));
-        lc?.FillBag(bagEntity.bag, GameRandomManager.Instance.CreateGameRandom());
-        world.SpawnEntityInWorld(bagEntity);
-    }
 
     // --- activation by a player looking at the entity
     public EntityActivationCommand[] GetActivationCommands(Vector3i _tePos, EntityAlive _entityFocusing)

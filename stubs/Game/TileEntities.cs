@@ -449,4 +449,5 @@ public partial class BlockCollector : Block
         XUiC_CollectorWindowGroup.Open(ui.xui, te);
         return true;
     }
+    public override bool OnBlockActivated(WorldBase _world, Vector3i _blockPos, BlockValue _blockValue, EntityPlayerLocal _player) { return OnBlockActivated("open", _world, _blockPos, _blockValue, _player); }
 }

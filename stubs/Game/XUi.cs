@@ -209,7 +209,7 @@ public class XUiView
     public Vector2i Size;
     public Transform UiTransform = new GameObject("view").transform;
     public readonly Dictionary<string, string> Attributes = new Dictionary<string, string>();
-    public virtual void SetAttribute(string _name, string _value) { Attributes[_name] = _value; if (_name == "visible") IsVisible = _value != "false"; if (_name == "tooltip") ToolTip = _value; }
+    public virtual void SetAttribute(string _name, string _value) { Attributes[_name] = _value; if (_name == "visible") IsVisible = _value != "false"; if (_name == "tooltip") ToolTip = _value; if (_name == "size" || _name == "pos") { int[] v = Array.ConvertAll(_value.Split(','), int.Parse); if (_name == "size") Size = new Vector2i(v[0], v[1]); else Position = new Vector2i(v[0], v[1]); } }
     internal static XUiView Create(string _element, string _id, XUiController _c)
     {
         XUiView v = _element switch
