@@ -418,7 +418,10 @@ namespace UnityEngine
             while (stack.Count > 0)
             {
                 IEnumerator top = stack.Peek();
-                if (!top.MoveNext()) { stack.Pop(); continue; }
+                bool more;
+                try { more = top.MoveNext(); }
+                catch (Exception ex) { Debug.LogException(ex); Stop(); return; }
+                if (!more) { stack.Pop(); continue; }
                 object y = top.Current;
                 if (y is WaitForSeconds w) { waitUntil = Time.time + w.seconds; return; }
                 if (y is Coroutine c) { waitFor = c; return; }

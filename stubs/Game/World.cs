@@ -109,7 +109,8 @@ public partial class World : WorldBase
     /// <summary>Sets a block: the old block's tile entity is removed, the new block's is created.</summary>
     public void SetBlockRPC(Vector3i _pos, BlockValue _bv) { SetBlockRPC(_pos, _bv, -1); }
     public void SetBlockRPC(int _clrIdx, Vector3i _pos, BlockValue _bv) { SetBlockRPC(_pos, _bv, -1); }
-    public void SetBlockRPC(Vector3i _pos, BlockValue _bv, sbyte _density) { SetBlockRPC(_pos, _bv, -1); }
+    public void SetBlockRPC(Vector3i _pos, BlockValue _bv, sbyte _density) { Densities[_pos] = _density; SetBlockRPC(_pos, _bv, -1); }
+    public readonly Dictionary<Vector3i, sbyte> Densities = new Dictionary<Vector3i, sbyte>();
     public void SetBlockRPC(Vector3i _pos, BlockValue _bv, int _changingEntityId)
     {
         BlockValue old = GetBlock(_pos);
