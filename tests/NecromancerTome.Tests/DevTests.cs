@@ -138,8 +138,8 @@ namespace NecromancerTome.Tests
         public void HoldSlotFireDropBagAndGodChangeThePlayerAndTheWorld()
         {
             EntityPlayerLocal p = At(8000);
+            Entity[] had = p.world.Entities.list.ToArray();
             EntityAlive z = g.Spawn<EntityAlive>("zombieArlene", new Vector3(0f, 0f, 1.9f));
-            int before = p.world.Entities.list.Count;
             try
             {
                 Assert.Equal("necrohold: resourceBone x5 в ячейке 0", g.RunText("necrohold resourceBone 5"));
@@ -161,7 +161,7 @@ namespace NecromancerTome.Tests
                 Assert.Equal("necrogod: обычный", g.RunText("necrogod off"));
                 Assert.False(p.IsGodMode.Value || p.IsIgnoredByAI);
             }
-            finally { foreach (Entity e in p.world.Entities.list.Skip(before - 1).Where(e => e != p).ToArray()) p.world.RemoveEntity(e.entityId, EnumRemoveEntityReason.Despawned); g.Run("necrogod off"); }
+            finally { foreach (Entity e in p.world.Entities.list.Except(had).ToArray()) p.world.RemoveEntity(e.entityId, EnumRemoveEntityReason.Despawned); g.Run("necrogod off"); }
         }
 
         [Fact]

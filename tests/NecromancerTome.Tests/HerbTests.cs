@@ -295,6 +295,7 @@ namespace NecromancerTome.Tests
         {
             EntityPlayerLocal p = At(7200);
             Vector3i c = g.Cell(0, 2);
+            Entity[] had = p.world.Entities.list.ToArray();
             int id = int.Parse(g.RunText("necrocorpse " + Xyz(c)).Split(' ')[1]);
             g.Frames(2.2f);
             EntityAlive z = (EntityAlive)p.world.GetEntity(id);
@@ -324,7 +325,7 @@ namespace NecromancerTome.Tests
                 g.Frames(1.1f);
                 Assert.Null(p.world.GetEntity(id));
             }
-            finally { wm.Close(XUiC_BagStorageWindowGroup.ID); if (p.world.GetEntity(id) != null) p.world.RemoveEntity(id, EnumRemoveEntityReason.Despawned); }
+            finally { wm.Close(XUiC_BagStorageWindowGroup.ID); foreach (Entity e in p.world.Entities.list.Except(had).ToArray()) p.world.RemoveEntity(e.entityId, EnumRemoveEntityReason.Despawned); }
         }
 
         [Fact]
