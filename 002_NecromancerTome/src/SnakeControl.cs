@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using HarmonyLib;
 using UnityEngine;
 
 namespace NecromancerTome
@@ -222,13 +221,6 @@ namespace NecromancerTome
                 Quaternion rot = Quaternion.Euler(-_pitch, _yaw, 0f);
                 cam.SetPositionAndRotation(_pos + Vector3.up * CamUp - rot * Vector3.forward * CamBack - Origin.position, rot);
             }
-        }
-
-        // тело лежит: ввод идёт змее, а не телу
-        [HarmonyPatch(typeof(PlayerMoveController), "Update")]
-        private static class HoldBody
-        {
-            private static bool Prefix() { return !Controlling; }
         }
     }
 }

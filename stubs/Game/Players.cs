@@ -95,7 +95,7 @@ public class PlayerMoveController : MonoBehaviour
         EntityPlayerLocal p = entityPlayerLocal;
         if (p == null || p.world == null || p.IsDead()) return;
         Vector2 mv = p.playerInput.Move.Vector;
-        if (mv.sqrMagnitude > 0f)
+        if (mv.sqrMagnitude > 0f && !p.emodel.IsRagdollActive)
         {
             Vector3 fwd = Quaternion.Euler(0f, p.rotation.y, 0f) * Vector3.forward, right = Quaternion.Euler(0f, p.rotation.y, 0f) * Vector3.right;
             p.motion = (fwd * mv.y + right * mv.x) * MoveSpeed * Time.deltaTime;
