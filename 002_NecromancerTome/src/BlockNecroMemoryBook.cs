@@ -31,7 +31,7 @@ namespace NecromancerTome
 
         public override string GetActivationText(WorldBase _world, BlockValue _blockValue, Vector3i _blockPos, EntityAlive _entityFocusing)
         {
-            return Localization.Get("necroMemoryBookPrompt");
+            return string.Format(Localization.Get("necroMemoryBookPrompt"), (_entityFocusing as EntityPlayerLocal)?.playerInput?.Activate.GetBindingString(false) ?? "E");
         }
 
         public override bool OnBlockActivated(string _commandName, WorldBase _world, Vector3i _blockPos, BlockValue _blockValue, EntityPlayerLocal _player)

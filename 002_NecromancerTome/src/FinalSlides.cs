@@ -178,13 +178,13 @@ namespace NecromancerTome
                 Debug.LogWarning("[NecromancerTome] FinalSlides: item \"" + BlackStoneName + "\" not found, nothing consumed");
                 return;
             }
-            // count is the amount still owed; each DecItem returns what it could not remove, so
+            // count is the amount still owed; each DecItem returns how many it removed, so
             // the bag is searched only if the inventory fell short.
             int count = 1;
             if (player.inventory != null)
-                count = player.inventory.DecItem(stone, count);
+                count -= player.inventory.DecItem(stone, count);
             if (count > 0 && player.bag != null)
-                count = player.bag.DecItem(stone, count);
+                count -= player.bag.DecItem(stone, count);
             if (count > 0)
                 Debug.LogWarning("[NecromancerTome] FinalSlides: no " + BlackStoneName + " found on owner=" + player.entityId + " to consume");
             else
