@@ -1191,9 +1191,9 @@ namespace NecromancerTome
             _limit = UrnLimit(player);
             float kills = player.Buffs != null ? player.Buffs.GetCustomVar("necroZombieKillsCVar") : 0f;
             _kills = (int)kills;
-            // kills needed for the next urn. Example: 120 kills gives limit ceil(120/50) = 3, next
-            // = 4 * 50 - 120 = 80. With no kills it is 50.
-            _next = kills <= 0f ? Mathf.CeilToInt(KillsPerUrn) : Math.Max(1, Mathf.CeilToInt((_limit + 1) * KillsPerUrn - kills));
+            // kills needed for the next urn: the limit rises past limit * 50 kills. Example: 120
+            // kills gives limit ceil(120/50) = 3, next = 3 * 50 + 1 - 120 = 31. With no kills it is 1.
+            _next = Math.Max(1, Mathf.CeilToInt(_limit * KillsPerUrn + 1 - kills));
             return true;
         }
 

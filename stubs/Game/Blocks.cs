@@ -98,7 +98,7 @@ public class BlockEntityData
 public class Block
 {
     public static Block[] list = new Block[1] { new Block { blockName = "air", blockID = 0, IsCollideMovement = false } };
-    private static readonly Dictionary<string, Block> byName = new Dictionary<string, Block>(StringComparer.OrdinalIgnoreCase);
+    private static readonly Dictionary<string, Block> byName = new Dictionary<string, Block>(StringComparer.OrdinalIgnoreCase) { ["air"] = list[0] };
 
     public struct SItemDropProb
     {

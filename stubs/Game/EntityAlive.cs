@@ -239,6 +239,8 @@ public partial class EntityPlayer : EntityAlive
     {
         KillCount++;
         XP += Mathf.RoundToInt((_killedEntity.EntityClass?.ExperienceValue ?? 0) * _xpModifier);
+        // The mod's kill counter (a player buff in its data in the real game) counts zombie kills.
+        if (_killedEntity.EntityClass != null && _killedEntity.EntityClass.Tags.Test_AnySet(FastTags<TagGroup.Global>.Parse("zombie"))) Buffs.SetCustomVar("necroZombieKillsCVar", Buffs.GetCustomVar("necroZombieKillsCVar") + 1f);
     }
     public override void InitFromClass(EntityClass _ec)
     {
