@@ -73,7 +73,7 @@ public class TileEntityComposite : TileEntity
 
     public override TileEntityType GetTileEntityType() { return TileEntityType.Composite; }
     public bool LocalPlayerIsOwner { get { return Owner != null && Owner.Equals(Platform.PlatformManager.InternalLocalUserIdentifier); } }
-    public void SetOwner(PlatformUserIdentifierAbs _owner) { Owner = _owner; SetModified(); }
+    public void SetOwner(PlatformUserIdentifierAbs _owner) { Owner = _owner; PlayerPlaced = _owner != null; SetModified(); }
 
     /// <summary>Builds the features the block's data names.</summary>
     public TileEntityComposite(Block _block)
@@ -83,7 +83,7 @@ public class TileEntityComposite : TileEntity
             Type t = GameData.FindType(name);
             if (t == null) { Debug.LogWarning("[STAND-IN] composite feature not found: " + name); continue; }
             TEFeatureAbs f = (TEFeatureAbs)Activator.CreateInstance(t);
-            f.Init(this, new TileEntityFeatureData { Name = t.Name, Props = _block.Properties.Classes.TryGetValue(name, out DynamicProperties p) ? p : new DynamicProperties() });
+            f.Init(this, new TileEntityFeatureData { Name = t.Name, Props = _block.Properties.Classes.TryGetValue("CompositeFeatures", out DynamicProperties cf) && cf.Classes.TryGetValue(name, out DynamicProperties p) ? p : new DynamicProperties() });
             Features.Add(f);
         }
     }
