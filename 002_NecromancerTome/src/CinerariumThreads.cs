@@ -121,9 +121,14 @@ namespace NecromancerTome
 
     public static void ClickAt(EntityPlayerLocal _pl, World w, Vector3i _pos, bool _connect)
     {
-      // Skull relays are skipped here, before the owner is resolved.
+      // A skull relay clicked while a thread is drawn (within a thread's length of the last
+      // point) is laid on its way; otherwise relays are skipped, before the owner is resolved.
       if (IsRelay(w.GetBlock(_pos).Block))
+      {
+        if (_connect && Start.HasValue && !_via.Contains(_pos) && Vector3.Distance(LastPoint.Value.ToVector3(), _pos.ToVector3()) <= MaxLength)
+          _via.Add(_pos);
         return;
+      }
 
       bool feat = Resolve(w, _pos, out var owner, out var urn);
       bool station = false;

@@ -81,7 +81,7 @@ public class ItemClass
 
     public string GetItemName() { return Name; }
     public string GetLocalizedItemName() { return Localization.Get(Name); }
-    public string GetIconName() { return CustomIcon ?? Name; }
+    public string GetIconName() { return string.IsNullOrEmpty(CustomIcon) ? Name : CustomIcon; }
     public Color GetIconTint(ItemValue _iv = null) { return Color.white; }
     public virtual bool IsBlock() { return false; }
     public virtual Block GetBlock() { return null; }

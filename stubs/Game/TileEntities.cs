@@ -335,7 +335,9 @@ public partial class TileEntityWorkstation : TileEntity
     public RecipeQueueItem[] Queue;
     public bool[] isModuleUsed = new bool[5];
     public string[] materialNames = new string[0];
-    public float BurnTotalTimeLeft;
+    private float burnLeft;
+    /// <summary>The burn time left: the fuel burning now and the fuel in the slots.</summary>
+    public float BurnTotalTimeLeft { get { return burnLeft + Fuel.Sum(f => f.IsEmpty() ? 0 : ItemClass.GetFuelValue(f.itemValue) * f.count); } }
     public bool IsBurning;
     private float smeltTimer;
     public TileEntityWorkstation(Block _b)
@@ -358,10 +360,10 @@ public partial class TileEntityWorkstation : TileEntity
         const float dt = 0.05f;
         if (isModuleUsed[3])
         {
-            if (IsBurning && BurnTotalTimeLeft <= 0f) BurnTotalTimeLeft += TakeFuel();
-            if (BurnTotalTimeLeft <= 0f) { IsBurning = false; return; }
+            if (IsBurning && burnLeft <= 0f) burnLeft += TakeFuel();
+            if (burnLeft <= 0f) { IsBurning = false; return; }
             if (!IsBurning) return;
-            BurnTotalTimeLeft -= dt;
+            burnLeft -= dt;
         }
         if (isModuleUsed[4] && (smeltTimer += dt) >= 1f) { smeltTimer = 0f; Smelt(); }
         Craft(dt);
@@ -417,12 +419,12 @@ public partial class TileEntityWorkstation : TileEntity
     public override void write(PooledBinaryWriter _bw, StreamModeWrite _mode)
     {
         foreach (ItemStack[] a in new[] { Input, Output, Fuel, Tools }) ItemStack.WriteArray(_bw, a);
-        _bw.Write(BurnTotalTimeLeft); _bw.Write(IsBurning);
+        _bw.Write(burnLeft); _bw.Write(IsBurning);
     }
     public override void read(PooledBinaryReader _br, StreamModeRead _mode)
     {
         Input = ItemStack.ReadArray(_br); Output = ItemStack.ReadArray(_br); Fuel = ItemStack.ReadArray(_br); Tools = ItemStack.ReadArray(_br);
-        BurnTotalTimeLeft = _br.ReadSingle(); IsBurning = _br.ReadBoolean();
+        burnLeft = _br.ReadSingle(); IsBurning = _br.ReadBoolean();
     }
 }
 

@@ -13,45 +13,18 @@ namespace NecromancerTome.Tests
     public class UrnTests
     {
         private readonly GameFixture g;
-        private readonly List<Vector3i> placed = new List<Vector3i>();
-        public UrnTests(GameFixture _g) { g = _g; g.Player.SetPosition(new Vector3(1000.5f, World.GroundY + 1, 0.5f)); }
+        private readonly UrnScene s;
+        public UrnTests(GameFixture _g) { g = _g; s = new UrnScene(_g, 1000); }
 
-        private World W { get { return g.Game.World; } }
+        private World W { get { return s.W; } }
         private EntityPlayerLocal P { get { return g.Player; } }
-        private static Vector3i At(int _dx, int _dz, int _dy = 0) { return new Vector3i(1000 + _dx, World.GroundY + 1 + _dy, _dz); }
-        private static string Xyz(Vector3i _p) { return _p.x + " " + _p.y + " " + _p.z; }
+        private Vector3i At(int _dx, int _dz, int _dy = 0) { return s.At(_dx, _dz, _dy); }
+        private static string Xyz(Vector3i _p) { return UrnScene.Xyz(_p); }
         private static ItemValue Item(string _name) { return ItemClass.GetItem(_name); }
-
-        private TEFeatureCinerarium Urn(string _block, Vector3i _p)
-        {
-            placed.Add(_p);
-            g.Place(_block, _p);
-            return CinerariumThreads.UrnAt(W, _p);
-        }
-
-        /// <summary>Removes what a test placed and dropped, closes the windows and resets the kills.</summary>
-        private void CleanUp()
-        {
-            foreach (Vector3i p in placed) W.SetBlockRPC(p, BlockValue.Air);
-            foreach (Entity e in W.GetEntitiesInBounds(typeof(Entity), new Bounds(new Vector3(1000f, 64f, 0f), new Vector3(60f, 60f, 60f)), new List<Entity>()))
-                if (!(e is EntityPlayer)) W.RemoveEntity(e.entityId, EnumRemoveEntityReason.Unloaded);
-            P.PlayerUI.windowManager.CloseAllOpenModalWindows();
-            P.Buffs.SetCustomVar("necroZombieKillsCVar", 0f);
-            P.bag.Clear();
-            P.inventory.SetItem(P.inventory.holdingItemIdx, ItemStack.Empty.Clone());
-        }
-
-        private static string Log(Action _a)
-        {
-            TextWriter old = Console.Error;
-            StringWriter sw = new StringWriter();
-            Console.SetError(sw);
-            try { _a(); } finally { Console.SetError(old); }
-            return sw.ToString();
-        }
-
-        private List<string> Dropped() { return W.Entities.list.OfType<EntityItem>().Where(e => Mathf.Abs(e.position.x - 1000f) < 30f).Select(e => e.itemStack.itemValue.ItemClass.Name).OrderBy(n => n).ToList(); }
-
+        private TEFeatureCinerarium Urn(string _block, Vector3i _p) { return s.Urn(_block, _p); }
+        private void CleanUp() { s.CleanUp(); }
+        private static string Log(Action _a) { return UrnScene.Log(_a); }
+        private List<string> Dropped() { return s.Dropped(); }
         private BlockActivationCommand[] Menu(Vector3i _p) { BlockValue bv = W.GetBlock(_p); return bv.Block.GetBlockActivationCommands(W, bv, _p, P); }
         private bool Activate(Vector3i _p, string _cmd) { BlockValue bv = W.GetBlock(_p); Menu(_p); return bv.Block.OnBlockActivated(_cmd, W, _p, bv, P); }
         private Bag ContentsBag() { return (Bag)typeof(XUiC_BagStorageWindowGroup).GetField("_storage", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(P.PlayerUI.xui.GetWindowByType<XUiC_BagStorageWindowGroup>()); }
@@ -60,7 +33,7 @@ namespace NecromancerTome.Tests
         public void PlacedSkullUrnIsRegisteredWithItsSkullAndRemovalDropsSkullAndSampleButUnloadDoesNot()
         {
             Vector3i p = At(3, 3);
-            placed.Add(p);
+            s.Placed.Add(p);
             try
             {
                 string log = Log(() => Assert.Equal("necroplace: necroCinerariumSkull в " + p + " rot 0", g.RunText("necroplace necroCinerariumSkull " + Xyz(p))));
@@ -130,7 +103,7 @@ namespace NecromancerTome.Tests
         public void GamePlacementIsRefusedPastTheKillLimitWithItsTooltipAndAZombieKillRaisesTheLimit()
         {
             Vector3i a = At(0, 3), b = At(0, 4);
-            placed.Add(a); placed.Add(b);
+            s.Placed.Add(a); s.Placed.Add(b);
             try
             {
                 P.inventory.SetItem(P.inventory.holdingItemIdx, new ItemStack(Item("necroCinerarium"), 2));
@@ -358,5 +331,54 @@ namespace NecromancerTome.Tests
             }
             finally { P.playerInput.Reload.Release(); g.Frames(0.05f); CleanUp(); }
         }
+    }
+
+    /// <summary>The urns, boxes and drops of a test around its own spot; CleanUp takes them away again.</summary>
+    public class UrnScene
+    {
+        private readonly GameFixture g;
+        private readonly int x0;
+        public readonly List<Vector3i> Placed = new List<Vector3i>();
+        public UrnScene(GameFixture _g, int _x) { g = _g; x0 = _x; g.Player.SetPosition(new Vector3(_x + 0.5f, World.GroundY + 1, 0.5f)); }
+
+        public World W { get { return g.Game.World; } }
+        public Vector3i At(int _dx, int _dz, int _dy = 0) { return new Vector3i(x0 + _dx, World.GroundY + 1 + _dy, _dz); }
+        public static string Xyz(Vector3i _p) { return _p.x + " " + _p.y + " " + _p.z; }
+        public void Place(string _block, Vector3i _p) { Placed.Add(_p); g.Place(_block, _p); }
+        public TEFeatureCinerarium Urn(string _block, Vector3i _p) { Place(_block, _p); return CinerariumThreads.UrnAt(W, _p); }
+
+        /// <summary>A wooden chest holding the stacks given as name, count.</summary>
+        public TEFeatureStorage Box(Vector3i _p, params object[] _items)
+        {
+            Place("cntWoodenChest", _p);
+            TEFeatureStorage b = ((TileEntityComposite)W.GetTileEntity(_p)).GetFeature<TEFeatureStorage>();
+            for (int i = 0; i + 1 < _items.Length; i += 2) b.AddItem(new ItemStack(ItemClass.GetItem((string)_items[i]), (int)_items[i + 1]));
+            return b;
+        }
+        public static int Count(TEFeatureStorage _b, string _name) { return _b.ItemGrid.GetItemCount(ItemClass.GetItem(_name)); }
+
+        /// <summary>Removes what the test placed and dropped, closes the windows and resets the kills, hand and bag.</summary>
+        public void CleanUp()
+        {
+            EntityPlayerLocal p = g.Player;
+            foreach (Vector3i b in Placed) W.SetBlockRPC(b, BlockValue.Air);
+            foreach (Entity e in W.GetEntitiesInBounds(typeof(Entity), new Bounds(new Vector3(x0, 64f, 0f), new Vector3(80f, 60f, 80f)), new List<Entity>()))
+                if (!(e is EntityPlayer)) W.RemoveEntity(e.entityId, EnumRemoveEntityReason.Unloaded);
+            p.PlayerUI.windowManager.CloseAllOpenModalWindows();
+            p.Buffs.SetCustomVar("necroZombieKillsCVar", 0f);
+            p.bag.Clear();
+            p.inventory.SetItem(p.inventory.holdingItemIdx, ItemStack.Empty.Clone());
+        }
+
+        public static string Log(Action _a)
+        {
+            TextWriter old = Console.Error;
+            StringWriter sw = new StringWriter();
+            Console.SetError(sw);
+            try { _a(); } finally { Console.SetError(old); }
+            return sw.ToString();
+        }
+
+        public List<string> Dropped() { return W.Entities.list.OfType<EntityItem>().Where(e => Mathf.Abs(e.position.x - x0) < 40f).Select(e => e.itemStack.itemValue.ItemClass.Name).OrderBy(n => n).ToList(); }
     }
 }
