@@ -368,6 +368,7 @@ namespace NecromancerTome.Tests
             p.Buffs.SetCustomVar("necroZombieKillsCVar", 0f);
             p.bag.Clear();
             p.inventory.SetItem(p.inventory.holdingItemIdx, ItemStack.Empty.Clone());
+            p.rotation = Vector3.zero;
         }
 
         public static string Log(Action _a)
