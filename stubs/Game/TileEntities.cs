@@ -73,7 +73,7 @@ public class TileEntityComposite : TileEntity
 
     public override TileEntityType GetTileEntityType() { return TileEntityType.Composite; }
     public bool LocalPlayerIsOwner { get { return Owner != null && Owner.Equals(Platform.PlatformManager.InternalLocalUserIdentifier); } }
-    public void SetOwner(PlatformUserIdentifierAbs _owner) { Owner = _owner; SetModified(); }
+    public void SetOwner(PlatformUserIdentifierAbs _owner) { Owner = _owner; PlayerPlaced = _owner != null; SetModified(); }
 
     /// <summary>Builds the features the block's data names.</summary>
     public TileEntityComposite(Block _block)
@@ -83,7 +83,7 @@ public class TileEntityComposite : TileEntity
             Type t = GameData.FindType(name);
             if (t == null) { Debug.LogWarning("[STAND-IN] composite feature not found: " + name); continue; }
             TEFeatureAbs f = (TEFeatureAbs)Activator.CreateInstance(t);
-            f.Init(this, new TileEntityFeatureData { Name = t.Name, Props = _block.Properties.Classes.TryGetValue(name, out DynamicProperties p) ? p : new DynamicProperties() });
+            f.Init(this, new TileEntityFeatureData { Name = t.Name, Props = _block.Properties.Classes.TryGetValue("CompositeFeatures", out DynamicProperties cf) && cf.Classes.TryGetValue(name, out DynamicProperties p) ? p : new DynamicProperties() });
             Features.Add(f);
         }
     }
@@ -335,7 +335,9 @@ public partial class TileEntityWorkstation : TileEntity
     public RecipeQueueItem[] Queue;
     public bool[] isModuleUsed = new bool[5];
     public string[] materialNames = new string[0];
-    public float BurnTotalTimeLeft;
+    private float burnLeft;
+    /// <summary>The burn time left: the fuel burning now and the fuel in the slots.</summary>
+    public float BurnTotalTimeLeft { get { return burnLeft + Fuel.Sum(f => f.IsEmpty() ? 0 : ItemClass.GetFuelValue(f.itemValue) * f.count); } }
     public bool IsBurning;
     private float smeltTimer;
     public TileEntityWorkstation(Block _b)
@@ -358,10 +360,10 @@ public partial class TileEntityWorkstation : TileEntity
         const float dt = 0.05f;
         if (isModuleUsed[3])
         {
-            if (IsBurning && BurnTotalTimeLeft <= 0f) BurnTotalTimeLeft += TakeFuel();
-            if (BurnTotalTimeLeft <= 0f) { IsBurning = false; return; }
+            if (IsBurning && burnLeft <= 0f) burnLeft += TakeFuel();
+            if (burnLeft <= 0f) { IsBurning = false; return; }
             if (!IsBurning) return;
-            BurnTotalTimeLeft -= dt;
+            burnLeft -= dt;
         }
         if (isModuleUsed[4] && (smeltTimer += dt) >= 1f) { smeltTimer = 0f; Smelt(); }
         Craft(dt);
@@ -417,12 +419,12 @@ public partial class TileEntityWorkstation : TileEntity
     public override void write(PooledBinaryWriter _bw, StreamModeWrite _mode)
     {
         foreach (ItemStack[] a in new[] { Input, Output, Fuel, Tools }) ItemStack.WriteArray(_bw, a);
-        _bw.Write(BurnTotalTimeLeft); _bw.Write(IsBurning);
+        _bw.Write(burnLeft); _bw.Write(IsBurning);
     }
     public override void read(PooledBinaryReader _br, StreamModeRead _mode)
     {
         Input = ItemStack.ReadArray(_br); Output = ItemStack.ReadArray(_br); Fuel = ItemStack.ReadArray(_br); Tools = ItemStack.ReadArray(_br);
-        BurnTotalTimeLeft = _br.ReadSingle(); IsBurning = _br.ReadBoolean();
+        burnLeft = _br.ReadSingle(); IsBurning = _br.ReadBoolean();
     }
 }
 
