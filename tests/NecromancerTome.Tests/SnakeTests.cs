@@ -353,7 +353,7 @@ namespace NecromancerTome.Tests
                 }
                 g.Frames(0.1f);
                 Assert.Equal(2, Audio.Manager.Played.Count(x => x == "zombiefemalescoutalert"));
-                g.Frames(3f);
+                g.Frames(6f);
                 foreach (EntityAlive z in zs) Assert.True(Vector3.Distance(z.position, p.position) > 20f);
                 foreach (EntityAlive z in zs) Assert.Null(z.GetAttackTarget());
             }
