@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Globalization;
 using System.Text;
 using UnityEngine;
 
@@ -120,5 +121,22 @@ public class ConsoleCmdHelp : ConsoleCmdAbstract
         con.Output("*** List of Commands ***");
         foreach (ConsoleCmdAbstract cmd in con.GetCommands())
             con.Output(" " + string.Join(" ", cmd.getCommands()) + " => " + cmd.getDescription());
+    }
+}
+
+/// <summary>spawnentity class [dx dy dz]: an entity at the offset from the local player (3 m ahead by default).</summary>
+public class ConsoleCmdSpawnEntity : ConsoleCmdAbstract
+{
+    public override string[] getCommands() { return new[] { "spawnentity", "se" }; }
+    public override string getDescription() { return "Spawns an entity near the player"; }
+    public override void Execute(List<string> _params, CommandSenderInfo _senderInfo)
+    {
+        EntityPlayerLocal p = GameManager.Instance.World?.GetPrimaryPlayer();
+        int cls = _params.Count > 0 ? EntityClass.GetId(_params[0]) : -1;
+        if (p == null || cls == -1) { SdtdConsole.Instance.Output("spawnentity: unknown entity class"); return; }
+        Vector3 off = _params.Count > 3 ? new Vector3(float.Parse(_params[1], CultureInfo.InvariantCulture), float.Parse(_params[2], CultureInfo.InvariantCulture), float.Parse(_params[3], CultureInfo.InvariantCulture)) : p.GetForwardVector() * 3f;
+        Entity e = EntityFactory.CreateEntity(cls, p.position + off);
+        p.world.SpawnEntityInWorld(e);
+        SdtdConsole.Instance.Output("spawnentity: " + _params[0] + " " + e.entityId + " at " + e.position.ToString("F1"));
     }
 }

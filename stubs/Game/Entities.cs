@@ -237,7 +237,18 @@ public partial class Entity : MonoBehaviour, ILockTarget
     public virtual void OnUpdateEntity() { }
     public virtual void OnAddedToWorld() { }
     public virtual void MarkToUnload() { IsMarkedForUnload = true; }
-    public virtual void DropBagServer() { }
+    /// <summary>Rolls the death loot into a dropped bag.</summary>
+    public virtual void DropBagServer()
+    {
+        int cls = EntityClass.FromString("DroppedLootContainer");
+        if (!EntityClass.list.ContainsKey(cls) || world == null) return;
+        EntityLootContainer bagEntity = EntityFactory.CreateEntity(cls, position + Vector3.up * 0.9f) as EntityLootContainer;
+        if (bagEntity == null) return;
+        LootContainer lc = LootContainer.GetLootContainer(lootList);
+        bagEntity.bag.Resize(lc != null ? lc.size : new Vector2i(6, 3));
+        lc?.FillBag(bagEntity.bag, GameRandomManager.Instance.CreateGameRandom());
+        world.SpawnEntityInWorld(bagEntity);
+    }
     public override string ToString() { return GetType().Name + " " + entityId; }
 }
 

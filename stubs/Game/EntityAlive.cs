@@ -97,18 +97,6 @@ public partial class EntityAlive : Entity
     {
         if (!string.IsNullOrEmpty(lootList) && lootDropProb > 0f) DropBagServer();
     }
-    public override void DropBagServer()
-    {
-        int cls = EntityClass.FromString("DroppedLootContainer");
-        if (!EntityClass.list.ContainsKey(cls) || world == null) return;
-        EntityLootContainer bagEntity = EntityFactory.CreateEntity(cls, position + Vector3.up * 0.9f) as EntityLootContainer;
-        if (bagEntity == null) return;
-        LootContainer lc = LootContainer.GetLootContainer(lootList);
-        bagEntity.bag.Resize(lc != null ? lc.size : new Vector2i(6, 3));
-        lc?.FillBag(bagEntity.bag, GameRandomManager.Instance.CreateGameRandom());
-        world.SpawnEntityInWorld(bagEntity);
-    }
-
     // --- activation by a player looking at the entity
     public EntityActivationCommand[] GetActivationCommands(Vector3i _tePos, EntityAlive _entityFocusing)
     {
@@ -184,6 +172,7 @@ public partial class EntityAlive : Entity
 
     protected virtual void MoveEntityHeaded(Vector3 _direction, bool _isDirAbsolute)
     {
+        if (Jumping && jumpDistance > 0f) { SetPosition(position + GetForwardVector() * jumpDistance); jumpDistance = 0f; }
         if (motion.sqrMagnitude < 1e-8f) return;
         SetPosition(position + motion);
         if (!IsFlyMode.Value) { Vector3i b = World.worldToBlockPos(position); if (world != null && !world.GetBlock(b).isair) position.y = b.y + 1; }

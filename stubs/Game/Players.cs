@@ -70,6 +70,8 @@ public partial class EntityPlayerLocal : EntityPlayer
         UpdateHitInfo();
     }
     protected void guiDrawCrosshair(NGuiWdwInGameHUD _guiInGame, bool bModalWindowOpen) { }
+    public NGuiWdwInGameHUD InGameHUD;
+    protected void OnGUI() { if (InGameHUD == null) InGameHUD = gameObject.AddComponent<NGuiWdwInGameHUD>(); guiDrawCrosshair(InGameHUD, PlayerUI != null && PlayerUI.windowManager.IsModalWindowOpen()); }
     protected void LateUpdate() { }
 }
 
