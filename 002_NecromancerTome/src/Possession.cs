@@ -705,7 +705,12 @@ namespace NecromancerTome
 
         public static bool Enter(EntityPlayerLocal _player, EntityAlive _zombie)
         {
-            if (!CanPossess(_zombie) || !CanStart(_player))
+            if (!CanPossess(_zombie))
+            {
+                Debug.Log("[NecromancerTome] Possession: " + (_zombie == null || _zombie.IsDead() ? "живого тела нет" : _zombie.EntityName + " - не гуманоид") + ", вселиться нельзя");
+                return false;
+            }
+            if (!CanStart(_player))
                 return false;
             Begin(_player, _zombie, false);
             return true;

@@ -8,12 +8,6 @@ namespace NecromancerTome
     {
         public const string SackClass = "DroppedLootContainer";
 
-        /// <summary>
-        /// The stand-in game keeps no map waypoints of its own, so the local player's marks are
-        /// kept here: one per spot and name.
-        /// </summary>
-        private static readonly List<KeyValuePair<Vector3i, string>> _waypoints = new List<KeyValuePair<Vector3i, string>>();
-
         public static void DropSack(Vector3 _pos, List<ItemStack> _items)
         {
             World world = GameManager.Instance?.World;
@@ -49,11 +43,12 @@ namespace NecromancerTome
             EntityPlayerLocal player = GameManager.Instance?.World?.GetPrimaryPlayer();
             if (player == null)
                 return;
-            KeyValuePair<Vector3i, string> mark = new KeyValuePair<Vector3i, string>(World.worldToBlockPos(_pos), _name);
-            if (_waypoints.Contains(mark))
+            // одна метка на место и имя
+            Waypoint mark = new Waypoint { pos = World.worldToBlockPos(_pos), name = Localization.Get(_name), icon = "ui_game_symbol_backpack" };
+            if (player.Waypoints.Collection.Exists(w => w.pos == mark.pos && w.name == mark.name))
                 return;
-            _waypoints.Add(mark);
-            Debug.Log("[NecromancerTome] WolfBag: метка " + Localization.Get(_name) + " в " + mark.Key + " для " + player.EntityName);
+            player.Waypoints.Collection.Add(mark);
+            Debug.Log("[NecromancerTome] WolfBag: метка " + mark.name + " в " + mark.pos + " для " + player.EntityName);
         }
 
         // сумка тела (питомца) - мешком на землю, пока тело ещё в мире

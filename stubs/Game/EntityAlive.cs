@@ -214,8 +214,8 @@ public partial class EntityAlive : Entity
     public Ray GetLookRay() { return new Ray(getHeadPosition(), GetLookVector()); }
     public Vector3 getHeadPosition() { return position + new Vector3(0f, height * 0.9f, 0f); }
     public Vector3 getChestPosition() { return position + new Vector3(0f, height * 0.65f, 0f); }
-    /// <summary>An attack can be made: alive, not stunned down.</summary>
-    public virtual bool IsAttackValid() { return !IsDead() && bodyDamage.CurrentStun != EnumEntityStunType.Kneel && bodyDamage.CurrentStun != EnumEntityStunType.Prone; }
+    /// <summary>An attack can be made: alive, not electrocuted, not stunned.</summary>
+    public virtual bool IsAttackValid() { return !IsDead() && !Electrocuted && bodyDamage.CurrentStun == EnumEntityStunType.None; }
     public virtual bool IsAttackImpact() { return false; }
 }
 

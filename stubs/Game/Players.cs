@@ -77,6 +77,11 @@ public partial class EntityPlayerLocal : EntityPlayer
 
 public class PlayerHand { public bool isSwitching; }
 
+/// <summary>A map marker of a player.</summary>
+public class Waypoint { public Vector3i pos; public string name, icon; }
+public class WaypointCollection { public readonly List<Waypoint> Collection = new List<Waypoint>(); }
+public partial class EntityPlayer { public readonly WaypointCollection Waypoints = new WaypointCollection(); }
+
 /// <summary>Moves the local player from its input and hands the activate key to what the player looks at.</summary>
 public class PlayerMoveController : MonoBehaviour
 {

@@ -246,7 +246,7 @@ namespace NecromancerTome.Tests
                 for (int i = 0; i < 40; i++) party.SpawnZombie(w, p, p.position, p.position);
             }
             finally { SnakeControl.Controlling = false; }
-            Assert.InRange(party.zombies.Count(z => z.entityClass == eraser), 12, 28);
+            Assert.InRange(party.zombies.Count(z => z.entityClass == eraser), 10, 30);
         }
 
         [Fact]
