@@ -436,6 +436,11 @@ namespace NecromancerTome.Tests
             try
             {
                 Assert.Equal("necropetfar: recall farther than 50 blocks", g.RunText("necropetfar 50"));
+                EntityAlive far = Possess("necroZombieDog");
+                far.SetPosition(p.position + new Vector3(60f, 0f, 0f));
+                Tap(p.playerInput.Reload);
+                Assert.False(Possession.Active);
+                Assert.Null(w.GetEntity(far.entityId));
                 Assert.Equal("necropetfar: off - the pet always walks back", g.RunText("necropetfar off"));
             }
             finally { PetFarRecall.Distance = 100f; }
