@@ -237,7 +237,7 @@ public partial class Entity : MonoBehaviour, ILockTarget
     public virtual void OnUpdateEntity() { }
     public virtual void OnAddedToWorld() { }
     public virtual void MarkToUnload() { IsMarkedForUnload = true; }
-    /// <summary>Spawns a bag filled from the loot list.</summary>
+    /// <summary>Rolls the death loot into a dropped bag.</summary>
     public virtual void DropBagServer()
     {
         int cls = EntityClass.FromString("DroppedLootContainer");

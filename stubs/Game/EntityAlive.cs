@@ -173,6 +173,7 @@ public partial class EntityAlive : Entity
 
     protected virtual void MoveEntityHeaded(Vector3 _direction, bool _isDirAbsolute)
     {
+        if (Jumping && jumpDistance > 0f) { SetPosition(position + GetForwardVector() * jumpDistance); jumpDistance = 0f; }
         if (motion.sqrMagnitude < 1e-8f) return;
         SetPosition(position + motion);
         if (!IsFlyMode.Value) { Vector3i b = World.worldToBlockPos(position); if (world != null && !world.GetBlock(b).isair) position.y = b.y + 1; }
@@ -214,8 +215,8 @@ public partial class EntityAlive : Entity
     public Ray GetLookRay() { return new Ray(getHeadPosition(), GetLookVector()); }
     public Vector3 getHeadPosition() { return position + new Vector3(0f, height * 0.9f, 0f); }
     public Vector3 getChestPosition() { return position + new Vector3(0f, height * 0.65f, 0f); }
-    /// <summary>An attack can be made: alive, not stunned down.</summary>
-    public virtual bool IsAttackValid() { return !IsDead() && bodyDamage.CurrentStun != EnumEntityStunType.Kneel && bodyDamage.CurrentStun != EnumEntityStunType.Prone; }
+    /// <summary>An attack can be made: alive, not electrocuted, not stunned.</summary>
+    public virtual bool IsAttackValid() { return !IsDead() && !Electrocuted && bodyDamage.CurrentStun == EnumEntityStunType.None; }
     public virtual bool IsAttackImpact() { return false; }
 }
 

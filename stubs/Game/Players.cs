@@ -70,10 +70,17 @@ public partial class EntityPlayerLocal : EntityPlayer
         UpdateHitInfo();
     }
     protected void guiDrawCrosshair(NGuiWdwInGameHUD _guiInGame, bool bModalWindowOpen) { }
+    public NGuiWdwInGameHUD InGameHUD;
+    protected void OnGUI() { if (InGameHUD == null) InGameHUD = gameObject.AddComponent<NGuiWdwInGameHUD>(); guiDrawCrosshair(InGameHUD, PlayerUI != null && PlayerUI.windowManager.IsModalWindowOpen()); }
     protected void LateUpdate() { }
 }
 
 public class PlayerHand { public bool isSwitching; }
+
+/// <summary>A map marker of a player.</summary>
+public class Waypoint { public Vector3i pos; public string name, icon; }
+public class WaypointCollection { public readonly List<Waypoint> Collection = new List<Waypoint>(); }
+public partial class EntityPlayer { public readonly WaypointCollection Waypoints = new WaypointCollection(); }
 
 /// <summary>Moves the local player from its input and hands the activate key to what the player looks at.</summary>
 public class PlayerMoveController : MonoBehaviour
