@@ -231,7 +231,8 @@ public partial class Entity : MonoBehaviour, ILockTarget
     public float GetDistance(Entity _o) { return Vector3.Distance(position, _o.position); }
     public float GetDistanceSq(Entity _o) { return (position - _o.position).sqrMagnitude; }
     public float GetDistanceSq(Vector3 _p) { return (position - _p).sqrMagnitude; }
-    public virtual Vector3 GetLookVector() { return Quaternion.Euler(rotation.x, rotation.y, 0f) * Vector3.forward; }
+    /// <summary>The look direction; rotation.x is the pitch, positive looking up.</summary>
+    public virtual Vector3 GetLookVector() { return Quaternion.Euler(-rotation.x, rotation.y, 0f) * Vector3.forward; }
     public virtual void OnEntityUnload() { }
     /// <summary>One world tick of the entity.</summary>
     public virtual void OnUpdateEntity() { }

@@ -317,8 +317,8 @@ public partial class vp_FPCamera : MonoBehaviour
         EntityPlayerLocal p = Player;
         if (p == null || p.playerInput == null) return;
         Vector2 look = p.playerInput.Look.Vector * MouseSensitivity;
-        p.rotation = new Vector3(Mathf.Clamp(p.rotation.x - look.y, -89f, 89f), p.rotation.y + look.x, 0f);
-        transform.localRotation = Quaternion.Euler(p.rotation.x, p.rotation.y, 0f);
+        p.rotation = new Vector3(Mathf.Clamp(p.rotation.x + look.y, -89f, 89f), p.rotation.y + look.x, 0f);
+        transform.localRotation = Quaternion.Euler(-p.rotation.x, p.rotation.y, 0f);
     }
     protected void Update3rdPerson() { transform.localPosition = fpPosition.GetValueOrDefault() + transform.localRotation * Position3rdPersonOffset; }
 }

@@ -54,7 +54,7 @@ public partial class EntityPlayerLocal : EntityPlayer
     public void LookAt(Vector3 _p)
     {
         Vector3 d = _p - getHeadPosition();
-        rotation = new Vector3(-Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg, Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg, 0f);
+        rotation = new Vector3(Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg, Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg, 0f);
         UpdateHitInfo();
     }
     /// <summary>Casts the look ray: the first entity or solid block within reach.</summary>

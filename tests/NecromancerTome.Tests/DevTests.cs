@@ -125,7 +125,7 @@ namespace NecromancerTome.Tests
                 Assert.StartsWith("necrolook: yaw 45, pitch ", g.RunText("necrolook at " + (c.x + 3) + " 61 3"));
                 Assert.Equal(45f, p.rotation.y, 3);
                 Assert.Equal("necroplace: cobblestoneMaster в " + c + " rot 2", g.RunText("necroplace cobblestoneMaster " + Xyz(c) + " 2"));
-                g.Run("necrolook 0 30");
+                g.Run("necrolook 0 -30");
                 Assert.Contains("под прицелом " + c + " cobblestoneMaster rot 2", g.RunText("necroaim"));
                 Assert.Equal("necrodamage: cobblestoneMaster в " + c + " повреждение 300/500", g.RunText("necrodamage " + Xyz(c) + " 300"));
                 Assert.Equal("necrodamage: cobblestoneMaster в " + c + " повреждение 499/500", g.RunText("necrodamage " + Xyz(c) + " 300"));

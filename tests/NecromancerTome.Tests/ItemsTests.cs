@@ -206,7 +206,7 @@ namespace NecromancerTome.Tests
         }
 
         [Theory]
-        [InlineData(45f, false, "necroSkullDecorCenter", 2, 0)]
+        [InlineData(-45f, false, "necroSkullDecorCenter", 2, 0)]
         [InlineData(0f, true, "necroSkullDecorBack", 1, 1)]
         public void TheSkullDecorIsPlacedAsTheModeSays(float _pitch, bool _wall, string _block, int _dz, int _dy)
         {
@@ -222,7 +222,7 @@ namespace NecromancerTome.Tests
         [Fact]
         public void WithNothingToStandOnTheSkullIsNotPlacedAndTheHintComesAtMostEveryTwoSeconds()
         {
-            g.Run("necrolook 0 -80");
+            g.Run("necrolook 0 80");
             g.Frames(0.1f);
             Use("necroSkullDecor");
             Use("necroSkullDecor");
