@@ -44,6 +44,7 @@ public partial class EntityAlive : Entity
         crouchType = _ec.Properties.GetInt("CrouchType");
         hasAI = !(this is EntityPlayer) && !(this is EntityLootContainer);
         emodel = EModelBase.Create(this);
+        foreach (string b in _ec.Properties.GetString("Buffs").Split(',', StringSplitOptions.RemoveEmptyEntries)) Buffs.AddBuff(b.Trim());
         bag = new Bag(_ec.Properties.Contains("BagSize") ? _ec.Properties.GetInt("BagSize") : 0) { entity = this };
     }
 
@@ -229,8 +230,12 @@ public partial class EntityPlayer : EntityAlive
     {
         KillCount++;
         XP += Mathf.RoundToInt((_killedEntity.EntityClass?.ExperienceValue ?? 0) * _xpModifier);
-        // The mod's kill counter (a player buff in its data in the real game) counts zombie kills.
-        if (_killedEntity.EntityClass != null && _killedEntity.EntityClass.Tags.Test_AnySet(FastTags<TagGroup.Global>.Parse("zombie"))) Buffs.SetCustomVar("necroZombieKillsCVar", Buffs.GetCustomVar("necroZombieKillsCVar") + 1f);
+        // A buff with KillCVar counts the kills of entities tagged KillTags in that cvar.
+        foreach (BuffValue b in Buffs.ActiveBuffs)
+        {
+            DynamicProperties bp = b.BuffClass.Properties;
+            if (bp.Contains("KillCVar") && _killedEntity.HasAnyTags(FastTags<TagGroup.Global>.Parse(bp.GetString("KillTags")))) Buffs.SetCustomVar(bp.GetString("KillCVar"), Buffs.GetCustomVar(bp.GetString("KillCVar")) + 1f);
+        }
     }
     public override void InitFromClass(EntityClass _ec)
     {
