@@ -29,7 +29,8 @@ static class Program
         double last = 0, idleSince = -1;
         while (!UnityEngine.Application.isQuitting)
         {
-            while (lines.TryDequeue(out string line)) { game.RunFrame(0f); SdtdConsole.Instance.ExecuteSync(line); idleSince = -1; }
+            // One line a frame, so queued lines still have game time between them.
+            if (lines.TryDequeue(out string line)) { SdtdConsole.Instance.ExecuteSync(line); idleSince = -1; }
             double now = clock.Elapsed.TotalSeconds;
             game.RunFrame((float)(now - last));
             last = now;

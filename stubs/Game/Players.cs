@@ -108,6 +108,7 @@ public class PlayerMoveController : MonoBehaviour
             p.motion = (fwd * mv.y + right * mv.x) * MoveSpeed * Time.deltaTime;
             p.SetPosition(p.position + p.motion);
         }
+        p.UpdateHitInfo();
         strTextLabelPointingTo = PointingText(p) ?? "";
         HandleInteraction(p.playerInput.Activate.WasPressed || p.playerInput.PermanentActions.Activate.WasPressed);
     }
