@@ -1,4 +1,5 @@
 // Part of the stand-in for the host game: entity groups, AI tasks and paths, turrets, vultures and blood moon spawning.
+using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -169,6 +170,15 @@ public partial class AIDirectorBloodMoonParty
     }
 }
 
+public static class TurretTargets
+{
+    /// <summary>The nearest entity within _max of _pos that the turret does not ignore.</summary>
+    public static Entity Nearest(Vector3 _pos, float _max, Func<Entity, bool> _ignore)
+    {
+        return GameManager.Instance?.World?.Entities.list.Where(e => !_ignore(e) && (e.position - _pos).sqrMagnitude <= _max * _max).OrderBy(e => (e.position - _pos).sqrMagnitude).FirstOrDefault();
+    }
+}
+
 /// <summary>Picks the nearest living target within MaxDistance that it does not ignore.</summary>
 public partial class AutoTurretFireController : MonoBehaviour
 {
@@ -176,11 +186,7 @@ public partial class AutoTurretFireController : MonoBehaviour
     public float MaxDistance = 16f;
     public Entity currentEntityTarget;
     protected bool shouldIgnoreTarget(Entity _target) { return !(_target is EntityAlive a) || a.IsDead() || (a is EntityPlayer ? !TargetPlayers : !TargetEnemies); }
-    public void findTarget()
-    {
-        Vector3 p = transform.position + Origin.position;
-        currentEntityTarget = GameManager.Instance?.World?.Entities.list.Where(e => !shouldIgnoreTarget(e) && (e.position - p).sqrMagnitude <= MaxDistance * MaxDistance).OrderBy(e => (e.position - p).sqrMagnitude).FirstOrDefault();
-    }
+    public void findTarget() { currentEntityTarget = TurretTargets.Nearest(transform.position + Origin.position, MaxDistance, shouldIgnoreTarget); }
 }
 
 /// <summary>Picks the nearest living target within MaxDistance that it does not ignore.</summary>
@@ -190,11 +196,7 @@ public partial class MiniTurretFireController : MonoBehaviour
     public float MaxDistance = 12f;
     public Entity currentEntityTarget;
     protected bool shouldIgnoreTarget(Entity _target) { return !(_target is EntityAlive a) || a.IsDead() || (a is EntityPlayer ? !TargetPlayers : !TargetEnemies); }
-    public void findTarget()
-    {
-        Vector3 p = transform.position + Origin.position;
-        currentEntityTarget = GameManager.Instance?.World?.Entities.list.Where(e => !shouldIgnoreTarget(e) && (e.position - p).sqrMagnitude <= MaxDistance * MaxDistance).OrderBy(e => (e.position - p).sqrMagnitude).FirstOrDefault();
-    }
+    public void findTarget() { currentEntityTarget = TurretTargets.Nearest(transform.position + Origin.position, MaxDistance, shouldIgnoreTarget); }
 }
 
 /// <summary>Flies: runs its tasks, then heads for its attack target.</summary>

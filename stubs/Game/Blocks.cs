@@ -8,7 +8,6 @@ public struct BlockValue : IEquatable<BlockValue>
     public static readonly BlockValue Air = default;
     public int type;
     public byte rotation;
-    public byte meta;
     public int damage;
     public bool ischild;
     /// <summary>Offset from a child cell to its parent.</summary>
@@ -17,7 +16,6 @@ public struct BlockValue : IEquatable<BlockValue>
     public BlockValue(int _type) { this = default; type = _type; }
     public Block Block { get { return Block.list[type] ?? Block.list[0]; } }
     public bool isair { get { return type == 0; } }
-    public bool isWater { get { return false; } }
     public bool Equals(BlockValue o) { return type == o.type && rotation == o.rotation && damage == o.damage && ischild == o.ischild; }
     public override bool Equals(object o) { return o is BlockValue b && Equals(b); }
     public override int GetHashCode() { return type; }
@@ -44,7 +42,6 @@ public class MaterialBlock
     public string ForgeCategory;
     public bool IsPlant;
     public bool CanDestroy = true;
-    public DataItem<string> DamageCategory = new DataItem<string>("wood");
     public static MaterialBlock Get(string _id)
     {
         if (string.IsNullOrEmpty(_id)) _id = "Mwood";
@@ -161,7 +158,6 @@ public class Block
     public BlockValue ToBlockValue() { return new BlockValue(blockID); }
     public string GetLocalizedBlockName() { return Localization.Get(blockName); }
     public bool HasAnyFastTags(FastTags<TagGroup.Global> _tags) { return Tags.Test_AnySet(_tags); }
-    public bool HasTag(string _tag) { return Tags.Test_AnySet(FastTags<TagGroup.Global>.Parse(_tag)); }
     public virtual bool IsPlant() { return blockMaterial.IsPlant; }
     public override string ToString() { return blockName; }
 

@@ -21,11 +21,9 @@ public class DamageMultiplier
 public class ItemActionAttack : ItemAction
 {
     public static readonly FastTags<TagGroup.Global> PrimaryTag = FastTags<TagGroup.Global>.Parse("primary");
-    public static readonly FastTags<TagGroup.Global> SecondaryTag = FastTags<TagGroup.Global>.Parse("secondary");
     public static readonly FastTags<TagGroup.Global> MeleeTag = FastTags<TagGroup.Global>.Parse("melee");
-    public static readonly FastTags<TagGroup.Global> RangedTag = FastTags<TagGroup.Global>.Parse("ranged");
     public enum EnumAttackMode { RealAndHarvesting, RealNoHarvesting, Simulate, RealNoHarvestingOrEffects }
-    public class Bonuses { public float Tool, Damage; }
+    public class Bonuses { }
     public class AttackHitInfo
     {
         public FastTags<TagGroup.Global> WeaponTypeTag;
@@ -102,7 +100,6 @@ public class ItemActionMelee : ItemActionAttack
     public class InventoryDataMelee : ItemActionData
     {
         public bool bAttackStarted;
-        public float attackTime;
         public InventoryDataMelee(ItemInventoryData _inv, int _idx) : base(_inv, _idx) { }
     }
     public override ItemActionData CreateModifierData(ItemInventoryData _invData, int _indexInEntityOfAction) { return new InventoryDataMelee(_invData, _indexInEntityOfAction); }

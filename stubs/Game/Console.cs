@@ -10,7 +10,6 @@ using UnityEngine;
 public class ClientInfo
 {
     public int entityId = -1;
-    public string playerName;
 }
 
 public struct CommandSenderInfo
@@ -26,7 +25,6 @@ public abstract class ConsoleCmdAbstract
     public virtual string getHelp() { return null; }
     public virtual bool AllowedInMainMenu { get { return true; } }
     public virtual bool IsExecuteOnClient { get { return false; } }
-    public virtual int DefaultPermissionLevel { get { return 0; } }
     public abstract void Execute(List<string> _params, CommandSenderInfo _senderInfo);
 }
 

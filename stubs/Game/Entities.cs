@@ -82,14 +82,12 @@ public class DamageSource
     public EnumDamageSource damageSource;
     public EnumDamageTypes damageType;
     public int ownerEntityId = -1;
-    public int CreatorEntityId = -1;
     public ItemValue AttackingItem;
     public Vector3 hitDirection;
     public BuffClass BuffClass;
     public float KillXPScale = 1f;
     public DamageSource(EnumDamageSource _src, EnumDamageTypes _type) { damageSource = _src; damageType = _type; }
     public DamageSource(EnumDamageSource _src, EnumDamageTypes _type, Vector3 _dir) : this(_src, _type) { hitDirection = _dir; }
-    public EnumDamageTypes GetDamageType() { return damageType; }
     public virtual int getEntityId() { return ownerEntityId; }
 }
 
@@ -210,7 +208,6 @@ public partial class Entity : MonoBehaviour, ILockTarget
     public Quaternion qrotation { get { return Quaternion.Euler(rotation); } }
     public bool IsDespawned;
     public bool isEntityRemote;
-    public bool IsMarkedForUnload;
     public Entity AttachedToEntity;
     public float width = 0.6f, height = 1.8f;
     public int lifetime = int.MaxValue;
@@ -237,7 +234,6 @@ public partial class Entity : MonoBehaviour, ILockTarget
     /// <summary>One world tick of the entity.</summary>
     public virtual void OnUpdateEntity() { }
     public virtual void OnAddedToWorld() { }
-    public virtual void MarkToUnload() { IsMarkedForUnload = true; }
     /// <summary>Rolls the death loot into a dropped bag.</summary>
     public virtual void DropBagServer()
     {

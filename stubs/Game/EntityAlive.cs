@@ -9,7 +9,6 @@ public partial class EntityAlive : Entity
     public EntityBuffs Buffs;
     public Inventory inventory;
     public string EntityName = "";
-    public string entityName { get { return EntityName; } set { EntityName = value; } }
     public int Health = 100;
     public int maxHealth = 100;
     public bool bDead;
@@ -18,7 +17,6 @@ public partial class EntityAlive : Entity
     public EntityAlive entityThatKilledMe;
     public int deathTime;
     public readonly List<OwnedEntityData> ownedEntities = new List<OwnedEntityData>();
-    public int belongsPlayerId = -1;
     public MinEventParams MinEventContext = new MinEventParams();
     private EntityAlive attackTarget;
     private int attackTargetTime;
@@ -51,7 +49,6 @@ public partial class EntityAlive : Entity
     // --- targets
     public virtual void SetAttackTarget(EntityAlive _attackTarget, int _attackTargetTime) { attackTarget = _attackTarget; attackTargetTime = _attackTargetTime; }
     public EntityAlive GetAttackTarget() { return attackTarget != null && !attackTarget.IsDead() ? attackTarget : null; }
-    public EntityAlive GetAttackTargetLocal() { return GetAttackTarget(); }
     public void SetRevengeTarget(EntityAlive _e) { revengeTarget = _e; }
     public EntityAlive GetRevengeTarget() { return revengeTarget; }
 
@@ -284,7 +281,6 @@ public class PathNavigate
     public PathEntity getPath() { return path; }
     public void SetTarget(Vector3 _target, float _speed) { path = new PathEntity(_target); entity.moveHelper.moveSpeed = _speed; entity.moveHelper.SetMoveTo(_target, false); }
     public void clearPath() { path = null; }
-    public bool noPathAndNotPlanningOne() { return path == null; }
 }
 
 public class MinEventParams

@@ -101,7 +101,6 @@ public class GameManager : MonoBehaviour
     public ChunkManager.ChunkObserver AddChunkObserver(Vector3 _initialPosition, bool _bBuildVisualMeshAround, int _viewDim, int _entityIdToSendChunksTo) { return chunkManager.AddChunkObserver(_initialPosition, _bBuildVisualMeshAround, _viewDim, _entityIdToSendChunksTo); }
     public void RemoveChunkObserver(ChunkManager.ChunkObserver _observer) { chunkManager.RemoveChunkObserver(_observer); }
     public readonly PersistentPlayerList persistentPlayers = new PersistentPlayerList();
-    public bool IsEditMode() { return false; }
 
     /// <summary>One frame of the game loop: clocks, mod update event, behaviours, coroutines, world tick.</summary>
     public void RunFrame(float _dt)
@@ -133,7 +132,6 @@ public static class ThreadManager
 {
     public static Coroutine StartCoroutine(IEnumerator _routine) { return Coroutine.Start(_routine, null); }
     public static void StopCoroutine(Coroutine _c) { _c?.Stop(); }
-    public static bool IsMainThread() { return true; }
     public static int RunningCoroutines { get { return Coroutine.Running.Count; } }
 }
 
@@ -146,5 +144,4 @@ public static class GameIO
     public static string GetUserGameDataDir() { return UserDataDir; }
     public static string GetSaveGameRootDir() { return Path.Combine(UserDataDir, "Saves"); }
     public static string GetSaveGameDir() { return Path.Combine(GetSaveGameRootDir(), WorldName, SaveName); }
-    public static string GetGameDir(string _sub) { return Path.Combine(AppContext.BaseDirectory, _sub); }
 }

@@ -27,10 +27,7 @@ public struct Vector3i : IEquatable<Vector3i>
     public static implicit operator Vector3(Vector3i v) { return new Vector3(v.x, v.y, v.z); }
     public static explicit operator Vector3i(Vector3 v) { return new Vector3i(v); }
     public Vector3 ToVector3() { return new Vector3(x, y, z); }
-    public Vector3 ToVector3Center() { return new Vector3(x + 0.5f, y + 0.5f, z + 0.5f); }
-    public Vector3 ToVector3CenterXZ() { return new Vector3(x + 0.5f, y, z + 0.5f); }
     public static float Distance(Vector3i a, Vector3i b) { return Vector3.Distance(a, b); }
-    public static int DistanceSqr(Vector3i a, Vector3i b) { Vector3i d = a - b; return d.x * d.x + d.y * d.y + d.z * d.z; }
     public bool Equals(Vector3i o) { return this == o; }
     public override bool Equals(object o) { return o is Vector3i v && this == v; }
     public override int GetHashCode() { return (x * 73856093) ^ (y * 19349663) ^ (z * 83492791); }
@@ -67,10 +64,8 @@ public struct FastTags<T>
             foreach (string s in _csv.Split(',')) if (s.Trim().Length > 0) t.tags.Add(s.Trim());
         return t;
     }
-    public static FastTags<T> GetTag(string _name) { return Parse(_name); }
     public bool IsEmpty { get { return tags == null || tags.Count == 0; } }
     public bool Test_AnySet(FastTags<T> _o) { if (tags == null || _o.tags == null) return false; foreach (string s in _o.tags) if (tags.Contains(s)) return true; return false; }
-    public bool Test_AllSet(FastTags<T> _o) { if (_o.tags == null) return true; if (tags == null) return _o.tags.Count == 0; foreach (string s in _o.tags) if (!tags.Contains(s)) return false; return true; }
     public static FastTags<T> operator |(FastTags<T> a, FastTags<T> b)
     {
         FastTags<T> r = Parse(null);
@@ -78,7 +73,6 @@ public struct FastTags<T>
         if (b.tags != null) r.tags.UnionWith(b.tags);
         return r;
     }
-    public IEnumerable<string> GetTagNames() { return tags ?? (IEnumerable<string>)Array.Empty<string>(); }
     public override string ToString() { return tags == null ? "" : string.Join(",", tags); }
 }
 
@@ -86,15 +80,11 @@ public class GameRandom
 {
     private System.Random rng;
     public GameRandom(int _seed) { rng = new System.Random(_seed); }
-    public void SetSeed(int _seed) { rng = new System.Random(_seed); }
     public float RandomFloat { get { return (float)rng.NextDouble(); } }
-    public int RandomInt { get { return rng.Next(); } }
     public int RandomRange(int _max) { return _max <= 0 ? 0 : rng.Next(_max); }
     public int RandomRange(int _min, int _maxExclusive) { return _maxExclusive <= _min ? _min : rng.Next(_min, _maxExclusive); }
     public float RandomRange(float _min, float _max) { return _min + (_max - _min) * RandomFloat; }
     public int Next(int _max) { return RandomRange(_max); }
-    public Vector3 RandomInsideUnitSphere { get { Vector3 v; do v = new Vector3(RandomRange(-1f, 1f), RandomRange(-1f, 1f), RandomRange(-1f, 1f)); while (v.sqrMagnitude > 1f); return v; } }
-    public Vector2 RandomInsideUnitCircle { get { Vector2 v; do v = new Vector2(RandomRange(-1f, 1f), RandomRange(-1f, 1f)); while (v.sqrMagnitude > 1f); return v; } }
 }
 
 public class GameRandomManager
@@ -103,7 +93,6 @@ public class GameRandomManager
     private int seed = 12345;
     public GameRandom CreateGameRandom() { return new GameRandom(seed++); }
     public GameRandom CreateGameRandom(int _seed) { return new GameRandom(_seed); }
-    public void FreeGameRandom(GameRandom _r) { }
 }
 
 public static class StringExtensions

@@ -17,12 +17,10 @@ namespace InControl
         public void Release() { wasDown = down; down = false; changedFrame = Time.frameCount; }
         public bool IsPressed { get { return down; } }
         public bool WasPressed { get { return down && changedFrame >= Time.frameCount - 1 && !wasDown; } }
-        public bool WasReleased { get { return !down && changedFrame >= Time.frameCount - 1 && wasDown; } }
         public float Value { get { return down ? 1f : 0f; } }
         public static implicit operator bool(PlayerAction _a) { return _a != null && _a.IsPressed; }
     }
 
-    public class PlayerOneAxisAction { public float Value; }
 
     public class PlayerTwoAxisAction
     {

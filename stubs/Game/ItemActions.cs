@@ -6,8 +6,6 @@ public class ItemActionData
 {
     public ItemInventoryData invData;
     public int indexInEntityOfAction;
-    public float lastUseTime;
-    public bool bWaitForRelease;
     public ItemActionData(ItemInventoryData _inv, int _idx) { invData = _inv; indexInEntityOfAction = _idx; }
 }
 

@@ -126,10 +126,8 @@ public class ItemValue
     public ushort Quality;
     public ushort Seed;
     public byte Activated;
-    public byte SelectedAmmoTypeIndex;
     public ItemValue[] modifications = new ItemValue[0];
     public ItemValue[] CosmeticMods = new ItemValue[0];
-    public object TextureFullArray;
 
     public ItemValue() { }
     public ItemValue(int _type, bool _bCreateDefaultParts = false) { type = _type; }
@@ -141,7 +139,6 @@ public class ItemValue
     public bool IsEmpty() { return type == 0; }
     public int MaxUseTimes { get { return ItemClass?.MaxUseTimes ?? 0; } }
     public bool HasQuality { get { return ItemClass != null && ItemClass.HasQuality; } }
-    public string GetPropertyOverride(string _name, string _default) { return _default; }
     public ItemValue Clone()
     {
         ItemValue c = (ItemValue)MemberwiseClone();
@@ -155,7 +152,6 @@ public class ItemValue
         return b == null ? BlockValue.Air : new BlockValue { type = b.blockID };
     }
     public bool Equals(ItemValue _o) { return _o != null && _o.type == type && _o.Meta == Meta && _o.UseTimes == UseTimes; }
-    public bool ItemEquals(ItemValue _o) { return _o != null && _o.type == type; }
 
     public void Write(BinaryWriter _bw)
     {
@@ -184,8 +180,6 @@ public class ItemStack
     public bool IsEmpty() { return count < 1 || itemValue == null || itemValue.type == 0; }
     public ItemStack Clone() { return new ItemStack(itemValue?.Clone(), count); }
     public void Clear() { itemValue = ItemValue.None.Clone(); count = 0; }
-    public bool CanStackWith(ItemStack _o) { return _o != null && !_o.IsEmpty() && itemValue.type == _o.itemValue.type && !itemValue.HasQuality && count < itemValue.ItemClass.MaxCount; }
-    public bool CanStackPartlyWith(ItemStack _o) { return CanStackWith(_o); }
     /// <summary>Whether part of _count more fits; lowers _count to what fits.</summary>
     public bool CanStackPartly(ref int _count)
     {
@@ -320,7 +314,6 @@ public class Inventory
         slotData = new ItemInventoryData[_slots];
     }
     public int SlotCount { get { return ItemGrid.Length; } }
-    public int PUBLIC_SLOTS_COUNT { get { return ItemGrid.Length; } }
     public ItemStack GetItem(int _i) { return _i >= 0 && _i < ItemGrid.Length ? ItemGrid[_i] : ItemStack.Empty; }
     public ItemStack[] GetSlots() { return ItemGrid.items; }
     public void SetItem(int _i, ItemStack _s)
@@ -364,7 +357,6 @@ public class Inventory
     public bool IsHoldingGun() { return holdingItem != null && holdingItem.IsGun(); }
     public bool IsHoldingDynamicMelee() { return holdingItem != null && holdingItem.IsDynamicMelee(); }
     public bool IsHandSwitching() { return false; }
-    public ItemActionData GetActionData(int _action) { return holdingItemData.actionData[_action]; }
 
     /// <summary>Uses the held item's action (press, then release).</summary>
     public void Execute(int _actionIdx, bool _bReleased, PlayerActionsLocal _playerActions = null)

@@ -89,7 +89,6 @@ public static class CraftingManager
 {
     private static readonly List<Recipe> recipes = new List<Recipe>();
     public static List<Recipe> GetRecipes(string _itemName) { return recipes.Where(r => r.GetName() == _itemName).ToList(); }
-    public static List<Recipe> GetAllRecipes() { return recipes; }
     internal static void Load(XElement _e)
     {
         Recipe r = new Recipe
@@ -118,7 +117,6 @@ public class PlatformUserIdentifierAbs
 
 public class PersistentPlayerData
 {
-    public PlatformUserIdentifierAbs PrimaryId;
     public int EntityId;
     public Vector3i BedrollPos;
     public bool HasBedrollPos;

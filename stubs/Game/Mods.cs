@@ -76,7 +76,6 @@ public static class ModEvents
 {
     public struct SUnityUpdateData { }
     public struct SWorldShuttingDownData { }
-    public struct SGameStartDoneData { }
 
     public delegate void ModEventHandlerDelegate<T>(ref T _data) where T : struct;
 
@@ -97,5 +96,4 @@ public static class ModEvents
 
     public static readonly ModEvent<SUnityUpdateData> UnityUpdate = new ModEvent<SUnityUpdateData>();
     public static readonly ModEvent<SWorldShuttingDownData> WorldShuttingDown = new ModEvent<SWorldShuttingDownData>();
-    public static readonly ModEvent<SGameStartDoneData> GameStartDone = new ModEvent<SGameStartDoneData>();
 }

@@ -168,7 +168,6 @@ public partial class ConnectionManager : SingletonMonoBehaviour<ConnectionManage
 {
     /// <summary>One process is the single-player host; a test switches this to reach client paths.</summary>
     public bool IsServer = true;
-    public bool IsClient { get { return !IsServer; } }
     public bool IsSinglePlayer = true;
     public readonly List<NetPackage> Sent = new List<NetPackage>();
 

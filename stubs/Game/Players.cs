@@ -35,7 +35,6 @@ public partial class EntityPlayerLocal : EntityPlayer
     public static void DrawDynamicCrosshair(float _x, float _y, float _w, float _h, float _gap, float _outerAlpha, float _alpha, Color _color) { }
     public PlayerHand Hand = new PlayerHand();
     public ScreenEffects ScreenEffectManager;
-    public bool IsIgnoredByAIFlag;
     public bool HoldingItemLayerShown = true;
     public string PlayerDisplayName { get { return EntityName; } }
     public LocalPlayerUI PlayerUI { get { return LocalPlayerUI.GetUIForPlayer(this); } }

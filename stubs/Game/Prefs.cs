@@ -43,7 +43,6 @@ public class VersionInformation
     public int Major, Minor, Build;
     public VersionInformation(int _major, int _minor, int _build) { Major = _major; Minor = _minor; Build = _build; }
     public string LongStringNoBuild { get { return "V " + Major + "." + Minor; } }
-    public string LongString { get { return LongStringNoBuild + " (b" + Build + ")"; } }
 }
 
 public static class Constants
@@ -104,5 +103,5 @@ public enum TraderAreaStates { None, Protected }
 
 public static class MarchingCubes
 {
-    public const sbyte DensityAir = sbyte.MaxValue, DensityTerrain = sbyte.MinValue;
+    public const sbyte DensityTerrain = sbyte.MinValue;
 }

@@ -16,8 +16,6 @@ public partial class TileEntity : ILockTarget
     public event Action<TileEntity> TileEntityChanged;
 
     public Vector3i ToWorldPos() { return localChunkPos; }
-    public Vector3 ToWorldCenterPos() { return localChunkPos.ToVector3Center(); }
-    public Chunk GetChunk() { return chunk; }
     public virtual TileEntityType GetTileEntityType() { return TileEntityType.None; }
     public bool IsUserAccessing() { return accessingEntity != -1; }
     public void SetUserAccessing(bool _access, int _entityId = -1) { accessingEntity = _access ? Math.Max(0, _entityId) : -1; }
@@ -25,7 +23,6 @@ public partial class TileEntity : ILockTarget
     public virtual void UpdateTick(World _world) { }
     public virtual void OnRemove(World _world) { }
     public virtual void OnUnload(World _world) { }
-    public virtual void OnReadComplete() { }
     public virtual void write(PooledBinaryWriter _bw, StreamModeWrite _mode) { }
     public virtual void read(PooledBinaryReader _br, StreamModeRead _mode) { }
 
@@ -161,7 +158,6 @@ public class TEFeatureStorage : TEFeatureAbs
 {
     public ItemStackGrid ItemGrid = new ItemStackGrid(0);
     public string lootListName;
-    public bool bPlayerStorage = true;
 
     public override void Init(TileEntityComposite _parent, TileEntityFeatureData _featureData)
     {

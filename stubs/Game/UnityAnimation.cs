@@ -104,7 +104,6 @@ namespace UnityEngine
             foreach (StateMachineBehaviour b in _bs) b.OnStateExit(this, _info, 0);
         }
         public float GetLayerWeight(int _layer) { return _layer >= 0 && _layer < layerWeights.Count ? layerWeights[_layer] : 0f; }
-        public void SetLayerWeight(int _layer, float _w) { while (layerWeights.Count <= _layer) layerWeights.Add(0f); layerWeights[_layer] = _w; }
         public string GetLayerName(int _layer) { return _layer == 0 ? "Base Layer" : "Layer " + _layer; }
         public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int _layer)
         {

@@ -48,7 +48,6 @@ namespace UnityEngine
         public static Vector3 right { get { return new Vector3(1, 0, 0); } }
         public static Vector3 forward { get { return new Vector3(0, 0, 1); } }
         public static Vector3 back { get { return new Vector3(0, 0, -1); } }
-        public static Vector3 positiveInfinity { get { return new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity); } }
         public float magnitude { get { return MathF.Sqrt(x * x + y * y + z * z); } }
         public float sqrMagnitude { get { return x * x + y * y + z * z; } }
         public Vector3 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
@@ -82,10 +81,6 @@ namespace UnityEngine
             Vector3 v = b - a; float m = v.magnitude;
             return m <= d || m == 0f ? b : a + v / m * d;
         }
-        public static Vector3 ClampMagnitude(Vector3 v, float m) { return v.sqrMagnitude > m * m ? v.normalized * m : v; }
-        public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) { float s = n.sqrMagnitude; return s < 1e-10f ? v : v - n * (Dot(v, n) / s); }
-        public static Vector3 Project(Vector3 v, Vector3 n) { float s = n.sqrMagnitude; return s < 1e-10f ? zero : n * (Dot(v, n) / s); }
-        public static Vector3 Reflect(Vector3 v, Vector3 n) { return v - 2f * Dot(v, n) * n; }
         public static float Angle(Vector3 a, Vector3 b)
         {
             float d = MathF.Sqrt(a.sqrMagnitude * b.sqrMagnitude);
@@ -198,25 +193,6 @@ namespace UnityEngine
         public override string ToString() { return "(" + x + ", " + y + ", " + z + ", " + w + ")"; }
     }
 
-    public struct Matrix4x4
-    {
-        public Vector3 pos; public Quaternion rot; public Vector3 scale;
-        public static Matrix4x4 identity { get { return TRS(Vector3.zero, Quaternion.identity, Vector3.one); } }
-        public static Matrix4x4 TRS(Vector3 _p, Quaternion _r, Vector3 _s) { return new Matrix4x4 { pos = _p, rot = _r, scale = _s }; }
-        public Matrix4x4 inverse
-        {
-            get
-            {
-                Quaternion ir = Quaternion.Inverse(rot);
-                Vector3 s = new Vector3(scale.x == 0 ? 0 : 1 / scale.x, scale.y == 0 ? 0 : 1 / scale.y, scale.z == 0 ? 0 : 1 / scale.z);
-                return new Matrix4x4 { pos = Vector3.Scale(ir * -pos, s), rot = ir, scale = s };
-            }
-        }
-        public Vector3 MultiplyPoint(Vector3 _p) { return pos + rot * Vector3.Scale(_p, scale); }
-        public Vector3 MultiplyPoint3x4(Vector3 _p) { return MultiplyPoint(_p); }
-        public Vector3 MultiplyVector(Vector3 _v) { return rot * Vector3.Scale(_v, scale); }
-        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) { return TRS(a.MultiplyPoint(b.pos), a.rot * b.rot, Vector3.Scale(a.scale, b.scale)); }
-    }
 
     public struct Color : IEquatable<Color>
     {
@@ -229,12 +205,8 @@ namespace UnityEngine
         public static Color blue { get { return new Color(0, 0, 1); } }
         public static Color yellow { get { return new Color(1, 0.92f, 0.016f); } }
         public static Color cyan { get { return new Color(0, 1, 1); } }
-        public static Color magenta { get { return new Color(1, 0, 1); } }
         public static Color gray { get { return new Color(0.5f, 0.5f, 0.5f); } }
-        public static Color grey { get { return gray; } }
         public static Color clear { get { return new Color(0, 0, 0, 0); } }
-        public float maxColorComponent { get { return MathF.Max(r, MathF.Max(g, b)); } }
-        public float grayscale { get { return 0.299f * r + 0.587f * g + 0.114f * b; } }
         public Color linear { get { return this; } }
         public Color gamma { get { return this; } }
         public static Color operator *(Color c, float d) { return new Color(c.r * d, c.g * d, c.b * d, c.a * d); }
@@ -247,19 +219,6 @@ namespace UnityEngine
         public static bool operator !=(Color a, Color b) { return !a.Equals(b); }
         public static implicit operator Color(Vector4 v) { return new Color(v.x, v.y, v.z, v.w); }
         public static Color Lerp(Color a, Color b, float t) { t = Mathf.Clamp01(t); return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t); }
-        public static Color HSVToRGB(float h, float s, float v)
-        {
-            h = Mathf.Repeat(h, 1f) * 6f; int i = (int)h; float f = h - i, p = v * (1 - s), q = v * (1 - s * f), t = v * (1 - s * (1 - f));
-            switch (i) { case 0: return new Color(v, t, p); case 1: return new Color(q, v, p); case 2: return new Color(p, v, t); case 3: return new Color(p, q, v); case 4: return new Color(t, p, v); default: return new Color(v, p, q); }
-        }
-        public static void RGBToHSV(Color c, out float h, out float s, out float v)
-        {
-            float max = c.maxColorComponent, min = MathF.Min(c.r, MathF.Min(c.g, c.b)), d = max - min;
-            v = max; s = max > 0 ? d / max : 0;
-            if (d <= 0) { h = 0; return; }
-            if (max == c.r) h = (c.g - c.b) / d; else if (max == c.g) h = 2 + (c.b - c.r) / d; else h = 4 + (c.r - c.g) / d;
-            h = Mathf.Repeat(h / 6f, 1f);
-        }
         public bool Equals(Color o) { return r == o.r && g == o.g && b == o.b && a == o.a; }
         public override bool Equals(object o) { return o is Color c && Equals(c); }
         public override int GetHashCode() { return HashCode.Combine(r, g, b, a); }
@@ -280,7 +239,6 @@ namespace UnityEngine
         public const float PI = MathF.PI;
         public const float Deg2Rad = MathF.PI / 180f;
         public const float Rad2Deg = 180f / MathF.PI;
-        public const float Infinity = float.PositiveInfinity;
         public const float NegativeInfinity = float.NegativeInfinity;
         public const float Epsilon = float.Epsilon;
         public static float Abs(float v) { return MathF.Abs(v); }
@@ -307,7 +265,6 @@ namespace UnityEngine
         public static int Min(params int[] v) { int m = v[0]; foreach (int f in v) m = Min(m, f); return m; }
         public static int Max(params int[] v) { int m = v[0]; foreach (int f in v) m = Max(m, f); return m; }
         public static float Floor(float v) { return MathF.Floor(v); }
-        public static float Ceil(float v) { return MathF.Ceiling(v); }
         public static float Round(float v) { return MathF.Round(v, MidpointRounding.ToEven); }
         public static int FloorToInt(float v) { return (int)MathF.Floor(v); }
         public static int CeilToInt(float v) { return (int)MathF.Ceiling(v); }
@@ -318,32 +275,21 @@ namespace UnityEngine
         public static float Lerp(float a, float b, float t) { return a + (b - a) * Clamp01(t); }
         public static float LerpUnclamped(float a, float b, float t) { return a + (b - a) * t; }
         public static float InverseLerp(float a, float b, float v) { return a != b ? Clamp01((v - a) / (b - a)) : 0f; }
-        public static float LerpAngle(float a, float b, float t) { return a + DeltaAngle(a, b) * Clamp01(t); }
         public static float MoveTowards(float c, float t, float d) { return Abs(t - c) <= d ? t : c + Sign(t - c) * d; }
         public static float MoveTowardsAngle(float c, float t, float d) { float dl = DeltaAngle(c, t); return -d < dl && dl < d ? t : MoveTowards(c, c + dl, d); }
         public static float Repeat(float t, float l) { return Clamp(t - Floor(t / l) * l, 0f, l); }
-        public static float PingPong(float t, float l) { t = Repeat(t, l * 2f); return l - Abs(t - l); }
         public static float DeltaAngle(float c, float t) { float d = Repeat(t - c, 360f); return d > 180f ? d - 360f : d; }
         public static float SmoothStep(float a, float b, float t) { t = Clamp01(t); t = -2f * t * t * t + 3f * t * t; return b * t + a * (1f - t); }
         public static float SmoothDamp(float c, float t, ref float v, float s) { v = 0f; return Lerp(c, t, Time.deltaTime / Max(s, 1e-4f)); }
-        public static float SmoothDampAngle(float c, float t, ref float v, float s) { v = 0f; return LerpAngle(c, t, Time.deltaTime / Max(s, 1e-4f)); }
-        public static bool Approximately(float a, float b) { return Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), Epsilon * 8f); }
-        public static float PerlinNoise(float x, float y) { return 0.5f + 0.5f * MathF.Sin(x * 1.7f + y * 2.3f); }
-        public static int NextPowerOfTwo(int v) { int p = 1; while (p < v) p <<= 1; return p; }
-        public static float GammaToLinearSpace(float v) { return v; }
-        public static float LinearToGammaSpace(float v) { return v; }
     }
 
     public static class Random
     {
         private static System.Random rng = new System.Random(1);
-        public static void InitState(int _seed) { rng = new System.Random(_seed); }
         public static float value { get { return (float)rng.NextDouble(); } }
         public static float Range(float a, float b) { return a + (b - a) * value; }
         public static int Range(int a, int b) { return b <= a ? a : rng.Next(a, b); }
         public static Vector3 insideUnitSphere { get { Vector3 v; do v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1f); return v; } }
-        public static Vector3 onUnitSphere { get { return insideUnitSphere.normalized; } }
-        public static Vector2 insideUnitCircle { get { Vector2 v; do v = new Vector2(Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1f); return v; } }
         public static Quaternion rotation { get { return Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f)); } }
     }
 
@@ -353,8 +299,6 @@ namespace UnityEngine
         public Rect(float _x, float _y, float _w, float _h) { x = _x; y = _y; width = _w; height = _h; }
         public Rect(Vector2 _p, Vector2 _s) { x = _p.x; y = _p.y; width = _s.x; height = _s.y; }
         public static Rect MinMaxRect(float _xmin, float _ymin, float _xmax, float _ymax) { return new Rect(_xmin, _ymin, _xmax - _xmin, _ymax - _ymin); }
-        public float xMin { get { return x; } set { width += x - value; x = value; } }
-        public float yMin { get { return y; } set { height += y - value; y = value; } }
         public float xMax { get { return x + width; } set { width = value - x; } }
         public float yMax { get { return y + height; } set { height = value - y; } }
         public Vector2 center { get { return new Vector2(x + width / 2f, y + height / 2f); } set { x = value.x - width / 2f; y = value.y - height / 2f; } }
@@ -372,18 +316,14 @@ namespace UnityEngine
         public Vector3 min { get { return center - extents; } }
         public Vector3 max { get { return center + extents; } }
         public bool Contains(Vector3 _p) { Vector3 a = min, b = max; return _p.x >= a.x && _p.x <= b.x && _p.y >= a.y && _p.y <= b.y && _p.z >= a.z && _p.z <= b.z; }
-        public bool Intersects(Bounds _o) { Vector3 a = min, b = max, c = _o.min, d = _o.max; return a.x <= d.x && b.x >= c.x && a.y <= d.y && b.y >= c.y && a.z <= d.z && b.z >= c.z; }
         public void Encapsulate(Vector3 _p) { Vector3 a = Vector3.Min(min, _p), b = Vector3.Max(max, _p); center = (a + b) * 0.5f; extents = (b - a) * 0.5f; }
         public void Encapsulate(Bounds _b) { Encapsulate(_b.min); Encapsulate(_b.max); }
-        public void Expand(float _a) { extents += Vector3.one * (_a * 0.5f); }
         public Vector3 ClosestPoint(Vector3 _p) { return Vector3.Min(Vector3.Max(_p, min), max); }
-        public float SqrDistance(Vector3 _p) { return (ClosestPoint(_p) - _p).sqrMagnitude; }
     }
 
     public struct Ray
     {
         public Vector3 origin, direction;
         public Ray(Vector3 _o, Vector3 _d) { origin = _o; direction = _d.normalized; }
-        public Vector3 GetPoint(float _d) { return origin + direction * _d; }
     }
 }

@@ -96,7 +96,6 @@ namespace UnityEngine
         public bool TryGetComponent<T>(out T _c) where T : class { _c = GetComponent<T>(); return _c != null; }
         public T AddComponent<T>() where T : Component, new() { return gameObject.AddComponent<T>(); }
         public bool CompareTag(string _tag) { return tag == _tag; }
-        public void SendMessage(string _m, object _v = null) { }
         internal override void OnDestroyObject()
         {
             base.OnDestroyObject();
@@ -296,9 +295,6 @@ namespace UnityEngine
             _p?.children.Add(this);
             if (_worldStays) { position = wp; rotation = wr; }
         }
-        public void SetAsFirstSibling() { if (parentT != null) { parentT.children.Remove(this); parentT.children.Insert(0, this); } }
-        public void SetAsLastSibling() { if (parentT != null) { parentT.children.Remove(this); parentT.children.Add(this); } }
-        public int GetSiblingIndex() { return parentT == null ? 0 : parentT.children.IndexOf(this); }
         public Transform Find(string _path)
         {
             Transform t = this;
@@ -336,8 +332,6 @@ namespace UnityEngine
         public Vector3 forward { get { return rotation * Vector3.forward; } set { rotation = Quaternion.LookRotation(value); } }
         public Vector3 right { get { return rotation * Vector3.right; } }
         public Vector3 up { get { return rotation * Vector3.up; } }
-        public Matrix4x4 localToWorldMatrix { get { return Matrix4x4.TRS(position, rotation, lossyScale); } }
-        public Matrix4x4 worldToLocalMatrix { get { return localToWorldMatrix.inverse; } }
 
         public Vector3 TransformPoint(Vector3 _p) { return position + rotation * Vector3.Scale(_p, lossyScale); }
         public Vector3 InverseTransformPoint(Vector3 _p)
@@ -346,9 +340,6 @@ namespace UnityEngine
             return new Vector3(s.x == 0 ? 0 : d.x / s.x, s.y == 0 ? 0 : d.y / s.y, s.z == 0 ? 0 : d.z / s.z);
         }
         public Vector3 TransformDirection(Vector3 _d) { return rotation * _d; }
-        public Vector3 InverseTransformDirection(Vector3 _d) { return Quaternion.Inverse(rotation) * _d; }
-        public Vector3 TransformVector(Vector3 _d) { return rotation * Vector3.Scale(_d, lossyScale); }
-        public void Translate(Vector3 _d) { localPosition += _d; }
         public void Rotate(Vector3 _euler) { localRotation = localRotation * Quaternion.Euler(_euler); }
         public void Rotate(float _x, float _y, float _z) { Rotate(new Vector3(_x, _y, _z)); }
         public void LookAt(Vector3 _p) { Vector3 d = _p - position; if (d.sqrMagnitude > 0f) rotation = Quaternion.LookRotation(d); }
@@ -366,8 +357,6 @@ namespace UnityEngine
         public void Reset() { }
     }
     public sealed class WaitForSeconds : YieldInstruction { internal readonly float seconds; public WaitForSeconds(float _s) { seconds = _s; } }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
     public class WaitForSecondsRealtime : CustomYieldInstruction
     {
         private readonly float until;
@@ -439,16 +428,8 @@ namespace UnityEngine
 
     public static class Application
     {
-        public static bool isPlaying = true;
         public static bool isQuitting;
-        public static bool isEditor;
-        public static bool isBatchMode = true;
-        public static string persistentDataPath { get { return GameIO.GetUserGameDataDir(); } }
-        public static string dataPath { get { return GameIO.GetUserGameDataDir(); } }
-        public static RuntimePlatform platform { get { return RuntimePlatform.LinuxPlayer; } }
-        public static string unityVersion = "stand-in";
         public static int targetFrameRate = -1;
-        public static bool runInBackground = true;
         public static event Action quitting;
         public static void Quit()
         {
@@ -459,7 +440,6 @@ namespace UnityEngine
         }
     }
 
-    public enum RuntimePlatform { WindowsPlayer, LinuxPlayer, OSXPlayer }
 
     public static class Debug
     {
@@ -468,10 +448,6 @@ namespace UnityEngine
         public static void LogError(object _m) { Console.Error.WriteLine("ERR " + _m); }
         public static void LogException(Exception _e) { Console.Error.WriteLine("EXC " + _e); }
         public static void LogFormat(string _f, params object[] _a) { Log(string.Format(_f, _a)); }
-        public static void LogWarningFormat(string _f, params object[] _a) { LogWarning(string.Format(_f, _a)); }
-        public static void LogErrorFormat(string _f, params object[] _a) { LogError(string.Format(_f, _a)); }
-        public static void DrawLine(Vector3 _a, Vector3 _b, Color _c = default, float _d = 0f) { }
-        public static void DrawRay(Vector3 _a, Vector3 _b, Color _c = default, float _d = 0f) { }
     }
 
     public static class Time
@@ -482,11 +458,7 @@ namespace UnityEngine
         public static float unscaledDeltaTime;
         public static float realtimeSinceStartup;
         public static float timeScale = 1f;
-        public static float fixedDeltaTime = 0.02f;
-        public static float fixedTime { get { return time; } }
-        public static float smoothDeltaTime { get { return deltaTime; } }
         public static int frameCount;
-        public static double timeAsDouble { get { return time; } }
 
         /// <summary>Advances the clocks by one frame of _dt seconds (scaled game time stops while paused).</summary>
         internal static void Advance(float _dt, bool _paused)

@@ -98,7 +98,6 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled = true;
-        public bool isTrigger;
         public Bounds bounds;
     }
 }

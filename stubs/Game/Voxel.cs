@@ -7,7 +7,6 @@ public class HitInfoDetails
     public Vector3i blockPos;
     public BlockValue blockValue;
     public float distanceSq;
-    public int clrIdx;
     public HitInfoDetails Clone() { return (HitInfoDetails)MemberwiseClone(); }
 }
 
@@ -40,7 +39,6 @@ public class WorldRayHitInfo
 public static class Voxel
 {
     public static WorldRayHitInfo voxelRayHitInfo = new WorldRayHitInfo();
-    public static WorldRayHitInfo phyxRaycastHit { get { return voxelRayHitInfo; } }
 
     /// <summary>Walks the ray in small steps; the first living entity (not one the ray starts in) or non-air block stops it.</summary>
     public static bool Raycast(World _world, Ray _ray, float _distance, int _layerMask, int _hitMask, float _sphereRadius)

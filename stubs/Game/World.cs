@@ -32,7 +32,6 @@ public class Chunk
     public readonly Dictionary<Vector3i, TileEntity> tileEntities = new Dictionary<Vector3i, TileEntity>();
     public readonly Dictionary<Vector3i, BlockEntityData> blockEntities = new Dictionary<Vector3i, BlockEntityData>();
     public Chunk(int _x, int _z) { X = _x; Z = _z; }
-    public Vector3i ChunkPos { get { return new Vector3i(X, 0, Z); } }
     public long Key { get { return WorldChunkCache.MakeChunkKey(X, Z); } }
     public BlockEntityData GetBlockEntity(Vector3i _worldPos) { return blockEntities.TryGetValue(_worldPos, out BlockEntityData d) ? d : null; }
     public TileEntity GetTileEntity(Vector3i _worldPos) { return tileEntities.TryGetValue(_worldPos, out TileEntity t) ? t : null; }
@@ -66,10 +65,8 @@ public partial class World : WorldBase
 
     public EntityPlayerLocal GetPrimaryPlayer() { return primary; }
     public int GetPrimaryPlayerId() { return primary != null ? primary.entityId : -1; }
-    public List<EntityPlayerLocal> GetLocalPlayers() { return primary != null ? new List<EntityPlayerLocal> { primary } : new List<EntityPlayerLocal>(); }
     public override bool IsRemote() { return !ConnectionManager.Instance.IsServer; }
     public override Entity GetEntity(int _id) { return Entities.dict.TryGetValue(_id, out Entity e) ? e : null; }
-    public GameRandom GetGameRandom() { return rand; }
 
     // --- positions
     public static Vector3i worldToBlockPos(Vector3 _p) { return new Vector3i(Mathf.FloorToInt(_p.x), Mathf.FloorToInt(_p.y), Mathf.FloorToInt(_p.z)); }
@@ -80,9 +77,7 @@ public partial class World : WorldBase
     public bool IsPositionInBounds(Vector3 _p) { return _p.y > 0f && _p.y < 255f && Mathf.Abs(_p.x) < 10000f && Mathf.Abs(_p.z) < 10000f; }
 
     // --- time of day: 1000 ticks an hour, a day of 24000 ticks
-    public int WorldHour { get { return (int)(worldTime / 1000 % 24); } }
     public bool IsDark() { float h = worldTime % 24000 / 1000f; return h < DawnHour || h >= DuskHour; }
-    public bool IsDaytime() { return !IsDark(); }
     public float GetLightBrightness(Vector3i _p) { return IsDark() ? 0.1f : 1f; }
 
     // --- blocks

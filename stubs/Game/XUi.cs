@@ -25,7 +25,6 @@ public class LocalPlayerUI : MonoBehaviour
     }
     public static LocalPlayerUI GetUIForPrimaryPlayer() { return PlayerUIs.Count > 0 ? PlayerUIs[PlayerUIs.Count - 1] : null; }
     public static LocalPlayerUI GetUIForPlayer(EntityPlayerLocal _p) { return PlayerUIs.Find(u => u.entityPlayer == _p); }
-    public static bool IsAnyComboBoxFocused { get { return false; } }
     private void Update() { xui?.Update(Time.deltaTime); }
 }
 
@@ -83,7 +82,6 @@ public class XUi
     public LocalPlayerUI playerUI;
     public XUiM_PlayerInventory PlayerInventory;
     private readonly Dictionary<string, XUiWindowGroup> groups = new Dictionary<string, XUiWindowGroup>();
-    public IEnumerable<XUiWindowGroup> WindowGroups { get { return groups.Values; } }
 
     public XUi(LocalPlayerUI _ui)
     {
@@ -127,7 +125,6 @@ public class XUi
         foreach (XUiWindowGroup g in groups.Values) { T t = g.Controller.GetChildByType<T>(); if (t != null) return t; }
         return null;
     }
-    public XUiController GetWindow(string _name) { return FindWindowGroupByName(_name)?.Controller; }
     public XUiC_Radial RadialWindow { get { return GetWindowByType<XUiC_Radial>(); } }
     /// <summary>No atlases are loaded here: null.</summary>
     public INGUIAtlas GetAtlasByName(string _atlasName, string _spriteName) { return null; }
@@ -195,7 +192,6 @@ public class XUiController
         for (XUiController p = Parent; p != null; p = p.Parent) if (p is T t) return t;
         return null;
     }
-    public void RefreshBindings(bool _forceAll = false) { IsDirty = false; }
     public void SetAllChildrenDirty(bool _includeViewComponents = false) { IsDirty = true; foreach (XUiController c in Children) c.SetAllChildrenDirty(); }
 }
 
@@ -233,7 +229,7 @@ public class XUiV_Window : XUiView { }
 public class XUiV_Grid : XUiView { public int Columns, Rows; public override void SetAttribute(string _name, string _value) { base.SetAttribute(_name, _value); if (_name == "cols") int.TryParse(_value, out Columns); } }
 public class XUiV_ScrollView : XUiView { }
 public class XUiV_Texture : XUiView { public Texture Texture; public Color Color = Color.white; }
-public class XUiV_Button : XUiView { public string DefaultSpriteName; public Color DefaultSpriteColor = Color.white; public bool Selected; }
+public class XUiV_Button : XUiView { public bool Selected; }
 public class XUiV_Sprite : XUiView
 {
     public string UIAtlas;
