@@ -77,6 +77,13 @@ namespace NecromancerTome.Tests
             Assert.Equal(10, p.bag.GetItemCount(ItemClass.GetItem("foodRawMeat")));
             Assert.Equal(2, p.bag.GetItemCount(ItemClass.GetItem("resourceLeather")));
             Assert.Equal(5, p.bag.GetItemCount(ItemClass.GetItem("resourceBone")));
+
+            // release: the last sack lets a rabbit out, a sack animal again by the mod's data
+            p.inventory.Execute(0, true);
+            Assert.True(p.inventory.GetItem(0).IsEmpty());
+            EntityAlive freed = p.world.Entities.list.OfType<EntityAlive>().Last(e => e.EntityClass.entityClassName == "animalRabbit");
+            Assert.Equal(Localization.Get("necroRabbitGrab"), freed.GetActivationText(p.world, Vector3i.zero, BlockValue.Air, p));
+            p.world.RemoveEntity(freed.entityId, EnumRemoveEntityReason.Despawned);
         }
 
         [Fact]
