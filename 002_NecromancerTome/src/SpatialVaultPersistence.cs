@@ -5,7 +5,7 @@ using UnityEngine;
 namespace NecromancerTome
 {
     // Хранилище сумки в байтах: блок SpatialVaultBlobIO (метка, длина), внутри - число ячеек и
-    // сами стаки. Нечитаемый блок даёт null, и хранилище сущности помечается нечитаемым.
+    // сами стаки. Нечитаемый, обрезанный или чужой блок даёт null.
     public static class SpatialVaultPersistence
     {
         private const byte PayloadVersion = 1;
@@ -47,7 +47,7 @@ namespace NecromancerTome
                         if (pr.ReadByte() != PayloadVersion)
                             return null;
                         ItemStack[] items = ItemStack.ReadArray(pr);
-                        Bag bag = new Bag(items.Length);
+                        Bag bag = new Bag(new Vector2i(items.Length, 1), XUiC_ItemStack.StackLocationTypes.Equipment, null);
                         bag.SetSlots(items);
                         return bag;
                     }

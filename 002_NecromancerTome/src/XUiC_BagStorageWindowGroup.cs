@@ -5,6 +5,7 @@ using UnityEngine.Scripting;
 namespace NecromancerTome
 {
     // Окно хранилища над любой сумкой (Bag): содержимое урны, сумка одержимого, труп.
+    // Ячейки окна показывают сумку, правки игрока в ячейках пишутся в сумку.
     // Правки сумки сообщаются владельцу, закрытие - тоже.
     [Preserve]
     public class XUiC_BagStorageWindowGroup : XUiController
@@ -19,11 +20,15 @@ namespace NecromancerTome
         private Func<bool> _keepCb;
         private bool _changed;
         private XUiV_Label _titleLabel;
+        private XUiC_ItemStackGrid _grid;
 
         public override void Init()
         {
             base.Init();
             _titleLabel = GetChildById("title")?.ViewComponent as XUiV_Label;
+            _grid = GetChildByType<XUiC_ItemStackGrid>();
+            if (_grid != null)
+                _grid.SlotChanged += OnSlotChanged;
         }
 
         /// <summary>
@@ -59,6 +64,7 @@ namespace NecromancerTome
             _changed = false;
             if (_storage != null)
                 _storage.ItemGrid.OnChanged += OnGridChanged;
+            ShowSlots();
         }
 
         public override void Update(float _dt)
@@ -102,6 +108,24 @@ namespace NecromancerTome
         private void OnGridChanged()
         {
             _changed = true;
+            ShowSlots();
+        }
+
+        // стаки сумки - в ячейки окна, ячейки сверх размера сумки скрыты
+        private void ShowSlots()
+        {
+            if (_grid == null || _storage == null)
+                return;
+            _grid.SetStacks(_storage.GetSlots());
+            for (int i = 0; i < _grid.itemControllers.Length; i++)
+                _grid.itemControllers[i].ViewComponent.IsVisible = i < _storage.SlotCount;
+        }
+
+        // игрок положил или взял стак - он идёт в сумку, её событие изменения сообщит владельцу
+        private void OnSlotChanged(int _slot, ItemStack _stack)
+        {
+            if (_storage != null && _slot >= 0 && _slot < _storage.SlotCount)
+                _storage.SetSlot(_slot, _stack.Clone());
         }
     }
 }

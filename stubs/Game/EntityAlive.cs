@@ -43,7 +43,7 @@ public partial class EntityAlive : Entity
         hasAI = !(this is EntityPlayer) && !(this is EntityLootContainer);
         emodel = EModelBase.Create(this);
         foreach (string b in _ec.Properties.GetString("Buffs").Split(',', StringSplitOptions.RemoveEmptyEntries)) Buffs.AddBuff(b.Trim());
-        bag = new Bag(_ec.Properties.Contains("BagSize") ? _ec.Properties.GetInt("BagSize") : 0) { entity = this };
+        bag = new Bag(new Vector2i(_ec.Properties.Contains("BagSize") ? _ec.Properties.GetInt("BagSize") : 0, 1), XUiC_ItemStack.StackLocationTypes.Backpack, this);
     }
 
     // --- targets

@@ -279,8 +279,7 @@ public class Bag
     public readonly ItemStackGrid ItemGrid;
     public Entity entity;
     public string lootList;
-    public Bag(int _slots = 45) { ItemGrid = new ItemStackGrid(_slots); }
-    public Bag(Vector2i _size, XUiC_ItemStack.StackLocationTypes _where = XUiC_ItemStack.StackLocationTypes.Backpack, Entity _owner = null) : this(_size.x * _size.y) { entity = _owner; }
+    public Bag(Vector2i _size, XUiC_ItemStack.StackLocationTypes _where = XUiC_ItemStack.StackLocationTypes.Backpack, Entity _owner = null) { ItemGrid = new ItemStackGrid(_size.x * _size.y); entity = _owner; }
     public int SlotCount { get { return ItemGrid.Length; } }
     public bool Touched { get { return ItemGrid.Touched; } set { ItemGrid.Touched = value; } }
     public ItemStack[] GetSlots() { return ItemGrid.items; }

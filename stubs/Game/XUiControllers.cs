@@ -242,6 +242,18 @@ public partial class XUiC_ItemStack : XUiController, IItemStackController
     private ItemStack itemStack = ItemStack.Empty.Clone();
     public ItemStack ItemStack { get { return itemStack; } set { itemStack = value ?? ItemStack.Empty.Clone(); IsDirty = true; } }
     XUiWindowGroup IItemStackController.WindowGroup { get { return windowGroup; } }
+    /// <summary>The player clicks the slot with _cursor on the mouse: a like stack takes what fits, else the two swap
+    /// (an empty cursor takes the stack up). Returns the cursor after; the slot tells its grid.</summary>
+    public ItemStack Click(ItemStack _cursor)
+    {
+        ItemStack cursor = _cursor?.Clone() ?? ItemStack.Empty.Clone();
+        int n = itemStack.IsEmpty() || cursor.IsEmpty() ? 0 : itemStack.StackTransferCount(cursor);
+        if (n > 0) { itemStack.count += n; cursor.count -= n; if (cursor.count <= 0) cursor = ItemStack.Empty.Clone(); }
+        else { ItemStack was = itemStack; itemStack = cursor; cursor = was; }
+        IsDirty = true;
+        GetParentByType<XUiC_ItemStackGrid>()?.HandleSlotChanged(this);
+        return cursor;
+    }
 }
 
 /// <summary>A slot that takes only the item classes set on it.</summary>
@@ -268,6 +280,9 @@ public partial class XUiC_ItemStackGrid : XUiController
         if (b != null) for (int i = 0; i < itemControllers.Length; i++) itemControllers[i].ViewComponent.IsVisible = i < b.Length;
     }
     public ItemStack[] getUISlots() { return itemControllers.Select(c => c.ItemStack).ToArray(); }
+    /// <summary>Hears of a slot the player changed: the backend takes the slots, then SlotChanged fires.</summary>
+    public event Action<int, ItemStack> SlotChanged;
+    public void HandleSlotChanged(XUiC_ItemStack _slot) { UpdateBackend(getUISlots()); SlotChanged?.Invoke(Array.IndexOf(itemControllers, _slot), _slot.ItemStack); }
     public void SetStacks(ItemStack[] _stackList)
     {
         for (int i = 0; i < itemControllers.Length; i++) itemControllers[i].ItemStack = _stackList != null && i < _stackList.Length && _stackList[i] != null ? _stackList[i].Clone() : ItemStack.Empty.Clone();

@@ -45,6 +45,9 @@ namespace NecromancerTome.Tests
         /// <summary>A block position on the ground at the offset from the player's feet.</summary>
         public Vector3i Cell(int _dx, int _dz) { return World.worldToBlockPos(Player.position) + new Vector3i(_dx, 0, _dz); }
 
+        /// <summary>The shown item slots of the mod's storage window.</summary>
+        public XUiC_ItemStack[] StorageSlots() { return Player.PlayerUI.xui.GetWindowByType<XUiC_BagStorageWindowGroup>().GetChildByType<XUiC_ItemStackGrid>().itemControllers.Where(c => c.ViewComponent.IsVisible).ToArray(); }
+
         public void Place(string _block, Vector3i _pos) { Game.World.SetBlockRPC(_pos, Block.GetBlockValue(_block), Player.entityId); }
     }
 

@@ -128,7 +128,7 @@ namespace NecromancerTome.Tests
             XUi xui = p.PlayerUI.xui;
             XUiC_NecroHerbPanel panel = xui.GetWindowByType<XUiC_NecroHerbPanel>();
             XUiView scroll = xui.GetWindowByType<XUiC_BagStorageWindowGroup>().GetChildById("scroll").ViewComponent;
-            void Open() { XUiC_BagStorageWindowGroup.Open(xui, p, new Bag(9), null, "vault", null, null); }
+            void Open() { XUiC_BagStorageWindowGroup.Open(xui, p, new Bag(new Vector2i(9, 1)), null, "vault", null, null); }
             void Close() { p.PlayerUI.windowManager.Close(XUiC_BagStorageWindowGroup.ID); }
             try
             {
@@ -312,12 +312,14 @@ namespace NecromancerTome.Tests
                 Assert.True(LockManager.Instance.IsLockedServer(z, 0));
                 ItemStack[] first = z.bag.GetSlots().Select(s => s.Clone()).ToArray();
                 Assert.Contains(first, s => !s.IsEmpty());
+                Assert.Equal(Stacks(first), Stacks(g.StorageSlots().Select(s => s.ItemStack).ToArray()));
                 Assert.EndsWith("(searched)", z.GetActivationText(p.world, c, BlockValue.Air, p));
                 wm.Close(XUiC_BagStorageWindowGroup.ID);
                 Assert.False(LockManager.Instance.IsLockedServer(z, 0));
                 z.OnEntityActivated(search, c, p);
                 Assert.Equal(Stacks(first), Stacks(z.bag.GetSlots()));
-                z.bag.Clear();
+                foreach (XUiC_ItemStack s in g.StorageSlots()) Assert.True(p.PlayerUI.xui.PlayerInventory.AddItem(s.Click(ItemStack.Empty)));
+                Assert.True(z.bag.IsEmpty());
                 g.Frames(1.1f);
                 Assert.NotNull(p.world.GetEntity(id));
                 Assert.EndsWith("(empty)", z.GetActivationText(p.world, c, BlockValue.Air, p));

@@ -11,7 +11,7 @@ namespace NecromancerTome.Tests
         [Fact]
         public void VaultPayloadRoundTripsABagAndRefusesForeignBytes()
         {
-            Bag bag = new Bag(4);
+            Bag bag = new Bag(new Vector2i(4, 1));
             bag.SetSlot(1, new ItemStack(ItemClass.GetItem("resourceBone"), 7));
             bag.SetSlot(3, new ItemStack(ItemClass.GetItem("necroSkull"), 1));
             Bag back = SpatialVaultPersistence.ParsePayload(SpatialVaultPersistence.BuildPayload(bag));

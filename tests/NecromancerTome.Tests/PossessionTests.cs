@@ -210,6 +210,9 @@ namespace NecromancerTome.Tests
             Assert.Equal("meleeWpnClubWoodenClub", SpatialVaultPersistence.ParsePayload(File.ReadAllBytes(BagFile)).GetSlots()[3].itemValue.ItemClass.Name);
             Tap(p.playerInput.Inventory);
             Assert.True(p.PlayerUI.windowManager.IsWindowOpen(XUiC_BagStorageWindowGroup.ID));
+            Assert.True(g.StorageSlots()[0].Click(new ItemStack(ItemClass.GetItem("resourceBone"), 2)).IsEmpty());
+            g.Frames(0.1f);
+            Assert.Equal(2, SpatialVaultPersistence.ParsePayload(File.ReadAllBytes(BagFile)).GetItemCount(ItemClass.GetItem("resourceBone")));
             Vector3 body = z.position;
             p.playerInput.Move.Y = 1f;
             g.Frames(0.5f);
@@ -220,7 +223,7 @@ namespace NecromancerTome.Tests
             Assert.False(Possession.Active);
             Assert.False(p.PlayerUI.windowManager.IsWindowOpen(XUiC_BagStorageWindowGroup.ID));
             Assert.False(File.Exists(BagFile));
-            Assert.Equal("meleeWpnClubWoodenClub", Assert.Single(Sack(w, z.position)).itemValue.ItemClass.Name);
+            Assert.Equal(new[] { "resourceBone", "meleeWpnClubWoodenClub" }, Sack(w, z.position).Select(s => s.itemValue.ItemClass.Name));
             Waypoint mark = Assert.Single(p.Waypoints.Collection);
             Assert.Equal(World.worldToBlockPos(z.position), mark.pos);
             Assert.Equal(Localization.Get("necroZombieBagWaypoint"), mark.name);

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -27,7 +26,7 @@ namespace NecromancerTome.Tests
         private List<string> Dropped() { return s.Dropped(); }
         private BlockActivationCommand[] Menu(Vector3i _p) { BlockValue bv = W.GetBlock(_p); return bv.Block.GetBlockActivationCommands(W, bv, _p, P); }
         private bool Activate(Vector3i _p, string _cmd) { BlockValue bv = W.GetBlock(_p); Menu(_p); return bv.Block.OnBlockActivated(_cmd, W, _p, bv, P); }
-        private Bag ContentsBag() { return (Bag)typeof(XUiC_BagStorageWindowGroup).GetField("_storage", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(P.PlayerUI.xui.GetWindowByType<XUiC_BagStorageWindowGroup>()); }
+        private XUiC_ItemStack[] Slots() { return g.StorageSlots(); }
 
         [Fact]
         public void PlacedSkullUrnIsRegisteredWithItsSkullAndRemovalDropsSkullAndSampleButUnloadDoesNot()
@@ -201,20 +200,22 @@ namespace NecromancerTome.Tests
             {
                 TEFeatureCinerarium u = Urn("necroCinerarium", p);
                 g.Run("necrourn " + Xyz(p) + " contents");
-                Assert.Equal(1, ContentsBag().SlotCount);
-                ContentsBag().SetSlot(0, new ItemStack(Item("necroSkull"), 3));
+                Assert.Single(Slots());
+                Assert.True(Slots()[0].Click(new ItemStack(Item("necroSkull"), 3)).IsEmpty());
                 g.Frames(0.2f);
-                Assert.True(u.HasSkull);
+                Assert.Contains("череп True", g.RunText("necrourn " + Xyz(p)));
+                Assert.Equal(1, Slots()[0].ItemStack.count);
                 Assert.Equal(2, P.bag.GetItemCount(Item("necroSkull")));
                 TEFeatureCinerarium pr = Urn("necroCinerariumProspector", q);
                 P.PlayerUI.windowManager.CloseAllOpenModalWindows();
                 Assert.True(Activate(q, "TEFeatureCinerarium:trunk"));
-                Assert.Equal(2, ContentsBag().SlotCount);
-                ContentsBag().SetSlot(1, new ItemStack(Item("foodRawMeat"), 2));
+                Assert.Equal(2, Slots().Length);
+                Slots()[1].Click(new ItemStack(Item("foodRawMeat"), 2));
                 g.Frames(0.2f);
                 Assert.Equal(Localization.Get("necroProspectorBadSample"), GameManager.Tooltips.Last());
                 Assert.Equal(2, P.bag.GetItemCount(Item("foodRawMeat")));
-                ContentsBag().SetSlot(1, new ItemStack(Item("resourceScrapIron"), 5));
+                Assert.True(Slots()[1].ItemStack.IsEmpty());
+                Slots()[1].Click(new ItemStack(Item("resourceScrapIron"), 5));
                 g.Frames(0.2f);
                 Assert.Equal(("resourceScrapIron", 1), (pr.Sample.itemValue.ItemClass.Name, pr.Sample.count));
                 Assert.Equal(4, P.bag.GetItemCount(Item("resourceScrapIron")));
