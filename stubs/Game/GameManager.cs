@@ -51,6 +51,7 @@ public class GameManager : MonoBehaviour
         MenuUI?.windowManager.Close(XUiC_MainMenu.ID);
         World = new World();
         EntityPlayerLocal player = World.CreateLocalPlayer(_playerPos);
+        World.Load();
         Debug.Log("[STAND-IN] world " + _worldName + "/" + _saveName + " started, player " + player.entityId);
         return player;
     }

@@ -119,31 +119,37 @@ public partial class World : WorldBase
         if (!sameBlock) { c.blockEntities.Remove(_pos); old.Block.OnBlockRemoved(this, _pos, old); }
         if (_bv.isair && _pos.y > GroundY) blocks.Remove(_pos); else blocks[_pos] = _bv;
         if (sameBlock) return;
+        AddBlockEntity(c, _pos, _bv);
+        if (AddTileEntity(c, _pos, _bv) is TileEntityComposite comp)
+        {
+            EntityPlayer placer = GetEntity(_changingEntityId) as EntityPlayer;
+            comp.PlayerPlaced = placer != null;
+            if (placer != null) comp.Owner = Platform.PlatformManager.InternalLocalUserIdentifier;
+            comp.OnAdded(_pos, _bv);
+        }
+        _bv.Block.OnBlockAdded(this, _pos, _bv);
+    }
+    /// <summary>The model transform of a block shown as an entity.</summary>
+    private void AddBlockEntity(Chunk c, Vector3i _pos, BlockValue _bv)
+    {
         Block b = _bv.Block;
-        if (b.shape is BlockShapeModelEntity && !_bv.isair)
-        {
-            BlockEntityData d = new BlockEntityData { pos = _pos, blockValue = _bv, bHasTransform = true, transform = new GameObject(b.blockName).transform };
-            d.transform.position = blockToTransformPos(_pos) - Origin.position;
-            c.blockEntities[_pos] = d;
-            b.OnBlockEntityTransformBeforeActivated(this, _pos, _bv, d);
-            b.OnBlockEntityTransformAfterActivated(this, _pos, _bv, d);
-        }
-        if (b.HasTileEntity && !_bv.isair && !_bv.ischild)
-        {
-            TileEntity nte = b.CompositeFeatures.Count > 0 ? new TileEntityComposite(b) : TileEntity.Create(b);
-            nte.localChunkPos = _pos;
-            nte.chunk = c;
-            nte.blockValue = _bv;
-            c.tileEntities[_pos] = nte;
-            if (nte is TileEntityComposite comp)
-            {
-                EntityPlayer placer = GetEntity(_changingEntityId) as EntityPlayer;
-                comp.PlayerPlaced = placer != null;
-                if (placer != null) comp.Owner = Platform.PlatformManager.InternalLocalUserIdentifier;
-                comp.OnAdded(_pos, _bv);
-            }
-        }
-        b.OnBlockAdded(this, _pos, _bv);
+        if (!(b.shape is BlockShapeModelEntity) || _bv.isair) return;
+        BlockEntityData d = new BlockEntityData { pos = _pos, blockValue = _bv, bHasTransform = true, transform = new GameObject(b.blockName).transform };
+        d.transform.position = blockToTransformPos(_pos) - Origin.position;
+        c.blockEntities[_pos] = d;
+        b.OnBlockEntityTransformBeforeActivated(this, _pos, _bv, d);
+        b.OnBlockEntityTransformAfterActivated(this, _pos, _bv, d);
+    }
+    /// <summary>A new tile entity of the kind the block names, or null when it has none.</summary>
+    private TileEntity AddTileEntity(Chunk c, Vector3i _pos, BlockValue _bv)
+    {
+        Block b = _bv.Block;
+        if (!b.HasTileEntity || _bv.isair || _bv.ischild) return null;
+        TileEntity te = b.CompositeFeatures.Count > 0 ? new TileEntityComposite(b) : TileEntity.Create(b);
+        te.localChunkPos = _pos;
+        te.chunk = c;
+        te.blockValue = _bv;
+        return c.tileEntities[_pos] = te;
     }
     public override TileEntity GetTileEntity(Vector3i _pos) { return GetChunkFromWorldPos(_pos).GetTileEntity(_pos); }
     public IEnumerable<TileEntity> TileEntities { get { return chunks.Values.SelectMany(c => c.tileEntities.Values); } }
@@ -233,13 +239,21 @@ public partial class World : WorldBase
         foreach (Entity e in Entities.list.ToArray()) if (!e.IsDespawned) e.OnUpdateEntity();
     }
 
-    /// <summary>Writes the tile entities and the world time to the save folder.</summary>
+    /// <summary>Writes the world time, the changed blocks and the tile entities to the save folder.</summary>
     public void Save()
     {
         using (FileStream fs = File.Create(Path.Combine(GameIO.GetSaveGameDir(), "world.bin")))
         using (PooledBinaryWriter bw = new PooledBinaryWriter(fs))
         {
             bw.Write(worldTime);
+            bw.Write(blocks.Count);
+            foreach (KeyValuePair<Vector3i, BlockValue> kv in blocks)
+            {
+                BlockValue bv = kv.Value;
+                bw.Write(kv.Key.x); bw.Write(kv.Key.y); bw.Write(kv.Key.z);
+                bw.Write(bv.Block.blockName); bw.Write(bv.rotation); bw.Write(bv.damage); bw.Write(bv.ischild);
+                bw.Write(bv.parent.x); bw.Write(bv.parent.y); bw.Write(bv.parent.z);
+            }
             TileEntity[] tes = TileEntities.ToArray();
             bw.Write(tes.Length);
             foreach (TileEntity te in tes)
@@ -247,6 +261,35 @@ public partial class World : WorldBase
                 bw.Write(te.localChunkPos.x); bw.Write(te.localChunkPos.y); bw.Write(te.localChunkPos.z);
                 te.write(bw, StreamModeWrite.Persistency);
             }
+        }
+    }
+
+    /// <summary>Reads back a save of the save folder, if it holds one, as its chunks load: blocks, tile entities through their own read, world time.</summary>
+    internal void Load()
+    {
+        string file = Path.Combine(GameIO.GetSaveGameDir(), "world.bin");
+        if (!File.Exists(file)) return;
+        using (FileStream fs = File.OpenRead(file))
+        using (PooledBinaryReader br = new PooledBinaryReader(fs))
+        {
+            worldTime = br.ReadUInt64();
+            int nb = br.ReadInt32();
+            for (int i = 0; i < nb; i++)
+            {
+                Vector3i p = new Vector3i(br.ReadInt32(), br.ReadInt32(), br.ReadInt32());
+                BlockValue bv = Block.GetBlockValue(br.ReadString());
+                bv.rotation = br.ReadByte(); bv.damage = br.ReadInt32(); bv.ischild = br.ReadBoolean();
+                bv.parent = new Vector3i(br.ReadInt32(), br.ReadInt32(), br.ReadInt32());
+                blocks[p] = bv;
+                AddBlockEntity(GetChunkFromWorldPos(p), p, bv);
+            }
+            int nt = br.ReadInt32();
+            for (int i = 0; i < nt; i++)
+            {
+                Vector3i p = new Vector3i(br.ReadInt32(), br.ReadInt32(), br.ReadInt32());
+                AddTileEntity(GetChunkFromWorldPos(p), p, GetBlock(p)).read(br, StreamModeRead.Persistency);
+            }
+            Debug.Log("[STAND-IN] save " + GameIO.SaveName + " loaded: " + nb + " blocks, " + nt + " tile entities, world time " + worldTime);
         }
     }
 

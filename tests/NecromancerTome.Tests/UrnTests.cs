@@ -80,6 +80,35 @@ namespace NecromancerTome.Tests
             finally { CleanUp(); }
         }
 
+        [Fact]
+        public void LeavingAndStartingTheSaveAgainBringsBackTheUrnsSkullSampleThreadsAndZone()
+        {
+            Vector3i r = At(0, 0), chest = At(1, -2), l = At(8, 0), box = At(10, 0);
+            string[] Info() { return new[] { r, l }.Select(p => g.RunText("necrourn " + Xyz(p)).Split(';')[0]).ToArray(); }
+            try
+            {
+                g.Game.StartWorld("Navezgane", "NecroTrip");
+                foreach (string line in new[] { "necroplace necroCinerariumRepairSkull " + Xyz(r), "necroplace cntWoodenChest " + Xyz(chest), "necrourn " + Xyz(r) + " from " + Xyz(chest),
+                    "necrourn " + Xyz(r) + " size 11", "necrourn " + Xyz(r) + " sectors 3", "necroplace necroCinerariumLogist " + Xyz(l), "necroplace cntWoodenChest " + Xyz(box),
+                    "necrourn " + Xyz(l) + " sample resourceWood 2", "necrourn " + Xyz(l) + " to " + Xyz(box) })
+                    g.Run(line);
+                string[] before = Info();
+                ulong time = g.Game.World.worldTime;
+                g.Run("necroexit");
+                g.Frames(0.2f);
+                Assert.Null(g.Game.World);
+                g.Game.StartWorld("Navezgane", "NecroTrip");
+                Assert.Equal(before, Info());
+                Assert.Contains("череп True, застрял False, мигание нет, откуда 1, куда нет, от урны 0, зона 11 ждёт курсор 0 квадраты +++/-++/+++", before[0]);
+                Assert.Contains("череп False, застрял False, мигание нет, откуда 0, куда " + l.ToString().Replace(l.x.ToString(), box.x.ToString()) + ", от урны 0, зона -, образец resourceWoodx2", before[1]);
+                Assert.Equal(time, g.Game.World.worldTime);
+                string registry = File.ReadAllText(Path.Combine(GameIO.GetSaveGameDir(), "NecroCinerariums.txt"));
+                Assert.Contains(r.x + "," + r.y + "," + r.z + "|", registry);
+                Assert.Contains(l.x + "," + l.y + "," + l.z + "|", registry);
+            }
+            finally { g.Game.StartWorld(); }
+        }
+
         [Theory]
         [InlineData("necroCinerarium", "necroCinerarium", 4, 5, -4, false)]
         [InlineData("necroCinerarium", "necroCinerarium", 5, 0, 0, true)]
