@@ -257,7 +257,7 @@ public partial class World : WorldBase
         Entities.Clear();
         Players.Clear();
         EntityAlives.Clear();
-        LocalPlayerUI.PlayerUIs.RemoveAll(u => u.entityPlayer != null);
+        LocalPlayerUI.PlayerUIs.RemoveAll(u => !ReferenceEquals(u.entityPlayer, null));
         primary = null;
     }
 }
