@@ -51,6 +51,8 @@ public class GameManager : MonoBehaviour
         MenuUI?.windowManager.Close(XUiC_MainMenu.ID);
         World = new World();
         EntityPlayerLocal player = World.CreateLocalPlayer(_playerPos);
+        player.SpawnPos = _playerPos;
+        player.PlayerUI.windowManager.Open(XUiC_SpawnSelectionWindow.ID, false);
         Debug.Log("[STAND-IN] world " + _worldName + "/" + _saveName + " started, player " + player.entityId);
         return player;
     }

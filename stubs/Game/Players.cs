@@ -15,6 +15,8 @@ public partial class EntityPlayerLocal : EntityPlayer
     public float Reach = 4f;
     public float Stamina = 100f;
     public readonly DataItem<bool> IsGodMode = new DataItem<bool>(false);
+    /// <summary>Where the player entered the world; it respawns there.</summary>
+    public Vector3 SpawnPos;
 
     public override void InitFromClass(EntityClass _ec)
     {
@@ -72,6 +74,7 @@ public partial class EntityPlayerLocal : EntityPlayer
     public NGuiWdwInGameHUD InGameHUD;
     protected void OnGUI() { if (InGameHUD == null) InGameHUD = gameObject.AddComponent<NGuiWdwInGameHUD>(); guiDrawCrosshair(InGameHUD, PlayerUI != null && PlayerUI.windowManager.IsModalWindowOpen()); }
     protected void LateUpdate() { }
+    public override void ClientKill(DamageSource _dmgSource) { base.ClientKill(_dmgSource); PlayerUI?.windowManager.Open(XUiC_SpawnSelectionWindow.ID, false); }
 }
 
 public class PlayerHand { public bool isSwitching; }

@@ -10,12 +10,21 @@ public class XUiC_MainMenu : XUiController
     public override void OnOpen() { base.OnOpen(); }
 }
 
+/// <summary>Shown at world entry and after the local player's death; its button puts the player into play.</summary>
 public class XUiC_SpawnSelectionWindow : XUiController
 {
-    public SpawnMethod Pressed = SpawnMethod.Invalid;
+    public const string ID = "spawnSelection";
+    /// <summary>A dead player comes back alive, at full health, at its bedroll (OnBedRoll, when set) or its spawn position.</summary>
     public void SpawnButtonPressed(SpawnMethod _method, int _spawnPointIdx)
     {
-        Pressed = _method;
+        EntityPlayerLocal p = xui.playerUI.entityPlayer;
+        if (p != null && p.IsDead())
+        {
+            PersistentPlayerData d = p.PersistentPlayerData;
+            p.bDead = false;
+            p.Health = p.maxHealth;
+            p.TeleportToPosition(_method == SpawnMethod.OnBedRoll && d != null && d.HasBedrollPos ? World.blockToTransformPos(d.BedrollPos) + Vector3.up : p.SpawnPos);
+        }
         xui.playerUI.windowManager.Close(windowGroup);
     }
 }

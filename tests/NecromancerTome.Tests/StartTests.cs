@@ -62,14 +62,32 @@ namespace NecromancerTome.Tests
         [Fact]
         public void MailboxRunsTheLinesOfCmdFileAndRemovesIt()
         {
-            _ = g.Player;
+            // A world just entered shows the spawn window: the first necrospawn presses it, the second finds it closed.
+            EntityPlayerLocal p = g.Game.StartWorld();
             string cmd = Path.Combine(NecroMailbox.Dir, "cmd.txt");
             Directory.CreateDirectory(NecroMailbox.Dir);
-            File.WriteAllText(cmd, "necrospawn\n");
+            File.WriteAllText(cmd, "necrospawn\nnecrospawn\n");
             int before = SdtdConsole.Instance.Lines.Count;
             g.Frames(1.2f);
             Assert.False(File.Exists(cmd));
-            Assert.Contains("necrospawn: окно появления не открыто", SdtdConsole.Instance.Lines.Skip(before));
+            Assert.Equal(new[] { "necrospawn: нажато «Появиться»", "necrospawn: окно появления не открыто" },
+                SdtdConsole.Instance.Lines.Skip(before).Where(l => l.StartsWith("necrospawn")));
+            Assert.False(p.PlayerUI.windowManager.IsWindowOpen(XUiC_SpawnSelectionWindow.ID));
+        }
+
+        [Fact]
+        public void NecrospawnAfterDeathRespawnsThePlayerAliveWhereItEnteredTheWorld()
+        {
+            EntityPlayerLocal p = g.Player;
+            g.Run("necrospawn");
+            p.TeleportToPosition(p.position + new UnityEngine.Vector3(5f, 0f, 0f));
+            p.DamageEntity(new DamageSource(EnumDamageSource.External, EnumDamageTypes.Piercing), 99999, false);
+            Assert.True(p.IsDead() && p.PlayerUI.windowManager.IsWindowOpen(XUiC_SpawnSelectionWindow.ID));
+            Assert.Equal("necrospawn: нажато «Появиться»", g.RunText("necrospawn"));
+            Assert.False(p.IsDead());
+            Assert.Equal(p.GetMaxHealth(), p.Health);
+            Assert.Equal(new UnityEngine.Vector3(0.5f, World.GroundY + 1, 0.5f), p.position);
+            Assert.False(p.PlayerUI.windowManager.IsWindowOpen(XUiC_SpawnSelectionWindow.ID));
         }
 
         [Fact]
