@@ -52,6 +52,8 @@ public class GameManager : MonoBehaviour
         World = new World();
         EntityPlayerLocal player = World.CreateLocalPlayer(_playerPos);
         World.Load();
+        player.SpawnPos = _playerPos;
+        player.PlayerUI.windowManager.Open(XUiC_SpawnSelectionWindow.ID, false);
         Debug.Log("[STAND-IN] world " + _worldName + "/" + _saveName + " started, player " + player.entityId);
         return player;
     }

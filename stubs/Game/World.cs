@@ -300,7 +300,7 @@ public partial class World : WorldBase
         Entities.Clear();
         Players.Clear();
         EntityAlives.Clear();
-        LocalPlayerUI.PlayerUIs.RemoveAll(u => u.entityPlayer != null);
+        LocalPlayerUI.PlayerUIs.RemoveAll(u => !ReferenceEquals(u.entityPlayer, null));
         primary = null;
     }
 }
