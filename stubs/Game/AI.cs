@@ -101,6 +101,39 @@ public partial class EAIManager
     }
 }
 
+/// <summary>Goes for a living attack target and, within reach, strikes it once per interval; reach, interval and damage from the class (AttackReach, AttackInterval, AttackDamage).</summary>
+public class EAIApproachAndAttackTarget : EAIBase
+{
+    public float reach = 1.5f, interval = 1f, cooldown;
+    public int damage = 10;
+    public override void Init(EntityAlive _theEntity)
+    {
+        base.Init(_theEntity);
+        MutexBits = 3;
+        DynamicProperties p = _theEntity.EntityClass?.Properties ?? new DynamicProperties();
+        if (p.Contains("AttackReach")) reach = p.GetFloat("AttackReach");
+        if (p.Contains("AttackInterval")) interval = p.GetFloat("AttackInterval");
+        if (p.Contains("AttackDamage")) damage = p.GetInt("AttackDamage");
+    }
+    public override bool CanExecute() { EntityAlive t = theEntity.GetAttackTarget(); return t != null && !t.IsDead(); }
+    public override void Update()
+    {
+        EntityAlive t = theEntity.GetAttackTarget();
+        cooldown -= executeDelay;
+        if (theEntity.GetDistance(t) > reach)
+        {
+            theEntity.moveHelper.moveSpeed = theEntity.GetMoveSpeedAggro();
+            theEntity.moveHelper.SetMoveTo(t.position, false);
+            return;
+        }
+        theEntity.moveHelper.Stop();
+        if (cooldown > 0f || !theEntity.IsAttackValid()) return;
+        cooldown = interval;
+        t.DamageEntity(new DamageSourceEntity(EnumDamageSource.External, EnumDamageTypes.Bashing, theEntity.entityId, (t.position - theEntity.position).normalized), damage, false);
+    }
+    public override void Reset() { theEntity.moveHelper.Stop(); }
+}
+
 /// <summary>Flees from the nearest player it can see within safeDistance.</summary>
 public partial class EAIRunawayFromEntity : EAIBase
 {

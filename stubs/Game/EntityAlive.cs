@@ -44,11 +44,12 @@ public partial class EntityAlive : Entity
         emodel = EModelBase.Create(this);
         foreach (string b in _ec.Properties.GetString("Buffs").Split(',', StringSplitOptions.RemoveEmptyEntries)) Buffs.AddBuff(b.Trim());
         bag = new Bag(_ec.Properties.Contains("BagSize") ? _ec.Properties.GetInt("BagSize") : 0) { entity = this };
+        if (hasAI) { EAIApproachAndAttackTarget attack = new EAIApproachAndAttackTarget(); attack.Init(this); aiManager.tasks.AddTask(2, attack); }
     }
 
     // --- targets
     public virtual void SetAttackTarget(EntityAlive _attackTarget, int _attackTargetTime) { attackTarget = _attackTarget; attackTargetTime = _attackTargetTime; }
-    public EntityAlive GetAttackTarget() { return attackTarget != null && !attackTarget.IsDead() ? attackTarget : null; }
+    public EntityAlive GetAttackTarget() { return attackTarget; }
     public void SetRevengeTarget(EntityAlive _e) { revengeTarget = _e; }
     public EntityAlive GetRevengeTarget() { return revengeTarget; }
 
@@ -233,6 +234,7 @@ public partial class EntityPlayer : EntityAlive
             DynamicProperties bp = b.BuffClass.Properties;
             if (bp.Contains("KillCVar") && _killedEntity.HasAnyTags(FastTags<TagGroup.Global>.Parse(bp.GetString("KillTags")))) Buffs.SetCustomVar(bp.GetString("KillCVar"), Buffs.GetCustomVar(bp.GetString("KillCVar")) + 1f);
         }
+        Debug.Log("[STAND-IN] player " + entityId + " killed " + _killedEntity.EntityName + " " + _killedEntity.entityId + ": XP " + XP + ", kills " + KillCount);
     }
     public override void InitFromClass(EntityClass _ec)
     {

@@ -152,7 +152,7 @@ namespace NecromancerTome.Tests
             int xp = p.XP;
             Hurt(Zombie(3f, 3f), dog.entityId, 1000);
             Assert.Equal(xp + 200, p.XP);
-            EntityAlive bitten = Zombie(-3f, 3f);
+            EntityAlive bitten = Zombie(-3f, 25f); // beyond the dog's guard range: only this bite
             Hurt(bitten, dog.entityId, 10);
             g.Frames(17f);
             Hurt(bitten, -1, 1000, true);
@@ -165,13 +165,50 @@ namespace NecromancerTome.Tests
         public void ABleedKillMoreThan18SecondsAfterTheLastBiteGivesTheOwnerNothing()
         {
             EntityAlive dog = Summon("necroZombieDog");
-            EntityAlive bitten = Zombie(-3f, 3f);
+            EntityAlive bitten = Zombie(-3f, 25f); // beyond the dog's guard range: only this bite
             int xp = p.XP;
             Hurt(bitten, dog.entityId, 10);
             g.Frames(18.2f);
             Hurt(bitten, -1, 1000, true);
             Assert.True(bitten.IsDead());
             Assert.Equal(xp, p.XP);
+        }
+
+        /// <summary>Summons the dog and orders it at a zombie 5 m ahead; returns the zombie.</summary>
+        private EntityAlive DogAtZombie(out EntityAlive _dog)
+        {
+            _dog = Summon("necroZombieDog");
+            EntityAlive z = Zombie(0f, 5f);
+            Fire();
+            Assert.Same(z, _dog.GetAttackTarget());
+            return z;
+        }
+
+        [Fact]
+        public void ADogOrderedAtAZombieBitesItToDeathAndTheOwnerGetsTheXpAndTheKill()
+        {
+            int xp = p.XP, kills = p.KillCount;
+            float counted = p.Buffs.GetCustomVar("necroZombieKillsCVar");
+            EntityAlive z = DogAtZombie(out EntityAlive dog);
+            g.Frames(8f);
+            Assert.True(z.IsDead());
+            Assert.Same(dog, z.entityThatKilledMe);
+            Assert.Equal(xp + 200, p.XP);
+            Assert.Equal(kills + 1, p.KillCount);
+            Assert.Equal(counted + 1f, p.Buffs.GetCustomVar("necroZombieKillsCVar"));
+        }
+
+        [Fact]
+        public void AHurtDogFeedsOnTheCorpseOfItsKillAndGainsHealth()
+        {
+            EntityAlive z = DogAtZombie(out EntityAlive dog);
+            Hurt(dog, z.entityId, 50);
+            for (int i = 0; i < 200 && !z.IsDead(); i++) g.Frames(0.05f);
+            Assert.True(z.IsDead());
+            int hp = dog.Health;
+            g.Frames(2.1f);
+            Assert.True(dog.GetDistance(z) < 2.5f);
+            Assert.InRange(dog.Health, hp + 10, dog.GetMaxHealth());
         }
 
         [Theory]
