@@ -99,7 +99,7 @@ namespace NecromancerTome.Tests
                 g.Game.StartWorld("Navezgane", "NecroTrip");
                 Assert.Equal(before, Info());
                 Assert.Contains("череп True, застрял False, мигание нет, откуда 1, куда нет, от урны 0, зона 11 ждёт курсор 0 квадраты +++/-++/+++", before[0]);
-                Assert.Contains("череп False, застрял False, мигание нет, откуда 0, куда " + l.ToString().Replace(l.x.ToString(), box.x.ToString()) + ", от урны 0, зона -, образец resourceWoodx2", before[1]);
+                Assert.Contains("череп False, застрял False, мигание нет, откуда 0, куда " + box + ", от урны 0, зона -, образец resourceWoodx2", before[1]);
                 Assert.Equal(time, g.Game.World.worldTime);
                 string registry = File.ReadAllText(Path.Combine(GameIO.GetSaveGameDir(), "NecroCinerariums.txt"));
                 Assert.Contains(r.x + "," + r.y + "," + r.z + "|", registry);
@@ -227,7 +227,7 @@ namespace NecromancerTome.Tests
             Vector3i p = At(3, -6), q = At(9, -6);
             try
             {
-                TEFeatureCinerarium u = Urn("necroCinerarium", p);
+                Urn("necroCinerarium", p);
                 g.Run("necrourn " + Xyz(p) + " contents");
                 Assert.Single(Slots());
                 Assert.True(Slots()[0].Click(new ItemStack(Item("necroSkull"), 3)).IsEmpty());
