@@ -232,14 +232,22 @@ public partial class MiniTurretFireController : MonoBehaviour
     public void findTarget() { currentEntityTarget = TurretTargets.Nearest(transform.position + Origin.position, MaxDistance, shouldIgnoreTarget); }
 }
 
-/// <summary>Flies: runs its tasks, then heads for its attack target.</summary>
+/// <summary>Flies: without a living attack target it takes the nearest living player within 40 m (checked once a second); runs its tasks, then heads for its attack target.</summary>
 public partial class EntityVulture : EntityEnemy
 {
+    private float targetCheck;
     protected override void updateTasks()
     {
         IsFlyMode.Value = true;
-        base.updateTasks();
         EntityAlive t = GetAttackTarget();
+        if ((t == null || t.IsDead()) && (targetCheck -= 0.05f) <= 0f)
+        {
+            targetCheck = 1f;
+            EntityPlayer p = world?.GetClosestPlayer(position, 40f, false);
+            if (p != null) SetAttackTarget(p, 1200);
+        }
+        base.updateTasks();
+        t = GetAttackTarget();
         if (t != null) motion = (t.getChestPosition() - position).normalized * speedForward * 2f;
     }
 }

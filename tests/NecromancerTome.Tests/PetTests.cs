@@ -220,7 +220,7 @@ namespace NecromancerTome.Tests
             charmed.Buffs.AddBuff("buffNecroDeviatorCharm");
             EntityAlive flyer = g.Spawn<EntityAlive>(_class, new Vector3(1f, 0f, 0f));
             Assert.True(Possession.Enter(p, possessed));
-            flyer.SetAttackTarget(p, 100);
+            g.Frames(0.05f);
             Assert.Same(_takesCharmed ? charmed : free, flyer.GetAttackTarget());
         }
 
