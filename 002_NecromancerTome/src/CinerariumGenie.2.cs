@@ -346,9 +346,17 @@ namespace NecromancerTome
                 if (changed)
                 {
                     r.sharedMaterials = mats;
-                    // The stored glowing materials may point at the old broken ones, so they are
-                    // dropped and SetStuck will read them again from the renderers.
-                    _glowing.Clear();
+                    // The stored glowing materials may point at the old broken ones. While glowing
+                    // they are dropped and SetStuck reads them again from the renderers; while
+                    // stuck the renderer wears stuck materials, so its glowing set is rebuilt from
+                    // their sources instead.
+                    if (!_stuck) _glowing.Clear();
+                    else
+                    {
+                        Material[] glow = new Material[mats.Length];
+                        for (int j = 0; j < mats.Length; j++) glow[j] = CinerariumGenie.Ghost(CinerariumGenie.Source(mats[j]));
+                        _glowing[r] = glow;
+                    }
                 }
             }
         }

@@ -56,9 +56,8 @@ namespace NecromancerTome {
       // Example: with 2 already queued, a newcomer needs at least 3 tokens; with 2.5 it is queued
       // and refused.
       if (_tokens < 1f || !_queued && _tokens < 1f + _queue.Count) {
-        if (!_queued) {
-          _queue[_who] = Time.time;
-        }
+        // Each refusal renews the waiter's time, so one still asking is not forgotten.
+        _queue[_who] = Time.time;
         Count(_denied, _who);
         return false;
       }

@@ -239,7 +239,8 @@ namespace NecromancerTome
                         EntityAlive holder = NecroBody.Player();
                         h = holder?.inventory?.holdingItem?.HoldType.Value ?? 0;
                     }
-                    // The index is not range-checked against the offset table.
+                    // An index outside the offset table gets a message instead of the offset.
+                    if (h < 0 || h >= AnimationGunjointOffsetData.AnimationGunjointOffset.Length) { Out("нет хвата " + h); break; }
                     AnimationGunjointOffsetData.AnimationGunjointOffsets off = AnimationGunjointOffsetData.AnimationGunjointOffset[h];
                     Out("хват " + h + ": смещение игры поз. (см) " + NecroBody.F(off.position * 100f) + ", пов. " + NecroBody.F(off.rotation));
                     break;

@@ -219,9 +219,11 @@ namespace NecromancerTome
         // Готовые позы
         public static void PresetOpen()
         {
-            // This preset does not clear CamOverrides or KnifeToLeft, so those carry over from the
-            // previous pose.
+            // Like the other presets, this one clears the knife flag and the camera overrides, so
+            // nothing from the previous pose carries over.
+            KnifeToLeft = false;
             Overrides.Clear();
+            CamOverrides.Clear();
             Overrides["RightArm"]      = new Vector3(330.8f, 34.9f, 24.3f);
             Overrides["RightArmRoll"]  = new Vector3(349.7f, 0f, 0f);
             Overrides["RightForeArm"]  = new Vector3(0f, 88.4f, 0f);

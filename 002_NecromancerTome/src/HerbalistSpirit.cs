@@ -328,7 +328,7 @@ namespace NecromancerTome
                 _sweeping = true;
             }
             Vector3 from = _player.GetPosition();
-            bool server = World.SandboxUseTraderArea == TraderAreaStates.None;
+            bool server = World.SandboxUseTraderArea != TraderAreaStates.None;
             while (_budget-- > 0)
             {
                 BlockValue bv = _world.GetBlock(_cur);

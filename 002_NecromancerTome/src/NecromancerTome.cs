@@ -29,9 +29,13 @@ namespace NecromancerTome
             float now = Time.unscaledTime;
             float last;
             // A repeat signal from the same entity within 2 seconds of unscaled time is ignored,
-            // so a buff re-added on consecutive frames spawns one swarm.
+            // so a buff re-added on consecutive frames spawns one swarm. The buff still goes, so a
+            // later signal is Added again.
             if (_lastSignal.TryGetValue(alive.entityId, out last) && now - last < 2f)
+            {
+                alive.Buffs.RemoveBuff("buffNecroSwarmSignal", -1, true);
                 return;
+            }
             // The throttle map is wiped once it passes 64 entries instead of being pruned, so it
             // never grows unbounded; after a wipe the next signal from anyone passes.
             if (_lastSignal.Count > 64)

@@ -120,7 +120,7 @@ namespace NecromancerTome
                         var _t = HandPose.Bone(_params[1]);
                         Out(_t != null
                             ? _params[1] + " = " + HandPose.F(_t.localEulerAngles) +
-                              (HandPose.Overrides.ContainsKey(_params[1]) ? " (задана)" : " (от аниматора)")
+                              (HandPose.CamOverrides.ContainsKey(_params[1]) ? " (от камеры)" : HandPose.Overrides.ContainsKey(_params[1]) ? " (задана)" : " (от аниматора)")
                             : "нет кости " + _params[1]);
                         return;
                     }

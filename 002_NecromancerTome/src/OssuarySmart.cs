@@ -166,6 +166,8 @@ public static class NecroView
         _lockRot = player.rotation;
         _lockCam = head.localRotation;
         On = true;
+        // The orbit view is not free flight; StartFree sets Free again after this.
+        Free = false;
         return "осмотр включён: вокруг " + Yaw + ", высота " + Pitch + ", расстояние " + Dist;
     }
 
@@ -558,8 +560,14 @@ public class OssuaryVisual : MonoBehaviour
     /// <summary>
     /// This is a random phase in 0..2π per block instance, so blocks do not pulse in unison.
     /// </summary>
-    private readonly float _phase = UnityEngine.Random.Range(0f, 6.28f);
+    private float _phase;
     private readonly OssuaryWisp _wisp = new OssuaryWisp();
+
+    // The random API may not be called from a field initializer, so the phase is drawn here.
+    private void Awake()
+    {
+        _phase = UnityEngine.Random.Range(0f, 6.28f);
+    }
 
     private void Update()
     {

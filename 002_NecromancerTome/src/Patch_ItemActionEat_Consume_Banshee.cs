@@ -101,9 +101,13 @@ namespace NecromancerTome
             if (world.IsRemote() || !MpGate.Enabled)
                 return;
             float now = Time.unscaledTime;
-            // Two signals 1.5 s apart give one horde; 2.5 s apart give two.
+            // Two signals 1.5 s apart give one horde; 2.5 s apart give two. A dropped signal's
+            // buff is removed too, so a later signal is Added again.
             if (_lastSignal.TryGetValue(holder.entityId, out float last) && now - last < DedupSeconds)
+            {
+                holder.Buffs.RemoveBuff(Patch_ItemActionEat_Consume_Banshee.SignalBuffName);
                 return;
+            }
             // Crude size cap: past 64 players the whole table is dropped, which also forgets every
             // player's dedup window.
             if (_lastSignal.Count > 64)

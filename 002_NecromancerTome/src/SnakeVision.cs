@@ -136,8 +136,9 @@ namespace NecromancerTome
             if (action == "off") { Off(_player); return "necrovision: off"; }
             if (action == "reset")
             {
-                // Reset clears the tuning without leaving scouting vision; the active look is
-                // reapplied below.
+                // Reset clears the tuning without leaving scouting vision; while on, the saved
+                // values go back on the material and the active look is reapplied below.
+                if (_on) foreach (KeyValuePair<string, float> f in _savedFloats) _grade.SetFloat(f.Key, f.Value);
                 _tuned.Clear(); _tunedColor = null; _steps = 0; _posterize = false;
                 _night = null; _strength = null; _bright = null;
             }

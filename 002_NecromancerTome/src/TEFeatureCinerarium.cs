@@ -256,6 +256,9 @@ namespace NecromancerTome
             RemoveGenie(false);
             CinerariumContents.CloseIfShowing(this);
             ProspectorReset();
+            // The shared claims of this urn are released, so the urn loaded again can claim them.
+            ReleaseClaims();
+            if (_zonePending && IsRepairer) Claimed.Remove(_zoneTarget);
         }
 
         public override void Write(PooledBinaryWriter _bw, StreamModeWrite _eStreamMode)
@@ -1711,6 +1714,10 @@ namespace NecromancerTome
                 int i = l.IndexOf(ZoneSideNow);
                 // Cycles through the sides, wrapping from the smallest back to the largest.
                 ZoneSide = l[(i + 1) % l.Count];
+                // The scan restarts on the new square, and queued blocks outside it are released.
+                ZoneCursor = 0;
+                DropOutside(_queue);
+                DropOutside(_lacking);
                 if (_player != null)
                 {
                     GameManager.ShowTooltip(_player, string.Format(Localization.Get("necroZoneUrnSize"), ZoneSide));

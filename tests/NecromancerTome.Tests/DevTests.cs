@@ -60,6 +60,9 @@ namespace NecromancerTome.Tests
                 Assert.Equal("RightHand - снова от родителя (от аниматора или заданная)", g.RunText("necropose unaim RightHand"));
                 Assert.Equal("заморозка остальных костей выключена", g.RunText("necropose freeze off"));
                 Assert.Equal("всего костей 31 + от камеры 0, включена True", g.Run("necropose save").Last());
+                g.Run("necropose pifpaf");
+                g.Run("necropose open");
+                Assert.Equal("всего костей 19 + от камеры 0, включена True", g.Run("necropose save").Last());
                 Assert.Equal("поза выключена", g.RunText("necropose off"));
                 Assert.Equal("поза очищена", g.RunText("necropose clear"));
                 Assert.StartsWith("NecromancerTome: поза рук", g.RunText("necropose add LeftHand 1"));

@@ -74,6 +74,24 @@ namespace NecromancerTome.Tests
         }
 
         [Fact]
+        public void HerbalistLeavesAPlantInsideATraderArea()
+        {
+            EntityPlayerLocal p = At(7000);
+            Vector3i inside = g.Cell(4, 0), outside = g.Cell(-8, 5);
+            Bounds trader = new Bounds(inside, Vector3.one * 3f);
+            try
+            {
+                g.Place("plantedCorn3Harvest", inside);
+                g.Place("plantedCorn3Harvest", outside);
+                p.world.TraderAreas.Add(trader);
+                Herbalist(p);
+                for (int i = 0; i < 100 && Corn(p) == 0; i++) g.Frames(0.05f);
+                Assert.Equal(("plantedCorn3Harvest", "plantedCorn1"), (p.world.GetBlock(inside).Block.GetBlockName(), p.world.GetBlock(outside).Block.GetBlockName()));
+            }
+            finally { p.world.TraderAreas.Remove(trader); Done(p, inside, outside); }
+        }
+
+        [Fact]
         public void HerbalistWaitsWithTheBagFullHintAndHarvestsOnceThereIsRoom()
         {
             EntityPlayerLocal p = At(7000);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -166,6 +167,7 @@ namespace NecromancerTome.Tests
             ScreenEffects.ScreenEffect grade = p.ScreenEffectManager.loadedEffects.First(e => e.Name == "Vibrant");
             grade.Material.SetColor("_color", Color.white);
             grade.Material.SetFloat("saturation", 1.2f);
+            grade.Material.SetFloat("_Gamma", 1f);
             StringWriter log = new StringWriter();
             TextWriter err = Console.Error;
             Console.SetError(log);
@@ -175,6 +177,9 @@ namespace NecromancerTome.Tests
                 g.Frames(0.5f);
                 Assert.Equal(SnakeVision.DefaultColor, grade.Material.GetColor("_color"));
                 Assert.Equal(0.6f, grade.Material.GetFloat("saturation"));
+                SnakeVision.Command(new List<string> { "gamma", "2" }, p);
+                SnakeVision.Command(new List<string> { "reset" }, p);
+                Assert.Equal((1f, 0.6f), (grade.Material.GetFloat("_Gamma"), grade.Material.GetFloat("saturation")));
                 Assert.Equal(0.5f, grade.TargetIntensity);
                 Assert.InRange(Vector3.Distance(p.cameraTransform.position, s.position + Vector3.up * 1.2f), 2.9f, 3.1f);
                 SnakeMode.Exit(p);

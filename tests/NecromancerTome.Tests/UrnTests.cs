@@ -104,6 +104,19 @@ namespace NecromancerTome.Tests
                 string registry = File.ReadAllText(Path.Combine(GameIO.GetSaveGameDir(), "NecroCinerariums.txt"));
                 Assert.Contains(r.x + "," + r.y + "," + r.z + "|", registry);
                 Assert.Contains(l.x + "," + l.y + "," + l.z + "|", registry);
+                Vector3i wall = At(3, 0);
+                g.Run("necroplace cobblestoneMaster " + Xyz(wall));
+                g.Run("necrodamage " + Xyz(wall) + " 400");
+                g.Run("necrourn " + Xyz(r) + " run");
+                g.Frames(3f);
+                Assert.Contains("нехватка", g.RunText("necrourn " + Xyz(r)));
+                g.Run("necroexit");
+                g.Frames(0.2f);
+                g.Game.StartWorld("Navezgane", "NecroTrip");
+                g.Run("necrobox " + Xyz(chest) + " add resourceCobblestones 10");
+                g.Run("necrourn " + Xyz(r) + " run");
+                g.Frames(6f);
+                Assert.Equal(0, g.Game.World.GetBlock(wall).damage);
             }
             finally { g.Game.StartWorld(); }
         }

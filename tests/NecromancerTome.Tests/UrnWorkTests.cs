@@ -250,6 +250,9 @@ namespace NecromancerTome.Tests
             {
                 GameObject spirit = CinerariumGenie.Spawn(model.transform, 0f, 0);
                 CinerariumGenieMotion m = spirit.GetComponent<CinerariumGenieMotion>();
+                Renderer body = new GameObject("body").AddComponent<MeshRenderer>();
+                body.transform.SetParent(spirit.transform, false);
+                body.sharedMaterials = new[] { CinerariumGenie.Ghost(new Material(Shader.Find("Standard")) { name = "skin" }) };
                 Assert.True(m.Visit(new List<(Vector3, Vector3, bool)> { (new Vector3(3f, 0f, 0f), new Vector3(3f, 0f, 1f), true) }) > 0f);
                 Vector3i u = At(0, 70), a = At(2, 70), b = At(-2, 70);
                 s.Urn("necroCinerariumLogistSkull", u);
@@ -266,6 +269,11 @@ namespace NecromancerTome.Tests
                 Assert.StartsWith("necrogenie: y 0.30, fwd", g.RunText("necrogenie y 0.3"));
                 Assert.Contains(", HIDDEN;", g.RunText("necrogenie hide"));
                 Assert.Equal("necrogenie: unknown 'zz' - see 'help necrogenie'", g.RunText("necrogenie zz 1"));
+                m.SetStuck(true);
+                body.sharedMaterial.shader = null;
+                g.Frames(5.1f);
+                m.SetStuck(false);
+                Assert.Equal("skin_ghost", body.sharedMaterial.name);
             }
             finally
             {
