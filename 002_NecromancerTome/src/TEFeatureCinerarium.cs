@@ -1734,6 +1734,8 @@ namespace NecromancerTome
         public void ZoneStop(bool _log)
         {
             ReleaseClaims();
+            // A repair still in flight gives up its target's claim too.
+            if (_zonePending && IsRepairer) Claimed.Remove(_zoneTarget);
             _zonePending = false;
             if (ZoneRunning && _log)
             {

@@ -121,7 +121,7 @@ namespace NecromancerTome.Tests
             Vector3i u = At(0, 30), far = At(-5, 25), near = At(3, 33), lacking = At(2, 30);
             try
             {
-                s.Urn("necroCinerariumRepairSkull", u);
+                TEFeatureCinerarium urn = s.Urn("necroCinerariumRepairSkull", u);
                 TEFeatureStorage from = s.Box(At(1, 28), "resourceCobblestones", 2);
                 foreach (Vector3i p in new[] { far, near, lacking }) s.Place("cobblestoneMaster", p);
                 g.Run("necrodamage " + Xyz(far) + " 200");
@@ -138,6 +138,13 @@ namespace NecromancerTome.Tests
                 XUiController need = P.PlayerUI.xui.GetWindowByType<XUiC_NecroRepairNeed>();
                 Assert.True(need.ViewComponent.IsVisible);
                 Assert.Equal(("resourceCobblestones", "1"), (((XUiV_Sprite)need.GetChildById("icon").ViewComponent).SpriteName, ((XUiV_Label)need.GetChildById("count").ViewComponent).Text));
+                from.AddItem(Stack("resourceCobblestones", 5));
+                FieldInfo flying = typeof(TEFeatureCinerarium).GetField("_zonePending", BindingFlags.NonPublic | BindingFlags.Instance);
+                for (int i = 0; i < 100 && !(bool)flying.GetValue(urn); i++) g.Frames(0.05f);
+                g.Run("necrourn " + Xyz(u) + " stop");
+                g.Run("necrourn " + Xyz(u) + " run");
+                g.Frames(10f);
+                Assert.Equal(0, W.GetBlock(near).damage);
             }
             finally { s.CleanUp(); }
         }
