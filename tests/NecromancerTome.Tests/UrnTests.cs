@@ -116,7 +116,7 @@ namespace NecromancerTome.Tests
                 g.Run("necrobox " + Xyz(chest) + " add resourceCobblestones 10");
                 g.Run("necrourn " + Xyz(r) + " run");
                 g.Frames(6f);
-                Assert.Equal(0, g.Game.World.GetBlock(wall).damage);
+                Assert.Equal(0, W.GetBlock(wall).damage);
             }
             finally { g.Game.StartWorld(); }
         }
