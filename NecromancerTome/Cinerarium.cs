@@ -110,7 +110,7 @@ namespace NecromancerTome
             _other = _pos;
             // A zone is 4 blocks each way horizontally and 5 vertically. Two urns whose positions
             // differ by at most 4 in x and z and 5 in y overlap, for example (0,0,0) and (4,5,-4).
-            const int sh = 4, sv = 5;
+            const int reachXZ = 4, reachY = 5;
             World world = GameManager.Instance?.World;
             foreach (Vector3i other in Urns().Keys)
             {
@@ -118,8 +118,8 @@ namespace NecromancerTome
                 if (world != null && TEFeatureCinerarium.IsZonelessBlock(world.GetBlock(other).Block)) continue;
                 // The urn at _pos itself is skipped, so checking a position that is already
                 // registered doesn't report it as overlapping itself.
-                if (other != _pos && Math.Abs(other.x - _pos.x) <= sh && Math.Abs(other.z - _pos.z) <= sh
-                    && Math.Abs(other.y - _pos.y) <= sv)
+                if (other != _pos && Math.Abs(other.x - _pos.x) <= reachXZ && Math.Abs(other.z - _pos.z) <= reachXZ
+                    && Math.Abs(other.y - _pos.y) <= reachY)
                 { _other = other; return true; }
             }
             return false;
@@ -300,27 +300,27 @@ namespace NecromancerTome
             World w = GameManager.Instance?.World;
             // If the timer data isn't the expected {BlockValue, Vector3i, EntityPlayerLocal}
             // triple, vanilla handles it.
-            if (w == null || !(_timerData?.Data is object[] set) || set.Length < 3) return true;
-            if (!(set[1] is Vector3i p) || !(set[0] is BlockValue v)
-                || !(set[2] is EntityPlayerLocal el)) return true;
+            if (w == null || !(_timerData?.Data is object[] timerData) || timerData.Length < 3) return true;
+            if (!(timerData[1] is Vector3i p) || !(timerData[0] is BlockValue timerBlock)
+                || !(timerData[2] is EntityPlayerLocal player)) return true;
             // на точке уже не та урна или она повреждена: ванилла делает своё
             BlockValue bv = w.GetBlock(p);
             // Vanilla takes over if the block changed type since the timer started or has taken
             // any damage.
-            if (!TEFeatureCinerarium.IsUrn(bv.Block) || bv.type != v.type || bv.damage > 0) return true;
+            if (!TEFeatureCinerarium.IsUrn(bv.Block) || bv.type != timerBlock.type || bv.damage > 0) return true;
             if (!(w.GetTileEntity(p) is TileEntityComposite te)
                 || !te.TryGetSelfOrFeature(out TEFeatureCinerarium cin)) return true;
             // пока урну кто-то открыл, поднять её нельзя
             if (te.IsUserAccessing())
             {
-                GameManager.ShowTooltip(el, Localization.Get("ttCantPickupInUse"), string.Empty, "ui_denied");
+                GameManager.ShowTooltip(player, Localization.Get("ttCantPickupInUse"), string.Empty, "ui_denied");
                 return false;
             }
             // Содержимого быть не должно: ни в сумке, ни в образце.
             if ((te.TryGetSelfOrFeature(out TEFeatureStorage st) && !st.IsEmpty())
                 || (cin.Sample != null && !cin.Sample.IsEmpty()))
             {
-                GameManager.ShowTooltip(el, Localization.Get("necroCinerariumBagNotEmpty"), string.Empty, "ui_denied");
+                GameManager.ShowTooltip(player, Localization.Get("necroCinerariumBagNotEmpty"), string.Empty, "ui_denied");
                 return false;
             }
             // Предмет выбираем по виду блока и наличию черепа.
@@ -352,7 +352,7 @@ namespace NecromancerTome
             // true for anything reacting to that change.
             _pos = p; _time = Time.time;
             ItemStack stack = new ItemStack(put, 1);
-            LocalPlayerUI ui = LocalPlayerUI.GetUIForPlayer(el);
+            LocalPlayerUI ui = LocalPlayerUI.GetUIForPlayer(player);
             // When the inventory is full, the item is dropped by the player instead of being lost.
             if (!ui.xui.PlayerInventory.AddItem(stack)) ui.xui.PlayerInventory.DropItem(stack);
             w.SetBlockRPC(p, BlockValue.Air);

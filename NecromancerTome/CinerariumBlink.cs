@@ -13,8 +13,8 @@ namespace NecromancerTome
     private void Update()
     {
       // With the default 0.8 s period the glow is full for 0.4 s, then drops to 8% for 0.4 s.
-      float f = Mathf.Repeat(Time.time, Period) < Period * 0.5f ? 1f : 0.08f;
-      Set(TEFeatureCinerarium.GlowColor * f);
+      float brightness = Mathf.Repeat(Time.time, Period) < Period * 0.5f ? 1f : 0.08f;
+      Set(TEFeatureCinerarium.GlowColor * brightness);
     }
 
     private void OnDisable() { Set(TEFeatureCinerarium.GlowColor); }

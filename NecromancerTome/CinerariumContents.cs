@@ -96,9 +96,9 @@ namespace NecromancerTome
                 {
                     ItemStack s = _bag.ItemGrid.items[1];
                     // череп в клетке образца при пустой клетке черепа — переложить на место
-                    ItemStack h = _bag.ItemGrid.items[0];
+                    ItemStack skullSlot = _bag.ItemGrid.items[0];
                     if (s != null && !s.IsEmpty() && s.itemValue.ItemClass?.GetItemName() == "necroSkull"
-                        && (h == null || h.IsEmpty()))
+                        && (skullSlot == null || skullSlot.IsEmpty()))
                     {
                         // A skull dropped into the sample slot while the skull slot is empty moves
                         // to slot 0. It is then checked in the skull pass below and is not stored
@@ -134,26 +134,26 @@ namespace NecromancerTome
                     _urn.SetSample(s != null && !s.IsEmpty() ? s.Clone() : ItemStack.Empty.Clone());
                 }
             }
-            ItemStack o = _bag.ItemGrid.items[0];
+            ItemStack skullStack = _bag.ItemGrid.items[0];
             skull = false;
-            if (o != null && !o.IsEmpty())
+            if (skullStack != null && !skullStack.IsEmpty())
             {
                 ItemStack surplus = null;
                 // Anything that is not a skull leaves slot 0 whole. A stack of skulls is trimmed
                 // to one, so 3 skulls return 2.
-                if (o.itemValue.ItemClass?.GetItemName() != "necroSkull")
+                if (skullStack.itemValue.ItemClass?.GetItemName() != "necroSkull")
                 {
-                    surplus = o.Clone();
+                    surplus = skullStack.Clone();
                     _bag.SetSlot(0, ItemStack.Empty.Clone());
                 }
                 else
                 {
                     skull = true;
-                    if (o.count > 1)
+                    if (skullStack.count > 1)
                     {
-                        surplus = o.Clone();
-                        surplus.count = o.count - 1;
-                        ItemStack one = o.Clone();
+                        surplus = skullStack.Clone();
+                        surplus.count = skullStack.count - 1;
+                        ItemStack one = skullStack.Clone();
                         one.count = 1;
                         _bag.SetSlot(0, one);
                     }

@@ -82,7 +82,7 @@ namespace NecromancerTome {
     /// </summary>
     public static string Budget() {
       float _span = Time.time - _countSince;
-      int _frames = Time.frameCount - _frames0;
+      int _frames = Time.frameCount - _countSinceFrame;
       string _s = "за " + _span.ToString("0") + " с, кадров " + _frames + ", лимит "
         + StepsPerSecond + "/с, в очереди " + _queue.Count + "; дано:";
       foreach (KeyValuePair<Vector3i, int> _kv in _granted) {
@@ -95,7 +95,7 @@ namespace NecromancerTome {
       _granted.Clear();
       _denied.Clear();
       _countSince = Time.time;
-      _frames0 = Time.frameCount;
+      _countSinceFrame = Time.frameCount;
       return _s;
     }
 
@@ -107,7 +107,7 @@ namespace NecromancerTome {
     }
 
     private static float _countSince;
-    private static int _frames0;
+    private static int _countSinceFrame;
     public static int AnimateNearest = 16;
     private static float _nextRank;
     private static readonly HashSet<CinerariumGenieMotion> _animated =

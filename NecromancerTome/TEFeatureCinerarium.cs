@@ -31,7 +31,7 @@ namespace NecromancerTome
         public readonly List<List<Vector3i>> FromVia = new List<List<Vector3i>>();
         public readonly List<List<Vector3i>> OutVia = new List<List<Vector3i>>();
         public readonly List<Vector3i> ToVia = new List<Vector3i>();
-        public uint GroupMask = 0x03FFFFFFu;
+        public uint GroupMask = CinerariumGroups.All;
         private bool _worker;
         private bool _logist;
         private bool _logistKnown;
@@ -277,7 +277,7 @@ namespace NecromancerTome
             CinerariumWriteHelper.WriteInts(_bw, ints.ToArray());
             // The second number is the group count known when saved; Read uses it to set groups
             // added later.
-            CinerariumWriteHelper.WriteInts(_bw, new[] { (int)GroupMask, 26 });
+            CinerariumWriteHelper.WriteInts(_bw, new[] { (int)GroupMask, CinerariumGroups.Count });
             var outs = new List<int> { ThreadOut.Count };
             foreach (var p in ThreadOut)
             {
@@ -354,24 +354,24 @@ namespace NecromancerTome
                     ThreadTo = new Vector3i(ints[k + 1], ints[k + 2], ints[k + 3]);
                 }
             }
-            GroupMask = 0x03FFFFFFu;
+            GroupMask = CinerariumGroups.All;
             if (ver >= 3)
             {
                 int n = _br.ReadInt32();
                 // Saves without a group count are taken to know groups 0..21.
-                int db = 22;
+                int savedGroupCount = 22;
                 for (int i = 0; i < n; i++)
                 {
                     int v = _br.ReadInt32();
                     if (i == 0) GroupMask = (uint)v;
-                    else if (i == 1) db = v;
+                    else if (i == 1) savedGroupCount = v;
                 }
-                for (int g = db; g < 26; g++)
+                for (int g = savedGroupCount; g < CinerariumGroups.Count; g++)
                 {
                     // New groups copy the setting of an older group: 22 follows 2, 23 and 24
                     // follow 21, 25 follows 11; any other new group starts on.
-                    int eq = g == 22 ? 2 : g == 23 || g == 24 ? 21 : g == 25 ? 11 : -1;
-                    bool on = eq < 0 || (GroupMask & (1u << eq)) != 0;
+                    int sourceGroup = g == CinerariumGroups.ChickenFeed ? CinerariumGroups.Raw : g == CinerariumGroups.Livestock || g == CinerariumGroups.Vehicles ? CinerariumGroups.Other : g == CinerariumGroups.Building ? CinerariumGroups.Materials : -1;
+                    bool on = sourceGroup < 0 || (GroupMask & (1u << sourceGroup)) != 0;
                     GroupMask = on ? GroupMask | (1u << g) : GroupMask & ~(1u << g);
                 }
             }
@@ -473,7 +473,7 @@ namespace NecromancerTome
             if (idx < 0)
             {
                 // At most 8 "from" threads; a thread already present has only its route replaced.
-                if (ThreadFrom.Count >= 8)
+                if (ThreadFrom.Count >= CinerariumThreads.MaxFrom)
                 {
                     return false;
                 }
@@ -693,8 +693,8 @@ namespace NecromancerTome
                 foreach (var p in ThreadOut.ToArray())
                 {
                     // An output end is kept if it is a plain chest or a station.
-                    bool realFeature = CinerariumThreads.Resolve(_world, p, out _, out var b) && b == null;
-                    if (!realFeature && CinerariumThreads.StationAt(_world, p) == null
+                    bool plainChest = CinerariumThreads.Resolve(_world, p, out _, out var b) && b == null;
+                    if (!plainChest && CinerariumThreads.StationAt(_world, p) == null
                         && _world.GetChunkFromWorldPos(p) != null)
                     {
                         RemoveWhere(p, true, false);
@@ -774,7 +774,7 @@ namespace NecromancerTome
                 ProspectorWork(_world);
                 return;
             }
-            var sm = _genie != null ? _genie.GetComponent<CinerariumGenieMotion>() : null;
+            var motion = _genie != null ? _genie.GetComponent<CinerariumGenieMotion>() : null;
             if (_pending)
             {
                 if (Time.time < _actAt)
@@ -801,9 +801,9 @@ namespace NecromancerTome
                 _glowState = -1;
                 Debug.Log($"[NecromancerTome] Cinerarium: дух урны {ToWorldPos()}{(stuck ? (IsLogist ? " застрял - ящик «куда» полон, урна мигает" : " почернел - готовое класть некуда") : " ожил")}");
             }
-            if (sm != null && !IsLogist)
+            if (motion != null && !IsLogist)
             {
-                sm.SetStuck(Stuck && plan == null);
+                motion.SetStuck(Stuck && plan == null);
             }
             if (plan != null)
             {
@@ -811,7 +811,7 @@ namespace NecromancerTome
                 // Without a spirit the action happens on the next tick; with one it waits until
                 // the flight ends.
                 _actAt = Time.time;
-                if (sm != null)
+                if (motion != null)
                 {
                     var tasks = new List<(Vector3 target, Vector3 land, bool fly)>();
                     if (CinerariumWork.LastFrom is Vector3i src)
@@ -821,7 +821,7 @@ namespace NecromancerTome
                     }
                     tasks.Add((Stand(_world, plan.Value, out bool dstBeside) - Origin.position,
                         World.blockToTransformPos(plan.Value) - Origin.position, dstBeside));
-                    _actAt = Time.time + sm.Visit(tasks);
+                    _actAt = Time.time + motion.Visit(tasks);
                 }
             }
         }
@@ -1052,8 +1052,8 @@ namespace NecromancerTome
             float z0 = c.z - half - 0.5f, z1 = c.z + half + 0.5f;
             // A big zone frame runs from y 1 to 254 in world height, with Origin subtracted to
             // match the shifted scene.
-            float yLow = IsBigZone ? -Origin.position.y + 1 : c.y - 1;
-            float yHigh = IsBigZone ? -Origin.position.y + 254 : c.y + 4 + 1;
+            float yLow = IsBigZone ? -Origin.position.y + 1 : c.y - Below;
+            float yHigh = IsBigZone ? -Origin.position.y + 254 : c.y + Above + 1;
             var a = new Vector3(x0, yLow, z0);
             var b = new Vector3(x1, yLow, z0);
             var d = new Vector3(x1, yLow, z1);
@@ -1169,7 +1169,7 @@ namespace NecromancerTome
             {
                 // Distance is the larger of the x and z gaps, to compare with the zone width
                 // HalfWidth * 2 + 1 = 5.
-                int d = (int)Math.Max(Math.Abs(other.x - _pos.x), Math.Abs(other.z - _pos.z));
+                int d = Math.Max(Math.Abs(other.x - _pos.x), Math.Abs(other.z - _pos.z));
                 return string.Format(Localization.Get("necroCinerariumOverlap"), d, HalfWidth * 2 + 1);
             }
             if (LimitNumbers(out int have, out int limit, out int kills, out int next) && have >= limit)
@@ -1310,7 +1310,7 @@ namespace NecromancerTome
                 return;
             }
             _nextProspect = Time.time + 1f;
-            var sm = _genie != null ? _genie.GetComponent<CinerariumGenieMotion>() : null;
+            var motion = _genie != null ? _genie.GetComponent<CinerariumGenieMotion>() : null;
             var now = _world.worldTime;
             if (_carry.Count > 0)
             {
@@ -1327,7 +1327,7 @@ namespace NecromancerTome
                     Stuck = full;
                     Debug.Log($"[NecromancerTome] Cinerarium: старатель {ToWorldPos()}{(full ? " - ящик полон, дух ждёт с добычей" : " - добыча в ящике")}");
                 }
-                sm?.SetStuck(full);
+                motion?.SetStuck(full);
                 if (full)
                 {
                     return;
@@ -1339,7 +1339,7 @@ namespace NecromancerTome
                 if (_under)
                 {
                     _under = false;
-                    sm?.Rise();
+                    motion?.Rise();
                     Debug.Log($"[NecromancerTome] Cinerarium: дух старателя {ToWorldPos()} вернулся без добычи - {status}");
                 }
                 return;
@@ -1354,13 +1354,13 @@ namespace NecromancerTome
                     _tripAt = now + TripTicks;
                 }
                 _forceSeen = ForceTrip;
-                sm?.Dive(DigStand(_world) - Origin.position, ProspectorDepth);
+                motion?.Dive(DigStand(_world) - Origin.position, ProspectorDepth);
                 Debug.Log($"[NecromancerTome] Cinerarium: дух старателя {ToWorldPos()} ушёл под землю за {Sample.itemValue.ItemClass?.GetItemName()}");
                 return;
             }
-            if (sm != null && !sm.Digging)
+            if (motion != null && !motion.Digging)
             {
-                sm.Bury(DigStand(_world) - Origin.position, ProspectorDepth);
+                motion.Bury(DigStand(_world) - Origin.position, ProspectorDepth);
             }
             // ForceTrip is a shared counter; a change since the last look finishes the trip at
             // once.
@@ -1383,7 +1383,7 @@ namespace NecromancerTome
             // one starts counting from now.
             _tripAt = forced ? now + TripTicks : _tripAt + TripTicks;
             _under = false;
-            _deliverAt = Time.time + (sm != null ? sm.Rise() : 0f);
+            _deliverAt = Time.time + (motion != null ? motion.Rise() : 0f);
         }
 
         private void DigTrip(int _ore)
@@ -1764,7 +1764,7 @@ namespace NecromancerTome
             {
                 return;
             }
-            var sm = _genie != null ? _genie.GetComponent<CinerariumGenieMotion>() : null;
+            var motion = _genie != null ? _genie.GetComponent<CinerariumGenieMotion>() : null;
             if (_zonePending)
             {
                 if (Time.time < _zoneActAt)
@@ -1792,11 +1792,11 @@ namespace NecromancerTome
             _zoneNext = Time.time + (IsRepairer ? RepairSeconds : LootSeconds);
             if (IsRepairer)
             {
-                RepairPick(_world, sm);
+                RepairPick(_world, motion);
             }
             else
             {
-                LootPick(_world, sm);
+                LootPick(_world, motion);
             }
         }
 
@@ -1905,7 +1905,7 @@ namespace NecromancerTome
                 Go(_world, _motion, p);
                 return;
             }
-            int lt = 0, lc = 0;
+            int firstLackType = 0, firstLackCount = 0;
             for (int i = 0; i < _lacking.Count; i++)
             {
                 var p = _lacking[i];
@@ -1921,16 +1921,16 @@ namespace NecromancerTome
                 {
                     _lacking.RemoveAt(i);
                     Go(_world, _motion, p);
-                    LackType = lt;
-                    LackCount = lc;
+                    LackType = firstLackType;
+                    LackCount = firstLackCount;
                     return;
                 }
                 // LackType and LackCount are set by HasMaterials on each failed check; only the
                 // first failing block's values are kept for display.
-                if (lt == 0) { lt = LackType; lc = LackCount; }
+                if (firstLackType == 0) { firstLackType = LackType; firstLackCount = LackCount; }
             }
-            LackType = lt;
-            LackCount = lc;
+            LackType = firstLackType;
+            LackCount = firstLackCount;
             bool lacking = _lacking.Count > 0;
             if (lacking && !ZoneLacking)
             {
@@ -1977,7 +1977,7 @@ namespace NecromancerTome
             var block = _bv.Block;
             // Cost scales with damage share. Example: damage 300 of MaxDamage 1000 with a repair
             // item count of 10 needs ceil(10 * 0.3) = 3, and at least 1.
-            float kind = Mathf.Clamp01(_bv.damage / (float)Mathf.Max(1, block.MaxDamage));
+            float damageShare = Mathf.Clamp01(_bv.damage / (float)Mathf.Max(1, block.MaxDamage));
             var boxes = ThreadBoxes(_world);
             foreach (var repair in block.RepairItems)
             {
@@ -1986,7 +1986,7 @@ namespace NecromancerTome
                 {
                     continue;
                 }
-                int need = Mathf.Max(1, Mathf.CeilToInt(repair.Count * kind));
+                int need = Mathf.Max(1, Mathf.CeilToInt(repair.Count * damageShare));
                 int have = 0;
                 foreach (var s in boxes) have += Count(s, iv);
                 if (have < need)
@@ -2009,7 +2009,7 @@ namespace NecromancerTome
                 {
                     continue;
                 }
-                int left = Mathf.Max(1, Mathf.CeilToInt(repair.Count * kind));
+                int left = Mathf.Max(1, Mathf.CeilToInt(repair.Count * damageShare));
                 foreach (var s in boxes)
                 {
                     left -= TakeFrom(s, iv, left);
@@ -2185,8 +2185,8 @@ namespace NecromancerTome
             // generated, credited to the player who pressed run, else the primary player.
             if (!bag.Touched)
             {
-                int p = ZonePressedBy >= 0 ? ZonePressedBy : _world.GetPrimaryPlayer()?.entityId ?? -1;
-                GameManager.Instance.lootManager.LootBagOpened(bag, e, p);
+                int openerId = ZonePressedBy >= 0 ? ZonePressedBy : _world.GetPrimaryPlayer()?.entityId ?? -1;
+                GameManager.Instance.lootManager.LootBagOpened(bag, e, openerId);
                 if (e is EntityAlive alive)
                 {
                     NecroSkull.Roll(alive, bag);

@@ -19,18 +19,18 @@ public class XUiC_NecroCinerariumSkullGrid : XUiC_ItemStackGrid
     if (Urn == null || Urn != _urn)
       return;
     LocalPlayerUI playerUI = GameManager.Instance?.World?.GetPrimaryPlayer()?.PlayerUI;
-    if ((UnityEngine.Object)playerUI != (UnityEngine.Object)null && playerUI.windowManager.IsWindowOpen("necroCinerariumTrunk"))
-      playerUI.windowManager.Close("necroCinerariumTrunk");
+    if (playerUI != null && playerUI.windowManager.IsWindowOpen(WindowGroup))
+      playerUI.windowManager.Close(WindowGroup);
     Urn = null;
   }
   public static void Open(EntityPlayerLocal _player, TEFeatureCinerarium _urn)
   {
     LocalPlayerUI playerUI = _player?.PlayerUI;
-    if ((UnityEngine.Object)playerUI == (UnityEngine.Object)null || _urn == null)
+    if (playerUI == null || _urn == null)
       return;
     // Set before opening, because OnOpen reads Urn to prefill the slot.
     Urn = _urn;
-    playerUI.windowManager.Open("necroCinerariumTrunk", true);
+    playerUI.windowManager.Open(WindowGroup, true);
   }
   public override void OnOpen()
   {
@@ -58,7 +58,7 @@ public class XUiC_NecroCinerariumSkullGrid : XUiC_ItemStackGrid
   {
     base.OnClose();
     // Cleared on close so later backend updates cannot reach a stale urn.
-    Urn = (TEFeatureCinerarium) null;
+    Urn = null;
   }
 }
 }

@@ -9,8 +9,8 @@ namespace NecromancerTome
         /// <summary>
         /// 26 item groups; child ids "g0".."g25" are icons and "f0".."f25" their frames.
         /// </summary>
-        private readonly XUiController[] _icons = new XUiController[26];
-        private readonly XUiController[] _frames = new XUiController[26];
+        private readonly XUiController[] _icons = new XUiController[CinerariumGroups.Count];
+        private readonly XUiController[] _frames = new XUiController[CinerariumGroups.Count];
 
         private static readonly Color On = Color.white;
         private static readonly Color Off = new Color(0.25f, 0.25f, 0.25f, 0.6f);
@@ -20,7 +20,7 @@ namespace NecromancerTome
         public override void Init()
         {
             base.Init();
-            for (int g = 0; g < 26; g++)
+            for (int g = 0; g < CinerariumGroups.Count; g++)
             {
                 // Local copy so each press handler keeps its own group number instead of the loop
                 // variable.
@@ -66,7 +66,7 @@ namespace NecromancerTome
             ViewComponent.IsVisible = logist;
             if (!logist)
                 return;
-            for (int g = 0; g < 26; g++)
+            for (int g = 0; g < CinerariumGroups.Count; g++)
             {
                 bool on = urn.GroupOn(g);
                 if (_icons[g]?.ViewComponent is XUiV_Sprite s)

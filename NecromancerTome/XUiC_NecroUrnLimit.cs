@@ -39,10 +39,10 @@ namespace NecromancerTome {
       int _allowed = 0;
       int _cost = 0;
       // The counter is hidden when no urn is open or when LimitNumbers returns false.
-      bool _inGameplay = _urn != null
+      bool _visible = _urn != null
         && TEFeatureCinerarium.LimitNumbers(out _count, out _allowed, out _, out _cost);
-      ViewComponent.IsVisible = _inGameplay;
-      if (!_inGameplay) {
+      ViewComponent.IsVisible = _visible;
+      if (!_visible) {
         return;
       }
       // Worker and prospector urns put the counter one column further right: x is 87 for column 1
