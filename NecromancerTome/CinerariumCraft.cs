@@ -31,7 +31,7 @@ namespace NecromancerTome
                     boxes.Add((p, te));
             }
             var stations = new List<Station>();
-            var free = new List<(Vector3i, TEFeatureStorage)>();
+            var outBoxes = new List<(Vector3i, TEFeatureStorage)>();
             foreach (Vector3i p in _urn.ThreadOut)
             {
                 TileEntityWorkstation st = CinerariumThreads.StationAt(_world, p);
@@ -46,14 +46,14 @@ namespace NecromancerTome
                 }
                 TEFeatureStorage te = CinerariumWork.BoxAt(_world, p);
                 if (te != null)
-                    free.Add((p, te));
+                    outBoxes.Add((p, te));
             }
 
             // Without a sample the first three phases are skipped and only fuel is tended; the
             // fire is then put out unless a queue or raw input keeps it going.
             bool filtered = sample != null && !sample.IsEmpty();
 
-            if (filtered && free.Count > 0)
+            if (filtered && outBoxes.Count > 0)
                 foreach (Station s in stations)
                 {
                     ItemStack[] outs = s.Te.Output;
@@ -64,14 +64,14 @@ namespace NecromancerTome
                         // goods stay in the station.
                         if (g == null || g.IsEmpty() || g.itemValue.type != sample.itemValue.type)
                             continue;
-                        Vector3i? todo = null;
-                        foreach ((Vector3i pos, TEFeatureStorage te) in free)
+                        Vector3i? dest = null;
+                        foreach ((Vector3i pos, TEFeatureStorage te) in outBoxes)
                             if (CinerariumWork.Fits(te, g))
                             {
-                                todo = pos;
+                                dest = pos;
                                 break;
                             }
-                        if (todo == null)
+                        if (dest == null)
                         {
                             // Output that fits no box marks the worker stuck but keeps looking at
                             // other slots and stations.
@@ -80,19 +80,19 @@ namespace NecromancerTome
                         }
                         _from = s.Pos;
                         if (_dry)
-                            return todo;
+                            return dest;
                         // Place works on a clone and may leave part of it; the remainder goes back
                         // into the slot, or the slot is emptied if all of it was placed.
                         ItemStack moved = g.Clone();
-                        var those = new List<TEFeatureStorage>();
-                        foreach ((Vector3i pos, TEFeatureStorage te) in free)
-                            those.Add(te);
-                        CinerariumWork.Place(moved, those);
+                        var outStorages = new List<TEFeatureStorage>();
+                        foreach ((Vector3i pos, TEFeatureStorage te) in outBoxes)
+                            outStorages.Add(te);
+                        CinerariumWork.Place(moved, outStorages);
                         outs[k] = moved.count > 0 ? moved : ItemStack.Empty.Clone();
                         // The output array is assigned back so the station takes up the change.
                         s.Te.Output = outs;
                         Debug.Log("[NecromancerTome] Cinerarium: рабочий перенёс " + (g.count - moved.count) + " " + g.itemValue.ItemClass?.GetItemName() + " из станции " + s.Pos);
-                        return todo;
+                        return dest;
                     }
                 }
 
@@ -100,7 +100,7 @@ namespace NecromancerTome
             bool room = false;
             // room is true when some destination box can still take the sample; a full station
             // output is then no reason to stop, since the next unload frees it.
-            foreach ((Vector3i _, TEFeatureStorage te) in free)
+            foreach ((Vector3i _, TEFeatureStorage te) in outBoxes)
                 if (CinerariumWork.Fits(te, sample))
                 {
                     room = true;
@@ -129,12 +129,12 @@ namespace NecromancerTome
                             string unit = ing?.itemValue?.ItemClass?.GetItemName();
                             if (unit == null || UnitSlot(s.Te, unit) < 0)
                                 continue;
-                            Vector3i? todo;
+                            Vector3i? src;
                             // The last argument true stops feeding a raw slot already more than
                             // half full, so one material does not crowd the three slots.
-                            if (!FeedMaterial(s, unit, boxes, _dry, out todo, true))
+                            if (!FeedMaterial(s, unit, boxes, _dry, out src, true))
                                 continue;
-                            _from = todo;
+                            _from = src;
                             if (!_dry)
                                 Ignite(s.Te, boxes, false);
                             return s.Pos;
@@ -203,10 +203,10 @@ namespace NecromancerTome
                 // A station counts as busy if it has a queue or raw items waiting to melt in its
                 // first three input slots.
                 bool queued = s.Te.hasRecipeInQueue() || RawInInput(s.Te);
-                // fillOut: the station output cannot take more sample and no box has room either,
+                // outputFull: the station output cannot take more sample and no box has room either,
                 // so burning would only waste fuel.
-                bool fillOut = filtered && !OutputHasRoom(s.Te, sample) && !room;
-                if (queued && !fillOut)
+                bool outputFull = filtered && !OutputHasRoom(s.Te, sample) && !room;
+                if (queued && !outputFull)
                 {
                     // Fuel is added only when burn time is gone; with time left the fire is just
                     // relit.
@@ -232,12 +232,12 @@ namespace NecromancerTome
                     if (_dry)
                         return s.Pos;
                     s.Te.IsBurning = false;
-                    Debug.Log("[NecromancerTome] Cinerarium: рабочий погасил станцию " + s.Pos + (fillOut ? " - выход полон" : " - делать нечего"));
-                    if (fillOut)
+                    Debug.Log("[NecromancerTome] Cinerarium: рабочий погасил станцию " + s.Pos + (outputFull ? " - выход полон" : " - делать нечего"));
+                    if (outputFull)
                         _stuck = true;
                     return s.Pos;
                 }
-                if (fillOut)
+                if (outputFull)
                     _stuck = true;
             }
             return null;
@@ -347,26 +347,26 @@ namespace NecromancerTome
         {
             _srcAt = null;
             _shortUnit = null;
-            ItemClass seed = ItemClass.GetForId(_r.itemValueType);
+            ItemClass product = ItemClass.GetForId(_r.itemValueType);
             // Batches start at one full output stack: MaxCount 100 and recipe count 10 give 10. At
             // least 1, capped to short because Multiplier is short.
-            _batches = seed != null && _r.count > 0 ? Mathf.Max(1, seed.MaxCount / _r.count) : 1;
+            _batches = product != null && _r.count > 0 ? Mathf.Max(1, product.MaxCount / _r.count) : 1;
             _batches = Mathf.Min(_batches, short.MaxValue);
             foreach (ItemStack ing in _r.ingredients)
             {
                 if (ing == null || ing.IsEmpty() || ing.count <= 0)
                     continue;
                 string name = ing.itemValue.ItemClass?.GetItemName() ?? "";
-                int unit = UnitSlot(_te, name);
-                if (unit >= 0)
+                int unitSlot = UnitSlot(_te, name);
+                if (unitSlot >= 0)
                 {
-                    if (_te.Input[unit].count < ing.count)
+                    if (_te.Input[unitSlot].count < ing.count)
                     {
                         _shortUnit = name;
                         return false;
                     }
                     // Example: 50 units in the slot and 20 per batch limit batches to 2.
-                    _batches = Mathf.Min(_batches, _te.Input[unit].count / ing.count);
+                    _batches = Mathf.Min(_batches, _te.Input[unitSlot].count / ing.count);
                 }
                 else
                 {
@@ -402,12 +402,12 @@ namespace NecromancerTome
             {
                 if (ing == null || ing.IsEmpty() || ing.count <= 0)
                     continue;
-                int unit = UnitSlot(_te, ing.itemValue.ItemClass?.GetItemName() ?? "");
-                if (unit >= 0)
+                int unitSlot = UnitSlot(_te, ing.itemValue.ItemClass?.GetItemName() ?? "");
+                if (unitSlot >= 0)
                 {
                     // Material units are subtracted in place; Ingredients already checked there
                     // are enough for these batches.
-                    inputs[unit].count -= ing.count * _batches;
+                    inputs[unitSlot].count -= ing.count * _batches;
                     changed = true;
                     continue;
                 }
@@ -554,10 +554,10 @@ namespace NecromancerTome
                 // is stable.
                 return a.Item4 != b.Item4 ? a.Item4.CompareTo(b.Item4) : a.Item5.CompareTo(b.Item5);
             });
-            var with = new List<(Vector3i, TEFeatureStorage, int)>(raw.Count);
+            var ordered = new List<(Vector3i, TEFeatureStorage, int)>(raw.Count);
             foreach (var entry in raw)
-                with.Add((entry.Item1, entry.Item2, entry.Item3));
-            return with;
+                ordered.Add((entry.Item1, entry.Item2, entry.Item3));
+            return ordered;
         }
 
         private static void Ignite(TileEntityWorkstation _te, List<(Vector3i, TEFeatureStorage)> _src, bool _addFuel)
@@ -572,8 +572,8 @@ namespace NecromancerTome
                 bool fed = false;
                 foreach ((Vector3i, TEFeatureStorage, int) p in Ordered(_src, FuelRank))
                 {
-                    int item = p.Item3;
-                    ItemStack g = p.Item2.ItemGrid.items[item];
+                    int slot = p.Item3;
+                    ItemStack g = p.Item2.ItemGrid.items[slot];
                     for (int i = 0; i < fuel.Length; i++)
                     {
                         bool empty = fuel[i] == null || fuel[i].IsEmpty();
@@ -587,7 +587,7 @@ namespace NecromancerTome
                         else
                             fuel[i].count += take;
                         string fuelName = g.itemValue.ItemClass?.GetItemName();
-                        CinerariumWork.Take(p.Item2, item, take);
+                        CinerariumWork.Take(p.Item2, slot, take);
                         _te.Fuel = fuel;
                         Debug.Log("[NecromancerTome] Cinerarium: рабочий подбросил топливо " + take + " " + fuelName);
                         fed = true;

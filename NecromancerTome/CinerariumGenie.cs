@@ -25,7 +25,7 @@ namespace NecromancerTome
         private static float _nextReload;
 
         private static readonly Dictionary<Material, Material> _ghostMats = new Dictionary<Material, Material>();
-        // клоны без текстуры - не было с рождения или исходник умер (#70): Broken их сломанными не считает
+        // клоны без текстуры - не было с рождения или исходник умер: Broken их сломанными не считает
         private static readonly HashSet<Material> _texless = new HashSet<Material>();
 
         // свои копии текстур: текстуры бандла умирают вместе с ним
@@ -36,7 +36,7 @@ namespace NecromancerTome
         public static readonly List<CinerariumGenieMotion> Live = new List<CinerariumGenieMotion>();
 
         // масштаб малого духа-логиста
-        public static float LogistScale = 0.33333334f;
+        public static float LogistScale = 1f / 3f;
 
         public static Vector3 LogistHome = new Vector3(0, 0.25f, 0);
 
@@ -59,7 +59,7 @@ namespace NecromancerTome
         public static bool PlayerFar(Vector3 _scenePos)
         {
             EntityPlayerLocal player = GameManager.Instance?.World?.GetPrimaryPlayer();
-            if ((Object)player == (Object)null)
+            if (player == null)
             {
                 // With no world or player yet, the spirit counts as far and sleeps.
                 return true;
@@ -79,14 +79,14 @@ namespace NecromancerTome
                 // not reloaded on every spawn.
                 _prefab = DataLoader.LoadAsset<GameObject>(ModelPath, false);
                 Debug.Log("[NecromancerTome] CinerariumGenie: модель "
-                    + ((Object)_prefab != (Object)null ? "загружена" : "НЕ загружена: " + ModelPath));
+                    + (_prefab != null ? "загружена" : "НЕ загружена: " + ModelPath));
             }
-            return (Object)_prefab != (Object)null;
+            return _prefab != null;
         }
 
         public static GameObject Spawn(Transform _urnModel, float _drop, int _logist = 0)
         {
-            if ((Object)_urnModel == (Object)null || !Load())
+            if (_urnModel == null || !Load())
             {
                 return null;
             }
@@ -141,14 +141,14 @@ namespace NecromancerTome
             // This is a linear reverse lookup over both clone tables; eye clones are not searched.
             foreach (KeyValuePair<Material, Material> p in _ghostMats)
             {
-                if ((Object)p.Value == (Object)_ghost)
+                if (p.Value == _ghost)
                 {
                     return p.Key;
                 }
             }
             foreach (KeyValuePair<Material, Material> p in _stuckMats)
             {
-                if ((Object)p.Value == (Object)_ghost)
+                if (p.Value == _ghost)
                 {
                     return p.Key;
                 }
@@ -159,11 +159,11 @@ namespace NecromancerTome
         // сломан: шейдера нет или он не поддерживается, либо пропала текстура у клона, что был с ней
         public static bool Broken(Material _m)
         {
-            if ((Object)_m == (Object)null)
+            if (_m == null)
             {
                 return false;
             }
-            if ((Object)_m.shader == (Object)null || !_m.shader.isSupported
+            if (_m.shader == null || !_m.shader.isSupported
                 || _m.shader.name == "Hidden/InternalErrorShader")
             {
                 return true;
@@ -171,30 +171,30 @@ namespace NecromancerTome
             // A clone registered in _texless is never reported as broken for a missing texture.
             // Without that check, a clone that was born texture-less would be rebuilt over and
             // over.
-            return _m.HasProperty("_MainTex") && (Object)_m.mainTexture == (Object)null && !_texless.Contains(_m);
+            return _m.HasProperty("_MainTex") && _m.mainTexture == null && !_texless.Contains(_m);
         }
 
         public static bool Repair(Material _broken, bool _stuck, out Material _fixed)
         {
             Material raw = Source(_broken);
-            bool tex = _broken.HasProperty("_MainTex") && (Object)_broken.mainTexture == (Object)null;
+            bool texLost = _broken.HasProperty("_MainTex") && _broken.mainTexture == null;
             Debug.Log("[NecromancerTome] CinerariumGenie: материал духа сломан ("
-                + (tex ? "текстура пропала, шейдер '" + (_broken.shader != null ? _broken.shader.name : "null") + "' жив"
+                + (texLost ? "текстура пропала, шейдер '" + (_broken.shader != null ? _broken.shader.name : "null") + "' жив"
                 : "шейдер " + (_broken.shader != null ? _broken.shader.name : "null"))
                 + ", исходный материал '" + (raw != null ? raw.name : "null") + "' - шейдер "
                 + (raw != null && raw.shader != null ? raw.shader.name + (raw.shader.isSupported ? "" : " НЕ поддерживается") : "null")
-                + ", текстура " + (raw != null && raw.HasProperty("_MainTex") && (Object)raw.mainTexture != (Object)null ? "есть" : "НЕТ")
+                + ", текстура " + (raw != null && raw.HasProperty("_MainTex") && raw.mainTexture != null ? "есть" : "НЕТ")
                 + ", Standard " + (Shader.Find("Standard") != null ? "есть" : "НЕ найден") + ")");
 
             // There is no source to clone from, or the material is not one of ours. The material
             // is kept as it is and counted as repaired, so no reload is triggered.
-            if ((Object)raw == (Object)null || (Object)raw == (Object)_broken)
+            if (raw == null || raw == _broken)
             {
                 _fixed = _broken;
                 return true;
             }
-            // исходник сам остался без текстуры (#70): новый клон его не спасет
-            bool texGone = raw.HasProperty("_MainTex") && (Object)raw.mainTexture == (Object)null;
+            // исходник сам остался без текстуры: новый клон его не спасет
+            bool texGone = raw.HasProperty("_MainTex") && raw.mainTexture == null;
 
             // The old clone mappings are dropped first so that Stuck/Ghost build a fresh clone
             // instead of returning the cached broken one.
@@ -229,7 +229,7 @@ namespace NecromancerTome
             // belong to the bundle.
             foreach (KeyValuePair<Texture, Texture> t in _ownTex)
             {
-                if ((Object)t.Value != (Object)null && (Object)t.Value != (Object)t.Key)
+                if (t.Value != null && t.Value != t.Key)
                 {
                     Object.Destroy(t.Value);
                 }
@@ -255,12 +255,12 @@ namespace NecromancerTome
             // The pristine instance is deactivated at once, so its components never run in the
             // scene before it is destroyed.
             pristine.SetActive(false);
-            Dictionary<string, Material[]> neu = new Dictionary<string, Material[]>();
+            Dictionary<string, Material[]> fresh = new Dictionary<string, Material[]>();
             foreach (Renderer r in pristine.GetComponentsInChildren<Renderer>(true))
             {
                 // Materials are keyed by renderer name. Renderers with the same name in the model
                 // overwrite each other, and the last one wins.
-                neu[r.name] = r.sharedMaterials;
+                fresh[r.name] = r.sharedMaterials;
             }
             Object.Destroy(pristine);
 
@@ -268,7 +268,7 @@ namespace NecromancerTome
             // entries.
             for (int i = Live.Count - 1; i >= 0; i--)
             {
-                Live[i].Wear(neu);
+                Live[i].Wear(fresh);
             }
         }
 
@@ -281,12 +281,12 @@ namespace NecromancerTome
 
         private static Texture Own(Texture _src)
         {
-            if ((Object)_src == (Object)null || !OwnTex)
+            if (_src == null || !OwnTex)
             {
                 return _src;
             }
             Texture cached;
-            if (_ownTex.TryGetValue(_src, out cached) && (Object)cached != (Object)null)
+            if (_ownTex.TryGetValue(_src, out cached) && cached != null)
             {
                 return cached;
             }
@@ -318,7 +318,7 @@ namespace NecromancerTome
             catch (System.Exception e)
             {
                 Debug.LogError("[NecromancerTome] CinerariumGenie: не вышло скопировать текстуру '" + _src.name + "': " + e.Message);
-                if ((Object)copy != (Object)null)
+                if (copy != null)
                 {
                     Object.Destroy(copy);
                 }
@@ -330,7 +330,7 @@ namespace NecromancerTome
                 // including when the copy throws. Otherwise later rendering would still target
                 // tmp.
                 RenderTexture.active = prev;
-                if ((Object)tmp != (Object)null)
+                if (tmp != null)
                 {
                     RenderTexture.ReleaseTemporary(tmp);
                 }
@@ -339,21 +339,21 @@ namespace NecromancerTome
             // When the copy fails, the source itself is cached and returned, so a failing texture
             // is not retried on every call. ReloadAll skips entries whose value equals the key and
             // does not destroy them.
-            Texture result = (Object)copy != (Object)null ? (Texture)copy : _src;
+            Texture result = copy != null ? copy : _src;
             _ownTex[_src] = result;
             return result;
         }
 
         private static void OwnTextures(Material _m)
         {
-            if ((Object)_m == (Object)null)
+            if (_m == null)
             {
                 return;
             }
             foreach (string prop in _m.GetTexturePropertyNames())
             {
                 Texture t = _m.GetTexture(prop);
-                if ((Object)t != (Object)null)
+                if (t != null)
                 {
                     _m.SetTexture(prop, Own(t));
                 }
@@ -362,14 +362,14 @@ namespace NecromancerTome
 
         public static Material Ghost(Material _src)
         {
-            if ((Object)_src == (Object)null)
+            if (_src == null)
             {
                 return null;
             }
             Material g;
             // A cached clone is reused only while it is alive. A destroyed one is rebuilt and
             // overwrites the entry.
-            if (_ghostMats.TryGetValue(_src, out g) && (Object)g != (Object)null)
+            if (_ghostMats.TryGetValue(_src, out g) && g != null)
             {
                 return g;
             }
@@ -380,7 +380,7 @@ namespace NecromancerTome
             // When Standard cannot be found, the original shader is kept and the Standard
             // properties below may have no effect.
             Shader std = Shader.Find("Standard");
-            if ((Object)std != (Object)null && (Object)g.shader != (Object)std)
+            if (std != null && g.shader != std)
             {
                 g.shader = std;
             }
@@ -421,7 +421,7 @@ namespace NecromancerTome
 
             // A clone that ended up without a texture is remembered, so Broken does not treat it
             // as damaged.
-            if (g.HasProperty("_MainTex") && (Object)g.mainTexture == (Object)null)
+            if (g.HasProperty("_MainTex") && g.mainTexture == null)
             {
                 _texless.Add(g);
                 Debug.Log("[NecromancerTome] CinerariumGenie: клон '" + g.name + "' без текстуры - не было с рождения или исходник умер (#70)");
@@ -432,7 +432,7 @@ namespace NecromancerTome
         }
 
         // перекрасить готовые клоны после смены Tint/Glow/Alpha/Solid
-        public static void ApplyAlpha()
+        public static void ApplyLook()
         {
             foreach (Material g in _ghostMats.Values)
             {
@@ -442,7 +442,7 @@ namespace NecromancerTome
 
         private static void SetLook(Material _m)
         {
-            if ((Object)_m == (Object)null)
+            if (_m == null)
             {
                 return;
             }
@@ -484,12 +484,12 @@ namespace NecromancerTome
         // темный полупрозрачный клон: alpha blend с записью глубины
         public static Material Stuck(Material _src)
         {
-            if ((Object)_src == (Object)null)
+            if (_src == null)
             {
                 return null;
             }
             Material g;
-            if (_stuckMats.TryGetValue(_src, out g) && (Object)g != (Object)null)
+            if (_stuckMats.TryGetValue(_src, out g) && g != null)
             {
                 return g;
             }
@@ -497,7 +497,7 @@ namespace NecromancerTome
             g = new Material(_src);
             g.name = _src.name + "_stuck";
             Shader std = Shader.Find("Standard");
-            if ((Object)std != (Object)null && (Object)g.shader != (Object)std)
+            if (std != null && g.shader != std)
             {
                 g.shader = std;
             }
@@ -520,7 +520,7 @@ namespace NecromancerTome
             OwnTextures(g);
 
             // как в Ghost: клон без текстуры запоминаем
-            if (g.HasProperty("_MainTex") && (Object)g.mainTexture == (Object)null)
+            if (g.HasProperty("_MainTex") && g.mainTexture == null)
             {
                 _texless.Add(g);
                 Debug.Log("[NecromancerTome] CinerariumGenie: клон '" + g.name + "' без текстуры - не было с рождения или исходник умер (#70)");
@@ -532,12 +532,12 @@ namespace NecromancerTome
 
         public static Material Eye(Material _src)
         {
-            if ((Object)_src == (Object)null)
+            if (_src == null)
             {
                 return null;
             }
             Material m;
-            if (_eyeMats.TryGetValue(_src, out m) && (Object)m != (Object)null)
+            if (_eyeMats.TryGetValue(_src, out m) && m != null)
             {
                 return m;
             }

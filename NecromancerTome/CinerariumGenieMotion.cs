@@ -51,7 +51,7 @@ namespace NecromancerTome
         /// <summary>
         /// A negative value means no tour. During a tour it counts seconds since Visit.
         /// </summary>
-        private float _t = -1f;                                 // >=0 : flight (or work) is running
+        private float _tourTime = -1f;                                 // >=0 : flight (or work) is running
 
         // The glowing materials of each renderer, kept while the Stuck look
         // is worn so they can be put back.
@@ -72,7 +72,7 @@ namespace NecromancerTome
 
         // 0 = not digging, 1 = diving down, 2 = under the ground, 3 = rising back.
         private int _digMode;
-        private float _digT;
+        private float _digTime;
         private Vector3 _digFrom;
         private Vector3 _digHover;
         private float _digDepth;
@@ -81,7 +81,7 @@ namespace NecromancerTome
 
         public bool Flying
         {
-            get { return _t >= 0f; }
+            get { return _tourTime >= 0f; }
         }
 
         public bool Digging
@@ -174,16 +174,16 @@ namespace NecromancerTome
             Vector3 home = Home();
             Vector3 last = home;
             float chain = 0f;
-            Vector3 loc = home;
+            Vector3 exit = home;
 
             if (Small)
             {
-                loc = Window(home, transform.parent.InverseTransformPoint(list[0].Ore) - home);
+                exit = ExitPoint(home, transform.parent.InverseTransformPoint(list[0].Ore) - home);
                 // The exit point is passed through without working. Its look point lies on the far
                 // side of the exit, so the spirit faces outward as it leaves.
-                _stops.Add(new Stop { Hover = loc, Look = loc + (loc - home), Fly = 0.35f, Pass = true });
+                _stops.Add(new Stop { Hover = exit, Look = exit + (exit - home), Fly = 0.35f, Pass = true });
                 chain += 0.35f;
-                last = loc;
+                last = exit;
             }
             for (int i = 0; i < list.Count; i++)
             {
@@ -209,13 +209,13 @@ namespace NecromancerTome
             }
             if (Small)
             {
-                _stops.Add(new Stop { Hover = loc, Look = home, Fly = Mathf.Max(BackSeconds, Vector3.Distance(last, loc) / FlySpeed), Pass = true });
-                last = loc;
+                _stops.Add(new Stop { Hover = exit, Look = home, Fly = Mathf.Max(BackSeconds, Vector3.Distance(last, exit) / FlySpeed), Pass = true });
+                last = exit;
             }
             // A small spirit's last stop is already the exit point, so it only needs the short
             // 0.35 s hop back in.
             _backFly = Small ? 0.35f : Mathf.Max(BackSeconds, Vector3.Distance(last, home) / FlySpeed);
-            _t = 0f;
+            _tourTime = 0f;
             // The figure is the sum of all out flights and work spells, minus half of one work
             // spell. For example, two stops of 1.3 s flight and 1.6 s work give 5.8 − 0.8 = 5.0 s.
             // The return flight is not counted.
@@ -224,7 +224,7 @@ namespace NecromancerTome
 
         //  The side the spirit leaves through: the one nearest the direction of
         //  its first stop. A wall urn never leaves through the back.
-        private Vector3 Window(Vector3 home, Vector3 dir)
+        private Vector3 ExitPoint(Vector3 home, Vector3 dir)
         {
             Vector3 best = Vector3.forward;
             float score = float.MinValue;
@@ -270,7 +270,7 @@ namespace NecromancerTome
             if (weight > 0f)
             {
                 // The arms wave 1.5 times a second, in opposite phase on the two sides.
-                float wave = Mathf.Sin(_t * Mathf.PI * 2f * 1.5f) * GestureWave;
+                float wave = Mathf.Sin(_tourTime * Mathf.PI * 2f * 1.5f) * GestureWave;
                 Pose(weight, CinerariumGenie.Elbow + 15f + wave, CinerariumGenie.Elbow + 15f - wave);
                 _gesturing = true;
                 return;
@@ -410,7 +410,7 @@ namespace NecromancerTome
                 // sleep.
                 if (sleep && !_asleep && !Digging)
                 {
-                    _t = -1f;
+                    _tourTime = -1f;
                     Gesture(0f);
                     transform.localPosition = Home();
                 }
@@ -420,7 +420,7 @@ namespace NecromancerTome
             // A small spirit is shown only while a tour is running, and any spirit is hidden while
             // it sits under the ground. Renderers are switched only when this state changes, not
             // on every frame.
-            bool visible = !CinerariumGenie.Hidden && (!Small || _t >= 0f) && !DigHidden;
+            bool visible = !CinerariumGenie.Hidden && (!Small || _tourTime >= 0f) && !DigHidden;
             if (_hiddenApplied != !visible)
             {
                 _hiddenApplied = !visible;
@@ -441,43 +441,43 @@ namespace NecromancerTome
             // stored in the idle branch. During a tour the idle turning is dropped, not saved up.
             float turned = _yaw + CinerariumGenie.TurnSpeed * Time.deltaTime;
             Vector3 home = Home();
-            if (_t >= 0f && _stops.Count > 0)
+            if (_tourTime >= 0f && _stops.Count > 0)
             {
-                _t += Time.deltaTime;
+                _tourTime += Time.deltaTime;
                 float start = 0f;
                 Vector3 from = home;
                 // Walks the stops from zero on every frame, adding each flight and then, unless
-                // the stop is a pass, its work time. The first span that still contains _t decides
-                // the pose, so the stops must stay in order and _t only grows.
+                // the stop is a pass, its work time. The first span that still contains _tourTime decides
+                // the pose, so the stops must stay in order and _tourTime only grows.
                 foreach (Stop s in _stops)
                 {
-                    if (_t < start + s.Fly)
+                    if (_tourTime < start + s.Fly)
                     {
                         // SmoothStep eases in and out, so the spirit rests briefly at each stop
                         // even between two flights.
-                        transform.localPosition = Vector3.Lerp(from, s.Hover, Mathf.SmoothStep(0f, 1f, (_t - start) / s.Fly));
+                        transform.localPosition = Vector3.Lerp(from, s.Hover, Mathf.SmoothStep(0f, 1f, (_tourTime - start) / s.Fly));
                         Face(s.Hover - from);
                         Gesture(0f);
                         transform.localRotation = Quaternion.Euler(0f, _yaw, 0f);
                         return;
                     }
                     start += s.Fly;
-                    if (!s.Pass && _t < start + WorkSeconds)
+                    if (!s.Pass && _tourTime < start + WorkSeconds)
                     {
                         transform.localPosition = s.Hover;
                         Face(s.Look - s.Hover);
                         // The gesture weight rises from 0 to 1 and back to 0 across the work time,
                         // so the arms leave the rest pose and return to it without a jump.
-                        Gesture(Mathf.Sin((_t - start) / WorkSeconds * Mathf.PI));
+                        Gesture(Mathf.Sin((_tourTime - start) / WorkSeconds * Mathf.PI));
                         transform.localRotation = Quaternion.Euler(0f, _yaw, 0f);
                         return;
                     }
                     if (!s.Pass) start += WorkSeconds;
                     from = s.Hover;
                 }
-                if (_t < start + _backFly)
+                if (_tourTime < start + _backFly)
                 {
-                    transform.localPosition = Vector3.Lerp(from, home, Mathf.SmoothStep(0f, 1f, (_t - start) / _backFly));
+                    transform.localPosition = Vector3.Lerp(from, home, Mathf.SmoothStep(0f, 1f, (_tourTime - start) / _backFly));
                     Face(home - from);
                     Gesture(0f);
                     transform.localRotation = Quaternion.Euler(0f, _yaw, 0f);
@@ -485,7 +485,7 @@ namespace NecromancerTome
                 }
                 // The tour is over. Idle turning and bobbing take over below, starting from the
                 // home position of this same frame.
-                _t = -1f;
+                _tourTime = -1f;
                 Gesture(0f);
             }
 
@@ -506,14 +506,14 @@ namespace NecromancerTome
         public void Dive(Vector3 stand, int depth)
         {
             if (transform.parent == null) return;
-            _t = -1f;
+            _tourTime = -1f;
             Gesture(0f);
             _digFrom = transform.localPosition;
             _digHover = DigHover(stand);
             // The depth is in the parent's local units, downward from the hover point.
             _digDepth = depth;
             _digMode = 1;
-            _digT = 0f;
+            _digTime = 0f;
         }
 
         /// <summary>Places the spirit under the ground at once.</summary>
@@ -532,7 +532,7 @@ namespace NecromancerTome
             // Returns 0 and does nothing when the spirit is not digging.
             if (_digMode == 0) return 0f;
             _digMode = 3;
-            _digT = 0f;
+            _digTime = 0f;
             // The rise takes SinkSeconds, and the flight home has the same lower bound as in
             // DigUpdate.
             return SinkSeconds + Mathf.Max(BackSeconds, Vector3.Distance(_digHover, Home()) / FlySpeed);
@@ -564,22 +564,22 @@ namespace NecromancerTome
                 return true;
             }
 
-            _digT += Time.deltaTime;
+            _digTime += Time.deltaTime;
             Vector3 under = _digHover + Vector3.down * _digDepth;
             // The out flight time is worked out again on every frame from _digFrom, and the result
             // matches the time the dive started with.
             float outFly = Mathf.Max(OutSeconds, Vector3.Distance(_digFrom, _digHover) / FlySpeed);
             if (_digMode == 1)
             {
-                if (_digT < outFly)
+                if (_digTime < outFly)
                 {
-                    transform.localPosition = Vector3.Lerp(_digFrom, _digHover, Mathf.SmoothStep(0f, 1f, _digT / outFly));
+                    transform.localPosition = Vector3.Lerp(_digFrom, _digHover, Mathf.SmoothStep(0f, 1f, _digTime / outFly));
                     Face(_digHover - _digFrom);
                     SetFade(1f);
                 }
-                else if (_digT < outFly + SinkSeconds)
+                else if (_digTime < outFly + SinkSeconds)
                 {
-                    float k = (_digT - outFly) / SinkSeconds;
+                    float k = (_digTime - outFly) / SinkSeconds;
                     transform.localPosition = Vector3.Lerp(_digHover, under, Mathf.SmoothStep(0f, 1f, k));
                     SetFade(1f - k);
                 }
@@ -599,16 +599,16 @@ namespace NecromancerTome
             {
                 Vector3 home = Home();
                 float backFly = Mathf.Max(BackSeconds, Vector3.Distance(_digHover, home) / FlySpeed);
-                if (_digT < SinkSeconds)
+                if (_digTime < SinkSeconds)
                 {
-                    float k = _digT / SinkSeconds;
+                    float k = _digTime / SinkSeconds;
                     transform.localPosition = Vector3.Lerp(under, _digHover, Mathf.SmoothStep(0f, 1f, k));
                     SetFade(k);
                 }
-                else if (_digT < SinkSeconds + backFly)
+                else if (_digTime < SinkSeconds + backFly)
                 {
                     SetFade(1f);
-                    transform.localPosition = Vector3.Lerp(_digHover, home, Mathf.SmoothStep(0f, 1f, (_digT - SinkSeconds) / backFly));
+                    transform.localPosition = Vector3.Lerp(_digHover, home, Mathf.SmoothStep(0f, 1f, (_digTime - SinkSeconds) / backFly));
                     Face(home - _digHover);
                 }
                 else
@@ -729,7 +729,7 @@ namespace NecromancerTome
                             CinerariumGenie.BobPeriod = per;
                         }
                         break;
-                    case "glow":  CinerariumGenie.Glow = Mathf.Clamp01(v); CinerariumGenie.ApplyAlpha(); break;
+                    case "glow":  CinerariumGenie.Glow = Mathf.Clamp01(v); CinerariumGenie.ApplyLook(); break;
                     //  <out> = angle of the upper arms from vertical towards the side,
                     //  [elbow] = elbow bend. The rest pose 'attention' comes from the model.
                     case "arms": CinerariumGenie.ArmOut = v; if (_params.Count >= 3 && float.TryParse(_params[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float elb)) CinerariumGenie.Elbow = elb; break;
@@ -739,13 +739,13 @@ namespace NecromancerTome
                             float.TryParse(_params[3], NumberStyles.Float, CultureInfo.InvariantCulture, out float tb))
                         {
                             CinerariumGenie.Tint = new Color(v, tg, tb, 1f);
-                            CinerariumGenie.ApplyAlpha();
+                            CinerariumGenie.ApplyLook();
                         }
                         break;
-                    case "alpha": CinerariumGenie.Alpha = Mathf.Clamp01(v); CinerariumGenie.ApplyAlpha(); break;
+                    case "alpha": CinerariumGenie.Alpha = Mathf.Clamp01(v); CinerariumGenie.ApplyLook(); break;
                     // The sleep distance is never set below 5 m.
                     case "sleep": CinerariumGenie.SleepDistance = Mathf.Max(5f, v); break;
-                    case "solid": CinerariumGenie.Solid = v != 0f; CinerariumGenie.ApplyAlpha(); break;
+                    case "solid": CinerariumGenie.Solid = v != 0f; CinerariumGenie.ApplyLook(); break;
                     case "reload": CinerariumGenie.ReloadBroken = v != 0f; break;
                     case "owntex": CinerariumGenie.OwnTex = v != 0f; break;
                     // Returns without printing the state.

@@ -89,12 +89,12 @@ namespace NecromancerTome {
       if (_ic == null) {
         return Other;
       }
-      int _g;
-      if (!_cache.TryGetValue(_ic.Id, out _g)) {
-        _g = Classify(_ic, _iv);
-        _cache[_ic.Id] = _g;
+      int group;
+      if (!_cache.TryGetValue(_ic.Id, out group)) {
+        group = Classify(_ic, _iv);
+        _cache[_ic.Id] = group;
       }
-      return _g;
+      return group;
     }
 
     private static bool Tag(ItemClass _ic, string _t) {
@@ -104,27 +104,27 @@ namespace NecromancerTome {
 
     // Порядок важен - первое совпадение побеждает.
     private static int Classify(ItemClass _ic, ItemValue _iv) {
-      string _n = _ic.GetItemName() ?? "";
+      string name = _ic.GetItemName() ?? "";
       // Plant blocks are tested first, so a planted seed whose name contains "necro" still lands
       // in Seeds and not Necro.
       if (_ic.IsBlock() && new ItemValue(_ic.Id, false).ToBlockValue(false).Block is BlockPlantGrowing) {
         return Seeds;
       }
-      if (_n.StartsWith("domesticated") || _n == "wildRabbit") {
+      if (name.StartsWith("domesticated") || name == "wildRabbit") {
         return Livestock;
       }
-      if (_n.StartsWith("vehicle") && _n.EndsWith("Placeable")) {
+      if (name.StartsWith("vehicle") && name.EndsWith("Placeable")) {
         return Vehicles;
       }
-      if (_n.StartsWith("tinCan")) {
+      if (name.StartsWith("tinCan")) {
         return Drinks;
       }
       // A case-insensitive substring match: any name that contains "necro" anywhere goes to Necro,
       // together with every name listed in the mod's own configs.
-      if (_n.IndexOf("necro", StringComparison.OrdinalIgnoreCase) >= 0 || ModNames().Contains(_n)) {
+      if (name.IndexOf("necro", StringComparison.OrdinalIgnoreCase) >= 0 || ModNames().Contains(name)) {
         return Necro;
       }
-      if (_n == "resourceChickenFeed") {
+      if (name == "resourceChickenFeed") {
         return ChickenFeed;
       }
       if (_ic is ItemClassModifier) {
@@ -133,72 +133,72 @@ namespace NecromancerTome {
       if (_ic.IsBlock()) {
         return new ItemValue(_ic.Id, false).ToBlockValue(false).Block is BlockPlantGrowing ? Seeds : Blocks;
       }
-      if (_ic is ItemClassArmor || _n.StartsWith("armor") || _n.StartsWith("clothing")) {
+      if (_ic is ItemClassArmor || name.StartsWith("armor") || name.StartsWith("clothing")) {
         return Armor;
       }
       // This runs before the Ammo and Weapons tests, so a name containing "Schematic" or
       // "Magazine" is a Book whatever its prefix.
-      if (_n.StartsWith("book") || _n.Contains("Schematic") || _n.Contains("Magazine") || Tag(_ic, "books")) {
+      if (name.StartsWith("book") || name.Contains("Schematic") || name.Contains("Magazine") || Tag(_ic, "books")) {
         return Books;
       }
-      if (BuildingNames.Contains(_n)) {
+      if (BuildingNames.Contains(name)) {
         return Building;
       }
-      if (OreNames.Contains(_n)) {
+      if (OreNames.Contains(name)) {
         return Ore;
       }
-      if (IngotNames.Contains(_n) || _n.StartsWith("unit_")) {
+      if (IngotNames.Contains(name) || name.StartsWith("unit_")) {
         return Ingots;
       }
-      if (ChemNames.Contains(_n)) {
+      if (ChemNames.Contains(name)) {
         return Chemicals;
       }
-      if (PartNames.Contains(_n)) {
+      if (PartNames.Contains(name)) {
         return Parts;
       }
-      if (MaterialNames.Contains(_n)) {
+      if (MaterialNames.Contains(name)) {
         return Materials;
       }
       // Named ammo parts such as "resourceBulletTip" are caught here, before the resource prefix
       // at the end sends them to Parts.
-      if (AmmoParts.Contains(_n) || _n.StartsWith("ammo") || _n.StartsWith("thrown") || Tag(_ic, "ammo")) {
+      if (AmmoParts.Contains(name) || name.StartsWith("ammo") || name.StartsWith("thrown") || Tag(_ic, "ammo")) {
         return Ammo;
       }
-      if (_n.EndsWith("Parts") || _n == "partsMaster" || _n.StartsWith("vehicle") && !_n.EndsWith("Placeable")) {
+      if (name.EndsWith("Parts") || name == "partsMaster" || name.StartsWith("vehicle") && !name.EndsWith("Placeable")) {
         return Parts;
       }
-      if (_n.StartsWith("meleeTool")) {
+      if (name.StartsWith("meleeTool")) {
         return Tools;
       }
-      if (_n.StartsWith("gun") || _n.StartsWith("meleeWpn") || Tag(_ic, "weapon")) {
+      if (name.StartsWith("gun") || name.StartsWith("meleeWpn") || Tag(_ic, "weapon")) {
         return Weapons;
       }
-      if (_n.StartsWith("meleeTool") || _n.StartsWith("tool") || _n.StartsWith("bucket") || Tag(_ic, "tool")) {
+      if (name.StartsWith("meleeTool") || name.StartsWith("tool") || name.StartsWith("bucket") || Tag(_ic, "tool")) {
         return Tools;
       }
-      if (_n.StartsWith("foodCan")) {
+      if (name.StartsWith("foodCan")) {
         return Canned;
       }
-      if (_n.StartsWith("foodCrop")) {
+      if (name.StartsWith("foodCrop")) {
         return Harvest;
       }
-      if (_n.StartsWith("resourceCrop")) {
+      if (name.StartsWith("resourceCrop")) {
         return Flowers;
       }
-      if (RawNames.Contains(_n) || _n.StartsWith("foodRaw")) {
+      if (RawNames.Contains(name) || name.StartsWith("foodRaw")) {
         return Raw;
       }
-      if (_n.StartsWith("drink") || _n.StartsWith("tinCan")) {
+      if (name.StartsWith("drink") || name.StartsWith("tinCan")) {
         return Drinks;
       }
-      if (_n.StartsWith("medical") || _n.StartsWith("drug") || Tag(_ic, "medical")) {
+      if (name.StartsWith("medical") || name.StartsWith("drug") || Tag(_ic, "medical")) {
         return Medicine;
       }
-      if (_n.StartsWith("food") || Tag(_ic, "food")) {
+      if (name.StartsWith("food") || Tag(_ic, "food")) {
         return Cooked;
       }
       // This is the last test for resource names found in none of the sets above.
-      if (_n.StartsWith("resource") || _n == "carBattery" || _n == "smallEngine" || _n == "solarCell") {
+      if (name.StartsWith("resource") || name == "carBattery" || name == "smallEngine" || name == "solarCell") {
         return Parts;
       }
       return Other;

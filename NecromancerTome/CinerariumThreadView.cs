@@ -119,20 +119,20 @@ namespace NecromancerTome
       // Start runs before the first Update, but this guards a frame where it has not.
       if (_lr == null)
         return;
-      Vector3i g = CinerariumThreads.LastPoint.Value;
-      Vector3 wa = CinerariumThreads.LastIsRelay
-        ? CinerariumThreads.RelayPoint(g)
-        : World.blockToTransformPos(g) - Origin.position + Vector3.up * (CinerariumThreads.StartIsUrn ? .5f : .6f);
+      Vector3i last = CinerariumThreads.LastPoint.Value;
+      Vector3 from = CinerariumThreads.LastIsRelay
+        ? CinerariumThreads.RelayPoint(last)
+        : World.blockToTransformPos(last) - Origin.position + Vector3.up * (CinerariumThreads.StartIsUrn ? .5f : .6f);
       Transform cam = pl.playerCamera != null ? pl.playerCamera.transform : null;
-      Vector3 wb = cam != null
+      Vector3 hand = cam != null
         ? cam.position + cam.forward * .6f + cam.right * .2f - cam.up * .25f
         : pl.GetPosition() - Origin.position + Vector3.up * 1.2f;
       // Red from 15 m on, the same figure as MaxLength, though measured to the player rather than
       // the second end.
-      Color c = Vector3.Distance(g.ToVector3(), pl.GetPosition()) > 15f ? new Color(1f, .3f, .3f, .7f) : CinerariumThreads.ThreadColor; // ThreadColor keeps its own alpha
+      Color c = Vector3.Distance(last.ToVector3(), pl.GetPosition()) > CinerariumThreads.MaxLength ? new Color(1f, .3f, .3f, .7f) : CinerariumThreads.ThreadColor; // ThreadColor keeps its own alpha
       _lr.startColor = c; _lr.endColor = c;
       for (int i = 0; i <= 16; i++)
-        _lr.SetPosition(i, CinerariumThreads.Curve(wa, wb, i / 16f));
+        _lr.SetPosition(i, CinerariumThreads.Curve(from, hand, i / 16f));
     }
   }
 }

@@ -16,7 +16,7 @@ namespace NecromancerTome
     public const string BoneName = "necroCarvedBone";
     public const float MaxLength = 15f;       // a thread's length, in metres
     /// <summary>
-    /// Checked nowhere in the shown code.
+    /// The most "from" threads one urn takes.
     /// </summary>
     public const int MaxFrom = 8;
     public static readonly Color ThreadColor = new Color(.55f, .8f, 1f, .45f);
@@ -130,23 +130,23 @@ namespace NecromancerTome
         return;
       }
 
-      bool feat = Resolve(w, _pos, out var owner, out var urn);
+      bool isEnd = Resolve(w, _pos, out var owner, out var urn);
       bool station = false;
       // A workstation is tried only when the block is neither urn nor storage, and then its owner
       // replaces the resolved one.
-      if (!feat && StationAt(w, _pos, out var bowner) != null)
-      { feat = true; station = true; owner = bowner; }
+      if (!isEnd && StationAt(w, _pos, out var stationOwner) != null)
+      { isEnd = true; station = true; owner = stationOwner; }
 
       if (!_connect) // attack: cancel a half-drawn thread, or remove the block's threads
       {
         if (Start.HasValue)
         { Cancel(); GameManager.ShowTooltip(_pl, Localization.Get("necroThreadCancel"), false, false, 0); }
-        else if (feat && RemoveAll(w, owner, urn) > 0)
+        else if (isEnd && RemoveAll(w, owner, urn) > 0)
         { _pl.PlayOneShot("wiretool_grab"); GameManager.ShowTooltip(_pl, Localization.Get("necroThreadRemoved"), false, false, 0); }
         return;
       }
 
-      if (!feat)
+      if (!isEnd)
       { GameManager.ShowTooltip(_pl, Localization.Get("necroThreadNeedPair"), false, false, 0); return; }
 
       if (!Start.HasValue)
@@ -182,15 +182,15 @@ namespace NecromancerTome
       if (aStation || station)
       {
         // Starting at a workstation means the urn is the second click; otherwise it was the first.
-        TEFeatureCinerarium wk = aStation ? urn : UrnAt(w, a);
+        TEFeatureCinerarium worker = aStation ? urn : UrnAt(w, a);
         Vector3i st = aStation ? a : b;
-        if (wk == null || !wk.IsWorker)
+        if (worker == null || !worker.IsWorker)
         { GameManager.ShowTooltip(_pl, Localization.Get("necroThreadNeedWorker"), false, false, 0); return; }
         // Length is measured only from the last relay (or the start) to the second end, so each
         // hop can be up to 15 m.
         if (Vector3.Distance(end.ToVector3(), b.ToVector3()) > MaxLength)
         { GameManager.ShowTooltip(_pl, Localization.Get("necroThreadTooFar"), false, false, 0); return; }
-        if (!wk.AddThreadOut(st, via))
+        if (!worker.AddThreadOut(st, via))
         { GameManager.ShowTooltip(_pl, Localization.Get("necroThreadLimit"), false, false, 0); return; }
         GameManager.ShowTooltip(_pl, Localization.Get("necroThreadStation"), false, false, 0);
       }
@@ -198,8 +198,8 @@ namespace NecromancerTome
       { GameManager.ShowTooltip(_pl, Localization.Get("necroThreadNeedPair"), false, false, 0); return; }
       else
       {
-        TEFeatureCinerarium wk = aUrn ? UrnAt(w, a) : urn;
-        if (wk == null || !wk.IsZoneless)
+        TEFeatureCinerarium logist = aUrn ? UrnAt(w, a) : urn;
+        if (logist == null || !logist.IsZoneless)
         { GameManager.ShowTooltip(_pl, Localization.Get("necroThreadNeedLogist"), false, false, 0); return; }
         if (Vector3.Distance(end.ToVector3(), b.ToVector3()) > MaxLength)
         { GameManager.ShowTooltip(_pl, Localization.Get("necroThreadTooFar"), false, false, 0); return; }

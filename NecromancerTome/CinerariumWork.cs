@@ -75,9 +75,7 @@ namespace NecromancerTome
                 return Ferry(_world, _urn, out _stuck);
             if (_urn.IsWorker)
             {
-                Vector3i? cf;
-                Vector3i? r = CinerariumCraft.Step(_world, _urn, _dry, out _stuck, out cf);
-                LastFrom = cf;
+                Vector3i? r = CinerariumCraft.Step(_world, _urn, _dry, out _stuck, out LastFrom);
                 return r;
             }
             Zone z = Scan(_world, _urn);
@@ -215,11 +213,11 @@ namespace NecromancerTome
         /// </summary>
         private static bool IsRipe(Block _b)
         {
-            List<Block.SItemDropProb> cap;
+            List<Block.SItemDropProb> harvestDrops;
             // Growing plants are BlockPlantGrowing. Only the final stage without that type, and
             // with a harvest drop, counts as ripe.
             return _b != null && !(_b is BlockPlantGrowing) && _b.HasAnyFastTags(CropTag)
-                   && _b.itemsToDrop.TryGetValue(EnumDropEvent.Harvest, out cap) && cap != null && cap.Count > 0;
+                   && _b.itemsToDrop.TryGetValue(EnumDropEvent.Harvest, out harvestDrops) && harvestDrops != null && harvestDrops.Count > 0;
         }
 
         private static bool IsSeed(ItemValue _iv, out BlockValue _bv)
@@ -277,13 +275,13 @@ namespace NecromancerTome
             }
             if (_dry)
                 return true;
-            BlockValue arrived = BlockValue.Air;
+            BlockValue placed = BlockValue.Air;
             if (!reseed.isair && reseed.Block.CanPlantStay(_world, _p, reseed))
             {
                 reseed.rotation = (byte)_rnd.RandomRange(0, 4);
-                arrived = reseed;
+                placed = reseed;
             }
-            _world.SetBlockRPC(_p, arrived);
+            _world.SetBlockRPC(_p, placed);
             BlockValue now = _world.GetBlock(_p);
             // If the old block is still there, the world refused the change. No drop is given, so
             // harvesting cannot duplicate items.
@@ -338,7 +336,7 @@ namespace NecromancerTome
         /// </summary>
         private static Vector3i? PlantRandom(World _world, Zone _z)
         {
-            List<(TEFeatureStorage T, int S, BlockValue B)> seeds = new List<(TEFeatureStorage, int, BlockValue)>();
+            List<(TEFeatureStorage Box, int Slot, BlockValue Plant)> seeds = new List<(TEFeatureStorage, int, BlockValue)>();
             foreach (TEFeatureStorage t in Sources(_z))
                 for (int i = 0; i < t.ItemGrid.Length; i++)
                 {
@@ -353,7 +351,7 @@ namespace NecromancerTome
                 // Each empty cell draws its own random seed. The first cell where its seed can
                 // stand is used, so there is one planting per step.
                 var seed = seeds[_rnd.RandomRange(0, seeds.Count)];
-                BlockValue bv = seed.B;
+                BlockValue bv = seed.Plant;
                 bv.rotation = (byte)_rnd.RandomRange(0, 4);
                 if (bv.Block.CanPlaceBlockAt(_world, p, bv, false))
                 {
@@ -364,7 +362,7 @@ namespace NecromancerTome
                     // The seed is taken only after the world shows the plant really placed.
                     if (now.type == bv.type && !now.ischild)
                     {
-                        Take(seed.T, seed.S, 1);
+                        Take(seed.Box, seed.Slot, 1);
                         UnityEngine.Debug.Log("[NecromancerTome] Cinerarium: дух посадил " + bv.Block.GetBlockName() + " в " + p);
                         return p;
                     }
@@ -446,19 +444,19 @@ namespace NecromancerTome
                 return false;
             for (int k = 0; k < _slots.Length; k++)
             {
-                ItemStack m = _slots[k];
+                ItemStack cur = _slots[k];
                 ItemClass cls = null;
                 int need;
-                if (m == null || m.IsEmpty())
+                if (cur == null || cur.IsEmpty())
                     need = -1;
                 else
                 {
                     if (_single)
                         continue;
-                    cls = m.itemValue.ItemClass;
+                    cls = cur.itemValue.ItemClass;
                     // For a slot already in use, only the same item is added, up to a full stack.
                     // For example, MaxCount 64 with 50 in the slot gives need 14.
-                    need = (cls != null ? cls.MaxCount : 0) - m.count;
+                    need = (cls != null ? cls.MaxCount : 0) - cur.count;
                     if (need <= 0)
                         continue;
                 }
