@@ -204,8 +204,8 @@ namespace NecromancerTome
                     break;
                 case "item":
                 {
-                    EntityAlive tb = NecroBody.Player();
-                    AvatarController av = tb != null ? tb.emodel?.avatarController : null;
+                    EntityAlive player = NecroBody.Player();
+                    AvatarController av = player != null ? player.emodel?.avatarController : null;
                     Transform host = (av as AvatarMultiBodyController)?.heldItemTransform;
                     // Positions are typed in centimetres and stored in metres: "item pos 2 0 -1"
                     // stores (0.02, 0, -0.01). If pos/rot has fewer than three numbers, it only
@@ -229,20 +229,20 @@ namespace NecromancerTome
                 case "holdoffset":
                 {
                     // смещение, которое игра задаёт для хвата предмета в руке
-                    int h;
+                    int holdType;
                     // An explicit number is truncated to an int index. Without one, the held
                     // item's hold type is used, or 0 when nothing is held.
-                    if (Num(_params, 1, out float hf))
-                        h = (int)hf;
+                    if (Num(_params, 1, out float holdArg))
+                        holdType = (int)holdArg;
                     else
                     {
                         EntityAlive holder = NecroBody.Player();
-                        h = holder?.inventory?.holdingItem?.HoldType.Value ?? 0;
+                        holdType = holder?.inventory?.holdingItem?.HoldType.Value ?? 0;
                     }
                     // An index outside the offset table gets a message instead of the offset.
-                    if (h < 0 || h >= AnimationGunjointOffsetData.AnimationGunjointOffset.Length) { Out("нет хвата " + h); break; }
-                    AnimationGunjointOffsetData.AnimationGunjointOffsets off = AnimationGunjointOffsetData.AnimationGunjointOffset[h];
-                    Out("хват " + h + ": смещение игры поз. (см) " + NecroBody.F(off.position * 100f) + ", пов. " + NecroBody.F(off.rotation));
+                    if (holdType < 0 || holdType >= AnimationGunjointOffsetData.AnimationGunjointOffset.Length) { Out("нет хвата " + holdType); break; }
+                    AnimationGunjointOffsetData.AnimationGunjointOffsets offset = AnimationGunjointOffsetData.AnimationGunjointOffset[holdType];
+                    Out("хват " + holdType + ": смещение игры поз. (см) " + NecroBody.F(offset.position * 100f) + ", пов. " + NecroBody.F(offset.rotation));
                     break;
                 }
                 case "save":
@@ -290,7 +290,7 @@ namespace NecromancerTome
                         break;
                     }
                     if (arg.Length > 0)
-                        Out(NecroBody.Play(arg, Num(_params, 2, out float from) ? from : 1f));
+                        Out(NecroBody.Play(arg, Num(_params, 2, out float speed) ? speed : 1f));
                     else
                         Out(getDescription());
                     break;

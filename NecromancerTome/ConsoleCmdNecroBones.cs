@@ -38,9 +38,9 @@ namespace NecromancerTome
             }
             Transform _rig = _em.baseRigFP.transform;
             ItemClass _held = _player.inventory?.holdingItem;
-            Debug.Log("[NecromancerTome] necrobones: в руке " + (_held == null ? "ничего" : _held.GetItemName() + ", HoldType " + _held.HoldType.Value)
+            Debug.Log(Tag + "в руке " + (_held == null ? "ничего" : _held.GetItemName() + ", HoldType " + _held.HoldType.Value)
                 + ", вид от первого лица " + _em.IsFPV);
-            Debug.Log("[NecromancerTome] necrobones: путь рига: " + PathOf(_rig));
+            Debug.Log(Tag + "путь рига: " + PathOf(_rig));
             int _count = 0;
             StringBuilder _sb = new StringBuilder();
             Dump(_rig, 0, _sb, ref _count);
@@ -53,14 +53,14 @@ namespace NecromancerTome
             Animator _anim = _rig.GetComponentInChildren<Animator>(true) ?? _rig.GetComponentInParent<Animator>();
             if (_anim != null)
             {
-                Debug.Log("[NecromancerTome] necrobones: аниматор на " + _anim.name + ", контроллер "
+                Debug.Log(Tag + "аниматор на " + _anim.name + ", контроллер "
                     + (_anim.runtimeAnimatorController != null ? _anim.runtimeAnimatorController.name : "нет"));
                 foreach (AnimatorControllerParameter _p in _anim.parameters)
                 {
                     string _v = _p.type == AnimatorControllerParameterType.Float ? _anim.GetFloat(_p.nameHash).ToString("0.###")
                         : _p.type == AnimatorControllerParameterType.Int ? _anim.GetInteger(_p.nameHash).ToString()
                         : _p.type == AnimatorControllerParameterType.Bool ? _anim.GetBool(_p.nameHash).ToString() : "trigger";
-                    Debug.Log("[NecromancerTome] necrobones:   параметр " + _p.name + " (" + _p.type + ") = " + _v);
+                    Debug.Log(Tag + "  параметр " + _p.name + " (" + _p.type + ") = " + _v);
                 }
                 for (int _layer = 0; _layer < _anim.layerCount; _layer++)
                 {
@@ -68,11 +68,11 @@ namespace NecromancerTome
                     string _names = "";
                     foreach (AnimatorClipInfo _c in _clips)
                         _names += (_names.Length > 0 ? ", " : "") + (_c.clip != null ? _c.clip.name : "?") + " x" + _c.weight.ToString("0.##");
-                    Debug.Log("[NecromancerTome] necrobones:   слой " + _layer + " " + _anim.GetLayerName(_layer) + " вес "
+                    Debug.Log(Tag + "  слой " + _layer + " " + _anim.GetLayerName(_layer) + " вес "
                         + _anim.GetLayerWeight(_layer).ToString("0.##") + ": " + _names);
                 }
             }
-            else Debug.Log("[NecromancerTome] necrobones: аниматор не найден");
+            else Debug.Log(Tag + "аниматор не найден");
             SdtdConsole.Instance.Output("костей рук: " + _count + " - дерево и параметры аниматора в логе (строки necrobones)");
         }
 

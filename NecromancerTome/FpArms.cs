@@ -154,8 +154,8 @@ namespace NecromancerTome
                 }
             }
             // Colliders are turned off so the arms do not collide with the world or with raycasts.
-            foreach (Collider skin in _rig.GetComponentsInChildren<Collider>(true))
-                skin.enabled = false;
+            foreach (Collider col in _rig.GetComponentsInChildren<Collider>(true))
+                col.enabled = false;
             //joints without a connected body are hidden
             foreach (HingeJoint joint in _rig.GetComponentsInChildren<HingeJoint>(true))
             {
@@ -234,8 +234,8 @@ namespace NecromancerTome
             _blend = Mathf.MoveTowards(_blend, _inAttack ? 1 : 0, Time.deltaTime / BlendTime);
             // Idle keeps scale 1 at IdleOffset. A full attack blend scales x and y by factor and
             // moves to Offset with x and y scaled by factor; z is never scaled.
-            float mid = Mathf.Lerp(1f, factor, _blend);
-            _rig.transform.localScale = new Vector3(mid, mid, 1f);
+            float xyScale = Mathf.Lerp(1f, factor, _blend);
+            _rig.transform.localScale = new Vector3(xyScale, xyScale, 1f);
             _rig.transform.localPosition = Vector3.Lerp(IdleOffset, new Vector3(Offset.x * factor, Offset.y * factor, Offset.z), _blend);
         }
 
@@ -422,7 +422,7 @@ namespace NecromancerTome
             // Stored only after the controller accepts it, so unknown names are never applied
             // again by Show.
             _animParams[_name] = _v;
-            return _name + " = " + _v.ToString(CultureInfo.InvariantCulture) + "";
+            return _name + " = " + _v.ToString(CultureInfo.InvariantCulture);
         }
     }
 }

@@ -88,7 +88,7 @@ namespace NecromancerTome
         /// The hash is computed once so the Animator is not asked to hash the parameter name every
         /// frame.
         /// </summary>
-        static int _aiHash = Animator.StringToHash("ItemActionIndex");
+        static int _actionIndexHash = Animator.StringToHash("ItemActionIndex");
         static void FreezeBones()
         {
             Transform hips = Bone("Hips");
@@ -103,7 +103,7 @@ namespace NecromancerTome
                 // While an action index other than -1 is set or layer 0 is blending, no snapshot
                 // is taken and the list stays empty, so the next frame tries again; this keeps a
                 // mid-swing pose from being frozen.
-                if (anim != null && (anim.GetInteger(_aiHash) != -1 || anim.IsInTransition(0)))
+                if (anim != null && (anim.GetInteger(_actionIndexHash) != -1 || anim.IsInTransition(0)))
                     return; // идёт действие или переход — кадр не снимать
                 foreach (Transform t in hips.GetComponentsInChildren<Transform>(true))
                 {
@@ -302,10 +302,10 @@ namespace NecromancerTome
         {
             Transform left = Bone("LeftHand");
             Transform knife = HeldTweak.Model();
-            EntityPlayerLocal plr3 = GameManager.Instance?.World?.GetPrimaryPlayer();
+            EntityPlayerLocal player = GameManager.Instance?.World?.GetPrimaryPlayer();
             // The knife is moved only in first-person view.
-            bool fpvKnife = ((plr3?.emodel as EModelSDCS))?.IsFPV == true;
-            if (left != null && knife != null && fpvKnife)
+            bool isFpv = (player?.emodel as EModelSDCS)?.IsFPV == true;
+            if (left != null && knife != null && isFpv)
                 knife.SetPositionAndRotation(left.TransformPoint(KnifeLeftPos), left.rotation * KnifeLeftRot);
         }
 

@@ -4,7 +4,7 @@ using InControl;
 namespace NecromancerTome
 {
     /// <summary>
-    /// Одержимость книгой (#112): тело игрока стоит, а дух бродит свободно - его капсула
+    /// Одержимость книгой: тело игрока стоит, а дух бродит свободно - его капсула
     /// сталкивается с коллайдерами мира, камера ставится в глаза духа. Во взгляде книга -
     /// её можно открыть. На время одержимости включаются эффекты сна.
     /// </summary>
@@ -28,8 +28,8 @@ namespace NecromancerTome
         static Vector3 _spawn;      // точка одержимости - в пропасть падать не дадим
         static float _yaw, _pitch;
         static float _vy;           // вертикальная скорость
-        static float _camY;         // сглаженная высота ног для камеры (#101)
-        public const float CamSmooth = 18f;   // скорость сглаживания, 1/с (#101)
+        static float _camY;         // сглаженная высота ног для камеры
+        public const float CamSmooth = 18f;   // скорость сглаживания, 1/с
         static bool _grounded;
         public static bool HasFocus;   // во взгляде книга
         static EntityPlayerLocal _player;
@@ -90,9 +90,9 @@ namespace NecromancerTome
         {
             // Physics works in shifted space, so world positions subtract Origin.position; the
             // lower sphere sits 0.05 above the feet so the floor itself doesn't count as blocking.
-            Vector3 hp = _p + Vector3.up * (Radius + 0.05f) - Origin.position;
-            Vector3 p2 = _p + Vector3.up * (Height - Radius) - Origin.position;
-            return Physics.CheckCapsule(hp, p2, Radius, _mask, QueryTriggerInteraction.Ignore);
+            Vector3 bottom = _p + Vector3.up * (Radius + 0.05f) - Origin.position;
+            Vector3 top = _p + Vector3.up * (Height - Radius) - Origin.position;
+            return Physics.CheckCapsule(bottom, top, Radius, _mask, QueryTriggerInteraction.Ignore);
         }
 
         static float _blockLogAt;
@@ -103,10 +103,10 @@ namespace NecromancerTome
             // log.
             if (Time.time < _blockLogAt) return;
             _blockLogAt = Time.time + 2f;
-            Vector3 hp = _p + Vector3.up * (Radius + 0.05f) - Origin.position;
-            Vector3 p2 = _p + Vector3.up * (Height - Radius) - Origin.position;
+            Vector3 bottom = _p + Vector3.up * (Radius + 0.05f) - Origin.position;
+            Vector3 top = _p + Vector3.up * (Height - Radius) - Origin.position;
             System.Collections.Generic.List<string> msg = new System.Collections.Generic.List<string>();
-            foreach (Collider c in Physics.OverlapCapsule(hp, p2, Radius, _mask, QueryTriggerInteraction.Ignore))
+            foreach (Collider c in Physics.OverlapCapsule(bottom, top, Radius, _mask, QueryTriggerInteraction.Ignore))
             {
                 Transform root = c.transform.root;
                 msg.Add($"{c.name}@{(root != null ? root.name : "?")} {c.bounds.min.y:0.00}..{c.bounds.max.y:0.00}");
@@ -117,19 +117,19 @@ namespace NecromancerTome
         // упёрлись - на земле пробуем шагнуть на уступ не выше StepUp
         static bool TryMove(Vector3 _d)
         {
-            Vector3 from = _feet + _d;
-            if (!Blocked(from)) { _feet = from; return true; }
+            Vector3 to = _feet + _d;
+            if (!Blocked(to)) { _feet = to; return true; }
             // Only on the ground: try rises of 0.15, 0.3, 0.45 and 0.6; the 0.001 slack keeps
             // float drift from skipping the last step.
             if (_grounded)
                 for (float up = StepUp / 4f; up <= StepUp + 0.001f; up += StepUp / 4f)
-                    if (!Blocked(from + Vector3.up * up)) { Vector3 nf = from + Vector3.up * up;
+                    if (!Blocked(to + Vector3.up * up)) { Vector3 stepped = to + Vector3.up * up;
                         // Snap down onto the ledge surface so the feet don't hover up to one step
                         // above it.
-                        if (Physics.Raycast(nf + Vector3.up * 0.05f - Origin.position, Vector3.down, out RaycastHit h, up + 0.05f, _floorMask, QueryTriggerInteraction.Ignore))
-                            nf.y = h.point.y + Origin.position.y;
-                        _feet = nf; return true; }
-            LogBlocker(from);
+                        if (Physics.Raycast(stepped + Vector3.up * 0.05f - Origin.position, Vector3.down, out RaycastHit h, up + 0.05f, _floorMask, QueryTriggerInteraction.Ignore))
+                            stepped.y = h.point.y + Origin.position.y;
+                        _feet = stepped; return true; }
+            LogBlocker(to);
             return false;
         }
 

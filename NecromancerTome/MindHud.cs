@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace NecromancerTome
 {
-    /// <summary>HUD одержимости (#112): точка прицела - слабая, ярче когда во
+    /// <summary>HUD одержимости: точка прицела - слабая, ярче когда во
     /// взгляде книга; под ней подсказка с клавишей.</summary>
     public class MindHud : MonoBehaviour
     {

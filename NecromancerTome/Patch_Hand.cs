@@ -272,9 +272,9 @@ namespace NecromancerTome
             if (!HandHolds.IsHand(__instance.item)) return true;
             int _hold = HandHolds.Hold;
             _xuiRadialWindow.ResetRadialEntries();
-            _xuiRadialWindow.CreateRadialEntry(0, "ui_game_symbol_hand", "UIAtlas", "", Localization.Get("necroHoldNone"), _hold == 0);
-            _xuiRadialWindow.CreateRadialEntry(1, "ui_game_symbol_run", "UIAtlas", "", Localization.Get("necroHoldDeny"), _hold == 1);
-            _xuiRadialWindow.CreateRadialEntry(2, "ui_game_symbol_pistol", "UIAtlas", "", Localization.Get("necroHoldPifPaf"), _hold == 2);
+            _xuiRadialWindow.CreateRadialEntry(HandHolds.None, "ui_game_symbol_hand", "UIAtlas", "", Localization.Get("necroHoldNone"), _hold == HandHolds.None);
+            _xuiRadialWindow.CreateRadialEntry(HandHolds.Deny, "ui_game_symbol_run", "UIAtlas", "", Localization.Get("necroHoldDeny"), _hold == HandHolds.Deny);
+            _xuiRadialWindow.CreateRadialEntry(HandHolds.PifPaf, "ui_game_symbol_pistol", "UIAtlas", "", Localization.Get("necroHoldPifPaf"), _hold == HandHolds.PifPaf);
             _xuiRadialWindow.SetCommonData(GUI_2.UIUtils.GetButtonIconForAction(_epl.playerInput.Reload), HandHolds.OnRadialCommand,
                 null, _hold, false, null);
             return false;

@@ -143,13 +143,13 @@ namespace NecromancerTome
             crosshairPosition2D.y = Screen.height - crosshairPosition2D.y;
             // Crosshair side is 5.9% of the screen height times the size preference, e.g. 1080 ×
             // 0.059 × 1 ≈ 63.7 pixels.
-            float num = Screen.height * 0.059f * GamePrefs.GetFloat(EnumGamePrefs.CrosshairSize);
-            Color color = GUI.color;
+            float size = Screen.height * 0.059f * GamePrefs.GetFloat(EnumGamePrefs.CrosshairSize);
+            Color prevColor = GUI.color;
             // The alpha comes from the scale preference, matching the player's own setting.
             GUI.color = new Color(crosshairColor.r, crosshairColor.g, crosshairColor.b, GamePrefs.GetFloat(EnumGamePrefs.CrosshairScale));
-            GUI.DrawTexture(new Rect(crosshairPosition2D.x - num / 2f, crosshairPosition2D.y - num / 2f, num, num), _guiInGame.CrosshairTexture);
+            GUI.DrawTexture(new Rect(crosshairPosition2D.x - size / 2f, crosshairPosition2D.y - size / 2f, size, size), _guiInGame.CrosshairTexture);
             // The previous GUI color is restored so later GUI draws are not tinted.
-            GUI.color = color;
+            GUI.color = prevColor;
             return false;
         }
     }
@@ -394,10 +394,10 @@ namespace NecromancerTome
             float _gap = 6f * _scale;
             float _ring = 3f * _scale;
             // Two icons of 64 plus one 6 gap are centred, 134 pixels wide at 1080p.
-            float _left = (Screen.width - (_icon * 2f + _gap * 1f)) / 2f;
+            float _left = (Screen.width - (_icon * 2f + _gap)) / 2f;
             float _top = Screen.height - 14f * _scale - _icon;
             Color _prev = GUI.color;
-            for (int _slot = 0; _slot < 2; _slot++)
+            for (int _slot = 0; _slot < ZombieBag.DefaultSlots; _slot++)
             {
                 Rect _r = new Rect(_left + _slot * (_icon + _gap), _top, _icon, _icon);
                 // The selection ring is drawn first, 3 pixels larger on each side, so the dark
@@ -509,21 +509,21 @@ namespace NecromancerTome
         public static void Postfix(EAIRunawayFromEntity __instance)
         {
             EntityAlive _zombie = Possession.Zombie;
-            EntityAlive _a = __instance.theEntity;
+            EntityAlive _runner = __instance.theEntity;
             // A fleeing entity that already has an enemy keeps it; necro entities and the body
             // itself never flee from it.
             if (__instance.enemy != null || !Possession.Active || _zombie == null
-                || _zombie.IsDead() || _a == null || _a == _zombie || SnakeControl.IsNecroEntity(_a))
+                || _zombie.IsDead() || _runner == null || _runner == _zombie || SnakeControl.IsNecroEntity(_runner))
                 return;
             // The trigger range is 80% of the shorter of sight and safe distance, e.g. min(30, 20)
             // × 0.8 = 16 m.
-            float _range = Utils.FastMin(_a.GetSeeDistance(), __instance.safeDistance) * 0.8f;
+            float _range = Utils.FastMin(_runner.GetSeeDistance(), __instance.safeDistance) * 0.8f;
             // Squared distance avoids the square root; close bodies skip the line of sight.
-            float _distSq = _a.GetDistanceSq(_zombie);
+            float _distSq = _runner.GetDistanceSq(_zombie);
             if (_distSq > _range * _range)
                 return;
             // 64 is 8 m squared; within it no line of sight is needed.
-            if (_distSq <= 64f || _a.CanSee(_zombie))
+            if (_distSq <= 64f || _runner.CanSee(_zombie))
                 __instance.enemy = _zombie;
         }
     }
@@ -640,7 +640,7 @@ namespace NecromancerTome
             get { return Active && Zombie != null && !Zombie.IsDead(); }
         }
 
-        private static bool _pet;
+        private static bool _bodyIsPet;
         private static float _yaw, _pitch, _bodyYaw;
         private static int _beltSlot;
         private static PossessionHud _hud;
@@ -743,7 +743,7 @@ namespace NecromancerTome
         {
             Player = _player;
             Zombie = _body;
-            _pet = _isPet;
+            _bodyIsPet = _isPet;
             Active = true;
             // ИИ тела стоит: цель и путь сброшены, задачи пропускает патч updateTasks
             _body.SetAttackTarget(null, 0);
@@ -868,7 +868,7 @@ namespace NecromancerTome
             bool _input = _pa != null && !(_p.PlayerUI != null && _p.PlayerUI.windowManager.IsModalWindowOpen());
             if (_input && (_pa.Reload.WasPressed || _pa.PermanentActions.Reload.WasPressed))
             {
-                bool _wasPet = _pet;
+                bool _wasPet = _bodyIsPet;
                 Exit("клавиша перезарядки");
                 // питомец вдали от хозяина отзывается сразу
                 if (_wasPet)
@@ -1142,7 +1142,7 @@ namespace NecromancerTome
             if (Time.time < _carryReady)
                 return;
             EntityAlive _best = null;
-            float _bd = CarryReach * CarryReach;
+            float _bestDistSq = CarryReach * CarryReach;
             for (int i = 0; i < _world.EntityAlives.Count; i++)
             {
                 EntityAlive _e = _world.EntityAlives[i];
@@ -1150,9 +1150,9 @@ namespace NecromancerTome
                     || _e.position.y > _v.position.y + 0.5f || SnakeControl.IsNecroEntity(_e))
                     continue;
                 float _d = (_e.getHeadPosition() - _v.position).sqrMagnitude;
-                if (_d < _bd)
+                if (_d < _bestDistSq)
                 {
-                    _bd = _d;
+                    _bestDistSq = _d;
                     _best = _e;
                 }
             }

@@ -44,7 +44,7 @@ namespace NecromancerTome
             ItemStack[] items = _bag.ItemGrid?.items;
             // The belt is the second row: index = width + slot. With width 2, slots 0 and 1 are
             // cells 2 and 3.
-            int idx = _cols * 1 + _i;
+            int idx = _cols + _i;
             return items != null && idx < items.Length && !items[idx].IsEmpty() ? items[idx] : null;
         }
 
@@ -54,7 +54,7 @@ namespace NecromancerTome
             if (_bag == null || _i < 0 || _i >= DefaultSlots)
                 return false;
             // Written to the file straight away.
-            _bag.SetSlot(_cols * 1 + _i, _s);
+            _bag.SetSlot(_cols + _i, _s);
             Save();
             return true;
         }
@@ -84,7 +84,7 @@ namespace NecromancerTome
             return DefaultSlots;
         }
 
-        public static void Begin(EntityPlayerLocal _body, EntityAlive _z)
+        public static void Begin(EntityPlayerLocal _player, EntityAlive _z)
         {
             try
             {
@@ -94,9 +94,9 @@ namespace NecromancerTome
                 if (File.Exists(FilePath))
                 {
                     List<ItemStack> left = Items(SpatialVaultPersistence.ParsePayload(File.ReadAllBytes(FilePath)));
-                    if (left.Count > 0 && _body != null)
+                    if (left.Count > 0 && _player != null)
                     {
-                        WolfBag.DropSack(_body.position + _body.GetForwardVector() * 0.8f, left);
+                        WolfBag.DropSack(_player.position + _player.GetForwardVector() * 0.8f, left);
                         Debug.Log("[NecromancerTome] ZombieBag: в файле осталась сумка прошлого вселения - мешком у тела (" + left.Count + ")");
                     }
                     File.Delete(FilePath);

@@ -42,7 +42,7 @@ namespace NecromancerTome
         }
 
         // группы оружия; прочие умения сравниваются с концом имени предмета
-        private static readonly HashSet<string> GroupNames = new HashSet<string> { "Knife", "SmallKnife", "Club", "Baton", "Knuckles", "Spear", "Sledge", "Axe", "Hammer", "Pick", "Shovel", "Wrench", "Light" };
+        private static readonly HashSet<string> GroupNames = new HashSet<string> { Knife, SmallKnife, Club, Baton, Knuckles, Spear, Sledge, Axe, Hammer, Pick, Shovel, Wrench, Light };
         private static readonly Dictionary<int, HashSet<string>> _groups = new Dictionary<int, HashSet<string>>();
 
         /// <summary>
@@ -114,7 +114,7 @@ namespace NecromancerTome
             { "zombieJoe", new[] { Club, Knuckles, "StoneAxe", "StoneShovel" } },
             { "zombieMoe", new[] { Sledge, Club } },
             { "zombieSteve", new[] { Club, "StoneAxe", "StoneShovel" } },
-            { "zombieBusinessMan", new[] { "BaseballBat", "SmallKnife" } },
+            { "zombieBusinessMan", new[] { "BaseballBat", SmallKnife } },
             { "zombieBurnt", new[] { "Torch", Club } },
             { "zombieDarlene", new[] { Knife, "WoodenClub" } },
             { "zombieArlene", new[] { Knife, "BaseballBat" } },
@@ -238,15 +238,15 @@ namespace NecromancerTome
             }
             // Tags starting with "E_" are entity hits. Entities are limited by range and blocks by
             // blockRange.
-            bool fere = hitInfo.tag.StartsWith("E_");
+            bool isEntityHit = hitInfo.tag.StartsWith("E_");
             float dist = Vector3.Distance(_ray.origin, hitInfo.hit.pos);
-            float distLimit = fere ? range : blockRange;
+            float distLimit = isEntityHit ? range : blockRange;
             if (dist > distLimit + sphere)
             {
-                Debug.Log("[NecromancerTome] ZombieWeapons: далеко - " + hitInfo.tag + " в " + dist.ToString("F1") + " м, достаёт " + (fere ? range : blockRange).ToString("F1"));
+                Debug.Log("[NecromancerTome] ZombieWeapons: далеко - " + hitInfo.tag + " в " + dist.ToString("F1") + " м, достаёт " + distLimit.ToString("F1"));
                 return false;
             }
-            if (fere)
+            if (isEntityHit)
             {
                 EntityAlive victim = ItemActionAttack.GetEntityFromHit(hitInfo) as EntityAlive;
                 // The body itself, any player and necro entities are never struck; the strike
@@ -259,7 +259,7 @@ namespace NecromancerTome
             }
             BlockValue block = ItemActionAttack.GetBlockHit(_world, hitInfo);
             // Entity hits and air deal no block damage.
-            float blockDamage = fere || block.isair ? 0f : ad.GetDamageBlock(iv, block, null, 0);
+            float blockDamage = isEntityHit || block.isair ? 0f : ad.GetDamageBlock(iv, block, null, 0);
             float entityDamage = ad.GetDamageEntity(iv, null, 0);
             string hitTag = hitInfo.tag;
             FastTags<TagGroup.Global> hitTags = tags;
@@ -282,7 +282,7 @@ namespace NecromancerTome
                 }
                 ZombieBag.BeltChanged();
             }
-            Debug.Log("[NecromancerTome] ZombieWeapons: удар " + iv.ItemClass.Name + " по " + (fere ? hitTag : block.Block?.GetBlockName()) + ", урон " + (fere ? entityDamage : blockDamage).ToString("F0") + (ev.bKilled ? ", убит" : ""));
+            Debug.Log("[NecromancerTome] ZombieWeapons: удар " + iv.ItemClass.Name + " по " + (isEntityHit ? hitTag : block.Block?.GetBlockName()) + ", урон " + (isEntityHit ? entityDamage : blockDamage).ToString("F0") + (ev.bKilled ? ", убит" : ""));
             return true;
         }
 
