@@ -74,9 +74,9 @@ namespace NecromancerTome
 
         private static void Tip(string _text)
         {
-            var ui = Possession.Player;
-            if (ui != null)
-                GameManager.ShowTooltip(ui, _text, true);
+            var player = Possession.Player;
+            if (player != null)
+                GameManager.ShowTooltip(player, _text, true);
         }
 
         public static void RearUp(World _world, EntityAlive _bear)
@@ -123,14 +123,14 @@ namespace NecromancerTome
             var cam = _player.playerCamera;
             if (cam == null)
                 return;
-            var originRoot = _bear.getHeadPosition();
+            var headPos = _bear.getHeadPosition();
             // Origin.position is added to move the camera position into world space before the
             // raycast.
             var rayOrigin = cam.transform.position + Origin.position;
             var ray = new Ray(rayOrigin, cam.transform.forward);
             // The ray starts at the camera, so its length is the camera-to-head distance plus
             // reach plus 1 of slack; the real reach test is done below against the bear's head.
-            var maxDist = Vector3.Distance(rayOrigin, originRoot) + SmashReach + 1f;
+            var maxDist = Vector3.Distance(rayOrigin, headPos) + SmashReach + 1f;
             if (!Voxel.Raycast(_world, ray, maxDist, -555528221, 69, 0.0f))
                 return;
             var info = Voxel.voxelRayHitInfo;
@@ -142,7 +142,7 @@ namespace NecromancerTome
                     return;
             }
             // The reach test is measured from the bear's head, not the camera.
-            if ((info.hit.pos - originRoot).sqrMagnitude > SmashReach * SmashReach)
+            if ((info.hit.pos - headPos).sqrMagnitude > SmashReach * SmashReach)
                 return;
             var blockPos = info.hit.blockPos;
             var blockValue = _world.GetBlock(blockPos);

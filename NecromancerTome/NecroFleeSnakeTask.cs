@@ -19,7 +19,7 @@ namespace NecromancerTome
         /// <summary>
         /// Per instance. Scare resets it to FleeSpeed, and ScareFrom sets it to the caller's speed.
         /// </summary>
-        public float Speed = 1.5f;
+        public float Speed = FleeSpeed;
         public const float FleeSpeed = 1.5f;
 
         /// <summary>
@@ -30,7 +30,7 @@ namespace NecromancerTome
         public float Until;
         public bool HasThreat;
         public Vector3 Threat;
-        public EntityAlive Forget;          // цель, которую зомби забывает при выходе из задачи
+        public EntityAlive ThreatEntity;    // цель, которую зомби забывает при выходе из задачи
         public float FarDistance;           // убежал дальше - отцепился (0 - бежать всё время)
         private Vector3 targetPos;
         private int retargetTicks;
@@ -76,10 +76,10 @@ namespace NecromancerTome
         {
             // The threat is dropped again on exit, because the engine may have re-acquired it as a
             // target while the zombie was fleeing.
-            if (Forget != null)
+            if (ThreatEntity != null)
             {
-                ForgetNow(theEntity, Forget);
-                Forget = null;
+                ForgetNow(theEntity, ThreatEntity);
+                ThreatEntity = null;
             }
             theEntity.moveHelper.Stop();
             // Vector3.zero clears the look override set in Update.
@@ -129,8 +129,8 @@ namespace NecromancerTome
 
         private bool FindFleePos()
         {
-            if (Forget != null && FarDistance > 0f)
-                Threat = Forget.position; // убегает от текущего положения угрозы
+            if (ThreatEntity != null && FarDistance > 0f)
+                Threat = ThreatEntity.position; // убегает от текущего положения угрозы
             // Horizontal direction away from the threat. A zombie standing within 0.1 m of it
             // (squared length 0.01) gets a random direction instead.
             Vector3 dir = theEntity.position - (HasThreat ? Threat : SnakePos);
@@ -187,7 +187,7 @@ namespace NecromancerTome
             // FearSeconds with no distance cutoff.
             task.HasThreat = false;
             task.Speed = FleeSpeed;
-            task.Forget = null;
+            task.ThreatEntity = null;
             task.FarDistance = 0f;
             task.Until = Time.time + FearSeconds;
         }
@@ -197,8 +197,8 @@ namespace NecromancerTome
         {
             // Compared squared to avoid a square root. FarDistance 20 breaks off beyond 400 in
             // squared distance, which is 20 m.
-            return FarDistance > 0f && Forget != null
-                && (theEntity.position - Forget.position).sqrMagnitude > FarDistance * FarDistance;
+            return FarDistance > 0f && ThreatEntity != null
+                && (theEntity.position - ThreatEntity.position).sqrMagnitude > FarDistance * FarDistance;
         }
 
         public override string ToString()
@@ -224,13 +224,13 @@ namespace NecromancerTome
             task.HasThreat = true;
             task.Threat = _threat.position;
             task.Speed = _speed;
-            task.Forget = _threat;
+            task.ThreatEntity = _threat;
             task.FarDistance = _farDistance;
             task.Until = Time.time + _seconds;
             // The target is cleared immediately as well as in Reset, so the attack stops before
             // the task first runs.
             ForgetNow(_e, _threat);
-            AstarManager.Instance?.AddLocation(_e.position, RetargetTicks);
+            AstarManager.Instance?.AddLocation(_e.position, 40);
             Debug.Log("[NecromancerTome] NecroFleeSnakeTask: зомби " + _e.entityId + " отрицание - бежит до "
                 + _farDistance + " м (не дольше " + _seconds + " с), скор " + _speed);
         }

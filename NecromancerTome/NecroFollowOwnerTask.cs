@@ -81,11 +81,11 @@ namespace NecromancerTome
         public static Vector3 SlotPosition(EntityAlive _owner, int _slot, World _world, float _slotDistance = DefaultSlotDistance)
         {
             // The modulo keeps any slot index inside the angle table.
-            float num = SlotAngles[_slot % SlotAngles.Length];
+            float angle = SlotAngles[_slot % SlotAngles.Length];
             // The angle is turned by the owner's rotation, so slots follow his facing; 135 degrees
             // puts slot 0 behind and to one side.
-            Vector3 a = _owner.qrotation * (Quaternion.Euler(0f, num, 0f) * Vector3.forward);
-            Vector3 pos = _owner.position + a * _slotDistance;
+            Vector3 direction = _owner.qrotation * (Quaternion.Euler(0f, angle, 0f) * Vector3.forward);
+            Vector3 pos = _owner.position + direction * _slotDistance;
             // Drops the point onto supporting ground so the pet does not aim at a spot in the air.
             return _world.FindSupportingBlockPos(pos);
         }
@@ -101,12 +101,12 @@ namespace NecromancerTome
             {
                 return false;
             }
-            EntityAlive entityAlive = Owner();
-            if (entityAlive == null)
+            EntityAlive owner = Owner();
+            if (owner == null)
             {
                 return false;
             }
-            seekPos = SlotPosition(entityAlive, slotIndex);
+            seekPos = SlotPosition(owner, slotIndex);
             // Runs only while the pet is farther than 1.2 m from its slot.
             return (seekPos - theEntity.position).sqrMagnitude > ArrivedDistSq;
         }
@@ -127,33 +127,33 @@ namespace NecromancerTome
             {
                 return false;
             }
-            EntityAlive entityAlive = Owner();
-            if (entityAlive == null)
+            EntityAlive owner = Owner();
+            if (owner == null)
             {
                 return false; // owner left the world
             }
-            seekPos = SlotPosition(entityAlive, slotIndex);
+            seekPos = SlotPosition(owner, slotIndex);
             return (seekPos - theEntity.position).sqrMagnitude > ArrivedDistSq;
         }
 
         public override void Update()
         {
-            EntityAlive entityAlive = Owner();
-            if (entityAlive == null)
+            EntityAlive owner = Owner();
+            if (owner == null)
             {
                 return;
             }
 
             // Safety line first: a pet near the bottom of the world or far below the
             // owner means something went very wrong. Snap it back to the ring.
-            if (theEntity.position.y < WorldFloorGuard || theEntity.position.y < entityAlive.position.y - MaxDropBelowOwner)
+            if (theEntity.position.y < WorldFloorGuard || theEntity.position.y < owner.position.y - MaxDropBelowOwner)
             {
-                SnapToOwner(entityAlive, $"падение (высота {theEntity.position.y.ToCultureInvariantString("0.0")})");
+                SnapToOwner(owner, $"падение (высота {theEntity.position.y.ToCultureInvariantString("0.0")})");
                 return;
             }
 
             // Looks at the owner's upper body rather than his feet.
-            Vector3 pos = entityAlive.position;
+            Vector3 pos = owner.position;
             pos.y += 0.8f;
             theEntity.SetLookPosition(pos);
 
@@ -163,12 +163,12 @@ namespace NecromancerTome
                 return;
             }
 
-            float num = (seekPos - theEntity.position).sqrMagnitude;
+            float distSq = (seekPos - theEntity.position).sqrMagnitude;
             // Leash distance is measured to the owner, not to the slot.
-            bool leashBroken = (entityAlive.position - theEntity.position).sqrMagnitude > LeashDistance * LeashDistance;
+            bool leashBroken = (owner.position - theEntity.position).sqrMagnitude > LeashDistance * LeashDistance;
 
             // The 0.05 margin keeps tiny jitter from counting as progress.
-            if (num < lastDistSq - 0.05f)
+            if (distSq < lastDistSq - 0.05f)
             {
                 noProgressTime = 0f;
             }
@@ -177,11 +177,11 @@ namespace NecromancerTome
                 noProgressTime += executeDelay;
             }
             // Stored every update, so progress is judged against the previous update only.
-            lastDistSq = num;
+            lastDistSq = distSq;
 
             if (leashBroken)
             {
-                SnapToOwner(entityAlive, $"хозяин дальше {LeashDistance} м");
+                SnapToOwner(owner, $"хозяин дальше {LeashDistance} м");
                 return;
             }
             if (noProgressTime >= NoProgressSeconds)
@@ -197,7 +197,7 @@ namespace NecromancerTome
                     return;
                 }
                 slotIndex++;
-                seekPos = SlotPosition(entityAlive, slotIndex);
+                seekPos = SlotPosition(owner, slotIndex);
                 pathRecalculateTicks = 0;
             }
 

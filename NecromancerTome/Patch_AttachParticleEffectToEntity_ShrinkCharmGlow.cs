@@ -78,24 +78,24 @@ namespace NecromancerTome
           emission.rateOverTimeMultiplier *= config.DensityFactor;
           emission.rateOverDistanceMultiplier *= config.DensityFactor;
         }
-        ParticleSystem.MinMaxGradient sgc = main.startColor;
+        ParticleSystem.MinMaxGradient startColor = main.startColor;
         // Gradient and curve modes keep their colours; only constant and two-constant modes are
         // tinted.
-        switch (sgc.mode)
+        switch (startColor.mode)
         {
           case ParticleSystemGradientMode.Color:
             Color col = config.Tint;
-            col.a = sgc.color.a * config.AlphaFactor;
-            sgc.color = col;
+            col.a = startColor.color.a * config.AlphaFactor;
+            startColor.color = col;
             break;
           case ParticleSystemGradientMode.TwoColors:
             Color c1 = config.Tint, c2 = config.Tint;
-            c1.a = sgc.colorMin.a * config.AlphaFactor;
-            c2.a = sgc.colorMax.a * config.AlphaFactor;
-            sgc.colorMin = c1; sgc.colorMax = c2;
+            c1.a = startColor.colorMin.a * config.AlphaFactor;
+            c2.a = startColor.colorMax.a * config.AlphaFactor;
+            startColor.colorMin = c1; startColor.colorMax = c2;
             break;
         }
-        main.startColor = sgc;
+        main.startColor = startColor;
       }
     }
   }

@@ -62,7 +62,7 @@ namespace NecromancerTome
                 }
             }
 
-            float bestDistance = float.MaxValue;
+            float bestDistSq = float.MaxValue;
             if (owner == null)
             {
                 foreach (EntityPlayer player in world.Players.list)
@@ -72,10 +72,10 @@ namespace NecromancerTome
                         continue;
                     }
                     // Squared distance is enough to compare and avoids a square root.
-                    float distance = (player.position - __result.position).sqrMagnitude;
-                    if (distance < bestDistance)
+                    float distSq = (player.position - __result.position).sqrMagnitude;
+                    if (distSq < bestDistSq)
                     {
-                        bestDistance = distance;
+                        bestDistSq = distSq;
                         owner = player;
                     }
                 }

@@ -186,7 +186,7 @@ namespace NecromancerTome
 
         // Returns the value for the Spawn prefix: false swallows the cast, true lets vanilla Spawn
         // run (only when the swarm class is missing).
-        public static bool SendSwarmSignal(ItemActionSpawnEntity _spawnAction, EntityAlive _caster, PetInfo _tooltips)
+        public static bool SendSwarmSignal(ItemActionSpawnEntity _spawnAction, EntityAlive _caster, PetInfo _petInfo)
         {
             if (!_caster.IsAttackValid())
             {
@@ -211,7 +211,7 @@ namespace NecromancerTome
             if (_caster.GetOwnedEntities(swarmClassId).Count > 0
                 || (_lastSwarmSignal.TryGetValue(_caster.entityId, out float lastSent) && now - lastSent < SwarmSignalWindowSeconds))
             {
-                GameManager.ShowTooltip(GameManager.Instance.World.GetPrimaryPlayer(), _tooltips.AlreadyActiveKey, false, false, 0f);
+                GameManager.ShowTooltip(GameManager.Instance.World.GetPrimaryPlayer(), _petInfo.AlreadyActiveKey, false, false, 0f);
                 return false;
             }
             _lastSwarmSignal[_caster.entityId] = now;
@@ -228,10 +228,10 @@ namespace NecromancerTome
         }
 
         // Only a local player can possess, and only species with a RecalledKey are possessable.
-        public static void TryPossessPet(EntityAlive holdingEntity, List<OwnedEntityData> owned, PetInfo tooltips)
+        public static void TryPossessPet(EntityAlive holdingEntity, List<OwnedEntityData> owned, PetInfo petInfo)
         {
             EntityPlayerLocal player = holdingEntity as EntityPlayerLocal;
-            if (player == null || tooltips.RecalledKey == null)
+            if (player == null || petInfo.RecalledKey == null)
             {
                 return;
             }
@@ -251,7 +251,7 @@ namespace NecromancerTome
 
         // Recalls the first owned pet of the held book; with no owned pet it tries orphan cleanup
         // before reporting nothing to recall.
-        public static void RecallHeldBookPet(EntityAlive holdingEntity, string entityToSpawn, PetInfo tooltips)
+        public static void RecallHeldBookPet(EntityAlive holdingEntity, string entityToSpawn, PetInfo petInfo)
         {
             int classId = EntityClass.GetId(entityToSpawn);
             if (classId == -1)
@@ -271,17 +271,17 @@ namespace NecromancerTome
             if (owned.Count > 0)
             {
                 // The book is returned only for species that consume it on summon.
-                RecallPet(holdingEntity, owned[0].Id, tooltips.RecalledKey, tooltips.ConsumesBook ? tooltips.SummonItemName : null);
+                RecallPet(holdingEntity, owned[0].Id, petInfo.RecalledKey, petInfo.ConsumesBook ? petInfo.SummonItemName : null);
                 return;
             }
             if (holdingEntity.world != null && RemoveOrphans(holdingEntity) > 0)
             {
-                GameManager.ShowTooltip(GameManager.Instance.World.GetPrimaryPlayer(), tooltips.RecalledKey, false, false, 0f);
+                GameManager.ShowTooltip(GameManager.Instance.World.GetPrimaryPlayer(), petInfo.RecalledKey, false, false, 0f);
                 return;
             }
             if (holdingEntity.world != null)
             {
-                GameManager.ShowTooltip(GameManager.Instance.World.GetPrimaryPlayer(), tooltips.NothingToRecallKey, false, false, 0f);
+                GameManager.ShowTooltip(GameManager.Instance.World.GetPrimaryPlayer(), petInfo.NothingToRecallKey, false, false, 0f);
             }
         }
 

@@ -98,11 +98,11 @@ namespace NecromancerTome
             Vector2 c = __instance.GetCrosshairPosition2D();
             // The crosshair position is flipped vertically because GUI y counts down from the top.
             c.y = Screen.height - c.y;
-            // The size scales with screen height. At 1080 px and scale 1, num ≈ 63.7, the inner
+            // The size scales with screen height. At 1080 px and scale 1, size ≈ 63.7, the inner
             // size ≈ 14.0 and the third ≈ 21.2.
-            float num = Screen.height * 0.059f * GamePrefs.GetFloat(EnumGamePrefs.CrosshairSize);
+            float size = Screen.height * 0.059f * GamePrefs.GetFloat(EnumGamePrefs.CrosshairSize);
             EntityPlayerLocal.DrawDynamicCrosshair(
-                c.x, c.y, num * 0.22f, num * 0.22f, num / 3f,
+                c.x, c.y, size * 0.22f, size * 0.22f, size / 3f,
                 GamePrefs.GetFloat(EnumGamePrefs.CrosshairScale), tint.a, tint);
             return false;
         }
@@ -118,8 +118,8 @@ namespace NecromancerTome
             if (classId == -1 || world == null) return false;
             if (MpGate.Blocked(world))
             {
-                foreach (OwnedEntityData file in _player.ownedEntities)
-                    if (file.ClassId == classId) return true;
+                foreach (OwnedEntityData ownedData in _player.ownedEntities)
+                    if (ownedData.ClassId == classId) return true;
                 return false;
             }
             for (int i = 0; i < PetFollowPatch.TrackedPets.Count; i++)

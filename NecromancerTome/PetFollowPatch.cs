@@ -117,11 +117,11 @@ namespace NecromancerTome
         public static void Guard(TrackedPet tracked, EntityAlive pet, EntityAlive owner, World world)
         {
             if (owner.IsDead()) return;
-            float dist = (pet.position - owner.position).sqrMagnitude;
+            float distSq = (pet.position - owner.position).sqrMagnitude;
             EntityAlive current = pet.GetAttackTarget();
             if (tracked.Returning)
             {
-                if (dist > GuardRange*GuardRange)
+                if (distSq > GuardRange*GuardRange)
                 {
                     if (current != null) { pet.SetRevengeTarget(null); pet.SetAttackTarget(null, 0); }
                     return;
@@ -129,14 +129,14 @@ namespace NecromancerTome
                 tracked.Returning = false;
                 Debug.Log($"[NecromancerTome] PetFollowPatch: pet {pet.entityId} вернулся к хозяину");
             }
-            else if (dist > GuardLeash*GuardLeash)
+            else if (distSq > GuardLeash*GuardLeash)
             {
                 // Ушёл далеко от хозяина - цель снимаем, возвращается.
                 tracked.Returning = true;
                 tracked.OrderedTargetId = -1;
                 pet.SetRevengeTarget(null);
                 pet.SetAttackTarget(null, 0);
-                Debug.Log($"[NecromancerTome] PetFollowPatch: pet {pet.entityId} ушёл на {Mathf.Sqrt(dist).ToCultureInvariantString("0")} м от хозяина - цель снята, возвращается");
+                Debug.Log($"[NecromancerTome] PetFollowPatch: pet {pet.entityId} ушёл на {Mathf.Sqrt(distSq).ToCultureInvariantString("0")} м от хозяина - цель снята, возвращается");
                 return;
             }
             if (!tracked.Guards) return;
@@ -162,7 +162,7 @@ namespace NecromancerTome
         {
             if (pet == null || owner == null || pet.world == null) return;
             // Any height below 5 counts as having fallen out of the world.
-            bool fell = pet.position.y < 5f;
+            bool fell = pet.position.y < NecroFollowOwnerTask.WorldFloorGuard;
             EntityAlive target = pet.GetAttackTarget();
             bool stuck = !fell && target != null && !target.IsDead()
                          && pet.position.y < target.position.y - UnreachableBelowTarget;
@@ -172,7 +172,7 @@ namespace NecromancerTome
             if (pet.moveHelper != null) pet.moveHelper.Stop();
             if (stuck) pet.SetAttackTarget(null, 0);
             // Places the pet at follow slot 0 beside the owner, with 2 as the spacing argument.
-            pet.SetPosition(NecroFollowOwnerTask.SlotPosition(owner, 0, pet.world, 2f), true);
+            pet.SetPosition(NecroFollowOwnerTask.SlotPosition(owner, 0, pet.world, NecroFollowOwnerTask.DefaultSlotDistance), true);
             Debug.Log($"[NecromancerTome] PetFollowPatch: pet {pet.entityId} rescued to owner {owner.entityId} - " +
                       (fell ? $"выпал из мира (высота {pet.position.y.ToCultureInvariantString("0.0")})"
                             : $"цель недостижима, она выше на {(target.position.y - pet.position.y).ToCultureInvariantString("0.0")} м"));
@@ -215,12 +215,12 @@ namespace NecromancerTome
                 if (tracked.PermanentlyRemoved)
                 {
                     // If the owner is not loaded, the entry stays and is retried on later passes.
-                    if (world.GetEntity(tracked.OwnerEntityId) is EntityPlayer keyOwner)
+                    if (world.GetEntity(tracked.OwnerEntityId) is EntityPlayer ownerPlayer)
                     {
                         // The owned-entity record is removed only if its class still matches this
                         // pet.
-                        if (keyOwner.GetOwnedEntity(tracked.PetEntityId)?.ClassId == tracked.PetClassId)
-                            keyOwner.RemoveOwnedEntity(tracked.PetEntityId);
+                        if (ownerPlayer.GetOwnedEntity(tracked.PetEntityId)?.ClassId == tracked.PetClassId)
+                            ownerPlayer.RemoveOwnedEntity(tracked.PetEntityId);
                         TrackedPets.RemoveAt(i);
                     }
                     continue;

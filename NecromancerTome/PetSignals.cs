@@ -109,7 +109,7 @@ namespace NecromancerTome
             // be a limited-pet book.
             if (heldItem?.Actions == null || heldItem.Actions.Length == 0
                 || player.inventory.holdingItemItemValue.type != ___instigatorPos.x
-                || !((book = heldItem.Actions[0] as ItemActionSpawnEntity) is ItemActionSpawnEntity)
+                || (book = heldItem.Actions[0] as ItemActionSpawnEntity) == null
                 || !Patch_ItemActionSpawnEntity_Spawn_PetLimit.LimitedPets.TryGetValue(book.entityToSpawn, out info)
                 || info.RecalledKey == null || player.IsDead())
             {

@@ -146,7 +146,7 @@ namespace NecromancerTome
         public static float Mix = 0.5f;
         public static bool Enabled = true;
 
-        static EntityAlive _v;
+        static EntityAlive _current;
         static Transform[] _chain;
         static Quaternion[] _flight;
         static bool _hasFlight;
@@ -155,7 +155,7 @@ namespace NecromancerTome
 
         public static void Reset()
         {
-            _v = null;
+            _current = null;
             _chain = null;
             _flight = null;
             _hasFlight = false;
@@ -167,10 +167,10 @@ namespace NecromancerTome
         {
             // State belongs to one vulture; a different one discards the cached chain and flight
             // pose.
-            if (_vulture != _v)
+            if (_vulture != _current)
             {
                 Reset();
-                _v = _vulture;
+                _current = _vulture;
             }
             if (_chain == null && !FindChain())
                 return;
@@ -223,7 +223,7 @@ namespace NecromancerTome
 
         static bool FindChain()
         {
-            Transform head = _v?.emodel != null ? _v.emodel.GetHeadTransform() : null;
+            Transform head = _current?.emodel != null ? _current.emodel.GetHeadTransform() : null;
             if (head == null)
                 return false;
             List<Transform> chain = new List<Transform> { head };

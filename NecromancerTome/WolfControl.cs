@@ -85,7 +85,7 @@ namespace NecromancerTome
                 {
                     // A knockdown needs the bodies within 2.5 m (6.25 squared). Either way the
                     // target is cleared, so one leap gives at most one knockdown.
-                    if ((_leapTarget.position - _wolf.position).sqrMagnitude < 2.5f * 2.5f)
+                    if ((_leapTarget.position - _wolf.position).sqrMagnitude < LeapHit * LeapHit)
                         KnockDown(_leapTarget, _wolf);
                     _leapTarget = null;
                 }
@@ -95,18 +95,18 @@ namespace NecromancerTome
         }
 
         // удар в конце прыжка: цель сбита с ног
-        private static void KnockDown(EntityAlive _t, EntityAlive _wolf)
+        private static void KnockDown(EntityAlive _target, EntityAlive _wolf)
         {
             _wolf.emodel?.avatarController?.StartAnimationAttack();
             // A target that is already stunned is not stunned again, but the wolf's attack
             // animation still plays.
-            if (_t.bodyDamage.CurrentStun == EnumEntityStunType.None && _t.emodel?.avatarController != null)
+            if (_target.bodyDamage.CurrentStun == EnumEntityStunType.None && _target.emodel?.avatarController != null)
             {
-                _t.emodel.avatarController.BeginStun(EnumEntityStunType.Kneel, EnumBodyPartHit.Torso, global::Utils.EnumHitDirection.Front, false, 0.5f);
-                _t.SetStun(EnumEntityStunType.Kneel);
-                _t.bodyDamage.StunDuration = LeapStun;
+                _target.emodel.avatarController.BeginStun(EnumEntityStunType.Kneel, EnumBodyPartHit.Torso, global::Utils.EnumHitDirection.Front, false, 0.5f);
+                _target.SetStun(EnumEntityStunType.Kneel);
+                _target.bodyDamage.StunDuration = LeapStun;
             }
-            Debug.Log("[NecromancerTome] WolfControl: " + _t.EntityName + " сбит с ног");
+            Debug.Log("[NecromancerTome] WolfControl: " + _target.EntityName + " сбит с ног");
         }
 
         private static EntityAlive Target(World _world, EntityPlayerLocal _player, EntityAlive _wolf)
