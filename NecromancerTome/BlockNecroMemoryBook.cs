@@ -177,10 +177,10 @@ namespace NecromancerTome
             // Uniform scale that brings the glyph height to AuthorHeight; if the name would then
             // be wider than AuthorMaxWidth, width decides instead. For example, bounds 2×0.5 give
             // 0.06, width 0.12, under 0.21, so 0.06 is kept.
-            float height = BlockNecroMemoryBook.AuthorHeight / b.size.y;
-            if (b.size.x * height > BlockNecroMemoryBook.AuthorMaxWidth)
-                height = BlockNecroMemoryBook.AuthorMaxWidth / b.size.x;
-            transform.localScale = new Vector3(height, height, height);
+            float scale = BlockNecroMemoryBook.AuthorHeight / b.size.y;
+            if (b.size.x * scale > BlockNecroMemoryBook.AuthorMaxWidth)
+                scale = BlockNecroMemoryBook.AuthorMaxWidth / b.size.x;
+            transform.localScale = new Vector3(scale, scale, scale);
             enabled = false;
         }
     }
@@ -207,18 +207,18 @@ namespace NecromancerTome
             else if (_params.Count == 2 && _params[0] == "w")
                 BlockNecroMemoryBook.AuthorMaxWidth = float.Parse(_params[1], inv);
 
-            var re = 0;
+            var rebuilt = 0;
             // Includes inactive objects; every existing name is rebuilt from its parent with the
             // new values.
             foreach (var f in UnityEngine.Object.FindObjectsOfType<NecroAuthorFit>(true))
             {
                 BlockNecroMemoryBook.PlaceAuthor(f.transform.parent);
-                re++;
+                rebuilt++;
             }
             var p = BlockNecroMemoryBook.AuthorPos;
             SdtdConsole.Instance.Output(string.Format(inv,
                 "автор: {0:0.####} {1:0.####} {2:0.####}, h {3}, w {4}; надписей {5}",
-                p.x, p.y, p.z, BlockNecroMemoryBook.AuthorHeight, BlockNecroMemoryBook.AuthorMaxWidth, re));
+                p.x, p.y, p.z, BlockNecroMemoryBook.AuthorHeight, BlockNecroMemoryBook.AuthorMaxWidth, rebuilt));
         }
     }
 }

@@ -35,13 +35,13 @@ namespace NecromancerTome
 
       if (_params.Count >= 1)
       {
-        string p = _params[0].ToLowerInvariant();
-        float v = 0f;
+        string arg = _params[0].ToLowerInvariant();
+        float value = 0f;
         // Parsing is invariant, so "1.5" works whatever the machine's locale; a missing or bad
-        // value leaves hasV false.
-        bool hasV = _params.Count >= 2 &&
-                    float.TryParse(_params[1], NumberStyles.Float, CultureInfo.InvariantCulture, out v);
-        switch (p)
+        // value leaves hasValue false.
+        bool hasValue = _params.Count >= 2 &&
+                    float.TryParse(_params[1], NumberStyles.Float, CultureInfo.InvariantCulture, out value);
+        switch (arg)
         {
           // Each accepted case jumps to Done for the status report; a case that breaks out falls
           // through to the unknown-argument message.
@@ -51,11 +51,11 @@ namespace NecromancerTome
           // for two trips.
           case "trip": TEFeatureCinerarium.ForceTrip++; goto Done;
           // Yield is never negative; 0 is allowed and any size above it.
-          case "yield": if (hasV) { TEFeatureCinerarium.ProspectorYield = Mathf.Max(0f, v); goto Done; } break;
-          case "spread": if (hasV) { TEFeatureCinerarium.ProspectorSpread = Mathf.Clamp01(v); goto Done; } break;
+          case "yield": if (hasValue) { TEFeatureCinerarium.ProspectorYield = Mathf.Max(0f, value); goto Done; } break;
+          case "spread": if (hasValue) { TEFeatureCinerarium.ProspectorSpread = Mathf.Clamp01(value); goto Done; } break;
           // The value is cut to an int before clamping, so "2.9" gives depth 2 and anything
           // outside 1 to 30 lands on the nearest end.
-          case "depth": if (hasV) { TEFeatureCinerarium.ProspectorDepth = Mathf.Clamp((int)v, 1, 30); goto Done; } break;
+          case "depth": if (hasValue) { TEFeatureCinerarium.ProspectorDepth = Mathf.Clamp((int)value, 1, 30); goto Done; } break;
         }
         con.Output("necroprospector: unknown '" + _params[0] + "' - see 'help necroprospector'");
         return;
@@ -71,18 +71,18 @@ namespace NecromancerTome
       if (world == null)
         return;
 
-      foreach (Vector3i p in CinerariumRegistry.All())
+      foreach (Vector3i pos in CinerariumRegistry.All())
       {
-        TEFeatureCinerarium t = CinerariumThreads.UrnAt(world, p);
+        TEFeatureCinerarium urn = CinerariumThreads.UrnAt(world, pos);
         // Registry positions whose urn is unloaded or not a prospector are left out.
-        if (t == null || !t.IsProspector)
+        if (urn == null || !urn.IsProspector)
           continue;
         // A negative value means no trip is counted down, and the trip part is omitted.
-        int left = t.TripMinutesLeft(world);
-        con.Output("  " + p + ": " + t.ProspectorNow(world) +
-                   ", sample " + (t.Sample == null || t.Sample.IsEmpty() ? "-" : t.Sample.itemValue.ItemClass?.GetItemName()) +
+        int left = urn.TripMinutesLeft(world);
+        con.Output("  " + pos + ": " + urn.ProspectorNow(world) +
+                   ", sample " + (urn.Sample == null || urn.Sample.IsEmpty() ? "-" : urn.Sample.itemValue.ItemClass?.GetItemName()) +
                    (left >= 0 ? ", trip in " + left + " game min" : "") +
-                   (t.CarryCount > 0 ? ", carrying " + t.CarryCount : ""));
+                   (urn.CarryCount > 0 ? ", carrying " + urn.CarryCount : ""));
       }
     }
   }
@@ -121,21 +121,21 @@ namespace NecromancerTome
       // The panel refreshes at most twice a second; OnOpen zeroes the timer so the first frame is
       // filled at once.
       _nextRefresh = Time.time + .5f;
-      TEFeatureCinerarium u = CinerariumContents.Urn;
+      TEFeatureCinerarium urn = CinerariumContents.Urn;
       // LackType 0 or less means nothing is missing; an unknown id from GetForId also hides the
       // panel.
-      ItemClass ic = u != null && u.IsRepairer && u.LackType > 0 ? ItemClass.GetForId(u.LackType) : null;
+      ItemClass lackItem = urn != null && urn.IsRepairer && urn.LackType > 0 ? ItemClass.GetForId(urn.LackType) : null;
       // the whole panel disappears along with the ingredient
-      ViewComponent.IsVisible = ic != null;
-      if (ic == null)
+      ViewComponent.IsVisible = lackItem != null;
+      if (lackItem == null)
         return;
       if (_icon != null)
       {
-        _icon.SpriteName = ic.GetIconName();
-        _icon.Color = ic.GetIconTint(null);
+        _icon.SpriteName = lackItem.GetIconName();
+        _icon.Color = lackItem.GetIconTint(null);
       }
       if (_count != null)
-        _count.Text = u.LackCount.ToString();
+        _count.Text = urn.LackCount.ToString();
     }
   }
 }

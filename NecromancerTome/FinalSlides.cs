@@ -36,8 +36,8 @@ namespace NecromancerTome
 
         private static void ShowPage(EntityPlayerLocal player, int page)
         {
-            LocalPlayerUI uiforPlayer = LocalPlayerUI.GetUIForPlayer(player);
-            ShowSlideWindow(uiforPlayer, page);
+            LocalPlayerUI playerUI = LocalPlayerUI.GetUIForPlayer(player);
+            ShowSlideWindow(playerUI, page);
             // Add returns false on a revisit, so going back or forward to a seen page shows its
             // text at once with no second zoom.
             if (revealedPages.Add(page)) //first time reaching this page
@@ -67,8 +67,8 @@ namespace NecromancerTome
                 {
                     // Scale rises linearly from 1 to 1 + SlideZoomAmount, e.g. 2.5 s into a 5 s
                     // reveal gives 1.05; z stays 1 so only the flat image grows.
-                    float a = 1 + SlideZoomAmount * Mathf.Clamp01(elapsed / SlideRevealSeconds);
-                    art.localScale = new Vector3(a, a, 1f);
+                    float scale = 1 + SlideZoomAmount * Mathf.Clamp01(elapsed / SlideRevealSeconds);
+                    art.localScale = new Vector3(scale, scale, 1f);
                 }
                 yield return null;
             }

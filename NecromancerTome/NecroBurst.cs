@@ -64,8 +64,8 @@ namespace NecromancerTome
                     Gradient g = new Gradient();
                     // Keeps the source's alpha fade and only blackens RGB. A non-gradient colour
                     // mode falls back to fully opaque across the lifetime.
-                    GradientAlphaKey[] a = col.color.gradient != null ? col.color.gradient.alphaKeys : new[] { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
-                    g.SetKeys(new[] { new GradientColorKey(Tint, 0f), new GradientColorKey(Tint, 1f) }, a);
+                    GradientAlphaKey[] alphaKeys = col.color.gradient != null ? col.color.gradient.alphaKeys : new[] { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
+                    g.SetKeys(new[] { new GradientColorKey(Tint, 0f), new GradientColorKey(Tint, 1f) }, alphaKeys);
                     col.color = new ParticleSystem.MinMaxGradient(g);
                 }
                 ParticleSystemRenderer psr = ps.GetComponent<ParticleSystemRenderer>();
@@ -166,22 +166,22 @@ namespace NecromancerTome
             EntityZombie victim = null;
             // The starting angle is the cone limit: only zombies within 15 degrees of the view ray
             // and 30 m away qualify, and the smallest angle wins.
-            float best = 15f;
+            float bestAngle = 15f;
             foreach (Entity e in world.Entities.list)
             {
-                EntityZombie hit = e as EntityZombie;
-                if (hit == null || hit.IsDead())
+                EntityZombie zombie = e as EntityZombie;
+                if (zombie == null || zombie.IsDead())
                     continue;
                 // Origin.position is subtracted because the chest position is in world coordinates
                 // while the ray is relative to the floating origin.
-                Vector3 to = hit.getChestPosition() - ray.origin - Origin.position;
+                Vector3 to = zombie.getChestPosition() - ray.origin - Origin.position;
                 if (to.magnitude > 30f)
                     continue;
-                float a = Vector3.Angle(ray.direction, to);
-                if (a < best)
+                float angle = Vector3.Angle(ray.direction, to);
+                if (angle < bestAngle)
                 {
-                    best = a;
-                    victim = hit;
+                    bestAngle = angle;
+                    victim = zombie;
                 }
             }
             if (victim == null)

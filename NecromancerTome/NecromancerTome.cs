@@ -60,18 +60,18 @@ namespace NecromancerTome
             }
             // The offset falls back to zero when the swarm is not registered as a limited pet or
             // its summon item's first action is not a spawn action.
-            Vector3 pos = Vector3.zero;
+            Vector3 offset = Vector3.zero;
             Patch_ItemActionSpawnEntity_Spawn_PetLimit.PetInfo entry;
             if (Patch_ItemActionSpawnEntity_Spawn_PetLimit.LimitedPets.TryGetValue(
                     "necroInsectSwarm", out entry))
             {
                 ItemClass def = ItemClass.GetItemClass(entry.SummonItemName, false);
                 if (def?.Actions != null && def.Actions.Length > 0 &&
-                    def.Actions[0] is ItemActionSpawnEntity a)
-                    pos = a.entityOffset;
+                    def.Actions[0] is ItemActionSpawnEntity spawnAction)
+                    offset = spawnAction.entityOffset;
             }
             UnityEngine.Debug.Log("[NecromancerTome] SummonPatch: swarm signal received server-side, owner=" + alive.entityId);
-            SpawnForOwner(alive, classId, pos, true);
+            SpawnForOwner(alive, classId, offset, true);
         }
 
         /// <summary>
@@ -143,9 +143,9 @@ namespace NecromancerTome
                 foreach (KeyValuePair<int, VultureBasedPetInfo> kv in cachedClassIds)
                     if (kv.Value == pair.Value) exists = true;
                 if (exists) continue;
-                int loc = EntityClass.GetId(pair.Key);
-                if (loc != -1)
-                    cachedClassIds[loc] = pair.Value;
+                int classId = EntityClass.GetId(pair.Key);
+                if (classId != -1)
+                    cachedClassIds[classId] = pair.Value;
             }
             return cachedClassIds;
         }
@@ -283,18 +283,18 @@ namespace NecromancerTome
             BodyAnimator fpsArms = (__instance as AvatarLocalPlayerController)?.FPSArms;
             // Hold type gets TpHold, carry gets the carry value from the delay table for that hold
             // type, so TpHold must be a valid index there.
-            int carry = hold
+            int forcedValue = hold
                 ? ThreadKnifeBody.TpHold
                 : AnimationDelayData.AnimationDelay[ThreadKnifeBody.TpHold].Carry;
             foreach (BodyAnimator ba in __instance.BodyAnimators)
             {
-                Animator a = ba.Animator;
+                Animator animator = ba.Animator;
                 // Local first-person arms keep the game's value; only the body animators get the
                 // knife pose.
-                int v = ba == fpsArms ? _value : carry;
+                int v = ba == fpsArms ? _value : forcedValue;
                 // Writing only on change avoids needless animator state updates each call.
-                if (a != null && a.GetInteger(_propertyHash) != v)
-                    a.SetInteger(_propertyHash, v);
+                if (animator != null && animator.GetInteger(_propertyHash) != v)
+                    animator.SetInteger(_propertyHash, v);
             }
             // Skips the original so it can't overwrite the values just set.
             return false;

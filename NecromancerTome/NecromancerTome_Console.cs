@@ -186,8 +186,8 @@ namespace NecromancerTome
         public static string Item;            // для чего задано
 
         // исходный локальный трансформ каждого ребенка модели, чтобы повороты не копились
-        private static readonly Dictionary<int, (Vector3, Quaternion, Vector3)> _base =
-            new Dictionary<int, (Vector3, Quaternion, Vector3)>();
+        private static readonly Dictionary<int, (Vector3 Pos, Quaternion Rot, Vector3 Scale)> _base =
+            new Dictionary<int, (Vector3 Pos, Quaternion Rot, Vector3 Scale)>();
 
         public static Transform Model()
         {
@@ -226,17 +226,17 @@ namespace NecromancerTome
                     // Scale applies to the original offset only, and Pos is added after it
                     // unscaled. Base (0.1, 0, 0) with Scale 2 and Pos (0, 0.01, 0) gives (0.2,
                     // 0.01, 0).
-                    _child.localPosition = Scale * _b.Item1 + Pos;
+                    _child.localPosition = Scale * _b.Pos + Pos;
                     // Rot is multiplied on the left, so it turns the child in the model's space on
                     // top of its original rotation. It never builds on an earlier tweak.
-                    _child.localRotation = Quaternion.Euler(Rot) * _b.Item2;
-                    _child.localScale = _b.Item3 * Scale;
+                    _child.localRotation = Quaternion.Euler(Rot) * _b.Rot;
+                    _child.localScale = _b.Scale * Scale;
                 }
                 else
                 {
-                    _child.localPosition = _b.Item1;
-                    _child.localRotation = _b.Item2;
-                    _child.localScale = _b.Item3;
+                    _child.localPosition = _b.Pos;
+                    _child.localRotation = _b.Rot;
+                    _child.localScale = _b.Scale;
                     // Dropping the base after restoring means each child is restored only once.
                     // The next enable snapshots whatever the child holds then.
                     _base.Remove(_id);

@@ -24,9 +24,8 @@ namespace NecromancerTome
         {
             if (_actionData?.invData?.itemValue?.ItemClass?.Name != ItemName)
                 return;
-            // The null-conditional chain is repeated because the name check above can pass with
-            // invInvData... no, it only passes when every link was non-null, but holdingEntity and
-            // its world are still checked separately.
+            // Passing the name check means invData is set, but the holding entity and its world
+            // can still be null, so both are checked before use.
             var holder = _actionData?.invData?.holdingEntity;
             var world = holder?.world;
             if (holder == null || world == null)

@@ -11,12 +11,12 @@ namespace NecromancerTome
         public static bool Prefix(ItemActionPlaceAsBlock __instance, ItemActionData _actionData, bool _bReleased)
         {
             if (!SkullDecorPlace.IsSkull(__instance.item)) return true;
-            EntityAlive held = _actionData?.invData?.holdingEntity;
-            int mode = SkullDecorPlace.Mode(held);
+            EntityAlive holder = _actionData?.invData?.holdingEntity;
+            int mode = SkullDecorPlace.Mode(holder);
             if (mode == 0)
             {
                 // Shows the hint on release only, at most once every two seconds.
-                if (_bReleased && held is EntityPlayerLocal epl && Time.time - _hintAt > 2f)
+                if (_bReleased && holder is EntityPlayerLocal epl && Time.time - _hintAt > 2f)
                 {
                     _hintAt = Time.time;
                     GameManager.ShowTooltip(epl, Localization.Get("necroSkullDecorHint"));

@@ -18,10 +18,10 @@ namespace NecromancerTome
                 _xuiRadialWindow.ResetRadialEntries();
                 _xuiRadialWindow.CreateRadialEntry(0, "NecromancersKnife",
                     "ItemIconAtlas", string.Empty, Localization.Get("necroKnifeGripNormal"), false);
-                _xuiRadialWindow.CreateRadialEntry(3, "resourceSewingKit",
+                _xuiRadialWindow.CreateRadialEntry(SnakeMode.GripThreadIdx, "resourceSewingKit",
                     "ItemIconAtlas", string.Empty, Localization.Get("necroKnifeGripThread"), true);
                 _xuiRadialWindow.SetCommonData(UIUtils.GetButtonIconForAction(_epl.playerInput.Reload),
-                    SnakeMode.OnRadialCommand, null, 3, false, null);
+                    SnakeMode.OnRadialCommand, null, SnakeMode.GripThreadIdx, false, null);
                 // Returning false skips the original SetupRadial, so its entries do not overwrite
                 // these.
                 return false;
@@ -34,16 +34,16 @@ namespace NecromancerTome
             // By day entries 1 and 2 show a clock and a day label; choosing one still calls Enter,
             // which refuses by day.
             _xuiRadialWindow.CreateRadialEntry(1,
-                SnakeMode.IsNight() ? "ui_game_symbol_tracking_snake" : "ui_game_symbol_clock",
+                SnakeMode.IsNight() ? "ui_game_symbol_tracking_snake" : SnakeMode.DayIcon,
                 "UIAtlas", string.Empty,
                 Localization.Get(SnakeMode.IsNight()
                     ? "necroSnakeModeSnake" : "necroSnakeModeDay"), false);
             _xuiRadialWindow.CreateRadialEntry(2,
-                SnakeMode.IsNight() ? MindPalaceIcon : "ui_game_symbol_clock",
+                SnakeMode.IsNight() ? MindPalaceIcon : SnakeMode.DayIcon,
                 "UIAtlas", string.Empty,
                 Localization.Get(SnakeMode.IsNight()
                     ? "necroMindModePalace" : "necroSnakeModeDay"), false);
-            _xuiRadialWindow.CreateRadialEntry(3, "resourceSewingKit",
+            _xuiRadialWindow.CreateRadialEntry(SnakeMode.GripThreadIdx, "resourceSewingKit",
                 "ItemIconAtlas", string.Empty,
                 Localization.Get("necroKnifeGripThread"), false);
             _xuiRadialWindow.SetCommonData(UIUtils.GetButtonIconForAction(_epl.playerInput.Reload),

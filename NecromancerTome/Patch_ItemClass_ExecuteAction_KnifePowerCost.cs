@@ -5,12 +5,12 @@ using Audio;
 namespace NecromancerTome
 {
     /// <summary>Нож некроманта: силовой удар доступен, пока здоровье выше порога;
-    /// иначе он подменяется обычным ударом. Со штормовым модом (#103) порог выше.</summary>
+    /// иначе он подменяется обычным ударом. Со штормовым модом порог выше.</summary>
     [HarmonyPatch(typeof(ItemClass), "ExecuteAction")]
     public static class Patch_ItemClass_ExecuteAction_KnifePowerCost
     {
         public const string KnifeName = "necroWpnBladeNecroKnife";
-        public const string StormMod = "necroModKnifeDeadStorm";    // #103
+        public const string StormMod = "necroModKnifeDeadStorm";
         public const int Cost = 20;
         public const int StormCost = 40;
 
@@ -25,7 +25,7 @@ namespace NecromancerTome
                 || !(_data?.holdingEntity is EntityPlayerLocal player)) return;
             // With the storm mod the threshold is 40, otherwise 20.
             int cost = HasStorm(_data.itemValue) ? StormCost : Cost;
-            // #123: в Кровавом Приливе порог вдвое ниже
+            // в Кровавом Приливе порог вдвое ниже
             if (SnakeMode.IsBloodTide()) cost /= 2;
             // Health must be strictly above the threshold; exactly 20 with threshold 20 still
             // falls back.
@@ -41,7 +41,7 @@ namespace NecromancerTome
             }
         }
 
-        // в нож установлен штормовой мод (#103)
+        // в нож установлен штормовой мод
         static bool HasStorm(ItemValue _iv)
         {
             if (_iv?.modifications == null) return false;

@@ -174,8 +174,8 @@ namespace NecromancerTome
             foreach (EntityAlive e in _world.EntityAlives)
             {
                 if (!IsFoe(e, _s) || (e.position - _pos).sqrMagnitude > BiteRange * BiteRange) continue;
-                float a = Vector3.Angle(look, e.getChestPosition() - mouth);
-                if (a < bestAngle) { bestAngle = a; best = e; }
+                float angle = Vector3.Angle(look, e.getChestPosition() - mouth);
+                if (angle < bestAngle) { bestAngle = angle; best = e; }
             }
             _s.emodel?.avatarController?.StartAnimationAttack();
             if (best == null) return;

@@ -107,8 +107,7 @@ namespace NecromancerTome
             }
             Vector3 pos = FindFreeSpot(world, owner, out direction);
             float yaw = Quaternion.LookRotation(direction).eulerAngles.y;
-            Entity created = EntityFactory.CreateEntity(classId, pos, new Vector3(0f, yaw, 0f));
-            EntityAlive snake = created as EntityAlive;
+            EntityAlive snake = EntityFactory.CreateEntity(classId, pos, new Vector3(0f, yaw, 0f)) as EntityAlive;
             if (snake == null)
             {
                 return null;
@@ -202,27 +201,27 @@ namespace NecromancerTome
         private static bool PlaceSnake(EntityPlayerLocal _player, EntityAlive _snake)
         {
             Transform model = _snake.emodel != null ? _snake.emodel.GetModelTransform() : null;
-            Renderer[] r = model != null ? model.GetComponentsInChildren<Renderer>() : null;
+            Renderer[] renderers = model != null ? model.GetComponentsInChildren<Renderer>() : null;
             // Without renderers there are no bounds to measure, so placement is retried on a later
             // frame (host) or entry is refused (guest).
-            if (r == null || r.Length == 0)
+            if (renderers == null || renderers.Length == 0)
             {
                 return false;
             }
-            Bounds b = r[0].bounds;
-            for (int i = 1; i < r.Length; i++) b.Encapsulate(r[i].bounds);
+            Bounds bounds = renderers[0].bounds;
+            for (int i = 1; i < renderers.Length; i++) bounds.Encapsulate(renderers[i].bounds);
 
             // Renderer bounds are in Unity space, which is shifted by Origin, so the player
             // position is converted before it is compared.
             Vector3 fromPlayer = _player.position - Origin.position;
-            Vector3 edge = b.ClosestPoint(new Vector3(fromPlayer.x, b.center.y, fromPlayer.z));
+            Vector3 edge = bounds.ClosestPoint(new Vector3(fromPlayer.x, bounds.center.y, fromPlayer.z));
             // Example: edge 1.6 m from the player's centre gives gap 1.2 m; the shift is Gap - gap
             // = -0.2 m, pulling the snake 0.2 m closer.
             float gap = new Vector2(edge.x - fromPlayer.x, edge.z - fromPlayer.z).magnitude - PlayerRadius;
             Vector3 pos = _snake.position + _snakeDir * (Gap - gap);
             // A shift into a solid cell is skipped, yet placement still counts as done.
             if (IsFree(GameManager.Instance.World, pos)) _snake.SetPosition(pos, true);
-            Debug.Log($"[NecromancerTome] SnakeMode: змея {b.size:F2}, зазор был {gap:F2} м, сдвиг {(Gap - gap):F2} м");
+            Debug.Log($"[NecromancerTome] SnakeMode: змея {bounds.size:F2}, зазор был {gap:F2} м, сдвиг {(Gap - gap):F2} м");
             return true;
         }
 

@@ -56,12 +56,12 @@ namespace NecromancerTome
         }
         internal static bool TrySession(int ownerId, out Session session) { return sessions.TryGetValue(ownerId, out session); }
 
-        static NetPackage Packet(string name, int owner, int id, Vector3i data = default(Vector3i), float yaw = 0f)
-        { return NetPackageManager.GetPackage<NetPackageAddRemoveBuff>().Setup(owner, name, yaw, true, id, data); }
-        static void Reply(int owner, int id, string name, int snakeId = -1)
+        static NetPackage Packet(string name, int owner, int ticketId, Vector3i data = default(Vector3i), float yaw = 0f)
+        { return NetPackageManager.GetPackage<NetPackageAddRemoveBuff>().Setup(owner, name, yaw, true, ticketId, data); }
+        static void Reply(int owner, int ticketId, string name, int snakeId = -1)
         {
             SingletonMonoBehaviour<ConnectionManager>.Instance.SendPackage(
-                Packet(name, owner, id, new Vector3i(snakeId, 0, 0)), false, owner);
+                Packet(name, owner, ticketId, new Vector3i(snakeId, 0, 0)), false, owner);
         }
 
         // Client side. Eligibility is deliberately rechecked server-side.
@@ -158,19 +158,19 @@ namespace NecromancerTome
             return false;
         }
 
-        static bool Open(World world, int ownerId, int id)
+        static bool Open(World world, int ownerId, int ticketId)
         {
             EntityPlayer owner = world.GetEntity(ownerId) as EntityPlayer;
             // The session borrows the owner's chunk view, so an owner without a ChunkObserver
             // cannot scout.
             if (!CanEnter(owner) || owner.ChunkObserver == null) return false;
-            Vector3 position;
-            EntityAlive spirit = SnakeMode.Spawn(world, owner, out position);
+            Vector3 direction;
+            EntityAlive spirit = SnakeMode.Spawn(world, owner, out direction);
             if (spirit == null) return false;
             spirit.IsFlyMode.Value = true;
             spirit.IsNoCollisionMode.Value = true;
             // Starting credits of 5 allow a small first step before any refill time has passed.
-            sessions.Add(ownerId, new Session { Owner = owner, Spirit = spirit, Ticket = id,
+            sessions.Add(ownerId, new Session { Owner = owner, Spirit = spirit, Ticket = ticketId,
                 Position = spirit.position, View = owner.ChunkObserver.chunksAround, LastPacket = Time.unscaledTime,
                 HorizontalCredit = 5f, VerticalCredit = 5f });
             // Registered under the same view object stored in the session, so Close can remove it
@@ -180,7 +180,7 @@ namespace NecromancerTome
             owner.ChunkObserver.curChunkPos.y = -1;
             // Ready is sent only after the session is stored, so the first pose after Ready finds
             // it.
-            Reply(ownerId, id, Ready, spirit.entityId);
+            Reply(ownerId, ticketId, Ready, spirit.entityId);
             return true;
         }
 
@@ -188,7 +188,7 @@ namespace NecromancerTome
         {
             if (s.Spirit == null || s.Owner == null || s.Owner.ChunkObserver == null || s.Owner.IsDead() ||
                 float.IsNaN(yaw) || float.IsInfinity(yaw)) return false;
-            Vector3 pos = new Vector3(data.x, data.y, data.z) / (float)Scale;
+            Vector3 pos = new Vector3(data.x, data.y, data.z) / Scale;
             float now = Time.unscaledTime;
             // Elapsed time is clamped to one second, so a long gap refills at most 14.5 horizontal
             // blocks, still capped at 20.

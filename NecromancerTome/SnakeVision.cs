@@ -102,7 +102,7 @@ namespace NecromancerTome
             foreach (var e in _fx.loadedEffects) if (e != null && e.Name == _name) return e;
             return null;
         }
-        static string Queue(string _name)
+        static string RenderQueueText(string _name)
         {
             ScreenEffects fx = GameManager.Instance?.World?.GetPrimaryPlayer()?.ScreenEffectManager;
             ScreenEffects.ScreenEffect e = (fx != null) ? Find(fx, _name) : null;
@@ -119,7 +119,7 @@ namespace NecromancerTome
                 + ", nv " + (_night ?? DefaultNight).ToString("0.##", CultureInfo.InvariantCulture)
                 + ", bright " + (_bright ?? DefaultBright).ToString("0.##", CultureInfo.InvariantCulture)
                 + ", strength " + (_strength ?? DefaultStrength).ToString("0.##", CultureInfo.InvariantCulture)
-                + ", queue grade/poster/nv " + Queue(GradeEffect) + "/" + Queue(PosterEffect) + "/" + Queue(NightEffect)
+                + ", queue grade/poster/nv " + RenderQueueText(GradeEffect) + "/" + RenderQueueText(PosterEffect) + "/" + RenderQueueText(NightEffect)
                 + "\n  color " + _grade.GetColor("_color").ToString("F2");
             foreach (string p in FloatProps)
                 if (_grade.HasProperty(p))
