@@ -39,18 +39,18 @@ namespace NecromancerTome
     {
       // Arguments are parsed with int.Parse and indexed directly, so missing or non-numeric values
       // throw.
-      var out_ = SdtdConsole.Instance;
+      var console = SdtdConsole.Instance;
       var world = GameManager.Instance?.World;
       var player = world?.GetPrimaryPlayer();
       if (world == null || player == null || _params.Count == 0)
       {
-        out_.Output(getHelp());
+        console.Output(getHelp());
         return;
       }
       // The player's block position is the centre for "find".
       var pos = World.worldToBlockPos(player.position);
 
-      string S(ItemStack[] _a)
+      string Stacks(ItemStack[] _a)
       {
         var l = new List<string>();
         for (int i = 0; i < _a.Length; i++)
@@ -66,7 +66,7 @@ namespace NecromancerTome
           int r = _params.Count > 1 ? int.Parse(_params[1]) : 30;
           // 20 is passed through as an additional limit to Find.
           var found = OssuaryGlow.Find(world, pos, r, 20);
-          out_.Output("necroossuary: найдено " + found.Count +
+          console.Output("necroossuary: найдено " + found.Count +
                       (found.Count > 0 ? ": " + string.Join("; ", found) : ""));
           break;
         }
@@ -78,14 +78,14 @@ namespace NecromancerTome
           // The type check runs on the clicked cell before it is resolved to its parent.
           if (!GeoOssuary.Is(bv.Block))
           {
-            out_.Output("necroossuary: в " + p + " не оссуарий (" + bv.Block?.GetBlockName() + ") - не трогаю");
+            console.Output("necroossuary: в " + p + " не оссуарий (" + bv.Block?.GetBlockName() + ") - не трогаю");
             break;
           }
           // For a multi-block child, parent is an offset, so the parent block is removed rather
           // than one cell.
           if (bv.ischild) p += bv.parent;
           world.SetBlockRPC(p, BlockValue.Air);
-          out_.Output("necroossuary: убран оссуарий в " + p);
+          console.Output("necroossuary: убран оссуарий в " + p);
           break;
         }
 
@@ -101,7 +101,7 @@ namespace NecromancerTome
           // Only ossuaries are activated; for anything else this reports false without calling the
           // block.
           bool opened = GeoOssuary.Is(bv.Block) && bv.Block.OnBlockActivated(world, p, bv, player);
-          out_.Output("necroossuary: открыть " + p + " - " + opened);
+          console.Output("necroossuary: открыть " + p + " - " + opened);
           break;
         }
 
@@ -115,7 +115,7 @@ namespace NecromancerTome
           var tec = world.GetTileEntity(p) as TileEntityCollector;
           if (tec == null || !GeoOssuary.Is(tec))
           {
-            out_.Output("necroossuary: в " + p + " не оссуарий");
+            console.Output("necroossuary: в " + p + " не оссуарий");
             break;
           }
           if (_params[0] == "put")
@@ -129,7 +129,7 @@ namespace NecromancerTome
             var item = none ? ItemValue.None : ItemClass.GetItem(_params[6], false);
             if (n < 0 || n >= slots.Length || item == null || (!none && item.IsEmpty()))
             {
-              out_.Output("necroossuary: нет ячейки " + (n + 1) + " или предмета " + _params[6]);
+              console.Output("necroossuary: нет ячейки " + (n + 1) + " или предмета " + _params[6]);
               break;
             }
             // Count defaults to 1 and is not validated.
@@ -137,15 +137,15 @@ namespace NecromancerTome
             // Marks the entity modified so the change is recorded.
             tec.SetModified();
           }
-          out_.Output("necroossuary " + p + ": образцы [" + S(tec.ModSlots) + "]; топливо [" +
-                      S(tec.FuelSlots) + "]; хранилище [" + S(tec.Items) + "]; работает " + tec.anyEnabled());
+          console.Output("necroossuary " + p + ": образцы [" + Stacks(tec.ModSlots) + "]; топливо [" +
+                      Stacks(tec.FuelSlots) + "]; хранилище [" + Stacks(tec.Items) + "]; работает " + tec.anyEnabled());
           break;
         }
 
         case "on":
         case "off":
           OssuaryGlow.Enabled = _params[0] == "on";
-          out_.Output("necroossuary: сфера и свечение по работе " +
+          console.Output("necroossuary: сфера и свечение по работе " +
                       (OssuaryGlow.Enabled ? "включены" : "выключены (модель как в префабе)"));
           break;
 
@@ -154,20 +154,20 @@ namespace NecromancerTome
           {
             // "trace" and "log" toggle on each call rather than taking on or off.
             OssuaryGlow.WispTrace = !OssuaryGlow.WispTrace;
-            out_.Output("necroossuary: трассер огонька " +
+            console.Output("necroossuary: трассер огонька " +
                         (OssuaryGlow.WispTrace ? "включён (оранжевый - вылет, голубой - влёт)" : "выключен"));
             break;
           }
           if (_params.Count > 1 && _params[1] == "log")
           {
             OssuaryGlow.WispLog = !OssuaryGlow.WispLog;
-            out_.Output("necroossuary: лог огонька " + (OssuaryGlow.WispLog ? "включён" : "выключен"));
+            console.Output("necroossuary: лог огонька " + (OssuaryGlow.WispLog ? "включён" : "выключен"));
             break;
           }
           // Anything other than "on" turns the wisp off; with no argument only the state is
           // printed.
           if (_params.Count > 1) OssuaryGlow.WispEnabled = _params[1] == "on";
-          out_.Output("necroossuary: огонёк " + (OssuaryGlow.WispEnabled ? "летает" : "выключен"));
+          console.Output("necroossuary: огонёк " + (OssuaryGlow.WispEnabled ? "летает" : "выключен"));
           break;
 
         case "color":
@@ -178,7 +178,7 @@ namespace NecromancerTome
               float.Parse(_params[1], System.Globalization.CultureInfo.InvariantCulture),
               float.Parse(_params[2], System.Globalization.CultureInfo.InvariantCulture),
               float.Parse(_params[3], System.Globalization.CultureInfo.InvariantCulture));
-          out_.Output("necroossuary: цвет свечения " + OssuaryGlow.GlowColor);
+          console.Output("necroossuary: цвет свечения " + OssuaryGlow.GlowColor);
           break;
 
         case "pulse":
@@ -187,12 +187,12 @@ namespace NecromancerTome
             _params[1], System.Globalization.CultureInfo.InvariantCulture);
           if (_params.Count > 2) OssuaryGlow.GlowPulseSpeed = float.Parse(
             _params[2], System.Globalization.CultureInfo.InvariantCulture);
-          out_.Output("necroossuary: пульсация " + OssuaryGlow.GlowPulse +
+          console.Output("necroossuary: пульсация " + OssuaryGlow.GlowPulse +
                       ", скорость " + OssuaryGlow.GlowPulseSpeed);
           break;
 
         default:
-          out_.Output(getHelp());
+          console.Output(getHelp());
           break;
       }
     }

@@ -74,7 +74,7 @@ namespace NecromancerTome
         /// <summary>длительность появления/исчезания огонька, сек; 0 - резко</summary>
         public static float Fade = 0.25f;
         static float _fadeK = 1f;   // 0..1, множитель цвета
-        static ItemStack _probe;    // что не влезло; огонёк ждёт, пока освободится место
+        static ItemStack _waitingStack;    // что не влезло; огонёк ждёт, пока освободится место
         static GameRandom _rnd;
         static Vector3 _originSeen;
 
@@ -185,7 +185,7 @@ namespace NecromancerTome
             _player = null;
             _pending = false;
             _full = false;
-            _probe = null;
+            _waitingStack = null;
             _shown = false;
             _leaving = false;
             _fadeK = 1f;
@@ -238,9 +238,9 @@ namespace NecromancerTome
                 a = _leaving ? Mathf.Max(0f, _fadeK - step) : Mathf.Min(1f, _fadeK + step);
                 _fadeK = a;
             }
-            // A flicker of StepPause (0.15) is added on top of a 0.85 base. The peak can reach 1.0
+            // A flicker of 0.15 is added on top of a 0.85 base. The peak can reach 1.0
             // times the material's starting colour, scaled by the fade factor.
-            Alpha(a * (0.85f + StepPause * Mathf.Sin(Time.time * 12f + _phase)));
+            Alpha(a * (0.85f + 0.15f * Mathf.Sin(Time.time * 12f + _phase)));
             // Only while leaving does reaching zero hide the wisp and start the StepPause delay
             // before the next target.
             if (_leaving && a <= 0f) FinishLeave();
@@ -281,9 +281,9 @@ namespace NecromancerTome
                 else if (_full && Time.time >= _nextStep) // ждёт место в рюкзаке/инвентаре
                 {
                     _nextStep = Time.time + 0.5f;
-                    // Rechecks only the saved _probe stack, at most every 0.5 s. Harvest then runs
+                    // Rechecks only the saved _waitingStack stack, at most every 0.5 s. Harvest then runs
                     // again from scratch and may roll a different amount.
-                    if (_probe != null && RoomFor(_probe)) { _full = false; Debug.Log("[NecromancerTome] Herbalist: место появилось - огонёк собирает"); Harvest(_world, _target); if (!_full) _leaving = true; }
+                    if (_waitingStack != null && RoomFor(_waitingStack)) { _full = false; Debug.Log("[NecromancerTome] Herbalist: место появилось - огонёк собирает"); Harvest(_world, _target); if (!_full) _leaving = true; }
                 }
                 return;
             }
@@ -304,7 +304,7 @@ namespace NecromancerTome
             _pending = true;
             // Harvesting waits until the fade-in has finished plus another half second. With the
             // default Fade of 0.25, that is 0.75 s after Show.
-            _actAt = Time.time + (Fade > 0f ? Fade : 0f) + 0.5f;
+            _actAt = Time.time + (Fade > 0f ? Fade : 0f) + GatherSeconds;
         }
 
         // ---------------------------------------------------------------- поиск и сбор
@@ -315,8 +315,7 @@ namespace NecromancerTome
             // A new pass starts only when none is running, fixing its cube on the player's floored
             // position at that moment. A pass already under way keeps its old bounds even if the
             // player walks away.
-            bool first = !_sweeping;
-            if (first)
+            if (!_sweeping)
             {
                 if (Time.time < _nextSweep || _player == null) return;
                 Vector3 p = _player.GetPosition();
@@ -328,7 +327,7 @@ namespace NecromancerTome
                 _sweeping = true;
             }
             Vector3 from = _player.GetPosition();
-            bool server = World.SandboxUseTraderArea != TraderAreaStates.None;
+            bool traderAreasOn = World.SandboxUseTraderArea != TraderAreaStates.None;
             while (_budget-- > 0)
             {
                 BlockValue bv = _world.GetBlock(_cur);
@@ -338,7 +337,7 @@ namespace NecromancerTome
                 // material can be destroyed, and it lies at least 3 blocks from the player (9 is
                 // the squared distance). When trader areas are active it must also be outside one.
                 // Once FoundCap entries are stored, later matches in the same pass are dropped.
-                if (!bv.isair && b != null && BlockCat.TryGetValue(b.GetBlockName(), out cat) && (Mask & cat) != 0 && (b.blockMaterial == null || b.blockMaterial.CanDestroy) && (!server || !_world.IsWithinTraderArea(_cur)) && ((World.blockToTransformPos(_cur) - from).sqrMagnitude >= 9f) && _found.Count < FoundCap) _found.Add(_cur);
+                if (!bv.isair && b != null && BlockCat.TryGetValue(b.GetBlockName(), out cat) && (Mask & cat) != 0 && (b.blockMaterial == null || b.blockMaterial.CanDestroy) && (!traderAreasOn || !_world.IsWithinTraderArea(_cur)) && ((World.blockToTransformPos(_cur) - from).sqrMagnitude >= 9f) && _found.Count < FoundCap) _found.Add(_cur);
                 // Advances x first, then y, then z, like an odometer. Stepping past _max.z ends
                 // the pass and holds the next one back by SweepPause seconds. With the default
                 // radius of 30 and Vertical 8, a pass covers 61*17*61 = 63257 blocks, or about 32
@@ -404,7 +403,7 @@ namespace NecromancerTome
             // место проверяется до сбора: если первый стак некуда положить, огонёк ждёт
             if (!RoomFor(stacks[0]))
             {
-                _probe = stacks[0].Clone();
+                _waitingStack = stacks[0].Clone();
                 _full = true;
                 Hint();
                 Debug.Log("[NecromancerTome] Herbalist: некуда класть - огонёк ждёт места");
@@ -484,16 +483,16 @@ namespace NecromancerTome
                 for (int k = 0; k < CatNames.Length; k++)
                     foreach (string bName in k == 0 ? new string[] { "treeGrassMaster" } : new string[] { "planted" + Kinds[k - 1] + "3Harvest", "planted" + Kinds[k - 1] + "3HarvestPlayer" })
                     {
-                        Block bb = Block.GetBlockByName(bName, false);
-                        List<Block.SItemDropProb> lp;
-                        if (bb == null || !bb.itemsToDrop.TryGetValue(EnumDropEvent.Harvest, out lp)) continue;
-                        foreach (Block.SItemDropProb x in lp)
+                        Block block = Block.GetBlockByName(bName, false);
+                        List<Block.SItemDropProb> drops;
+                        if (block == null || !block.itemsToDrop.TryGetValue(EnumDropEvent.Harvest, out drops)) continue;
+                        foreach (Block.SItemDropProb drop in drops)
                         {
-                            ItemValue iv2 = ItemClass.GetItem(x.name, false);
+                            ItemValue dropItem = ItemClass.GetItem(drop.name, false);
                             // The first drop that is not a block becomes the category's item,
                             // which leaves out seeds. If no block yields one, the entry stays null
                             // and is looked up again each time.
-                            if (iv2 != null && iv2.type != ItemValue.None.type && iv2.ItemClass != null && !iv2.ItemClass.IsBlock()) { _catItem[k] = x.name; break; }
+                            if (dropItem != null && dropItem.type != ItemValue.None.type && dropItem.ItemClass != null && !dropItem.ItemClass.IsBlock()) { _catItem[k] = drop.name; break; }
                         }
                         if (_catItem[k] != null) break;
                     }
@@ -531,10 +530,10 @@ namespace NecromancerTome
         /// <summary>диагностика из консоли: ближайшие выбранные растения вокруг игрока</summary>
         public static List<string> Probe(int _r)
         {
-            var o = new List<string>();
+            var lines = new List<string>();
             World world = GameManager.Instance?.World;
             EntityPlayerLocal pl = world?.GetPrimaryPlayer();
-            if (world == null || pl == null) { o.Add("игрока нет"); return o; }
+            if (world == null || pl == null) { lines.Add("игрока нет"); return lines; }
             Vector3 p = pl.GetPosition();
             Vector3i c = new Vector3i(Mathf.FloorToInt(p.x), Mathf.FloorToInt(p.y), Mathf.FloorToInt(p.z));
             var hits = new List<(float, string)>();
@@ -551,9 +550,9 @@ namespace NecromancerTome
                     }
             hits.Sort((a, b) => a.Item1.CompareTo(b.Item1));
             // Only the 8 nearest hits are listed, sorted by distance in metres.
-            for (int i = 0; i < hits.Count && i < 8; i++) o.Add(hits[i].Item2 + " - " + hits[i].Item1.ToString("0.#") + " м");
-            if (o.Count == 0) o.Add("в радиусе " + _r + " ничего из выбранного");
-            return o;
+            for (int i = 0; i < hits.Count && i < 8; i++) lines.Add(hits[i].Item2 + " - " + hits[i].Item1.ToString("0.#") + " м");
+            if (lines.Count == 0) lines.Add("в радиусе " + _r + " ничего из выбранного");
+            return lines;
         }
     }
 
@@ -579,19 +578,19 @@ namespace NecromancerTome
             }
             if (sub == "radius")
             {
-                int rr;
+                int radius;
                 // Input that does not parse leaves the radius unchanged. Values outside the range
                 // are clamped to 8..64.
-                if (_params.Count > 1 && int.TryParse(_params[1], out rr)) HerbalistSpirit.Radius = Mathf.Clamp(rr, 8, 64);
+                if (_params.Count > 1 && int.TryParse(_params[1], out radius)) HerbalistSpirit.Radius = Mathf.Clamp(radius, 8, 64);
                 SdtdConsole.Instance.Output("necroherb: радиус поиска " + HerbalistSpirit.Radius + " блоков");
                 return;
             }
             if (sub == "fade")
             {
-                float ff;
+                float fade;
                 // The number is parsed with the invariant culture, so a dot is the decimal
                 // separator on any system locale.
-                if (_params.Count > 1 && float.TryParse(_params[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out ff)) HerbalistSpirit.Fade = Mathf.Clamp(ff, 0f, 2f);
+                if (_params.Count > 1 && float.TryParse(_params[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out fade)) HerbalistSpirit.Fade = Mathf.Clamp(fade, 0f, 2f);
                 SdtdConsole.Instance.Output("necroherb: плавность появления/исчезания " + HerbalistSpirit.Fade.ToString("0.#") + " с (0 - мгновенно)");
                 return;
             }
@@ -599,13 +598,13 @@ namespace NecromancerTome
             {
                 if (_params.Count > 1)
                 {
-                    string a = _params[1].ToLower();
+                    string catName = _params[1].ToLower();
                     // Sets every bit of CatNames, which is 15 bits, 0x7FFF.
-                    if (a == "all") HerbalistSpirit.Mask = (1 << HerbalistSpirit.CatNames.Length) - 1;
-                    else if (a == "none") HerbalistSpirit.Mask = 0;
+                    if (catName == "all") HerbalistSpirit.Mask = (1 << HerbalistSpirit.CatNames.Length) - 1;
+                    else if (catName == "none") HerbalistSpirit.Mask = 0;
                     else
                     {
-                        int k = System.Array.IndexOf(HerbalistSpirit.CatNames, a);
+                        int k = System.Array.IndexOf(HerbalistSpirit.CatNames, catName);
                         if (k < 0) { SdtdConsole.Instance.Output("necroherb: нет такой категории: " + _params[1] + " (см. help necroherb)"); return; }
                         HerbalistSpirit.Mask ^= 1 << k;
                     }

@@ -28,7 +28,7 @@ namespace NecromancerTome
         /// <summary>
         /// The invariant culture makes "1.5" parse the same under any system locale.
         /// </summary>
-        private static float F(string _s)
+        private static float ParseFloat(string _s)
         {
             return float.Parse(_s, System.Globalization.CultureInfo.InvariantCulture);
         }
@@ -37,7 +37,7 @@ namespace NecromancerTome
         /// Reads three consecutive integers starting at _i as x, y, z. Too few arguments throw, and
         /// Run reports the error.
         /// </summary>
-        private static Vector3i P(List<string> _p, int _i)
+        private static Vector3i ParsePos(List<string> _p, int _i)
         {
             return new Vector3i(int.Parse(_p[_i]), int.Parse(_p[_i + 1]), int.Parse(_p[_i + 2]));
         }
@@ -101,7 +101,7 @@ namespace NecromancerTome
                         ItemValue item = ItemClass.GetItem(_params[0], true);
                         // Adding 0.5 on each axis drops the item at the centre of the cell rather
                         // than at its corner. The item lifetime is 60.
-                        GameManager.Instance.ItemDropServer(new ItemStack(item, int.Parse(_params[1])), P(_params, 2).ToVector3() + new Vector3(0.5f, 0.5f, 0.5f), Vector3.zero, -1, 60f, false);
+                        GameManager.Instance.ItemDropServer(new ItemStack(item, int.Parse(_params[1])), ParsePos(_params, 2).ToVector3() + new Vector3(0.5f, 0.5f, 0.5f), Vector3.zero, -1, 60f, false);
                         Out("necrodrop: " + _params[0] + " x" + _params[1]);
                         break;
                     }
@@ -158,7 +158,7 @@ namespace NecromancerTome
                     case "necrobag":
                     {
                         int bagClass = EntityClass.FromString("DroppedLootContainer");
-                        Vector3i bp = P(_params, 0);
+                        Vector3i bp = ParsePos(_params, 0);
                         Entity bag = EntityFactory.CreateEntity(bagClass, bp.ToVector3() + new Vector3(0.5f, 0.3f, 0.5f));
                         bag.lootList = "cntDropBag";
                         LootContainer loot = LootContainer.GetLootContainer(bag.lootList, false);
@@ -172,11 +172,11 @@ namespace NecromancerTome
                     case "necrocorpse":
                     {
                         string cls = _params.Count > 3 ? _params[3] : "zombieArlene";
-                        int zc = EntityClass.FromString(cls);
-                        Vector3i p = P(_params, 0);
+                        int classId = EntityClass.FromString(cls);
+                        Vector3i p = ParsePos(_params, 0);
                         // The corpse spawns 0.1 above the floor at the cell centre. The bag above
                         // uses 0.3.
-                        EntityAlive z = EntityFactory.CreateEntity(zc, p.ToVector3() + new Vector3(0.5f, 0.1f, 0.5f)) as EntityAlive;
+                        EntityAlive z = EntityFactory.CreateEntity(classId, p.ToVector3() + new Vector3(0.5f, 0.1f, 0.5f)) as EntityAlive;
                         w.SpawnEntityInWorld(z);
                         // The kill runs as a coroutine so it can wait after spawning. The corpse
                         // is marked only if it actually died, and the result goes to the Unity
@@ -188,14 +188,14 @@ namespace NecromancerTome
                     case "necrogod":
                     {
                         // The mode is on unless the first argument is exactly "off".
-                        EntityPlayerLocal self = pl; bool on = _params.Count == 0 || _params[0] != "off";
-                        God(self, on); break;
+                        bool on = _params.Count == 0 || _params[0] != "off";
+                        God(pl, on); break;
                     }
                     case "necroplace": PlaceBlock(w, _params); break;
                     case "necropossess": Possess(w, pl, _params); break;
                     case "necrodamage":
                     {
-                        Vector3i dp = P(_params, 0);
+                        Vector3i dp = ParsePos(_params, 0);
                         BlockValue dv = w.GetBlock(dp);
                         // Damage is capped at MaxDamage - 1, so this command never reaches the
                         // block's maximum. With MaxDamage 500 and current damage 450, adding 100
@@ -207,7 +207,7 @@ namespace NecromancerTome
                     }
                     case "necrostation":
                     {
-                        TileEntityWorkstation st = CinerariumThreads.StationAt(w, P(_params, 0));
+                        TileEntityWorkstation st = CinerariumThreads.StationAt(w, ParsePos(_params, 0));
                         if (st == null) { Out("necrostation: нет станции"); break; }
                         int queue = 0;
                         if (st.Queue != null) foreach (RecipeQueueItem q in st.Queue) if (q != null && q.Recipe != null && q.Multiplier > 0) queue += q.Multiplier;
@@ -220,7 +220,7 @@ namespace NecromancerTome
                         // The density is cast to sbyte, so a value outside -128..127 wraps around.
                         // For example, 200 becomes -56. The default is -30.
                         sbyte dens = (sbyte)(_params.Count > 5 ? int.Parse(_params[5]) : -30);
-                        List<(Vector3i, BlockValue)> holes = new List<(Vector3i, BlockValue)>();
+                        List<(Vector3i, BlockValue)> edgeCells = new List<(Vector3i, BlockValue)>();
                         for (int x = Mathf.Min(x1, x2); x <= Mathf.Max(x1, x2); x++)
                         {
                             for (int z = Mathf.Min(z1, z2); z <= Mathf.Max(z1, z2); z++)
@@ -233,25 +233,25 @@ namespace NecromancerTome
                                 if (here.isair || here.Block == null || !here.Block.shape.IsTerrain()) continue;
                                 if (!w.GetBlock(p + Vector3i.up).isair) continue;
                                 foreach (Vector3i d in new Vector3i[]{ Vector3i.forward, Vector3i.back, Vector3i.left, Vector3i.right })
-                                    if (w.GetBlock(p + d).isair) { holes.Add((p, here)); break; }
+                                    if (w.GetBlock(p + d).isair) { edgeCells.Add((p, here)); break; }
                             }
                         }
                         // Writes happen after the whole scan, so replacing one edge cell cannot
                         // change which of its neighbours count as edges.
-                        foreach ((Vector3i p, BlockValue bv) in holes) w.SetBlockRPC(p, bv, dens);
-                        Out("necrosmooth: краевых клеток " + holes.Count);
+                        foreach ((Vector3i p, BlockValue bv) in edgeCells) w.SetBlockRPC(p, bv, dens);
+                        Out("necrosmooth: краевых клеток " + edgeCells.Count);
                         break;
                     }
                     case "necrocanplace":
                     {
                         Block put = Block.GetBlockByName(_params[0], true);
-                        Out("necrocanplace: " + (TEFeatureCinerarium.PlacementRefusal(P(_params, 1), put) ?? "можно"));
+                        Out("necrocanplace: " + (TEFeatureCinerarium.PlacementRefusal(ParsePos(_params, 1), put) ?? "можно"));
                         break;
                     }
                     case "necroclear":
                     {
                         int cx1 = int.Parse(_params[0]), cz1 = int.Parse(_params[1]), cx2 = int.Parse(_params[2]), cz2 = int.Parse(_params[3]);
-                        int up = _params.Count > 4 ? int.Parse(_params[4]) : 1;
+                        int bottom = _params.Count > 4 ? int.Parse(_params[4]) : 1;
                         int top = _params.Count > 5 ? int.Parse(_params[5]) : 250;
                         int cleared = 0;
                         for (int ix = Mathf.Min(cx1, cx2); ix <= Mathf.Max(cx1, cx2); ix++)
@@ -260,7 +260,7 @@ namespace NecromancerTome
                             {
                                 // The default height range 1..250 covers the column. Only blocks
                                 // reported as plants are removed.
-                                for (int iy = up; iy <= top; iy++)
+                                for (int iy = bottom; iy <= top; iy++)
                                 {
                                     BlockValue bv = w.GetBlock(ix, iy, iz);
                                     if (bv.isair || bv.Block == null || !bv.Block.IsPlant()) continue;
@@ -277,7 +277,7 @@ namespace NecromancerTome
                         // first argument is the flag. With 4 or more, the flag is first and the
                         // coordinates follow.
                         if (_params.Count < 4) CinerariumThreads.Click(pl, _params.Count > 0 && _params[0] == "1");
-                        else CinerariumThreads.ClickAt(pl, w, P(_params, 1), _params[0] == "1");
+                        else CinerariumThreads.ClickAt(pl, w, ParsePos(_params, 1), _params[0] == "1");
                         Out("necroclick: ok");
                         break;
                     // Unknown commands return without any output.
@@ -302,7 +302,7 @@ namespace NecromancerTome
                 Vector3 head = _pl.getHeadPosition();
                 // The aim point is the centre of the target cell. The direction vector runs from
                 // the head, not from the feet.
-                Vector3 d = new Vector3(F(_p[1]) + 0.5f, F(_p[2]) + 0.5f, F(_p[3]) + 0.5f) - head;
+                Vector3 d = new Vector3(ParseFloat(_p[1]) + 0.5f, ParseFloat(_p[2]) + 0.5f, ParseFloat(_p[3]) + 0.5f) - head;
                 // Atan2(x, z) makes 0 degrees face +z, and the angle grows toward +x. For example,
                 // d = (1, 0, 1) gives yaw 45.
                 yaw = Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg;
@@ -312,10 +312,10 @@ namespace NecromancerTome
             }
             else
             {
-                yaw = F(_p[0]);
+                yaw = ParseFloat(_p[0]);
                 if (_p.Count > 1)
                 {
-                    pitch = F(_p[1]);
+                    pitch = ParseFloat(_p[1]);
                 }
             }
             // Teleporting to the current position only changes the view. The rotation vector is
@@ -337,14 +337,14 @@ namespace NecromancerTome
                     string cls = _p.Count > 1 ? _p[1] : "";
                     // 1600 is a squared distance, so only candidates closer than 40 blocks count.
                     // An empty class prefix matches every class.
-                    EntityAlive best = null; float bd = 1600f;
+                    EntityAlive best = null; float bestDistSq = 1600f;
                     foreach (EntityAlive e in _w.EntityAlives)
                     {
                         EntityClass ec;
                         if (Possession.CanPossess(e) && EntityClass.list.TryGetValue(e.entityClass, out ec) && ec.entityClassName.StartsWith(cls, StringComparison.OrdinalIgnoreCase))
                         {
                             float d = (e.position - _pl.position).sqrMagnitude;
-                            if (d < bd) { bd = d; best = e; }
+                            if (d < bestDistSq) { bestDistSq = d; best = e; }
                         }
                     }
                     Out("necropossess: " + (best == null ? "зомби рядом нет" : best.EntityName + " (" + best.entityId + ") - " + (Possession.Enter(_pl, best) ? "вселился" : "не вышло")));
@@ -354,7 +354,7 @@ namespace NecromancerTome
                 case "hit": Possession.DevAttack = true; break;
                 case "look":
                     Vector3 tpos = _p.Count >= 4
-                        ? new Vector3(F(_p[1]), F(_p[2]), F(_p[3]))
+                        ? new Vector3(ParseFloat(_p[1]), ParseFloat(_p[2]), ParseFloat(_p[3]))
                         : ((_w.GetEntity(int.Parse(_p[1])) as EntityAlive)?.getChestPosition() ?? Vector3.zero);
                     Possession.DevLookAt(tpos);
                     break;
@@ -365,12 +365,12 @@ namespace NecromancerTome
                     break;
                 case "belt":
                 {
-                    ItemValue bi = ItemClass.GetItem(_p[2], false);
-                    if (bi == null || bi.IsEmpty()) { Out("necropossess: нет предмета " + _p[2]); return; }
+                    ItemValue beltItem = ItemClass.GetItem(_p[2], false);
+                    if (beltItem == null || beltItem.IsEmpty()) { Out("necropossess: нет предмета " + _p[2]); return; }
                     // When a count is given, the same number is passed for both values. Otherwise
                     // both are 1.
-                    bi = new ItemValue(bi.type, _p.Count > 3 ? int.Parse(_p[3]) : 1, _p.Count > 3 ? int.Parse(_p[3]) : 1, false);
-                    Out("necropossess: " + (ZombieBag.DevSetBelt(int.Parse(_p[1]) - 1, new ItemStack(bi, 1)) ? "положено" : "сумки нет"));
+                    beltItem = new ItemValue(beltItem.type, _p.Count > 3 ? int.Parse(_p[3]) : 1, _p.Count > 3 ? int.Parse(_p[3]) : 1, false);
+                    Out("necropossess: " + (ZombieBag.DevSetBelt(int.Parse(_p[1]) - 1, new ItemStack(beltItem, 1)) ? "положено" : "сумки нет"));
                     break;
                 }
                 case "exit":
@@ -416,8 +416,8 @@ namespace NecromancerTome
 
         private static void Box(World _w, List<string> _p)
         {
-            TEFeatureStorage box = StorageAt(_w, P(_p, 0));
-            if (box == null) { Out("necrobox: нет хранилища в " + P(_p, 0)); return; }
+            TEFeatureStorage box = StorageAt(_w, ParsePos(_p, 0));
+            if (box == null) { Out("necrobox: нет хранилища в " + ParsePos(_p, 0)); return; }
             string act = _p.Count > 3 ? _p[3] : "list";
             if (act == "fill")
             {
@@ -440,7 +440,7 @@ namespace NecromancerTome
                 // The part that did not fit is read back from st.count after Place.
                 if (st.count > 0) Out("necrobox: не влезло " + st.count);
             }
-            StringBuilder cont = new StringBuilder("necrobox: ").Append(P(_p, 0)).Append(':');
+            StringBuilder cont = new StringBuilder("necrobox: ").Append(ParsePos(_p, 0)).Append(':');
             for (int si = 0; si < box.ItemGrid.Length; si++)
             {
                 ItemStack st = box.ItemGrid[si];
@@ -456,7 +456,7 @@ namespace NecromancerTome
             // values. With 13 parameters and _i = 7, it yields points at 7 and 10.
             for (int i = _i; i + 2 < _p.Count; i += 3)
             {
-                l.Add(P(_p, i));
+                l.Add(ParsePos(_p, i));
             }
             return l;
         }
@@ -471,7 +471,7 @@ namespace NecromancerTome
                 Out("necrourn budget: " + CinerariumLoad.Budget());
                 return;
             }
-            Vector3i p = P(_p, 0);
+            Vector3i p = ParsePos(_p, 0);
             TEFeatureCinerarium urn = CinerariumThreads.UrnAt(_w, p);
             if (urn == null) { Out("necrourn: нет урны в " + p); return; }
             // With only coordinates, the action defaults to info, which matches no case and just
@@ -479,15 +479,15 @@ namespace NecromancerTome
             string act = _p.Count > 3 ? _p[3] : "info";
             switch (act)
             {
-                case "to":     urn.SetThreadTo(P(_p, 4), Via(_p, 7)); break;
-                case "from":   urn.AddThreadFrom(P(_p, 4), Via(_p, 7)); break;
-                case "out":    urn.AddThreadOut(P(_p, 4), Via(_p, 7)); break;
+                case "to":     urn.SetThreadTo(ParsePos(_p, 4), Via(_p, 7)); break;
+                case "from":   urn.AddThreadFrom(ParsePos(_p, 4), Via(_p, 7)); break;
+                case "out":    urn.AddThreadOut(ParsePos(_p, 4), Via(_p, 7)); break;
                 case "clear":  urn.ClearThreads(); break;
                 case "size":   urn.ZoneSide = int.Parse(_p[4]); urn.SetModified(); break;
                 case "run":    urn.ZoneCommand("zurn_run", _w.GetPrimaryPlayer()); break;
                 case "stop":   urn.ZoneCommand("zurn_stop", null); break;
                 // "нет" or "none" clears the mask. Any other word sets all 26 low bits.
-                case "group":  urn.GroupMask = _p[4] == "нет" || _p[4] == "none" ? 0u : 0x3FFFFFFu; urn.SetModified(); break;
+                case "group":  urn.GroupMask = _p[4] == "нет" || _p[4] == "none" ? 0u : CinerariumGroups.All; urn.SetModified(); break;
                 case "skull":  urn.SetSkull(_p[4] == "1"); break;
                 case "sample":
                     urn.SetSample(_p.Count > 5 ? new ItemStack(ItemClass.GetItem(_p[4], true), int.Parse(_p[5])) : ItemStack.Empty.Clone()); break;
@@ -532,7 +532,7 @@ namespace NecromancerTome
                 // Rotation is parsed as int and cast to byte, so values above 255 wrap.
                 bv.rotation = (byte)int.Parse(_p[4]);
             }
-            Vector3i v = P(_p, 1);
+            Vector3i v = ParsePos(_p, 1);
             _w.SetBlockRPC(v, bv);
             // без владельца composite-блок открыть нельзя: проверка «владелец онлайн?» всегда false
             if (_w.GetTileEntity(v) is TileEntityComposite te && te.Owner == null)

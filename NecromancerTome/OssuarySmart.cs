@@ -123,11 +123,11 @@ public static class NecroView
         }
         Transform left = HandPose.Bone("LeftHand");
         Transform right = HandPose.Bone("RightHand");
-        // Without both hand bones, the view falls back to a point ZoomSpeed (0.4) units in front
+        // Without both hand bones, the view falls back to a point 0.4 units in front
         // of the head.
         Vector3 center = left != null && right != null
             ? (left.position + right.position) * 0.5f
-            : head.position + head.forward * ZoomSpeed;
+            : head.position + head.forward * 0.4f;
 
         // The target is stored in head-local space, so the orbit follows the body when it moves.
         _target = head.InverseTransformPoint(center);
@@ -269,7 +269,7 @@ public static class NecroView
         _cam.transform.SetPositionAndRotation(worldTarget + head.rotation * eye, head.rotation * view);
     }
 
-    public static string F(float _v)
+    public static string Fmt(float _v)
     {
         return _v.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture);
     }
@@ -342,7 +342,7 @@ public class ConsoleCmdNecroView : ConsoleCmdAbstract
                 return;
             case "show":
                 Out(NecroView.On
-                    ? "вокруг " + NecroView.F(NecroView.Yaw) + ", высота " + NecroView.F(NecroView.Pitch) + ", расстояние " + NecroView.F(NecroView.Dist)
+                    ? "вокруг " + NecroView.Fmt(NecroView.Yaw) + ", высота " + NecroView.Fmt(NecroView.Pitch) + ", расстояние " + NecroView.Fmt(NecroView.Dist)
                     : "осмотр выключен");
                 return;
         }
@@ -432,7 +432,7 @@ public static class OssuaryGlow
     public static float GlowPulseSpeed = 1.6f;
     public static bool WispLog;
     public static bool WispTrace;
-    private static readonly MaterialPropertyBlock _block = new MaterialPropertyBlock();
+    private static readonly MaterialPropertyBlock _mpb = new MaterialPropertyBlock();
     private static readonly int EmissionColorId = Shader.PropertyToID("_EmissionColor");
     public const string WispPath = "#@modfolder(NecromancerTome):Resources/necrowisp?necroWispPrefab.prefab";
     private static GameObject _wispPrefab;
@@ -481,9 +481,9 @@ public static class OssuaryGlow
             // The existing block is read first so other per-renderer overrides survive. Only the
             // emission colour is replaced. One shared block is reused to avoid allocating per
             // call.
-            r.GetPropertyBlock(_block);
-            _block.SetColor(EmissionColorId, _on ? GlowColor : Color.black);
-            r.SetPropertyBlock(_block);
+            r.GetPropertyBlock(_mpb);
+            _mpb.SetColor(EmissionColorId, _on ? GlowColor : Color.black);
+            r.SetPropertyBlock(_mpb);
         }
         Transform glow = _model.Find("glow");
 
@@ -513,9 +513,9 @@ public static class OssuaryGlow
             {
                 continue;
             }
-            r.GetPropertyBlock(_block);
-            _block.SetColor(EmissionColorId, GlowColor * _k);
-            r.SetPropertyBlock(_block);
+            r.GetPropertyBlock(_mpb);
+            _mpb.SetColor(EmissionColorId, GlowColor * _k);
+            r.SetPropertyBlock(_mpb);
         }
     }
 

@@ -9,10 +9,6 @@ namespace NecromancerTome
   // сторон и опускается к земле, а после паузы возвращается с противоположной стороны.
   public class OssuaryWisp
   {
-    /// <summary>
-    /// Also reused as the degree step between the six directions and as the segment count of trace
-    /// lines; changing it changes all three.
-    /// </summary>
     public const float WispViewRange = 60f;
     private const float WindowAngle = 30f, WindowUp = 0.15550238f, WindowR = 0.8851674f,
       Clear = 0.25f, BelowWindow = 0.1f, Under = 0.35f, FlyTime = 2.4f;
@@ -35,9 +31,9 @@ namespace NecromancerTome
     public void Tick(Transform _model, bool _work)
     {
       EntityPlayerLocal player = GameManager.Instance?.World?.GetPrimaryPlayer();
-      // 3600 is 60 squared, so the wisp only runs within 60 units; Origin.position is subtracted
+      // The wisp only runs within WispViewRange units; Origin.position is subtracted
       // to bring the player into the model's shifted world space.
-      bool near = player != null && (player.position - Origin.position - _model.position).sqrMagnitude < 3600f;
+      bool near = player != null && (player.position - Origin.position - _model.position).sqrMagnitude < WispViewRange * WispViewRange;
       float now = Time.time;
       if (!_work || !near)
       {
@@ -54,7 +50,7 @@ namespace NecromancerTome
       if (!OssuaryGlow.WispTrace && _traceOut != null && _traceOut.enabled)
         _traceOut.enabled = _traceIn.enabled = false;
       else if (OssuaryGlow.WispTrace && _pathOut == null)
-        Places(_model);
+        BuildPaths(_model);
 
       // k runs 0..1 over the current phase; the 0.01 floor avoids division by zero when _until
       // equals _t0.
@@ -64,7 +60,7 @@ namespace NecromancerTome
         case -1:
           // Fresh paths (and a new random side) are picked for every flight; if the lid renderer
           // is missing the wisp stays hidden.
-          if (now < _until || !Places(_model)) return;
+          if (now < _until || !BuildPaths(_model)) return;
           Show(_pathOut[0]);
           if (OssuaryGlow.WispLog) Debug.Log("[NecromancerTome] OssuaryWisp: вылет " + _pathOut[1]);
           Next(0, FlyTime);
@@ -133,27 +129,27 @@ namespace NecromancerTome
     }
 
     // пути вылета и влёта от крышки в случайную из шести сторон
-    private bool Places(Transform _model)
+    private bool BuildPaths(Transform _model)
     {
       Transform lid = _model.Find("lid"), body = _model.Find("body");
       Renderer rl = lid != null ? lid.GetComponent<Renderer>() : null;
       Renderer rb = body != null ? body.GetComponent<Renderer>() : null;
       if (rl == null) return false;
       Bounds bl = rl.bounds;
-      // Clear is 0.25, so r is half the mean of the lid's x and z sizes, roughly its radius.
-      float r = (bl.size.x + bl.size.z) * Clear;
-      float rings = rb != null ? (rb.bounds.size.x + rb.bounds.size.z) * Clear : r * 1.1f;
+      // r is half the mean of the lid's x and z sizes, roughly its radius.
+      float r = (bl.size.x + bl.size.z) * 0.25f;
+      float bodyR = rb != null ? (rb.bounds.size.x + rb.bounds.size.z) * 0.25f : r * 1.1f;
       float half = r * WindowR;
       // Window height: WindowUp times the lid diameter above the lid's bottom.
       Vector3 axis = new Vector3(bl.center.x, bl.min.y + WindowUp * r * 2f, bl.center.z);
       int v = Random.Range(0, 6);
       // Directions are 30, 90, 150... degrees around the lid's own up axis, so they rotate with
       // the block.
-      Vector3 dir = lid.rotation * Quaternion.Euler(0f, WindowAngle + v * WispViewRange, 0f) * Vector3.right;
+      Vector3 dir = lid.rotation * Quaternion.Euler(0f, WindowAngle + v * 60f, 0f) * Vector3.right;
       dir.y = 0f;
       dir.Normalize();
-      _pathOut = Path(axis, dir, half, Mathf.Max(rings, r) + Clear);
-      _pathIn = Path(axis, -dir, half, Mathf.Max(rings, r) + Clear);
+      _pathOut = Path(axis, dir, half, Mathf.Max(bodyR, r) + Clear);
+      _pathIn = Path(axis, -dir, half, Mathf.Max(bodyR, r) + Clear);
       // The return path is built outward on the opposite side, then reversed so it runs from the
       // ground back into the lid.
       Array.Reverse(_pathIn);
@@ -164,7 +160,7 @@ namespace NecromancerTome
     private Vector3[] Path(Vector3 _axis, Vector3 _dir, float _half, float _rOut)
     {
       // Starts inside the lid at 45% of the window radius so the wisp emerges from within.
-      float rOut = _rOut, rIn = _half * 0.45f;
+      float rIn = _half * 0.45f;
       Vector3 edge = _axis + _dir * _rOut + Vector3.down * BelowWindow;
       // The end point sits 0.35 below the ground hit, so the wisp sinks into the ground.
       Vector3 edgeG = Ground(_axis + _dir * _rOut) + Vector3.down * Under;
@@ -172,21 +168,21 @@ namespace NecromancerTome
       {
         _axis + _dir * rIn,
         _axis + _dir * _half,
-        _axis + _dir * (_half + (rOut - _half) * 0.55f),
+        _axis + _dir * (_half + (_rOut - _half) * 0.55f),
         edge,
         new Vector3(edge.x, Mathf.Lerp(edge.y, edgeG.y, 0.5f), edge.z),
         edgeG
       };
     }
 
-    // путь разбит на 60 сегментов (WispViewRange), параметр линеен по пути (тот же At)
+    // путь разбит на 60 сегментов, параметр линеен по пути (тот же At)
     private void Trace(Transform _model)
     {
       // Lines borrow the trail's material, so no trace is drawn without a trail.
       if (!OssuaryGlow.WispTrace || _trail == null) return;
       if (_traceOut == null)
       {
-        _traceOut = Line(_model, "NecroWispTraceOut", new Color(1f, 0.6f, BelowWindow));
+        _traceOut = Line(_model, "NecroWispTraceOut", new Color(1f, 0.6f, 0.1f));
         _traceIn = Line(_model, "NecroWispTraceIn", new Color(0.2f, 0.8f, 1f));
       }
       Fill(_traceOut, _pathOut);
@@ -211,7 +207,7 @@ namespace NecromancerTome
     {
       Vector3[] pts = new Vector3[61];
       // 61 samples give 60 segments, with parameters 0..1 in steps of 1/60.
-      for (int i = 0; i <= 60; i++) pts[i] = At(_path, i / WispViewRange);
+      for (int i = 0; i <= 60; i++) pts[i] = At(_path, i / 60f);
       _l.positionCount = pts.Length;
       _l.SetPositions(pts);
       _l.enabled = true;

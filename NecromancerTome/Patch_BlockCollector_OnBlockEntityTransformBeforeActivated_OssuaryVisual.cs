@@ -10,11 +10,11 @@ namespace NecromancerTome
     {
       // Only models that have a "body" child get the visual.
       if (!GeoOssuary.Is(_blockValue.Block) ||
-          (_ebcd?.transform as Transform == null) ||
+          (_ebcd?.transform == null) ||
           _ebcd.transform.Find("body") == null) return;
 
-      (((Component) _ebcd.transform).GetComponent<OssuaryVisual>() ??
-        ((Component) _ebcd.transform).gameObject.AddComponent<OssuaryVisual>()).Pos = _blockPos;
+      (_ebcd.transform.GetComponent<OssuaryVisual>() ??
+        _ebcd.transform.gameObject.AddComponent<OssuaryVisual>()).Pos = _blockPos;
     }
   }
 }

@@ -36,7 +36,7 @@ namespace NecromancerTome
                 Debug.LogWarning("[NecromancerTome] VictimPatch: entity class 'EntityLootContainerVictim' not found, falling back to normal loot");
                 return true;
             }
-            Vector3 corpsePosition = (__instance as Entity).GetPosition();
+            Vector3 corpsePosition = __instance.GetPosition();
             // The bag spawns 0.9 units above the corpse; a corpse at y = 10 gives a bag at y =
             // 10.9.
             corpsePosition.y += 0.9f;
@@ -44,7 +44,7 @@ namespace NecromancerTome
             if (victimBag != null)
             {
                 global::GameManager.Instance.World.SpawnEntityInWorld(victimBag);
-                Debug.LogFormat("[NecromancerTome] VictimPatch: {0} (victim) dropped guaranteed loot bag {1}", __instance.entityId, (victimBag as Entity).entityId);
+                Debug.LogFormat("[NecromancerTome] VictimPatch: {0} (victim) dropped guaranteed loot bag {1}", __instance.entityId, victimBag.entityId);
             }
             else
                 Debug.LogWarning("[NecromancerTome] VictimPatch: created entity for 'EntityLootContainerVictim' wasn't an EntityLootContainer");

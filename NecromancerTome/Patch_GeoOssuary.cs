@@ -61,7 +61,7 @@ namespace NecromancerTome
             // The third character is a digit from 1 to 9. For example "os5" gives (5 - 1) % 3 = 1,
             // and "os7" gives 0. A "0" or a non-digit yields a negative number or a number over 2,
             // and ResourceIn rejects those.
-            return (n[2] - '1') % 3;
+            return (n[2] - '1') % VisibleModSlots;
         }
 
         // ресурс, вставленный в ячейку образца
@@ -315,7 +315,7 @@ namespace NecromancerTome
             {
                 // A geo collector shows only slot 0. Other collectors show every slot within
                 // FuelGridLength.
-                bool show = i < fuelSlotCount && (!geo || i < 1);
+                bool show = i < fuelSlotCount && (!geo || i < GeoOssuary.VisibleFuelSlots);
                 // On other collectors, slots at or past FuelGridLength are left as vanilla set
                 // them.
                 if (_grid.itemControllers[i].ViewComponent.IsVisible != show && (geo || i < fuelSlotCount))

@@ -39,7 +39,7 @@ namespace NecromancerTome
                 if (hitInfo != null && hitInfo.tag != null && hitInfo.tag.StartsWith("E_"))
                 {
                     Entity entity = ItemActionAttack.FindHitEntityNoTagCheck(hitInfo, out string part);
-                    hit += ", entity=" + (entity == null ? "NULL" : entity.GetType().Name + " " + EntityClass.list[entity.entityClass].entityClassName + " " + entity.entityId + (entity is EntityAlive a ? (a.IsDead() ? " dead" : " alive") + ", emodel " + (a.emodel != null) : "")) + ", part=" + (part ?? "null");
+                    hit += ", entity=" + (entity == null ? "NULL" : entity.GetType().Name + " " + EntityClass.list[entity.entityClass].entityClassName + " " + entity.entityId + (entity is EntityAlive alive ? (alive.IsDead() ? " dead" : " alive") + ", emodel " + (alive.emodel != null) : "")) + ", part=" + (part ?? "null");
                 }
                 Entity attacker = GameManager.Instance?.World?.GetEntity(_attackerEntityId);
                 hit += ", attacker=" + (attacker == null ? "NULL " + _attackerEntityId : attacker.GetType().Name + " " + attacker.entityId) + ", item=" + (damagingItemValue?.ItemClass?.Name ?? "null");

@@ -91,14 +91,14 @@ namespace NecromancerTome
                         s.SpriteName = icon;
                     }
                     s.Color = on ? On : Off;
-                    s.ToolTip = HerbalistSpirit.CatLabel(i) + " - " + Localization.Get(on ? "necroHerbGatherOn" : "necroHerbGatherOff");
+                    s.ToolTip = HerbalistSpirit.CatLabel(i) + " - " + Localization.Get(on ? HerbalistSpirit.MsgGatherOn : HerbalistSpirit.MsgGatherOff);
                 }
                 XUiV_Sprite f = (_frames[i]?.ViewComponent) as XUiV_Sprite;
                 if (f != null) f.Color = on ? FrameOn : FrameOff;
             }
         }
 
-        // высоту скролла ячеек хранилища режем до нижнего края окна (#95)
+        // высоту скролла ячеек хранилища режем до нижнего края окна
         void ApplyVaultScrollLimit()
         {
             // Undo any earlier clip first so the saved size is always the unclipped one, even if
@@ -106,13 +106,13 @@ namespace NecromancerTome
             RestoreVaultScrollLimit();
             if (!HerbalistWindow.VaultOpen || !HerbalistWindow.ScrollFix) return;
             XUiC_BagContainer bag = windowGroup?.Controller?.GetChildByType<XUiC_BagContainer>();
-            XUiController woYou = bag?.GetChildById("queue");
-            XUiController side = bag?.GetChildById("content");
-            if (bag?.ViewComponent == null || side?.ViewComponent == null || woYou == null) return;
-            if (!woYou.TryGetParentView(out XUiV_ScrollView scroll)) return;
+            XUiController queueGrid = bag?.GetChildById("queue");
+            XUiController content = bag?.GetChildById("content");
+            if (bag?.ViewComponent == null || content?.ViewComponent == null || queueGrid == null) return;
+            if (!queueGrid.TryGetParentView(out XUiV_ScrollView scroll)) return;
             // Horizon is the bag height plus the content offset; e.g. bag 400 and content y -60
             // give 340.
-            int horizon = bag.ViewComponent.Size.y + side.ViewComponent.Position.y;
+            int horizon = bag.ViewComponent.Size.y + content.ViewComponent.Position.y;
             // Already short enough: nothing is clipped and nothing is saved, so Restore stays a
             // no-op.
             if (scroll.Size.y <= horizon) return;
